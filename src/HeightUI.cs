@@ -1,0 +1,23 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class HeightUI : MonoBehaviour
+{
+    public Image heightFillBar;
+
+    private void FixedUpdate()
+    {
+        UpdateHeight();
+    }
+
+    private void UpdateHeight()
+    {
+        float currentHeight = GameManager.Instance.CurrentHeight;
+        float minHeight = GameManager.Instance.minimumHeight;
+        float maxHeight = GameManager.Instance.maximumHeight;
+
+        // Fraction of the climb: with minimum 0, maximum 100 and height 25 the bar is 0.25. Equal
+        // minimum and maximum divide by zero.
+        heightFillBar.fillAmount = (currentHeight - minHeight) / (maxHeight - minHeight);
+    }
+}

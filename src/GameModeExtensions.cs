@@ -81,7 +81,7 @@ public static class GameModeExtensions
     }
 
     /// <summary>Inverse of <see cref="ToModeKey"/>; unknown or empty strings mean Solo.</summary>
-    public static GameMode FromModeKey(string key)
+    public static GameMode FromModeKey(this string key)
     {
         // Anything the server sends outside these four keys, including null, falls back to Solo.
         switch (key)

@@ -1,5 +1,4 @@
 using UnityEngine.UIElements;
-using VelvoDor.Economy;
 
 /// <summary>
 /// The bar on every secondary screen: the coin and jewel balances, the player's level, and which

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Mirror;
-using VelvoDor.Economy;
 
 /// <summary>
 /// The front door, and the whole of what the player sees before a match.

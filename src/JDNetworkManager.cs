@@ -156,7 +156,7 @@ public class JDNetworkManager : NetworkManager
         // Without an overlay the scene change goes ahead with no loading screen.
         if (overlay == null) return;
 
-        overlay.Show(returningToLobby ? LoadingOverlay.Reason.ReturningToLobby : LoadingOverlay.Reason.EnteringGameServer);
+        overlay.Show(returningToLobby ? LoadingOverlay.Reason.ReturnHome : LoadingOverlay.Reason.Match);
         overlay.TrackMirrorSceneLoad(returningToLobby);
     }
 

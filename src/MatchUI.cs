@@ -176,7 +176,7 @@ public class MatchUI : MonoBehaviour, IUITKHost
 
         // Solo play stays frozen while pause, leave, or the settings screen
         // opened from pause is showing.
-        bool wantFrozen = GlobalScript.CurrentGameMode == GameMode.Tutorial
+        bool wantFrozen = GlobalScript.CurrentGameMode == GameMode.Solo
                           && _stage == Stage.Playing
                           && (Popups?.Current is PausePopup || Popups?.Current is LeaveMatchPopup
                               || IsSettings(Router?.Current));

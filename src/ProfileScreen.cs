@@ -90,7 +90,7 @@ public class ProfileScreen : UITKScreen
 
         // Both in flight before either is awaited.
         Task<ApiResult<RecentMatchesResponse>> matches =
-            RecentMatchesService.FetchAsync(perPage: 3);
+            RecentMatchesService.FetchAsync(1, 3);
 
         await ProfileService.RefreshAsync();
         // Checked after each await, because the screen may have been hidden or reloaded while

@@ -160,7 +160,7 @@ public class ShopScreen : UITKScreen
 
         // A coin price wins when both are set; otherwise the jewel price is used.
         bool inCoins = item.PriceCoins.HasValue;
-        CurrencyType currencyType = inCoins ? CurrencyType.Coin : CurrencyType.Gem;
+        CurrencyType currencyType = inCoins ? CurrencyType.Coins : CurrencyType.Gems;
         // The cast truncates, so a fractional price would show and charge the whole part only.
         int price = (int)(inCoins ? item.PriceCoins.Value : item.PriceDiamonds);
 
@@ -186,7 +186,7 @@ public class ShopScreen : UITKScreen
 
     void Buy(Gear gear, CurrencyType currency, int price)
     {
-        string word = currency == CurrencyType.Coin ? "coins" : "jewels";
+        string word = currency == CurrencyType.Coins ? "coins" : "jewels";
         // The card may be stale since it was built, so affordability is checked again at tap time.
         if (!Wallet.CanAfford(currency, price))
         {

@@ -49,7 +49,7 @@ public class StartGameScreen : UITKScreen
         UITKScreen customizeScreenAsset = Router?.ScreenByName(customizeScreen);
         if (customizeScreenAsset != null)
         {
-            Router.ChangeScreen(customizeScreenAsset, playSound: true);
+            Router.ChangeScreen(customizeScreenAsset);
             return;
         }
         LoadingOverlay.Instance?.LoadScene(avatarSceneName, LoadingOverlay.Reason.Avatar);
@@ -147,7 +147,7 @@ public class StartGameScreen : UITKScreen
 
         // Set before the screen change, since the queue screen reads the mode when shown.
         GlobalScript.CurrentGameMode = onlineMode;
-        Router.ChangeScreen(queueing, playSound: true);
+        Router.ChangeScreen(queueing);
     }
 
     void StartSoloPractice()

@@ -66,7 +66,7 @@ public class UIKitPreview : MonoBehaviour
 
         if (popups != null) popups.HideCurrent();
         if (router.Current == null) router.ShowImmediate(screen);
-        else router.ChangeScreen(screen, remember: false);
+        else router.ChangeScreen(screen);
 
         UpdateLabel();
     }

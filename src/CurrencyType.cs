@@ -1,0 +1,7 @@
+/// <summary>The currencies a <see cref="Wallet"/> holds.</summary>
+public enum CurrencyType
+{
+    Coins,
+    Gems,
+    Tickets,
+}

@@ -1,0 +1,6 @@
+/// <summary>Something with a stamina pool.</summary>
+public interface IStamina
+{
+    float CurrentStamina { get; }
+    void SetStamina(float currentStamina);
+}

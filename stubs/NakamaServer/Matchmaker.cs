@@ -36,6 +36,9 @@ sealed class Matchmaker(Hub hub)
         if (max < min) throw new NakamaError(400, 3, "Invalid maximum count, must be >= minimum count.");
         if (multiple < 1) throw new NakamaError(400, 3, "Invalid count multiple, must be >= 1.");
         if (members.Count > max) throw new NakamaError(400, 3, "Party size exceeds the maximum count.");
+        var strProps = J.StrMap(m, "string_properties");
+        if (Teams.TeamSize(strProps.GetValueOrDefault("mode")) is int teamSize && members.Count > teamSize)
+            throw new NakamaError(400, 3, $"{strProps["mode"]} has {teamSize} per team - a party of {members.Count} is too big.");
         if (_pool.Count(t => party != null ? t.Party == party : t.Party == null && t.Owner == owner) >= MaxTicketsPerSession)
             throw new NakamaError(400, 3, "Too many matchmaker tickets.");
         Query query;
@@ -45,7 +48,7 @@ sealed class Matchmaker(Hub hub)
         var ticket = new Ticket
         {
             Id = Guid.NewGuid().ToString(), Owner = owner, Party = party, Members = members, Query = query,
-            Min = min, Max = max, Multiple = multiple, Str = J.StrMap(m, "string_properties"), Num = J.NumMap(m, "numeric_properties"),
+            Min = min, Max = max, Multiple = multiple, Str = strProps, Num = J.NumMap(m, "numeric_properties"),
         };
         _pool.Add(ticket);
         Hub.Log($"ticket {ticket.Id} by {owner.User.Username}{(party != null ? $" for a party of {members.Count}" : "")}: '{J.Str(m, "query")}' count {min}-{max}");
@@ -122,6 +125,8 @@ static class Teams
     {
         ["1v1"] = (1, 2), ["2v2"] = (2, 4), ["5v5"] = (5, 10), ["FFA"] = (1, 4),
     };
+
+    public static int? TeamSize(string modeKey) => modeKey != null && Modes.TryGetValue(modeKey, out var mode) ? mode.teamSize : null;
 
     public static string ModeOf(IEnumerable<Ticket> group) =>
         group.Select(t => t.Str.GetValueOrDefault("mode")).FirstOrDefault(m => m != null) ?? "";

@@ -1,5 +1,6 @@
 // Stand-in for the game's account service (REST, in memory): the JSON shapes of its answers, snake_case as the
 // client's DTOs (LaravelApiException.cs) read them, and the reading of request bodies.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -7,7 +8,10 @@ namespace AccountServer;
 
 public static class Json
 {
-    public static readonly JsonSerializerOptions Options = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+    public static readonly JsonSerializerOptions Options = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
 
     public static object Wallet(Account a) => new { coins = a.Coins, diamonds = a.Diamonds };
 

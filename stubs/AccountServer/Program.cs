@@ -1,6 +1,6 @@
 // Stand-in for the game's account service (REST, in memory): the "Laravel" backend the client reaches through
 // LaravelApi. Every path is under /api; errors are {message, code, errors}; 401 when the bearer token is unknown.
-// Start: dotnet run --project stubs/AccountServer [-- --urls http://127.0.0.1:PORT] [--GrantsEnabled=true]
+// Start: dotnet run --project stubs/AccountServer [-- [--urls http://127.0.0.1:PORT] [--GrantsEnabled=true]]
 using System.Text.Json.Nodes;
 using AccountServer;
 
@@ -336,9 +336,9 @@ Map("GET", "/leaderboards", c =>
     IEnumerable<Account> pool = store.Accounts;
     if (scope == "region")
     {
-        region = c.Query("region")?.ToUpperInvariant() ?? c.Me.Region;
-        if (region == null || !Tables.RegionCodes.Contains(region))
-            throw new ApiError(422, "region_unknown", "Set your country in your profile to see the regional board.");
+        region = c.Query("region")?.ToUpperInvariant() ?? c.Me.Region
+                 ?? throw new ApiError(422, "region_unknown", "Set your country in your profile to see the regional board.");
+        if (!Tables.RegionCodes.Contains(region)) throw new ApiError(422, "region_unknown", "Unknown region.");
         pool = pool.Where(a => a.Region == region);
     }
     else if (scope == "friends")

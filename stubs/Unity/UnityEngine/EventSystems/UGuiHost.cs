@@ -1,0 +1,161 @@
+// Host-facing uGUI input (a stand-in name, not Unity's): the player's `click NAME` / `type NAME TEXT` and tests press and type into uGUI through it.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using TMPro;
+using UnityEngine.UI;
+
+namespace UnityEngine.EventSystems
+{
+    /// <summary>
+    /// A click runs what the EventSystem does for a tap on the object: pointer enter, down, up, click and exit, each sent to
+    /// the nearest object at or above the target with a handler for it (the click only when it is the object that took the
+    /// press), to the handlers on active, enabled components. A click is refused (false, with a warning) when there is no
+    /// enabled EventSystem, the object is inactive, a canvas above it is disabled, a CanvasGroup above lets raycasts through
+    /// (blocksRaycasts off), its Selectable is not interactable (itself or through a CanvasGroup above), or other raycast
+    /// graphics cover it (a tap anywhere on it would reach one of them).
+    /// </summary>
+    public static class UGuiHost
+    {
+        /// <summary>The active GameObject of that name that can be clicked or typed into (a Selectable or a pointer-click handler).</summary>
+        public static GameObject Find(string name)
+        {
+            foreach (var go in Engine.AllGameObjects())
+                if (go.name == name && go.activeInHierarchy && (go.GetComponent<Selectable>() != null || go.GetComponent<IPointerClickHandler>() != null))
+                    return go;
+            return null;
+        }
+
+        /// <summary>Clicks (taps) <paramref name="target"/> where a tap reaches it (see the class summary); false when the click is refused.</summary>
+        public static bool Click(GameObject target)
+        {
+            if (!CanReceive(target, out var why)) { Debug.LogWarning($"UGuiHost: click on '{target?.name}' refused: {why}."); return false; }
+            TryTapPoint(target, out var point, out _);
+            var data = PointerAt(point);
+            ExecuteHierarchy<IPointerEnterHandler>(target, h => h.OnPointerEnter(data), all: true);
+            data.pointerEnter = target;
+            var pressed = ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data)) ?? HandlerOf<IPointerClickHandler>(target);
+            data.pointerPress = pressed;
+            data.eligibleForClick = true;
+            data.clickCount = 1;
+            if (pressed != null) Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
+            var clickHandler = HandlerOf<IPointerClickHandler>(target);
+            if (clickHandler != null && clickHandler == pressed && data.eligibleForClick) Execute<IPointerClickHandler>(clickHandler, h => h.OnPointerClick(data));
+            data.pointerPress = null;
+            ExecuteHierarchy<IPointerExitHandler>(target, h => h.OnPointerExit(data), all: true);
+            data.pointerEnter = null;
+            return true;
+        }
+
+        /// <summary>
+        /// Types into <paramref name="target"/>: a TMP_InputField gets the text typed and Enter pressed (see
+        /// <see cref="Type(TMP_InputField, string)"/>); a TMP_Dropdown picks the option with that text (or index); a Slider
+        /// is dragged to that number. False when refused or when the object takes no typing.
+        /// </summary>
+        public static bool Type(GameObject target, string text)
+        {
+            if (!CanReceive(target, out var why)) { Debug.LogWarning($"UGuiHost: typing into '{target?.name}' refused: {why}."); return false; }
+            if (target.GetComponent<TMP_InputField>() is TMP_InputField field) return field.TypeText(text, pressEnter: true);
+            if (target.GetComponent<TMP_Dropdown>() is TMP_Dropdown dropdown) return dropdown.Choose(text);
+            if (target.GetComponent<Slider>() is Slider slider && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float v))
+            {
+                slider.value = v;
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Types <paramref name="text"/> into the field as a player does and presses Enter: the field takes focus (onSelect),
+        /// the characters the content type and the character limit allow replace its text (onValueChanged per change), then
+        /// Enter submits (onSubmit) and the field lets go (onEndEdit, onDeselect).
+        /// </summary>
+        public static bool Type(TMP_InputField field, string text) => field != null && Type(field.gameObject, text);
+
+        /// <summary>
+        /// Whether <paramref name="c"/> is on screen as far as uGUI decides it: active and enabled, under enabled canvases only,
+        /// with a visible alpha from its CanvasGroups (and its colour, for a graphic).
+        /// </summary>
+        public static bool IsShown(Component c)
+        {
+            if (c == null || !c.gameObject.activeInHierarchy) return false;
+            if (c is Behaviour b && !b.enabled) return false;
+            if (c.GetComponentsInParent<Canvas>().Any(cv => !cv.enabled)) return false;
+            if (c is Graphic g && g.color.a <= 0f) return false;
+            return CanvasGroup.AlphaOf(c.transform) > 0f;
+        }
+
+        private static bool CanReceive(GameObject target, out string why)
+        {
+            why = null;
+            if (target == null) why = "no such object";
+            else if (EventSystem.current == null) why = "no enabled EventSystem";
+            else if (!target.activeInHierarchy) why = "it is not active";
+            else if (target.GetComponentsInParent<Canvas>().Any(c => !c.enabled)) why = "its canvas is disabled";
+            else if (!CanvasGroup.AllowRaycasts(target.transform)) why = "a CanvasGroup above does not block raycasts";
+            else if (target.GetComponent<Selectable>() is Selectable s && !s.IsInteractable()) why = "it is not interactable";
+            else if (!TryTapPoint(target, out _, out var cover)) why = $"'{cover.name}' is over it";
+            return why == null;
+        }
+
+        /// <summary>
+        /// Where a tap reaches the target: the centre of its screen rect, or else the first point of a 5x5 grid over the rect
+        /// where the topmost raycast graphic is the target or inside it. When another graphic is topmost everywhere,
+        /// <paramref name="cover"/> is the one over the centre. A target that is not placed on the screen, or with nothing
+        /// hit at its centre (no raycaster, no graphic), is tapped at its centre.
+        /// </summary>
+        private static bool TryTapPoint(GameObject target, out Vector2 point, out GameObject cover)
+        {
+            cover = null;
+            point = Vector2.zero;
+            if (!(target.transform is RectTransform rt) || !rt.TryScreenRect(out var r)) return true;
+            point = r.center;
+            var hits = new List<RaycastResult>();
+            for (int i = -1; i < 25; i++)
+            {
+                var p = i < 0 ? r.center : new Vector2(r.x + r.width * (i % 5 + 0.5f) / 5f, r.y + r.height * (i / 5 + 0.5f) / 5f);
+                EventSystem.current.RaycastAll(PointerAt(p), hits);
+                if (i < 0 && hits.Count == 0) return true;
+                if (hits.Count > 0 && hits[0].gameObject.transform.IsChildOf(target.transform)) { point = p; return true; }
+                if (i < 0) cover = hits[0].gameObject;
+            }
+            return false;
+        }
+
+        private static PointerEventData PointerAt(Vector2 position) => new PointerEventData(EventSystem.current)
+        {
+            button = PointerEventData.InputButton.Left, position = position, pressPosition = position,
+        };
+
+        private static IEnumerable<T> Handlers<T>(GameObject go) where T : class, IEventSystemHandler =>
+            go.GetComponents<Component>().Where(c => !(c is Behaviour b) || b.isActiveAndEnabled).OfType<T>();
+
+        /// <summary>The nearest object at or above <paramref name="go"/> with an active handler of that kind.</summary>
+        private static GameObject HandlerOf<T>(GameObject go) where T : class, IEventSystemHandler
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+                if (Handlers<T>(t.gameObject).Any()) return t.gameObject;
+            return null;
+        }
+
+        private static void Execute<T>(GameObject go, Action<T> call) where T : class, IEventSystemHandler
+        {
+            foreach (var h in Handlers<T>(go).ToArray()) Engine.Guard(() => call(h));
+        }
+
+        /// <summary>Sends to the nearest handler object (or, with <paramref name="all"/>, every one up the hierarchy); returns the first.</summary>
+        private static GameObject ExecuteHierarchy<T>(GameObject go, Action<T> call, bool all = false) where T : class, IEventSystemHandler
+        {
+            GameObject first = null;
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                if (!Handlers<T>(t.gameObject).Any()) continue;
+                Execute(t.gameObject, call);
+                first ??= t.gameObject;
+                if (!all) break;
+            }
+            return first;
+        }
+    }
+}

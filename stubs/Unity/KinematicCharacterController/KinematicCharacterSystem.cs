@@ -1,0 +1,44 @@
+// Stand-in for KCC's KinematicCharacterSystem: after each FixedUpdate it steps the enabled movers and motors in KCC's order.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace KinematicCharacterController
+{
+    internal static class KinematicCharacterSystem
+    {
+        private static readonly List<KinematicCharacterMotor> CharacterMotors = new List<KinematicCharacterMotor>();
+        private static readonly List<PhysicsMover> PhysicsMovers = new List<PhysicsMover>();
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterHooks()
+        {
+            Engine.AddHook(Engine.Phase.AfterFixedUpdate, 0, () => Simulate(Time.deltaTime));
+            Engine.AddReset(() => { CharacterMotors.Clear(); PhysicsMovers.Clear(); });
+        }
+
+        internal static void Register(KinematicCharacterMotor motor) { if (!CharacterMotors.Contains(motor)) CharacterMotors.Add(motor); }
+        internal static void Unregister(KinematicCharacterMotor motor) => CharacterMotors.Remove(motor);
+        internal static void Register(PhysicsMover mover) { if (!PhysicsMovers.Contains(mover)) PhysicsMovers.Add(mover); }
+        internal static void Unregister(PhysicsMover mover) => PhysicsMovers.Remove(mover);
+
+        /// <summary>
+        /// Movers take their goals (and velocities); motors probe the ground and ride what they stand on; movers move;
+        /// motors solve rotation and velocity and move; transforms are set to the results.
+        /// </summary>
+        private static void Simulate(float deltaTime)
+        {
+            var movers = PhysicsMovers.Where(m => m != null && m.isActiveAndEnabled).ToArray();
+            var motors = CharacterMotors.Where(m => m != null && m.isActiveAndEnabled).ToArray();
+            foreach (var mover in movers) mover.ApplyTransient();
+            foreach (var mover in movers) Engine.Guard(() => mover.VelocityUpdate(deltaTime));
+            foreach (var motor in motors) Engine.Guard(() => motor.UpdatePhase1(deltaTime));
+            foreach (var mover in movers) mover.ApplyTransient();
+            foreach (var motor in motors)
+            {
+                Engine.Guard(() => motor.UpdatePhase2(deltaTime));
+                motor.ApplyTransient();
+            }
+        }
+    }
+}

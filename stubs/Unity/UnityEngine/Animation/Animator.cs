@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Animator and its value types: parameters, the state last played or cross-faded (its time advancing),
-// IK goals kept, bones found by name; OnAnimatorMove and OnAnimatorIK sent each animator update. No clips: no pose, no root motion.
+// IK goals kept, bones found by name; OnAnimatorMove and OnAnimatorIK sent each animator update. No clips: no pose; root motion from the controller's speed per blend value.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +42,16 @@ namespace UnityEngine
         public float length => m_Length;
         public float speed => m_Speed;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_ShortName || h == m_FullPath; }
+    }
+
+    /// <summary>
+    /// An animator controller asset. Its clips are art and not here; what the game needs of them, the ground speed
+    /// its locomotion clips give through root motion, is a blend parameter and the metres per second at value 1.
+    /// </summary>
+    public class RuntimeAnimatorController : Object
+    {
+        public string rootMotionParameter;
+        public float rootMotionSpeed;
     }
 
     public class Animator : Behaviour
@@ -231,8 +241,21 @@ namespace UnityEngine
 
         // ── Root motion (no clips: nothing moves) ──
 
-        public Vector3 deltaPosition => Vector3.zero;
+        /// <summary>The controller asset; its clips' root motion stands here as a speed per unit of a blend parameter.</summary>
+        public RuntimeAnimatorController runtimeAnimatorController;
+        [NonSerialized] private Vector3 _deltaPosition;
+
+        /// <summary>This update's root motion: forward at the controller's speed times its blend parameter.</summary>
+        public Vector3 deltaPosition => _deltaPosition;
         public Quaternion deltaRotation => Quaternion.identity;
+
+        private void RootMotion(float dt)
+        {
+            var c = runtimeAnimatorController;
+            _deltaPosition = applyRootMotion && c != null && !string.IsNullOrEmpty(c.rootMotionParameter)
+                ? transform.forward * (GetFloat(c.rootMotionParameter) * c.rootMotionSpeed * dt)
+                : Vector3.zero;
+        }
 
         // ── Bones and IK ──
 
@@ -367,6 +390,7 @@ namespace UnityEngine
                 if (a.destroyed || !a.isActiveAndEnabled || (a.updateMode == AnimatorUpdateMode.AnimatePhysics) != fixedStep) continue;
                 float dt = a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime;
                 a.Advance(dt * a.speed);
+                a.RootMotion(dt * a.speed);
                 a.SendToScripts("OnAnimatorMove", null);
                 a.SendToScripts("OnAnimatorIK", 0);
             }

@@ -1,0 +1,217 @@
+// Stand-in for Mirror's NetworkIdentity: the network id and flags of an object and the start/stop callbacks of its
+// NetworkBehaviours, in Mirror's order. In this process one GameObject is both the server's and the client's copy.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace Mirror
+{
+    [DisallowMultipleComponent]
+    public sealed class NetworkIdentity : MonoBehaviour
+    {
+        /// <summary>
+        /// Shared by a prefab and every object instantiated from it (Instantiate copies the reference), so an object knows
+        /// whether it came from a prefab (assetId) or was built with its scene (sceneId).
+        /// </summary>
+        internal sealed class Origin
+        {
+            internal NetworkIdentity first;
+            internal ulong sceneId;
+        }
+
+        private static uint _nextNetworkId = 1;
+        private static ulong _nextSceneId = 1;
+        private static NetworkIdentity _previousLocalPlayer;
+
+        private Origin origin;
+
+        /// <summary>Only the server has this object (it is never spawned on clients).</summary>
+        public bool serverOnly;
+
+        [field: NonSerialized] public uint netId { get; internal set; }
+        [field: NonSerialized] public bool isServer { get; internal set; }
+        [field: NonSerialized] public bool isClient { get; internal set; }
+        [field: NonSerialized] public bool isLocalPlayer { get; internal set; }
+        [field: NonSerialized] public bool isOwned { get; internal set; }
+        public bool isServerOnly => isServer && !isClient;
+        public bool isClientOnly => isClient && !isServer;
+
+        /// <summary>Server side: the connection that owns this object.</summary>
+        [field: NonSerialized] public NetworkConnectionToClient connectionToClient { get; internal set; }
+
+        /// <summary>Client side: the connection to the server, set on the local player.</summary>
+        [field: NonSerialized] public NetworkConnection connectionToServer { get; internal set; }
+
+        /// <summary>The connections that see this object, by connectionId.</summary>
+        [NonSerialized] public readonly Dictionary<int, NetworkConnectionToClient> observers = new Dictionary<int, NetworkConnectionToClient>();
+
+        [NonSerialized] internal bool destroyCalled;
+        [NonSerialized] internal bool clientStarted;
+        [NonSerialized] private bool _hadAuthority;
+        [NonSerialized] private NetworkBehaviour[] _behaviours;
+
+        public NetworkIdentity() { origin = new Origin { first = this }; }
+
+        /// <summary>Non-zero for a prefab and the objects instantiated from it.</summary>
+        public uint assetId
+        {
+            get
+            {
+                if (gameObject == null) return 0;
+                if (gameObject.isAsset) return Hash(name);
+                var first = origin?.first;
+                return first != null && !ReferenceEquals(first, this) && first.go != null && first.go.isAsset ? Hash(first.go.name) : 0;
+            }
+        }
+
+        /// <summary>Non-zero for an object that was built with its scene (not instantiated).</summary>
+        public ulong sceneId
+        {
+            get
+            {
+                if (go == null || go.isAsset || origin == null || !ReferenceEquals(origin.first, this)) return 0;
+                if (origin.sceneId == 0) origin.sceneId = _nextSceneId++;
+                return origin.sceneId;
+            }
+        }
+
+        /// <summary>The NetworkBehaviours of this object and of its children without an identity of their own.</summary>
+        public NetworkBehaviour[] NetworkBehaviours =>
+            _behaviours ??= GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.netIdentity == this).ToArray();
+
+        private static uint Hash(string s)
+        {
+            uint h = 2166136261;
+            foreach (char c in s ?? "") { h ^= c; h *= 16777619; }
+            return h == 0 ? 1 : h;
+        }
+
+        internal static uint GetNextNetworkId() => _nextNetworkId++;
+
+        internal static void ResetStatics()
+        {
+            _nextNetworkId = 1;
+            _nextSceneId = 1;
+            _previousLocalPlayer = null;
+        }
+
+        private void OnDestroy()
+        {
+            if (isServer && !destroyCalled) NetworkServer.OnIdentityDestroyed(this);
+            if (isLocalPlayer && NetworkClient.localPlayer == this) NetworkClient.localPlayer = null;
+            if (isClient && NetworkClient.spawned.TryGetValue(netId, out var i) && i == this) NetworkClient.spawned.Remove(netId);
+        }
+
+        // ── Ownership and observers (server side) ──
+
+        internal void SetClientOwner(NetworkConnectionToClient conn)
+        {
+            if (connectionToClient != null && conn != connectionToClient)
+            {
+                Debug.LogError($"Object {this} netId={netId} already has an owner. Use RemoveClientAuthority() first");
+                return;
+            }
+            connectionToClient = conn;
+            conn?.owned.Add(this);
+        }
+
+        /// <summary>Takes the object away from its owning connection.</summary>
+        public void RemoveClientAuthority()
+        {
+            if (connectionToClient == null) return;
+            var previous = connectionToClient;
+            connectionToClient = null;
+            previous.owned.Remove(this);
+            if (!NetworkServer.IsOwnClient(previous)) return;
+            if (isLocalPlayer)
+            {
+                OnStopLocalPlayer();
+                isLocalPlayer = false;
+                if (NetworkClient.localPlayer == this) NetworkClient.localPlayer = null;
+            }
+            isOwned = false;
+            NotifyAuthority();
+            NetworkClient.connection?.owned.Remove(this);
+        }
+
+        internal void AddObserver(NetworkConnectionToClient conn)
+        {
+            if (observers.ContainsKey(conn.connectionId)) return;
+            observers[conn.connectionId] = conn;
+            conn.AddToObserving(this);
+        }
+
+        internal void RemoveObserverOnly(NetworkConnectionToClient conn) => observers.Remove(conn.connectionId);
+
+        internal void ClearObservers()
+        {
+            foreach (var conn in observers.Values) conn.observing.Remove(this);
+            observers.Clear();
+        }
+
+        // ── Callbacks, in Mirror's order ──
+
+        private void ForEachBehaviour(Action<NetworkBehaviour> call)
+        {
+            foreach (var nb in NetworkBehaviours)
+                if (!ReferenceEquals(nb, null)) Engine.Guard(() => call(nb));
+        }
+
+        internal void OnStartServer() => ForEachBehaviour(nb => nb.OnStartServer());
+        internal void OnStopServer() => ForEachBehaviour(nb => nb.OnStopServer());
+
+        internal void OnStartClient()
+        {
+            if (clientStarted) return;
+            clientStarted = true;
+            ForEachBehaviour(nb => nb.OnStartClient());
+        }
+
+        internal void OnStopClient()
+        {
+            if (!clientStarted) return;
+            ForEachBehaviour(nb => nb.OnStopClient());
+        }
+
+        internal void OnStartLocalPlayer()
+        {
+            if (_previousLocalPlayer == this) return;
+            _previousLocalPlayer = this;
+            ForEachBehaviour(nb => nb.OnStartLocalPlayer());
+        }
+
+        internal void OnStopLocalPlayer()
+        {
+            if (_previousLocalPlayer == this) _previousLocalPlayer = null;
+            ForEachBehaviour(nb => nb.OnStopLocalPlayer());
+        }
+
+        /// <summary>OnStartAuthority when ownership was gained, OnStopAuthority when it was lost.</summary>
+        internal void NotifyAuthority()
+        {
+            if (!_hadAuthority && isOwned) ForEachBehaviour(nb => nb.OnStartAuthority());
+            if (_hadAuthority && !isOwned) ForEachBehaviour(nb => nb.OnStopAuthority());
+            _hadAuthority = isOwned;
+        }
+
+        /// <summary>Back to the unspawned state.</summary>
+        internal void ResetState()
+        {
+            clientStarted = false;
+            isClient = false;
+            isServer = false;
+            isOwned = false;
+            NotifyAuthority();
+            netId = 0;
+            connectionToServer = null;
+            connectionToClient = null;
+            ClearObservers();
+            if (isLocalPlayer && NetworkClient.localPlayer == this) NetworkClient.localPlayer = null;
+            if (_previousLocalPlayer == this) _previousLocalPlayer = null;
+            isLocalPlayer = false;
+            destroyCalled = false;
+            _behaviours = null;
+        }
+    }
+}

@@ -1,0 +1,485 @@
+// Stand-in for Mirror's NetworkServer: listens on the active transport's port inside this process, keeps the connections,
+// hands messages to the registered handlers, spawns objects (the one GameObject is both the server's and the client's copy,
+// as in Mirror's host mode) and tells ready connections about them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Mirror
+{
+    public static class NetworkServer
+    {
+        private static bool _initialized;
+
+        public static int maxConnections;
+
+        /// <summary>True while the server listens.</summary>
+        public static bool active { get; internal set; }
+
+        /// <summary>True while the server has its own (host) client.</summary>
+        public static bool activeHost => localConnection != null;
+
+        /// <summary>While the server loads a scene, messages from clients wait until it is done.</summary>
+        public static bool isLoadingScene;
+
+        /// <summary>Disconnect a connection whose message handler throws (Mirror's default).</summary>
+        public static bool exceptionsDisconnect = true;
+
+        /// <summary>The host's own client connection (id 0), or null.</summary>
+        public static NetworkConnectionToClient localConnection { get; private set; }
+
+        public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
+
+        /// <summary>Every object the server has spawned, by netId.</summary>
+        public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
+
+        internal static readonly Dictionary<Type, Action<NetworkConnectionToClient, object>> handlers = new Dictionary<Type, Action<NetworkConnectionToClient, object>>();
+
+        public static Action<NetworkConnectionToClient> OnConnectedEvent;
+        public static Action<NetworkConnectionToClient> OnDisconnectedEvent;
+        public static Action<NetworkConnectionToClient, TransportError, string> OnErrorEvent;
+
+        internal static void ResetState()
+        {
+            _initialized = false; active = false; isLoadingScene = false; maxConnections = 0;
+            exceptionsDisconnect = true; localConnection = null;
+            connections.Clear(); spawned.Clear(); handlers.Clear();
+            OnConnectedEvent = null; OnDisconnectedEvent = null; OnErrorEvent = null;
+        }
+
+        // ── Start / stop ──
+
+        /// <summary>Starts listening on the active transport's port.</summary>
+        public static void Listen(int maxConns)
+        {
+            if (Transport.active == null)
+            {
+                Debug.LogError("NetworkServer.Listen: there is no active transport. Set Transport.active (NetworkManager does) first.");
+                return;
+            }
+            if (!_initialized)
+            {
+                connections.Clear();
+                _initialized = true;
+            }
+            maxConnections = maxConns;
+            if (!InProcessNetwork.StartListening(Transport.active)) return;
+            active = true;
+            ReplaceHandler<ReadyMessage>(OnClientReadyMessage);
+        }
+
+        /// <summary>Disconnects everyone, stops listening, unspawns what was spawned and clears the handlers.</summary>
+        public static void Shutdown()
+        {
+            if (_initialized)
+            {
+                DisconnectAll();
+                InProcessNetwork.StopListening(Transport.active);
+                _initialized = false;
+            }
+            isLoadingScene = false;
+            connections.Clear();
+            handlers.Clear();
+            CleanupSpawned();
+            active = false;
+            localConnection = null;
+            OnConnectedEvent = null;
+            OnDisconnectedEvent = null;
+            OnErrorEvent = null;
+        }
+
+        private static void CleanupSpawned()
+        {
+            foreach (var identity in spawned.Values.ToList())
+                if (identity != null) Destroy(identity.gameObject);
+            spawned.Clear();
+        }
+
+        // ── Connections ──
+
+        internal static bool IsCurrent(NetworkConnectionToClient conn) =>
+            !conn.closed && connections.TryGetValue(conn.connectionId, out var c) && c == conn;
+
+        internal static void SetLocalConnection(NetworkConnectionToClient conn)
+        {
+            if (localConnection != null)
+            {
+                Debug.LogError("Local connection already exists");
+                return;
+            }
+            localConnection = conn;
+        }
+
+        public static bool AddConnection(NetworkConnectionToClient conn)
+        {
+            if (connections.ContainsKey(conn.connectionId)) return false;
+            connections[conn.connectionId] = conn;
+            return true;
+        }
+
+        public static bool RemoveConnection(int connectionId) => connections.Remove(connectionId);
+
+        /// <summary>A connection arrived through the transport (the next frame after the client connected).</summary>
+        internal static void OnTransportConnected(NetworkConnectionToClient conn)
+        {
+            if (conn.closed) return;
+            if (!active || connections.ContainsKey(conn.connectionId) || connections.Count >= maxConnections)
+            {
+                // not listening any more, a duplicate, or the server is full: kick it
+                conn.Disconnect();
+                return;
+            }
+            OnConnected(conn);
+        }
+
+        internal static void OnConnected(NetworkConnectionToClient conn)
+        {
+            AddConnection(conn);
+            OnConnectedEvent?.Invoke(conn);
+        }
+
+        /// <summary>Mirror's host stop: the host's own connection leaves the server.</summary>
+        internal static void OnTransportDisconnected(int connectionId)
+        {
+            if (connections.TryGetValue(connectionId, out var conn)) OnTransportDisconnected(conn);
+        }
+
+        internal static void OnTransportDisconnected(NetworkConnectionToClient conn)
+        {
+            if (!connections.TryGetValue(conn.connectionId, out var c) || c != conn) return;
+            conn.closed = true;
+            conn.isReady = false;
+            RemoveConnection(conn.connectionId);
+            if (conn == localConnection) localConnection = null;
+            if (OnDisconnectedEvent != null) OnDisconnectedEvent.Invoke(conn);
+            else DestroyPlayerForConnection(conn);
+        }
+
+        /// <summary>Disconnects every connection (each gets its OnServerDisconnect now, its client on the next frame).</summary>
+        public static void DisconnectAll()
+        {
+            foreach (var conn in connections.Values.ToList())
+                conn.Disconnect();
+            connections.Clear();
+            localConnection = null;
+        }
+
+        // ── Messages ──
+
+        public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        {
+            if (handlers.ContainsKey(typeof(T)))
+                Debug.LogWarning($"NetworkServer.RegisterHandler replacing handler for {typeof(T).FullName}. If replacement is intentional, use ReplaceHandler instead to avoid this warning.");
+            handlers[typeof(T)] = Wrap(handler, requireAuthentication);
+        }
+
+        public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+            => handlers[typeof(T)] = Wrap(handler, requireAuthentication);
+
+        public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Remove(typeof(T));
+
+        public static void ClearHandlers() => handlers.Clear();
+
+        private static Action<NetworkConnectionToClient, object> Wrap<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication) =>
+            (conn, message) =>
+            {
+                if (requireAuthentication && !conn.isAuthenticated)
+                {
+                    Debug.LogWarning($"Disconnecting connection: {conn}. Received message {typeof(T)} that required authentication, but the user has not authenticated yet");
+                    conn.Disconnect();
+                    return;
+                }
+                handler(conn, (T)message);
+            };
+
+        /// <summary>Hands a message that arrived on <paramref name="conn"/> to its handler.</summary>
+        internal static void Handle(NetworkConnectionToClient conn, object message)
+        {
+            if (!handlers.TryGetValue(message.GetType(), out var handler))
+            {
+                Debug.LogWarning($"Unknown message {message.GetType().FullName} for {conn}. This can happen if no handler was registered for this message.");
+                return;
+            }
+            conn.lastMessageTime = Time.time;
+            try { handler(conn, message); }
+            catch (Exception e)
+            {
+                var inner = e is System.Reflection.TargetInvocationException t && t.InnerException != null ? t.InnerException : e;
+                Debug.LogError($"Disconnecting connId={conn.connectionId} to prevent exploits from an Exception in MessageHandler: {inner.GetType().Name} {inner.Message}\n{inner.StackTrace}");
+                if (exceptionsDisconnect) conn.Disconnect();
+            }
+        }
+
+        public static void SendToAll<T>(T message, int channelId = Channels.Reliable, bool sendToReadyOnly = false) where T : struct, NetworkMessage
+        {
+            if (!active)
+            {
+                Debug.LogWarning("Can not send using NetworkServer.SendToAll<T>(T msg) because NetworkServer is not active");
+                return;
+            }
+            foreach (var conn in connections.Values.ToList())
+            {
+                if (sendToReadyOnly && !conn.isReady) continue;
+                conn.Send(message, channelId);
+            }
+        }
+
+        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
+            => SendToAll(message, channelId, true);
+
+        // ── Ready ──
+
+        private static void OnClientReadyMessage(NetworkConnectionToClient conn, ReadyMessage msg) => SetClientReady(conn);
+
+        /// <summary>The connection has loaded the scene: it now gets the spawned objects (once it has a player).</summary>
+        public static void SetClientReady(NetworkConnectionToClient conn)
+        {
+            conn.isReady = true;
+            if (conn.identity != null) SpawnObserversForConnection(conn);
+        }
+
+        public static void SetClientNotReady(NetworkConnectionToClient conn)
+        {
+            if (!conn.isReady) return;
+            conn.isReady = false;
+            conn.RemoveFromObservingsObservers();
+            conn.Send(new NotReadyMessage());
+        }
+
+        /// <summary>Before a scene change: no connection gets spawns until it is ready again.</summary>
+        public static void SetAllClientsNotReady()
+        {
+            foreach (var conn in connections.Values.ToList())
+                SetClientNotReady(conn);
+        }
+
+        private static void SpawnObserversForConnection(NetworkConnectionToClient conn)
+        {
+            if (!conn.isReady) return;
+            foreach (var identity in spawned.Values.OrderBy(i => i.netId).ToList())
+                if (identity != null && identity.gameObject.activeSelf)
+                    identity.AddObserver(conn);
+        }
+
+        internal static void ShowForConnection(NetworkIdentity identity, NetworkConnectionToClient conn)
+        {
+            if (conn.isReady) SendSpawnMessage(identity, conn);
+        }
+
+        private static void SendSpawnMessage(NetworkIdentity identity, NetworkConnectionToClient conn) =>
+            conn.Send(new SpawnMessage
+            {
+                netId = identity.netId,
+                isLocalPlayer = conn.identity == identity,
+                isOwner = identity.connectionToClient == conn,
+            });
+
+        // ── Players ──
+
+        /// <summary>True for a connection whose client is this process's own client (the host's, or one connected in-process).</summary>
+        internal static bool IsOwnClient(NetworkConnectionToClient conn) =>
+            conn != null && conn.peer != null && conn.peer == NetworkClient.connection;
+
+        public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
+        {
+            if (player == null || !player.TryGetComponent(out NetworkIdentity identity))
+            {
+                Debug.LogWarning($"AddPlayer: playerGameObject has no NetworkIdentity. Please add a NetworkIdentity to {player}");
+                return false;
+            }
+            if (conn.identity != null)
+            {
+                Debug.Log("AddPlayer: player object already exists");
+                return false;
+            }
+            conn.identity = identity;
+            identity.SetClientOwner(conn);
+            if (IsOwnClient(conn))
+            {
+                // the client's copy is this same object: as Mirror's host client, it is its player at once
+                identity.isOwned = true;
+                NetworkClient.InternalAddPlayer(identity);
+            }
+            SetClientReady(conn);
+            Respawn(identity);
+            return true;
+        }
+
+        public static bool ReplacePlayerForConnection(NetworkConnectionToClient conn, GameObject player, bool keepAuthority = false)
+        {
+            if (player == null || !player.TryGetComponent(out NetworkIdentity identity))
+            {
+                Debug.LogError($"ReplacePlayer: playerGameObject has no NetworkIdentity. Please add a NetworkIdentity to {player}");
+                return false;
+            }
+            if (identity.connectionToClient != null && identity.connectionToClient != conn)
+            {
+                Debug.LogError($"Cannot replace player for connection. New player is already owned by a different connection{player}");
+                return false;
+            }
+            var previous = conn.identity;
+            conn.identity = identity;
+            identity.SetClientOwner(conn);
+            if (IsOwnClient(conn))
+            {
+                if (previous != null && previous.isLocalPlayer)
+                {
+                    previous.OnStopLocalPlayer();
+                    previous.isLocalPlayer = false;
+                }
+                identity.isOwned = true;
+                NetworkClient.InternalAddPlayer(identity);
+            }
+            SpawnObserversForConnection(conn);
+            Respawn(identity);
+            if (previous != null && previous != identity && !keepAuthority) previous.RemoveClientAuthority();
+            return true;
+        }
+
+        /// <summary>Destroys the connection's objects (its player included).</summary>
+        public static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
+        {
+            conn.DestroyOwnedObjects();
+            conn.RemoveFromObservingsObservers();
+            conn.identity = null;
+        }
+
+        private static void Respawn(NetworkIdentity identity)
+        {
+            if (identity.netId == 0) Spawn(identity.gameObject, identity.connectionToClient);
+            else foreach (var conn in connections.Values.ToList())
+                if (conn.isReady) identity.AddObserver(conn);
+        }
+
+        // ── Spawning ──
+
+        public static void Spawn(GameObject obj, NetworkConnectionToClient ownerConnection = null)
+        {
+            if (obj == null)
+            {
+                Debug.LogError("SpawnObject for null object");
+                return;
+            }
+            if (obj.isAsset)
+            {
+                Debug.LogError($"GameObject {obj.name} is a prefab, it can't be spawned. Instantiate it first.");
+                return;
+            }
+            if (!active)
+            {
+                Debug.LogError($"SpawnObject for {obj}, NetworkServer is not active. Cannot spawn objects without an active server.");
+                return;
+            }
+            if (!obj.TryGetComponent(out NetworkIdentity identity))
+            {
+                Debug.LogError($"SpawnObject {obj} has no NetworkIdentity. Please add a NetworkIdentity to {obj}");
+                return;
+            }
+            if (identity.netId != 0 && spawned.ContainsKey(identity.netId))
+            {
+                Debug.LogWarning($"{identity.name} [netId={identity.netId}] was already spawned.");
+                return;
+            }
+            if (ownerConnection != null) identity.SetClientOwner(ownerConnection);
+            if (IsOwnClient(ownerConnection)) identity.isOwned = true;
+
+            if (!identity.isServer && identity.netId == 0)
+            {
+                identity.isLocalPlayer = NetworkClient.localPlayer == identity;
+                identity.isClient = NetworkClient.active;
+                identity.isServer = true;
+                identity.netId = NetworkIdentity.GetNextNetworkId();
+                spawned[identity.netId] = identity;
+                identity.OnStartServer();
+            }
+
+            // every ready connection sees every object (no interest management)
+            foreach (var conn in connections.Values.ToList())
+                if (conn.isReady) identity.AddObserver(conn);
+        }
+
+        public static void Spawn(GameObject obj, GameObject ownerPlayer)
+        {
+            if (ownerPlayer == null || !ownerPlayer.TryGetComponent(out NetworkIdentity owner))
+            {
+                Debug.LogError("Player object has no NetworkIdentity");
+                return;
+            }
+            if (owner.connectionToClient == null)
+            {
+                Debug.LogError("Player object is not a player.");
+                return;
+            }
+            Spawn(obj, owner.connectionToClient);
+        }
+
+        /// <summary>Spawns the NetworkIdentity objects of the loaded scenes (activating them first, as Mirror does).</summary>
+        public static bool SpawnObjects()
+        {
+            if (!active) return false;
+            var identities = Object.FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Where(i => i.sceneId != 0 && i.netId == 0).ToList();
+            foreach (var identity in identities)
+                if (!identity.gameObject.activeSelf) identity.gameObject.SetActive(true);
+            foreach (var identity in identities)
+                if (identity != null && identity.netId == 0 && identity.gameObject.activeInHierarchy)
+                    Spawn(identity.gameObject);
+            return true;
+        }
+
+        /// <summary>Unspawns and destroys the object (a scene object is reset and deactivated instead).</summary>
+        public static void Destroy(GameObject obj) => DestroyObject(obj, obj != null && obj.TryGetComponent(out NetworkIdentity i) && i.sceneId != 0 ? DestroyMode.Reset : DestroyMode.Destroy);
+
+        /// <summary>Unspawns the object and deactivates it.</summary>
+        public static void UnSpawn(GameObject obj) => DestroyObject(obj, DestroyMode.Reset);
+
+        private enum DestroyMode { Destroy, Reset }
+
+        private static void DestroyObject(GameObject obj, DestroyMode mode)
+        {
+            if (obj == null)
+            {
+                Debug.Log("NetworkServer DestroyObject is null");
+                return;
+            }
+            if (!obj.TryGetComponent(out NetworkIdentity identity)) return;
+            if (!active)
+            {
+                Debug.LogWarning("NetworkServer.Destroy() called without an active server. Servers can only destroy while active, clients can only ask the server to destroy (for example, with a [Command]), after which the server may decide to destroy the object and broadcast the change to all clients.");
+                return;
+            }
+            DestroyObject(identity, mode);
+        }
+
+        /// <summary>A spawned object is being destroyed (its scene unloads, or game code destroyed it): unspawn it.</summary>
+        internal static void OnIdentityDestroyed(NetworkIdentity identity)
+        {
+            if (active) DestroyObject(identity, DestroyMode.Destroy, true);
+        }
+
+        private static void DestroyObject(NetworkIdentity identity, DestroyMode mode, bool fromOnDestroy = false)
+        {
+            spawned.Remove(identity.netId);
+            identity.connectionToClient?.owned.Remove(identity);
+            identity.ClearObservers();
+
+            // this process's client shares the object: its client side stops now, as Mirror's host client does
+            NetworkClient.StopIdentity(identity);
+
+            identity.OnStopServer();
+
+            if (mode == DestroyMode.Reset)
+            {
+                identity.ResetState();
+                if (!fromOnDestroy && identity.gameObject.activeSelf) identity.gameObject.SetActive(false);
+            }
+            else
+            {
+                identity.destroyCalled = true;
+                if (!fromOnDestroy) Object.Destroy(identity.gameObject);
+            }
+        }
+    }
+}

@@ -60,6 +60,7 @@ namespace Mirror
                 return false;
             }
             handlers[typeof(SpawnMessage)] = Wrap<SpawnMessage>(OnSpawn, true);
+            isLoadingScene = false;
             return true;
         }
 

@@ -97,7 +97,8 @@ namespace Mirror
         public virtual void Awake()
         {
             if (!InitializeSingleton()) return;
-            networkSceneName = offlineScene;
+            // a client's scene name until it is told the server's (a server of this process keeps its own)
+            if (!NetworkServer.active) networkSceneName = offlineScene;
         }
 
         public virtual void Start()
@@ -436,10 +437,14 @@ namespace Mirror
             else loadingSceneAsync.Complete();
         }
 
-        private void UpdateScene()
+        /// <summary>
+        /// Finishes a done scene load: from the manager's LateUpdate as in Mirror, and after every LateUpdate from the loop,
+        /// so a load still finishes when the manager that started it went with the old scene.
+        /// </summary>
+        internal static void UpdateScene()
         {
             if (loadingSceneAsync == null || !loadingSceneAsync.isDone) return;
-            try { FinishLoadScene(); }
+            try { FinishLoadSceneAll(); }
             finally
             {
                 if (loadingSceneAsync != null) loadingSceneAsync.allowSceneActivation = true;
@@ -447,8 +452,10 @@ namespace Mirror
             }
         }
 
+        protected void FinishLoadScene() => FinishLoadSceneAll();
+
         /// <summary>After a load: the server spawns the scene's objects (OnServerSceneChanged), then its client's OnClientSceneChanged.</summary>
-        protected void FinishLoadScene()
+        private static void FinishLoadSceneAll()
         {
             NetworkServer.isLoadingScene = false;
             NetworkClient.isLoadingScene = false;

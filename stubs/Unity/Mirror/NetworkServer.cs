@@ -65,6 +65,7 @@ namespace Mirror
                 _initialized = true;
             }
             maxConnections = maxConns;
+            isLoadingScene = false;
             if (!InProcessNetwork.StartListening(Transport.active)) return;
             active = true;
             ReplaceHandler<ReadyMessage>(OnClientReadyMessage);

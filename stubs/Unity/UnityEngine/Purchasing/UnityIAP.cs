@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Purchasing
 {
-    public enum ConnectionState { Disconnected, Connecting, Connected }
+    public enum ConnectionState { Connected, Connecting, Disconnected, Disconnecting, Unavailable }
 
     public interface IStoreService
     {
@@ -32,7 +32,7 @@ namespace UnityEngine.Purchasing
         {
             private const string Unavailable = "PurchasingUnavailable";
 
-            public ConnectionState GetConnectionState() => ConnectionState.Disconnected;
+            public ConnectionState GetConnectionState() => ConnectionState.Unavailable;
 
             public Task Connect() => Task.FromException(new InvalidOperationException($"Store connection failed: {Unavailable}"));
 

@@ -116,9 +116,20 @@ namespace UnityEngine
             public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer)
             {
                 if (reader.TokenType == JsonToken.Null) return null;
-                string name = reader.TokenType == JsonToken.String ? (string)reader.Value : Newtonsoft.Json.Linq.JObject.Load(reader)["name"]?.ToString();
+                var obj = reader.TokenType == JsonToken.String ? null : Newtonsoft.Json.Linq.JObject.Load(reader);
+                string name = obj == null ? (string)reader.Value : obj["name"]?.ToString();
                 if (string.IsNullOrEmpty(name)) return null;
-                return Resources.Load(name, type) ?? Placeholder(type, name);
+                var found = Resources.Load(name, type);
+                if (found != null) return found;
+                var placeholder = Placeholder(type, name);
+                // The reference's other members fill the placeholder's public fields of those names (e.g. an AudioClip's length).
+                if (placeholder != null && obj != null)
+                    foreach (var p in obj.Properties())
+                    {
+                        var f = type.GetField(p.Name, BindingFlags.Public | BindingFlags.Instance);
+                        if (f != null && !f.IsInitOnly) f.SetValue(placeholder, p.Value.ToObject(f.FieldType));
+                    }
+                return placeholder;
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Mirror;
 
 /// <summary>
 /// The account sign-in screen: guest, social providers and email.

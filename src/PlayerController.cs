@@ -1351,6 +1351,12 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
 
     public float CurrentStamina => _currentStamina;
 
+    /// <summary>Walls that can be climbed; widened while the wall-climb power-up is active.</summary>
+    public LayerMask ClimbableMask { get => climbableMask; set => climbableMask = value; }
+
+    /// <summary>Geometry whose top edges can be grabbed and climbed over.</summary>
+    public LayerMask LedgeMask => ledgeMask;
+
     public KinematicCharacterMotor Motor => _motor;
 
     public Vector3 CurrentVelocity =>

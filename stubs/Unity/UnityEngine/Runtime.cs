@@ -272,3 +272,20 @@ namespace UnityEngine
         public static void Vibrate() { }
     }
 }
+
+namespace UnityEngine
+{
+    public enum CursorLockMode { None, Locked, Confined }
+
+    /// <summary>Stand-in for the OS cursor: its lock state is kept.</summary>
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    /// <summary>Stand-in for the system clipboard, kept in memory.</summary>
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+}

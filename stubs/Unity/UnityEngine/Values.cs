@@ -208,6 +208,14 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(t0, v0, 0, s), new Keyframe(t1, v1, s, 0));
         }
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
+        /// <summary>Sets the key's tangents to the slope between its neighbours (weight is ignored).</summary>
+        public void SmoothTangents(int index, float weight)
+        {
+            int a = Mathf.Max(0, index - 1), b = Mathf.Min(keys.Length - 1, index + 1);
+            float dt = keys[b].time - keys[a].time;
+            float slope = dt > 0f ? (keys[b].value - keys[a].value) / dt : 0f;
+            keys[index].inTangent = keys[index].outTangent = slope;
+        }
         public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
         public int AddKey(float time, float value)
         {

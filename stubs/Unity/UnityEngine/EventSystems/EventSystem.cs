@@ -36,6 +36,9 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
 
+        /// <summary>The camera of the pressed object's canvas: none for the overlay canvases the host clicks.</summary>
+        public Camera pressEventCamera { get; set; }
+
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public Vector2 position { get; set; }

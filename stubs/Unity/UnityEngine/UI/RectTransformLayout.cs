@@ -82,6 +82,10 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
+        /// <summary>The canvases are screen-covering here, so a camera canvas maps points as an overlay one does.</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+            => ScreenPointToLocalPointOverlay(rect, screenPoint, out localPoint);
+
         /// <summary>
         /// ScreenPointToLocalPointInRectangle for a rect under a screen-space-overlay canvas (Unity's null-camera case):
         /// the screen point in the rect's local space, measured from its pivot.

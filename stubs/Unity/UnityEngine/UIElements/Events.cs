@@ -211,6 +211,7 @@ namespace UnityEngine.UIElements
 
     public abstract partial class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
+        public KeyCode keyCode { get; set; }
         protected KeyboardEventBase() { bubbles = true; tricklesDown = true; }
         public char character { get; internal set; }
         internal override bool skipDisabledElements => true;

@@ -131,6 +131,8 @@ namespace UnityEngine.UIElements
 
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
         public static Background FromSprite(Sprite s) => new Background { sprite = s };
+        public RenderTexture renderTexture { get; set; }
+        public static Background FromRenderTexture(RenderTexture t) => new Background { renderTexture = t };
 
         public bool Equals(Background o) => texture == o.texture && sprite == o.sprite;
         public override bool Equals(object o) => o is Background b && Equals(b);

@@ -4,6 +4,9 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 
 namespace Player
 {
@@ -28,6 +31,23 @@ namespace Player
                 Run(line);
         }
 
+        /// <summary>A UI Toolkit element of that name, else a uGUI button, toggle or field.</summary>
+        private static bool Click(string name)
+        {
+            var element = UIToolkitHost.Find(name);
+            if (element != null && UIToolkitHost.Click(element)) return true;
+            var go = UGuiHost.Find(name);
+            return go != null && UGuiHost.Click(go);
+        }
+
+        private static bool Type(string name, string text)
+        {
+            var element = UIToolkitHost.Find(name);
+            if (element != null && UIToolkitHost.Type(element, text)) return true;
+            var go = UGuiHost.Find(name);
+            return go != null && UGuiHost.Type(go, text);
+        }
+
         public void Run(string line)
         {
             line = line.Trim();
@@ -41,6 +61,20 @@ namespace Player
                     if (float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
                         _waitUntil = Time.unscaledTime + seconds;
                     else _out.WriteLine("wait: seconds expected");
+                    break;
+                case "click":
+                    if (!Click(rest)) _out.WriteLine($"click: nothing shown called '{rest}' takes a click");
+                    break;
+                case "type":
+                    int gap = rest.IndexOf(' ');
+                    string target = gap < 0 ? rest : rest.Substring(0, gap);
+                    if (!Type(target, gap < 0 ? "" : rest.Substring(gap + 1))) _out.WriteLine($"type: nothing shown called '{target}' takes text");
+                    break;
+                case "press":
+                    if (InputHost.Press(rest) == 0) _out.WriteLine($"press: no enabled input action '{rest}'");
+                    break;
+                case "release":
+                    if (InputHost.Release(rest) == 0) _out.WriteLine($"release: no enabled input action '{rest}'");
                     break;
                 case "show":
                     _out.WriteLine(Display.Show());

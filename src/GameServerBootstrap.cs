@@ -43,6 +43,8 @@ public class GameServerBootstrap : MonoBehaviour
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
     static void AutoBoot()
     {
+        // Only a player started as a server (Unity's -batchmode) boots one.
+        if (!HasFlag("-batchmode")) return;
         var go = new GameObject("[GameServerBootstrap]");
         DontDestroyOnLoad(go);
         go.AddComponent<GameServerBootstrap>();

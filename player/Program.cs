@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.UIElements;
 
 namespace Player
 {
@@ -48,7 +49,20 @@ namespace Player
             Application.dataPath = FindAssets();
             if (persistentDataPath != null) Application.persistentDataPath = persistentDataPath;
             Application.isBatchMode = batchMode;
+            StyleRules();
             Scenes.RegisterAll();
+        }
+
+        /// <summary>
+        /// What the game's style sheets hide (they are art, not here): the hiding classes, a screen that is not the
+        /// current one and a popup that is not open.
+        /// </summary>
+        private static void StyleRules()
+        {
+            UIToolkitHost.HiddenClasses.UnionWith(new[] { "is-hidden", "topbar--hidden", "overlay--hidden", "match--hidden", "lb-me--hidden" });
+            UIToolkitHost.HiddenWhen.Clear();
+            UIToolkitHost.HiddenWhen.Add(e => e.parent?.name == "Screens" && !e.ClassListContains(UITKScreen.CurrentClass));
+            UIToolkitHost.HiddenWhen.Add(e => e.parent?.name == "Popups" && !e.ClassListContains(UITKPopup.OpenClass));
         }
 
         /// <summary>The project's Assets folder: beside the build or above the working folder.</summary>

@@ -14,6 +14,9 @@ namespace UnityEngine.UIElements
         /// </summary>
         public static readonly HashSet<string> HiddenClasses = new HashSet<string>();
 
+        /// <summary>Further display: none rules of the game's style sheets that the host states (e.g. "a screen shows only while current").</summary>
+        public static readonly List<System.Func<VisualElement, bool>> HiddenWhen = new List<System.Func<VisualElement, bool>>();
+
         /// <summary>The root of every live panel, top-most first (higher sortingOrder, then the later one).</summary>
         public static IEnumerable<VisualElement> Roots =>
             RuntimePanel.Live.Select((p, i) => (p, i)).OrderByDescending(t => t.p.sortingOrder()).ThenByDescending(t => t.i).Select(t => t.p.visualTree).ToArray();
@@ -38,7 +41,7 @@ namespace UnityEngine.UIElements
         }
 
         private static bool ShownSelf(VisualElement e)
-            => e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.opacity > 0f && !HiddenClasses.Any(e.ClassListContains);
+            => e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.opacity > 0f && !HiddenClasses.Any(e.ClassListContains) && !HiddenWhen.Any(rule => rule(e));
 
         /// <summary>
         /// Clicks as a mouse does: PointerDown, PointerUp and ClickEvent on the element (pointer events go to the

@@ -151,9 +151,9 @@ public class AccountUpgradePrompt : MonoBehaviour
             return;
         }
 
-        SetStatus("Saved. Check your email to verify the address.");
         // Re-reads the session so the prompt hides once the account is no longer a guest.
         Refresh();
+        SetStatus("Saved. Check your email to verify the address.");
     }
 
     private void HandleUpgraded(UserDto user)

@@ -86,6 +86,7 @@ public class CountryPicker : MonoBehaviour
         // Populate runs before the listeners are attached, so rebuilding the options cannot fire
         // HandleChanged or trigger a save.
         Populate();
+        Bind(ProfileService.Last);
         if (saveButton) saveButton.onClick.AddListener(Save);
         if (dropdown) dropdown.onValueChanged.AddListener(HandleChanged);
         ProfileService.Updated += HandleProfileUpdated;

@@ -834,8 +834,12 @@ public class LoadingOverlay : MonoBehaviour
         if (on)
         {
             // Remembers which EventSystem was switched off, so exactly that one is re-enabled even
-            // if the current one has changed by then.
-            _blockedEventSystem = EventSystem.current;
+            // if the current one has changed by then. A second block keeps it (while it is off,
+            // current is null); one destroyed with its scene gives way to the new scene's.
+            if (_blockedEventSystem == null)
+            {
+                _blockedEventSystem = EventSystem.current;
+            }
             if (_blockedEventSystem != null)
             {
                 _blockedEventSystem.enabled = false;

@@ -1,6 +1,10 @@
 // The uGUI pieces: the kit's router, popups, tweens and press button, the joystick, the store, the HUD counters and
 // displays, the legacy home and its mode panels, the login panel and the account pieces against the account stand-in.
 using System;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Player;
 using PrimeTween;
 using TMPro;
@@ -655,6 +659,168 @@ namespace Game.Tests
             RunUntil(() => overlay.Current == LoadingOverlay.Phase.Hidden);
             Assert.True(input.enabled);
             Assert.Same(input, EventSystem.current);
+        }
+        /// <summary>Ranked players on the account stand-in: each the guest of its own device, with a country and one online match banked.</summary>
+        private static void SeedRankedPlayers(StandInServer server, string country, params string[] devices)
+        {
+            using var http = new HttpClient { BaseAddress = new Uri(server.Url + "/api/") };
+            JsonNode Send(HttpMethod method, string path, object body, string token = null)
+            {
+                using var request = new HttpRequestMessage(method, path) { Content = JsonContent.Create(body) };
+                if (token != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                using var response = http.Send(request);
+                response.EnsureSuccessStatusCode();
+                return JsonNode.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+            }
+            foreach (var device in devices)
+            {
+                var token = (string)Send(HttpMethod.Post, "auth/guest", new { device_id = device })["token"];
+                Send(HttpMethod.Patch, "me", new { country }, token);
+                Send(HttpMethod.Post, "match/m-" + device + "/coins", new { coins = 1 }, token);
+            }
+        }
+
+        [Fact]
+        public void LeaderboardSwitchesScopeAndLoadsMore()
+        {
+            using var account = AccountServer();
+            var japan = new string[20];
+            for (int i = 0; i < japan.Length; i++) japan[i] = "jp-" + i;
+            SeedRankedPlayers(account, "JP", japan);
+            SeedRankedPlayers(account, "US", "us-0", "us-1");
+            SeedRankedPlayers(account, "JP", "ugui-test-device");
+            SignInGuest();
+
+            RectTransform content = null;
+            GameObject loadMore = null;
+            TMP_Text myRank = null;
+            Engine.Build(() =>
+            {
+                var row = Engine.RegisterPrefab("LeaderboardRow", root =>
+                    root.AddComponent<LeaderboardItem>().Set("rankText", Text("Rank", root.transform)).Set("nameText", Text("Name", root.transform)));
+                var panel = Ui("LeaderboardPanel", Canvas(), typeof(ToggleGroup));
+                Toggle Tab(string name)
+                {
+                    var t = Toggle(name, panel.transform);
+                    t.group = panel.GetComponent<ToggleGroup>();
+                    return t;
+                }
+                var tabs = new[] { Tab("GlobalTab"), Tab("RegionTab"), Tab("FriendsTab") };
+                tabs[0].isOn = true;
+                content = (RectTransform)Ui("Content", panel.transform).transform;
+                var bar = Ui("MyRank", panel.transform);
+                myRank = Text("Rank", bar.transform);
+                loadMore = Button("LoadMore", panel.transform).gameObject;
+                panel.AddComponent<LeaderboardPanel>().Set("scopeToggles", tabs).Set("rowPrefab", row.GetComponent<LeaderboardItem>())
+                    .Set("content", content).Set("myRankBar", bar.AddComponent<MyRankBar>().Set("rankText", myRank))
+                    .Set("statusText", Text("Status", panel.transform)).Set("loadMoreButton", loadMore.GetComponent<Button>());
+            });
+            RunUntil(() => content.childCount == 20);
+            Assert.Equal("23", myRank.text);
+            Assert.True(loadMore.activeSelf);
+
+            Click("LoadMore");
+            RunUntil(() => content.childCount == 23);
+            Assert.False(loadMore.activeSelf);
+
+            Click("RegionTab");
+            RunUntil(() => myRank.text == "21");
+            Assert.Equal(20, content.childCount);
+            Assert.Equal("1", content.GetChild(0).Find("Rank").GetComponent<TMP_Text>().text);
+            Assert.True(loadMore.activeSelf);
+        }
+        private GameObject _won, _lost;
+        private TMP_Text _matchCoins;
+
+        /// <summary>The match's GameManager and the uGUI result panel.</summary>
+        private void BuildMatchEnd(GameMode mode)
+        {
+            GlobalScript.CurrentGameMode = mode;
+            Engine.Build(() =>
+            {
+                new GameObject("GameManager").AddComponent<GameManager>();
+                var panel = Ui("MatchEnd", Canvas());
+                _won = Ui("MatchWin", panel.transform);
+                _lost = Ui("MatchLoss", panel.transform);
+                _matchCoins = Text("Coins", panel.transform);
+                panel.AddComponent<MatchEndScreen>().Set("matchWin", _won).Set("matchLoss", _lost).Set("coinsText", _matchCoins);
+            });
+        }
+
+        [Fact]
+        public void MatchEndShowsTheWinAndBanksTheCoins()
+        {
+            using var account = AccountServer();
+            SignInGuest();
+            BuildMatchEnd(GameMode.Solo);
+            Assert.False(_won.activeSelf || _lost.activeSelf);
+
+            CoinTracker.Add(7);
+            Assert.Equal("7", _matchCoins.text);
+            GameManager.ReportLocalPlayerReachedGoal();
+            Assert.True(_won.activeSelf);
+            Assert.False(_lost.activeSelf);
+            RunUntil(() => MatchCoinsService.Reported);
+            Assert.Equal(7, MatchCoinsService.LastAwarded);
+        }
+
+        [Fact]
+        public void MatchEndShowsALossWhenTheOtherTeamWins()
+        {
+            BuildMatchEnd(GameMode.OneVsOne);
+            GameManager.RaiseMatchWon(1);
+            Assert.True(_lost.activeSelf);
+            Assert.False(_won.activeSelf);
+        }
+        [Fact]
+        public void ChatPanelShowsAReceivedLineWithTheUnreadBadgeAndSendsOne()
+        {
+            GlobalScript.CurrentGameMode = GameMode.OneVsOne;
+            GameObject hud = null, panel = null, badge = null;
+            RectTransform content = null;
+            TMP_Text unread = null;
+            Mirror.NetworkManager manager = null;
+            Engine.Build(() =>
+            {
+                var net = new GameObject("NetworkManager");
+                manager = net.AddComponent<Mirror.NetworkManager>();
+                manager.transport = net.AddComponent<kcp2k.KcpTransport>();
+                var row = Engine.RegisterPrefab("ChatRow", root => root.AddComponent<ChatMessageItemView>()
+                    .Set("nameText", Text("Name", root.transform)).Set("messageText", Text("Message", root.transform)));
+                hud = Ui("ChatHud", Canvas());
+                panel = Ui("ChatPanel", hud.transform);
+                content = (RectTransform)Ui("Content", panel.transform).transform;
+                badge = Ui("Unread", hud.transform);
+                unread = Text("UnreadCount", badge.transform);
+                hud.AddComponent<MatchChatUI>().Set("content", content).Set("theirMessagePrefab", row.GetComponent<ChatMessageItemView>())
+                    .Set("input", Ui("ChatInput", panel.transform, typeof(Image), typeof(TMP_InputField)).GetComponent<TMP_InputField>())
+                    .Set("sendButton", Button("Send", panel.transform)).Set("panel", panel).Set("toggleButton", Button("ChatButton", hud.transform))
+                    .Set("unreadBadge", badge).Set("unreadText", unread);
+                panel.SetActive(false);
+                hud.SetActive(false);
+            });
+            manager.StartHost();
+            var chat = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity)).AddComponent<MatchChat>();
+            Mirror.NetworkServer.Spawn(chat.gameObject);
+            hud.SetActive(true);   // the HUD comes up with the match
+            Assert.False(badge.activeSelf);
+
+            // A line from the other player reaches the server as their command.
+            var rival = new Mirror.NetworkConnectionToClient(42);
+            MirrorTicketAuthenticator.Authed[rival.connectionId] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "rival", Username = "Rival", Team = 1 };
+            try { chat.CmdSend("see you at the top", false, rival); }
+            finally { MirrorTicketAuthenticator.Authed.Remove(rival.connectionId); }
+            Run(0.1f);
+            Assert.Equal(1, content.childCount);
+            Assert.Equal("<noparse>Rival</noparse>", content.GetChild(0).Find("Name").GetComponent<TMP_Text>().text);
+            Assert.True(badge.activeSelf);
+            Assert.Equal("1", unread.text);
+
+            Click("ChatButton");
+            Assert.True(panel.activeSelf);
+            Assert.False(badge.activeSelf);
+            Type("ChatInput", "gg");
+            Assert.Equal("", UGuiHost.Find("ChatInput").GetComponent<TMP_InputField>().text);   // MatchChat took the line
         }
     }
 }

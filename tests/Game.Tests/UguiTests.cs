@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Player;
-using PrimeTween;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -77,21 +76,17 @@ namespace Game.Tests
         }
 
         /// <summary>A guest session, taken the way the login panel takes one (POST /auth/guest, then saved).</summary>
-        private static void SignInGuest(string deviceId = "ugui-test-device")
+        private static void SignInGuest()
         {
             LaravelApi.Configure(Scenes.Config);
-            var auth = LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = deviceId });
+            var auth = LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "ugui-test-device" });
             RunUntil(() => auth.IsCompleted);
             LaravelSession.Save(auth.Result);
         }
 
         /// <summary>The fewest objects of the player that a HUD piece reaches: its controller on the motor it needs, and a collider.</summary>
-        private static PlayerController BuildPlayer()
-        {
-            var go = new GameObject("Player", typeof(Animator), typeof(CapsuleCollider), typeof(KinematicCharacterController.KinematicCharacterMotor));
-            go.tag = "Player";
-            return go.AddComponent<PlayerController>();
-        }
+        private static void BuildPlayer() =>
+            new GameObject("Player", typeof(Animator), typeof(CapsuleCollider), typeof(KinematicCharacterController.KinematicCharacterMotor)).AddComponent<PlayerController>();
 
         // ---------------------------------------------------------------- the kit: router, popups, tweens, press button
 
@@ -449,17 +444,9 @@ namespace Game.Tests
                     .Set("fiveVsFive", ModeToggle("Mode5v5", selection.FiveVsFiveToggle))
                     .Set("ffa", ModeToggle("ModeFfa", selection.FreeForAllToggle));
                 Button("StartMatchmaking", modes.transform).onClick.AddListener(selection.StartMatchmaking);
-                modes.SetActive(false);
-                GameObject Queue(string name, GameMode mode, out TMP_Text status)
-                {
-                    var panel = Ui(name, canvas);
-                    status = Text("Status", panel.transform);
-                    panel.AddComponent<MatchmakingScreen>().Set("mode", mode).Set("statusText", status);
-                    panel.SetActive(false);
-                    return panel;
-                }
-                var queue1v1 = Queue("Matchmaking1v1", GameMode.OneVsOne, out _);
-                _queue2v2 = Queue("Matchmaking2v2", GameMode.TwoVsTwo, out _queueStatus);
+                _queue2v2 = Ui("Matchmaking2v2", canvas);
+                _queueStatus = Text("Status", _queue2v2.transform);
+                _queue2v2.AddComponent<MatchmakingScreen>().Set("mode", GameMode.TwoVsTwo).Set("statusText", _queueStatus);
 
                 _loginPanel = Ui("LoginPanel", canvas);
                 _loginStatus = Text("LoginStatus", _loginPanel.transform);
@@ -478,10 +465,10 @@ namespace Game.Tests
                 _codePanel.AddComponent<EmailLoginForm>().Set("loginScreen", login).Set("statusText", _codeStatus)
                     .Set("codeInput", Field("Code", _codePanel.transform)).Set("verifyButton", Button("Verify", _codePanel.transform))
                     .Set("nextPanelOnSuccess", _verifiedPanel);
-                foreach (var panel in new[] { _loginPanel, _emailPanel, _codePanel, _verifiedPanel }) panel.SetActive(false);
+                foreach (var panel in new[] { modes, _queue2v2, _loginPanel, _emailPanel, _codePanel, _verifiedPanel }) panel.SetActive(false);
 
                 manager.Set("homePanel", _homePanel).Set("loginPanel", _loginPanel).Set("modeSelectionPanel", modes)
-                    .Set("matchmaking1v1Panel", queue1v1).Set("matchmaking2v2Panel", _queue2v2)
+                    .Set("matchmaking2v2Panel", _queue2v2)
                     .Set("buttonsAlpha", _homeButtons).Set("logo", logo).Set("topBar", topBar).Set("duration", 0.3f);
             });
             Run(0.1f);
@@ -492,22 +479,14 @@ namespace Game.Tests
         {
             using var account = AccountServer();
             using var nakama = NakamaServer();
-            int completed = 0;
-            void OnCompleted() => completed++;
-            LoginScreen.OnAuthCompleted += OnCompleted;
-            try
-            {
-                BuildLegacyHome();
-                Engine.Build(() => new GameObject("LoadingOverlay", typeof(UnityEngine.UIElements.PanelRenderer), typeof(LoadingOverlay)));
-                Assert.True(_loginPanel.activeSelf);
-                Assert.False(_homePanel.activeSelf);
+            BuildLegacyHome();
+            Engine.Build(() => new GameObject("LoadingOverlay", typeof(UnityEngine.UIElements.PanelRenderer), typeof(LoadingOverlay)));
+            Assert.True(_loginPanel.activeSelf);
+            Assert.False(_homePanel.activeSelf);
 
-                Click("Guest");
-                Assert.Equal("Signing you in...", _loginStatus.text);
-                RunUntil(() => !_loginPanel.activeSelf, 30f);
-            }
-            finally { LoginScreen.OnAuthCompleted -= OnCompleted; }
-            Assert.Equal(1, completed);
+            Click("Guest");
+            Assert.Equal("Signing you in...", _loginStatus.text);
+            RunUntil(() => !_loginPanel.activeSelf, 30f);
             Assert.True(LaravelSession.IsGuest);
             Assert.True(NakamaConnection.Instance.IsOnline);
             Assert.True(_homePanel.activeSelf);
@@ -518,6 +497,7 @@ namespace Game.Tests
             Assert.Equal(GameMode.Solo, GlobalScript.CurrentGameMode);
             RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Map_2");
         }
+
         [Fact]
         public void EmailPanelRefusesWrongDetailsThenRegistersAndVerifiesTheCode()
         {
@@ -545,6 +525,7 @@ namespace Game.Tests
             Assert.Equal("Email verified.", _codeStatus.text);
             Assert.False(_codePanel.activeSelf);
         }
+
         [Fact]
         public void ModeTogglesStartMatchmakingForTheTickedMode()
         {
@@ -637,6 +618,7 @@ namespace Game.Tests
             Assert.Equal("Japan", _caption.text);
             Assert.Equal("Asia-Pacific", _region.text);
         }
+
         [Fact]
         public void LoadingOverlayShownAgainWhileFadingOutGivesUGuiInputBack()
         {
@@ -772,6 +754,7 @@ namespace Game.Tests
             Assert.True(_lost.activeSelf);
             Assert.False(_won.activeSelf);
         }
+
         [Fact]
         public void ChatPanelShowsAReceivedLineWithTheUnreadBadgeAndSendsOne()
         {

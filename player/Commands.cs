@@ -31,19 +31,19 @@ namespace Player
                 Run(line);
         }
 
-        /// <summary>A UI Toolkit element of that name, else a uGUI button, toggle or field.</summary>
+        /// <summary>A UI Toolkit element of that name (a button first), else a uGUI button, toggle or field.</summary>
         private static bool Click(string name)
         {
-            var element = UIToolkitHost.Find(name);
-            if (element != null && UIToolkitHost.Click(element)) return true;
+            foreach (var element in new[] { UIToolkitHost.Find<Button>(name), UIToolkitHost.Find(name) })
+                if (element != null && UIToolkitHost.Click(element)) return true;
             var go = UGuiHost.Find(name);
             return go != null && UGuiHost.Click(go);
         }
 
         private static bool Type(string name, string text)
         {
-            var element = UIToolkitHost.Find(name);
-            if (element != null && UIToolkitHost.Type(element, text)) return true;
+            foreach (var element in new[] { UIToolkitHost.Find<TextField>(name), UIToolkitHost.Find(name) })
+                if (element != null && UIToolkitHost.Type(element, text)) return true;
             var go = UGuiHost.Find(name);
             return go != null && UGuiHost.Type(go, text);
         }

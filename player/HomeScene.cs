@@ -1,5 +1,6 @@
 // The host's part: the Home scene (the menu and its network objects), the Loading scene and the LoadingOverlay prefab.
 using UnityEngine;
+using UnityEngine.UIElements;
 
 namespace Player
 {
@@ -8,14 +9,46 @@ namespace Player
         private static void BuildHome()
         {
             BuildNetworkManager();
+
+            // The menu: HomeUI on a PanelRenderer showing Home.uxml, with a child per screen and popup named as the
+            // document's elements, and the row, card, seat and tier templates the screens stamp.
+            var menu = Make("HomeUI");
+            menu.AddComponent<PanelRenderer>().visualTreeAsset = VisualTreeAsset.Load("Home");
+            menu.AddComponent<HomeUI>();
+            // The customizer over the menu's own stage: Back and Save Look return to the home screen, not a scene.
+            Part<CustomizeScreen>(menu, "Customize").Set("backSceneName", "");
+            Part<SignInScreen>(menu, "SignIn").Set("showsTopBar", false);
+            Part<StartGameScreen>(menu, "StartGame");
+            Part<ModeSelectionScreen>(menu, "ModeSelection");
+            Part<MapsScreen>(menu, "Maps");
+            Part<SearchingScreen>(menu, "Searching").Set("seatTemplate", VisualTreeAsset.Load("Seat"));
+            Part<MatchStartScreen>(menu, "MatchStart").Set("seatTemplate", VisualTreeAsset.Load("Seat"));
+            Part<ProfileScreen>(menu, "Profile").Set("matchCardTemplate", VisualTreeAsset.Load("MatchCard"));
+            Part<MatchHistoryScreen>(menu, "MatchHistory").Set("rowTemplate", VisualTreeAsset.Load("MatchHistoryRow"));
+            Part<SeasonPassScreen>(menu, "SeasonPass").Set("tierTemplate", VisualTreeAsset.Load("SeasonTier"));
+            Part<SettingScreen>(menu, "Setting");
+            Part<ShopScreen>(menu, "Shop").Set("cardTemplate", VisualTreeAsset.Load("ShopCard"));
+            Part<CoinStoreScreen>(menu, "CoinStore").Set("cardTemplate", VisualTreeAsset.Load("CurrencyCard"));
+            Part<JewelStoreScreen>(menu, "JewelStore").Set("cardTemplate", VisualTreeAsset.Load("CurrencyCard"));
+            Part<FriendsScreen>(menu, "Friends").Set("rowTemplate", VisualTreeAsset.Load("FriendRow"));
+            Part<LeaderboardScreen>(menu, "Leaderboard").Set("rowTemplate", VisualTreeAsset.Load("LeaderboardRow"));
+            Part<MessagePopup>(menu, "Message");
+            Part<EmailLoginPopup>(menu, "EmailLogin");
+            Part<EditRunnerPopup>(menu, "EditRunner");
+            Part<QuitAndStopPopup>(menu, "QuitAndStop");
         }
 
+        /// <summary>The interstitial scene a scene load passes through: it holds nothing.</summary>
         private static void BuildLoading()
         {
         }
 
         private static void BuildLoadingOverlay(GameObject root)
         {
+            root.AddComponent<PanelRenderer>().visualTreeAsset = VisualTreeAsset.Load("LoadingOverlay");
+            root.AddComponent<LoadingOverlay>();
         }
+
+        private static T Part<T>(GameObject parent, string name) where T : Component => Make(name, parent.transform).AddComponent<T>();
     }
 }

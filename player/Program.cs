@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.UIElements;
 
 namespace Player
 {
@@ -48,6 +49,15 @@ namespace Player
             Application.dataPath = FindAssets();
             if (persistentDataPath != null) Application.persistentDataPath = persistentDataPath;
             Application.isBatchMode = batchMode;
+            // The game's style sheets are not here, so the host names what they hide: the UI kit's pages until current,
+            // its popups until open, and the hiding classes.
+            UIToolkitHost.HiddenClasses.UnionWith(new[] { "is-hidden", "topbar--hidden", "overlay--hidden", "lb-me--hidden", "match--hidden" });
+            UIToolkitHost.HiddenByStyle = e => e.parent?.name switch
+            {
+                "Screens" => !e.ClassListContains(UITKScreen.CurrentClass),
+                "Popups" => !e.ClassListContains(UITKPopup.OpenClass),
+                _ => false,
+            };
             Scenes.RegisterAll();
         }
 

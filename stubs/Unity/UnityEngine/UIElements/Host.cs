@@ -14,6 +14,12 @@ namespace UnityEngine.UIElements
         /// </summary>
         public static readonly HashSet<string> HiddenClasses = new HashSet<string>();
 
+        /// <summary>
+        /// What else the game's style sheets hide, as the host says it (e.g. a page until it is the current one):
+        /// an element for which this returns true counts as display: none. Nothing unless set.
+        /// </summary>
+        public static System.Func<VisualElement, bool> HiddenByStyle;
+
         /// <summary>The root of every live panel, top-most first (higher sortingOrder, then the later one).</summary>
         public static IEnumerable<VisualElement> Roots =>
             RuntimePanel.Live.Select((p, i) => (p, i)).OrderByDescending(t => t.p.sortingOrder()).ThenByDescending(t => t.i).Select(t => t.p.visualTree).ToArray();
@@ -38,7 +44,8 @@ namespace UnityEngine.UIElements
         }
 
         private static bool ShownSelf(VisualElement e)
-            => e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.opacity > 0f && !HiddenClasses.Any(e.ClassListContains);
+            => e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.opacity > 0f && !HiddenClasses.Any(e.ClassListContains)
+               && !(HiddenByStyle?.Invoke(e) ?? false);
 
         /// <summary>
         /// Clicks as a mouse does: PointerDown, PointerUp and ClickEvent on the element (pointer events go to the

@@ -49,6 +49,7 @@ namespace Player
             Application.dataPath = FindAssets();
             if (persistentDataPath != null) Application.persistentDataPath = persistentDataPath;
             Application.isBatchMode = batchMode;
+            foreach (var provider in SignIn.PlatformSignIn.Offered) LoginProviders.Register(provider);
             // The game's style sheets are not here, so the host names what they hide: the UI kit's pages until current,
             // its popups until open, and the hiding classes.
             UIToolkitHost.HiddenClasses.UnionWith(new[] { "is-hidden", "topbar--hidden", "overlay--hidden", "lb-me--hidden", "match--hidden" });

@@ -34,9 +34,9 @@ public static class CurrencyPackService
     {
         if (_packs != null)
             return Task.CompletedTask;
-        // Concurrent callers share one fetch; _inFlight is cleared when it ends, so a failed fetch
-        // can be retried.
-        _inFlight ??= FetchAsync();
+        // Concurrent callers share one fetch; a finished one (failed, or signed out, which finishes
+        // before it is assigned here) is not reused, so it can be retried.
+        if (_inFlight == null || _inFlight.IsCompleted) _inFlight = FetchAsync();
         return _inFlight;
     }
 

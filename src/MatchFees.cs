@@ -32,7 +32,9 @@ public static class MatchFees
     public static Task EnsureLoadedAsync()
     {
         if (_fees != null) return Task.CompletedTask;
-        if (_inFlight != null) return _inFlight;
+        // A finished fetch is not reused: one that returned at once (signed out) has already run its
+        // finally when it is assigned here.
+        if (_inFlight != null && !_inFlight.IsCompleted) return _inFlight;
         _inFlight = FetchAsync();
         return _inFlight;
     }

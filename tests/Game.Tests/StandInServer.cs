@@ -52,7 +52,7 @@ namespace Game.Tests
             throw new TimeoutException("the stand-in did not start listening");
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -56,8 +56,11 @@ public class EmailLoginPopup : UITKPopup
 
     public override void OnShow(UITKPopupData data)
     {
-        // AuthFlow reports its status and busy state while this popup is open
+        // AuthFlow reports its status and busy state while this popup is open (once, also when it
+        // is shown again before it finished hiding)
+        AuthFlow.StatusChanged -= HandleStatusChanged;
         AuthFlow.StatusChanged += HandleStatusChanged;
+        AuthFlow.BusyChanged -= HandleBusyChanged;
         AuthFlow.BusyChanged += HandleBusyChanged;
 
         SetStep(Step.SignIn);
@@ -157,7 +160,9 @@ public class EmailLoginPopup : UITKPopup
         // verify.
         await AuthFlow.CompleteSignInAsync(result.Data);
 
-        // the player is signed in already; the code step lets them verify the address
+        // the player is signed in already, which closed this popup; it comes back for the code
+        // step, which lets them verify the address
+        Router?.Show(this);
         SetStep(Step.Code);
         // Runs after SetStep so the filled code is not cleared by the step change.
         PrefillDevCode();

@@ -187,13 +187,13 @@ public class FriendsScreen : UITKScreen
         if (this == null || !IsShown) return;
         if (!result.Ok) { SetStatus(result.Message); return; }
 
+        // Reloading refreshes both lists, so an accepted request leaves the requests block and the
+        // new friend appears. The answer is shown after it, since the reload clears the status.
+        await LoadAsync();
         // Any status other than "accepted" is reported as a request sent.
         SetStatus(result.Data?.Status == "accepted"
             ? person.Username + " is now a friend."
             : "Request sent to " + person.Username + ".");
-        // Reloading refreshes both lists, so an accepted request leaves the requests block and the
-        // new friend appears.
-        await LoadAsync();
     }
 
     async Task AcceptAsync(long friendshipId)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 
 using UnityEngine;
@@ -179,6 +180,13 @@ public class HomeUI : MonoBehaviour, IUITKHost
         TopBar = new HomeTopBar(Router);
         TopBar.Bind(root.Q<VisualElement>("TopBar"));
 
+        // The coin and jewel stores only announce a chosen pack; buying it is done here.
+        foreach (var store in _screens.OfType<CurrencyStoreScreen>())
+        {
+            store.PackChosen -= BuyPack;
+            store.PackChosen += BuyPack;
+        }
+
         if (stageOn) stage.Bind(Router);
 
         // No animation the second time round, so the screen does not flash past.
@@ -240,6 +248,7 @@ public class HomeUI : MonoBehaviour, IUITKHost
             var me = await LaravelApi.GetAsync<MeResponse>("/me");
             LaravelSession.UpdateUser(me.User);
             WalletService.Apply(me.Wallet);
+            ProfileService.Publish(me.User);
         }
         catch (LaravelApiException e) when (e.StatusCode == 401)
         {
@@ -287,6 +296,24 @@ public class HomeUI : MonoBehaviour, IUITKHost
 
         var target = Router?.ScreenByName(homeScreen);
         if (target != null) Router.ShowTab(target);
+
+        // The signed-in player's profile (level, rank) for the screens that show it.
+        ProfileService.RefreshAsync();
+    }
+
+    // The pack's SKU is its store's currency and its style (coins_gold, diamonds_titan); the server
+    // charges and grants, and its answer, or why not, is shown in the message popup.
+    async void BuyPack(CurrencyStoreScreen.Pack pack)
+    {
+        var sku = (Router?.Current is JewelStoreScreen ? "diamonds_" : "coins_") + pack.style;
+        var result = await CurrencyPackService.PurchaseAsync(sku);
+        Popups?.Show("Message", new MessagePopupData
+        {
+            Title   = result.Ok ? "PURCHASED" : "Something went wrong",
+            Body    = result.Ok ? pack.amount + " added to your wallet." : result.Message,
+            Primary = "OK",
+            Style   = result.Ok ? "update" : "error",
+        });
     }
 
     void HandleMatchmakingError(string message)

@@ -96,9 +96,10 @@ public class SearchingScreen : UITKScreen
 
     private void Quit()
     {
-        // With no matchmaker there is no ticket to drop, so cancel just goes back.
+        // With no matchmaker, or after an error (the lobby has closed already), there is no ticket to
+        // drop, so cancel just goes back.
         var matchmaker = Matchmaker;
-        if (matchmaker != null) matchmaker.Cancel();
+        if (matchmaker != null && !_failed) matchmaker.Cancel();
         else Router?.Back();
     }
 

@@ -44,7 +44,7 @@ public class SeasonPassScreen : UITKScreen
     public override void OnShown()
     {
         ProfileService.Updated += Show;
-        Show(null);
+        Show(ProfileService.Last);
     }
 
     public override void OnHidden()
@@ -54,8 +54,7 @@ public class SeasonPassScreen : UITKScreen
 
     private void Show(UserDto user)
     {
-        // A null argument redraws with the last user seen, which is how OnShown paints before any
-        // profile update.
+        // A null argument redraws with the last user seen.
         if (user != null) _user = user;
 
         var progression = _user?.Progression;

@@ -58,9 +58,8 @@ public class StartGameScreen : UITKScreen
     public override void OnShown()
     {
         ProfileService.Updated += Show;
-        // Null keeps the last cached user, so showing again redraws from the cached profile with
-        // no fresh data.
-        Show(null);
+        // The signed-in profile, when one has been published; null keeps the last cached user.
+        Show(ProfileService.Last);
     }
 
     public override void OnHidden() => ProfileService.Updated -= Show;
@@ -154,6 +153,8 @@ public class StartGameScreen : UITKScreen
     {
         // Solo mode is set before the load so the loaded scene sees it.
         GlobalScript.CurrentGameMode = GameMode.Solo;
-        LoadingOverlay.Instance?.LoadScene(soloSceneName, LoadingOverlay.Reason.Solo);
+        // The map picked on the Maps screen, else the practice scene.
+        string scene = string.IsNullOrEmpty(GlobalScript.CurrentMapScene) ? soloSceneName : GlobalScript.CurrentMapScene;
+        LoadingOverlay.Instance?.LoadScene(scene, LoadingOverlay.Reason.Solo);
     }
 }

@@ -72,8 +72,9 @@ public class UITKPopupRouter
 
     public void Show(UITKPopup popup, UITKPopupData data = null)
     {
-        // Showing the popup already open does nothing and does not replace its data.
-        if (popup == null || Current == popup) return;
+        // Showing the popup already open does nothing and does not replace its data; nor does
+        // showing one not bound to a document, which could not open.
+        if (popup == null || Current == popup || popup.Root == null) return;
 
         // A new open replaces the current one rather than stacking.
         if (Current != null)

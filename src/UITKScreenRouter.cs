@@ -228,6 +228,9 @@ public class UITKScreenRouter
 
     public bool Back()
     {
+        // ChangeScreen drops a request while a fade runs, so the entry is kept for a later Back.
+        if (IsSwitching) return false;
+
         // Entries whose Root is gone are discarded until a usable one is found; returns false when
         // history runs out.
         while (_back.Count > 0)

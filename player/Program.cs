@@ -49,20 +49,17 @@ namespace Player
             Application.dataPath = FindAssets();
             if (persistentDataPath != null) Application.persistentDataPath = persistentDataPath;
             Application.isBatchMode = batchMode;
-            StyleRules();
+            foreach (var provider in SignIn.PlatformSignIn.Offered) LoginProviders.Register(provider);
+            // The game's style sheets are not here, so the host names what they hide: the UI kit's pages until current,
+            // its popups until open, and the hiding classes.
+            UIToolkitHost.HiddenClasses.UnionWith(new[] { "is-hidden", "topbar--hidden", "overlay--hidden", "lb-me--hidden", "match--hidden" });
+            UIToolkitHost.HiddenByStyle = e => e.parent?.name switch
+            {
+                "Screens" => !e.ClassListContains(UITKScreen.CurrentClass),
+                "Popups" => !e.ClassListContains(UITKPopup.OpenClass),
+                _ => false,
+            };
             Scenes.RegisterAll();
-        }
-
-        /// <summary>
-        /// What the game's style sheets hide (they are art, not here): the hiding classes, a screen that is not the
-        /// current one and a popup that is not open.
-        /// </summary>
-        private static void StyleRules()
-        {
-            UIToolkitHost.HiddenClasses.UnionWith(new[] { "is-hidden", "topbar--hidden", "overlay--hidden", "match--hidden", "lb-me--hidden" });
-            UIToolkitHost.HiddenWhen.Clear();
-            UIToolkitHost.HiddenWhen.Add(e => e.parent?.name == "Screens" && !e.ClassListContains(UITKScreen.CurrentClass));
-            UIToolkitHost.HiddenWhen.Add(e => e.parent?.name == "Popups" && !e.ClassListContains(UITKPopup.OpenClass));
         }
 
         /// <summary>The project's Assets folder: beside the build or above the working folder.</summary>

@@ -14,8 +14,11 @@ namespace UnityEngine.UIElements
         /// </summary>
         public static readonly HashSet<string> HiddenClasses = new HashSet<string>();
 
-        /// <summary>Further display: none rules of the game's style sheets that the host states (e.g. "a screen shows only while current").</summary>
-        public static readonly List<System.Func<VisualElement, bool>> HiddenWhen = new List<System.Func<VisualElement, bool>>();
+        /// <summary>
+        /// What else the game's style sheets hide, as the host says it (e.g. a page until it is the current one):
+        /// an element for which this returns true counts as display: none. Nothing unless set.
+        /// </summary>
+        public static System.Func<VisualElement, bool> HiddenByStyle;
 
         /// <summary>The root of every live panel, top-most first (higher sortingOrder, then the later one).</summary>
         public static IEnumerable<VisualElement> Roots =>
@@ -41,7 +44,8 @@ namespace UnityEngine.UIElements
         }
 
         private static bool ShownSelf(VisualElement e)
-            => e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.opacity > 0f && !HiddenClasses.Any(e.ClassListContains) && !HiddenWhen.Any(rule => rule(e));
+            => e.resolvedStyle.display != DisplayStyle.None && e.resolvedStyle.opacity > 0f && !HiddenClasses.Any(e.ClassListContains)
+               && !(HiddenByStyle?.Invoke(e) ?? false);
 
         /// <summary>
         /// Clicks as a mouse does: PointerDown, PointerUp and ClickEvent on the element (pointer events go to the

@@ -1,5 +1,6 @@
 // The host's part: the Home scene (the menu and its network objects), the Loading scene and the LoadingOverlay prefab.
 using UnityEngine;
+using UnityEngine.UIElements;
 
 namespace Player
 {
@@ -16,6 +17,8 @@ namespace Player
 
         private static void BuildLoadingOverlay(GameObject root)
         {
+            root.AddComponent<PanelRenderer>().visualTreeAsset = VisualTreeAsset.Load("LoadingOverlay");
+            root.AddComponent<LoadingOverlay>();
         }
     }
 }

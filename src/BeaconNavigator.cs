@@ -71,7 +71,6 @@ public class BeaconNavigator : MonoBehaviour
 
     private void Update()
     {
-        if (Completed) return;
         if (_player == null)
         {
             GameObject go = GameObject.FindGameObjectWithTag(playerTag);
@@ -81,6 +80,8 @@ public class BeaconNavigator : MonoBehaviour
         }
 
         TrackFall();
+        // Checked after TrackFall, so a long fall can still reopen a completed chain.
+        if (Completed) return;
         if (Time.time < _busyUntil || ActiveIndex < 0) return;
         NavBeacon t = chain[ActiveIndex];
         // A destroyed beacon is passed over without raising BeaconReached, so it never becomes a

@@ -69,6 +69,10 @@ public class DashPickup : MonoBehaviour
 
         if (ds != null) ds.Activate(duration);  // start/extend the timer
 
+        // The KCC player has no CharacterController: its own Dash power-up takes the pickup.
+        PlayerController pc = other.GetComponentInParent<PlayerController>();
+        if (ds == null && pc != null) { GearCharges.Add(PowerUp.Dash, 1); pc.ActivatePowerUp(PowerUp.Dash); }
+
         // The pickup is consumed even if no DashSystem could be found or added.
         _taken = true;
         SetVisible(false);

@@ -67,6 +67,10 @@ public class DoubleJumpPickup : MonoBehaviour
 
         if (system != null) system.Activate(duration);
 
+        // The KCC player has no CharacterController: its own DoubleJump power-up takes the pickup.
+        PlayerController pc = other.GetComponentInParent<PlayerController>();
+        if (system == null && pc != null) { GearCharges.Add(PowerUp.DoubleJump, 1); pc.ActivatePowerUp(PowerUp.DoubleJump); }
+
         // Marked taken even when no system was granted, so the pickup is still used up.
         _taken = true;
         SetVisible(false);

@@ -57,12 +57,15 @@ public class InvisibilityPickup : MonoBehaviour
         {
             // Be defensive: add the component at run-time if it wasn't baked onto the prefab.
             CharacterController cc = other.GetComponentInParent<CharacterController>();
-            // Only added where a CharacterController is found; otherwise the orb is still consumed
-            // with no effect.
+            // Only added where a CharacterController is found.
             if (cc != null) inv = cc.gameObject.AddComponent<InvisibilitySystem>();
         }
 
         if (inv != null) inv.Activate(duration);
+
+        // The KCC player has no CharacterController: its own Cloak power-up takes the pickup.
+        PlayerController pc = other.GetComponentInParent<PlayerController>();
+        if (inv == null && pc != null) { GearCharges.Add(PowerUp.Cloak, 1); pc.ActivatePowerUp(PowerUp.Cloak); }
 
         _taken = true;
         SetVisible(false);

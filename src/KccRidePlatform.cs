@@ -50,7 +50,8 @@ public class KccRidePlatform : MonoBehaviour, KinematicCharacterController.IMove
         Quaternion rigYaw = Quaternion.Euler(0f, followRig.eulerAngles.y, 0f);
         // Stored in the yaw-only frame so rig pitch or roll never moves the deck's position.
         _localPos = Quaternion.Inverse(rigYaw) * (transform.position - followRig.position);
-        _localRot = Quaternion.Inverse(rigYaw) * transform.rotation;
+        // The rotation is kept in the frame it is applied in: yaw only when levelOnly, else the full rotation.
+        _localRot = Quaternion.Inverse(levelOnly ? rigYaw : followRig.rotation) * transform.rotation;
         _captured = true;
     }
 
@@ -68,8 +69,6 @@ public class KccRidePlatform : MonoBehaviour, KinematicCharacterController.IMove
         Quaternion rigYaw = Quaternion.Euler(0f, followRig.eulerAngles.y, 0f);
         // Position always follows only the rig's yaw, even when levelOnly is off.
         goalPosition = followRig.position + rigYaw * _localPos;
-        // With levelOnly off, the offset was captured against yaw only but is applied after full
-        // rotation, so a rig that starts tilted adds its tilt twice.
         goalRotation = levelOnly ? rigYaw * _localRot : followRig.rotation * _localRot;
     }
 }

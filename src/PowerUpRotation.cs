@@ -13,7 +13,7 @@ public class PowerUpRotation : MonoBehaviour
     {
         if (reverse)
         {
-            transform.Rotate(new Vector3(0, 0, 1) * Time.deltaTime * rotationSpeed);
+            transform.Rotate(new Vector3(0, 0, -1) * Time.deltaTime * rotationSpeed);
         }
         else
         {

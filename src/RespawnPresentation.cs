@@ -72,9 +72,7 @@ public class RespawnPresentation : MonoBehaviour
     void Start()
     {
         _cp = FindAnyObjectByType<BeaconCheckpoints>();
-        // Only the local owner subscribes, which is why remote copies of the player never play
-        // this on respawn.
-        if (_cp != null && _pc != null && _pc.IsLocalOwner)
+        if (_cp != null && _pc != null)
             _cp.Respawned += OnRespawned;
     }
 
@@ -85,7 +83,9 @@ public class RespawnPresentation : MonoBehaviour
     void OnDestroy()
     { if (_cp != null) _cp.Respawned -= OnRespawned; RestoreInput(); }
 
-    void OnRespawned(int _) => Play(gateInput: true);
+    // Ownership is only known from the player's first Update, so it is checked here, at the respawn:
+    // remote copies of the player never play this.
+    void OnRespawned(int _) { if (_pc.IsLocalOwner) Play(gateInput: true); }
 
     /// <summary>Play the effect. gateInput suspends player input until the
     /// effect ends (used on respawn); false for ambient use.</summary>

@@ -61,12 +61,15 @@ public class WallClimbPickup : MonoBehaviour
         {
             PlayerTraversalController ptc = other.GetComponentInParent<PlayerTraversalController>();
             // Only added when the player has a PlayerTraversalController, which the
-            // RequireComponent on WallClimbSystem needs; otherwise the orb is still used up
-            // without effect.
+            // RequireComponent on WallClimbSystem needs.
             if (ptc != null) system = ptc.gameObject.AddComponent<WallClimbSystem>();
         }
 
         if (system != null) system.Activate(duration);
+
+        // The widened mask only takes with the player's Sticky power-up on: the pickup brings it too.
+        PlayerController pc = other.GetComponentInParent<PlayerController>();
+        if (pc != null) { GearCharges.Add(PowerUp.Sticky, 1); pc.ActivatePowerUp(PowerUp.Sticky); }
 
         // The orb is taken even if no system was found, so a tagged object without the controller
         // still consumes it.

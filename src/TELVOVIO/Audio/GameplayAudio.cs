@@ -15,13 +15,22 @@ namespace TELVOVIO.Audio
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Install()
         {
+            // Removed first, so a second install (a fresh boot in the same process) never doubles a sound.
+            MushroomJumperBounce.OnBounced -= OnMushroomBounce;
+            MushroomJumperBounce.OnBounced += OnMushroomBounce;
+            MushroomKingLauncher.OnCharge -= OnKingCharge;
+            MushroomKingLauncher.OnCharge += OnKingCharge;
+            MushroomKingLauncher.OnLaunch -= OnKingLaunch;
+            MushroomKingLauncher.OnLaunch += OnKingLaunch;
+            NavBeacon.OnReached -= OnBeaconReached;
+            NavBeacon.OnReached += OnBeaconReached;
         }
 
+        /// <summary>Plays the named sfx at the position through the AudioManager and returns the voice.</summary>
         public static AudioSource PlayFor(PlayerController who, string sfx, Vector3 at,
                                           float volumeScale = 1f, float pitch = 1f)
         {
-            // PlayFor always returns null, so the king charge handle below is always null.
-            return null;
+            return AudioManager.Instance.PlaySfx(sfx, at, volumeScale, pitch);
         }
 
         private static void OnMushroomBounce(MushroomJumperBounce m, Collider player)

@@ -52,6 +52,8 @@ namespace UnityEngine
     {
         public string rootMotionParameter;
         public float rootMotionSpeed;
+        /// <summary>Further blend parameters whose clips move the root along a local axis (a climb's up and sideways), in metres per second at value 1.</summary>
+        public (string parameter, Vector3 localVelocity)[] axisMotions = Array.Empty<(string, Vector3)>();
     }
 
     public class Animator : Behaviour
@@ -255,6 +257,9 @@ namespace UnityEngine
             _deltaPosition = applyRootMotion && c != null && !string.IsNullOrEmpty(c.rootMotionParameter)
                 ? transform.forward * (GetFloat(c.rootMotionParameter) * c.rootMotionSpeed * dt)
                 : Vector3.zero;
+            if (applyRootMotion && c != null)
+                foreach (var (parameter, localVelocity) in c.axisMotions)
+                    _deltaPosition += transform.TransformDirection(localVelocity) * (GetFloat(parameter) * dt);
         }
 
         // ── Bones and IK ──

@@ -30,6 +30,7 @@ namespace Game.Tests
         private static void Place(Vector3 at, Vector3? facing = null)
         {
             Player.Motor.SetPositionAndRotation(at, Quaternion.LookRotation(facing ?? Vector3.forward), true);
+            Player.Motor.BaseVelocity = Vector3.zero;
             Run(0.2f);
         }
 
@@ -122,6 +123,201 @@ namespace Game.Tests
             Place(new Vector3(-15f, 2.5f, 12f));
             Run(0.1f);
             Assert.Equal("8FT", Text("Altitude"));
+        }
+
+        [Fact]
+        public void BagSpendsAChargeForDoubleJumpAndBoost()
+        {
+            StartMatch();
+            Assert.True(UIToolkitHost.Click(UIToolkitHost.Find("Bag")));
+            Assert.True(UIToolkitHost.Click(UIToolkitHost.Find("BagDoubleJump")));
+            Assert.True(Player.HasPowerUp(PowerUp.DoubleJump));
+            Assert.Equal("x9", UIToolkitHost.Find("BagDoubleJump").Q<Label>().text);
+
+            InputHost.Press("Jump");
+            Run(0.3f);
+            InputHost.Release("Jump");
+            float falling = Player.CurrentVelocity.y;
+            InputHost.Press("Jump");
+            Run(0.05f);
+            Assert.True(Player.CurrentVelocity.y > falling + 3f, "the second jump lifts mid-air");
+            InputHost.Release("Jump");
+            RunUntil(() => Player.IsGrounded);
+
+            UIToolkitHost.Click(UIToolkitHost.Find("Bag"));
+            UIToolkitHost.Click(UIToolkitHost.Find("BagDash"));
+            Assert.Equal("x9", UIToolkitHost.Find("BagDash").Q<Label>().text);
+            InputHost.Press("Dash");
+            Run(2f);
+            Assert.True(Player.IsBoosting);
+            InputHost.Press("Move");
+            Run(1.5f);
+            float start = Player.transform.position.z;
+            Run(1f);
+            Assert.True(Player.transform.position.z - start > 7f, "a boosted walk outruns a walk");
+        }
+
+        [Fact]
+        public void JumpPadAndMushroomKingLaunchThePlayer()
+        {
+            StartMatch();
+            Place(new Vector3(0f, 0f, 18f));
+            InputHost.Press("Move");
+            RunUntil(() => Player.CurrentVelocity.y > 10f, 2f);
+            Run(0.5f);
+            RunUntil(() => Player.IsGrounded, 5f);
+            InputHost.Release("Move");
+
+            Place(new Vector3(25f, 0f, 7f));
+            InputHost.Press("Move");
+            RunUntil(() => Player.CurrentVelocity.y > 10f, 2f);
+            InputHost.Release("Move");
+            RunUntil(() => Player.CurrentVelocity.y < 0f, 5f);
+            Assert.True(Player.transform.position.y > 10f);
+        }
+
+        [Fact]
+        public void LiftsCarryThePlayerUpAndComeBack()
+        {
+            StartMatch();
+            var lift = GameObject.Find("Lift").transform;
+            Place(new Vector3(35f, 0.5f, 10f));
+            Run(4f);
+            Assert.True(lift.position.y > 9f);
+            Assert.True(Player.transform.position.y > 9f);
+            Place(new Vector3(35f, 0f, 0f));
+            Run(5f);
+            Assert.True(lift.position.y < 0.5f);
+
+            var doorLift = GameObject.Find("DoorLift").transform;
+            Place(new Vector3(45f, 0.5f, 10f));
+            Run(1.5f);
+            Assert.True(doorLift.position.y > 5f);
+            Assert.True(Player.transform.position.y > 5f);
+            Place(new Vector3(45f, 0f, 0f));
+            Run(1.5f);
+            Assert.True(doorLift.position.y < 0.1f);
+        }
+
+        [Fact]
+        public void FlowerTrapHoldsThePlayerThenLetsGo()
+        {
+            StartMatch();
+            var trap = Object.FindAnyObjectByType<FlowerTrap>();
+            RunUntil(() => trap.CurrentPhase == FlowerTrap.Phase.Open, 15f);
+            Place(new Vector3(55f, 0f, 10f));
+            RunUntil(() => trap.CurrentPhase == FlowerTrap.Phase.Closed, 15f);
+            Assert.True(trap.IsTrapping);
+            Assert.Equal(0, InputHost.Press("Move"));
+
+            RunUntil(() => trap.CurrentPhase == FlowerTrap.Phase.Opening, 10f);
+            Assert.False(trap.IsTrapping);
+            Assert.Equal(12.6f, Player.transform.position.z, 1);
+            Assert.Equal(1, InputHost.Press("Move"));
+        }
+
+        [Fact]
+        public void BeaconsLightInOrderAndALongFallRespawnsAtTheLastCheckpoint()
+        {
+            StartMatch();
+            var navigator = Object.FindAnyObjectByType<BeaconNavigator>();
+            Assert.Equal("Beacon (3)", navigator.chain[0].name);
+            Assert.True(navigator.chain[0].IsActive);
+            Place(new Vector3(0f, 0f, 12f));
+            Run(1f);
+            Assert.Equal(1, navigator.ActiveIndex);
+            Assert.False(navigator.chain[0].IsActive);
+            Assert.True(navigator.chain[1].IsActive);
+
+            Place(new Vector3(70f, 0f, 12f), Vector3.right);
+            InputHost.Press("Move");
+            RunUntil(() => MatchSession.Falls == 1, 10f);
+            InputHost.Release("Move");
+            Assert.Equal(new Vector3(0f, 1f, 15f), Player.transform.position);
+            Assert.Equal("1", Text("Falls"));
+        }
+
+        [Fact]
+        public void SoloPracticeLoadsMap2ThroughTheLoadingOverlay()
+        {
+            Engine.LoadFirstScene("Loading");
+            GlobalScript.CurrentGameMode = GameMode.Solo;
+            LoadingOverlay.Instance.LoadScene("Map_2", LoadingOverlay.Reason.Solo);
+            Assert.True(LoadingOverlay.Instance.IsUp);
+            RunUntil(() => SceneManager.GetActiveScene().name == "Map_2" && !LoadingOverlay.Instance.IsUp, 10f);
+            Assert.True(Player.isActiveAndEnabled);
+            Assert.NotNull(MatchUI.Instance);
+        }
+
+        [Fact]
+        public void ReachingTheGoalWinsOnceBanksTheCoinsAndLobbyGoesHome()
+        {
+            using var account = StandInServer.Account();
+            var config = global::Player.Scenes.Config;
+            config.laravelBaseUrl = account.Url + "/api";
+            LaravelApi.Configure(config);
+            var signIn = LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = "gameplay-test" });
+            RunUntil(() => signIn.IsCompleted);
+            LaravelSession.Save(signIn.Result);
+            int wins = 0;
+            void Won(int team) => wins++;
+            GameManager.OnMatchWon += Won;
+            try
+            {
+                StartMatch();
+                long before = LaravelApiWallet();
+                InputHost.Press("Move");
+                RunUntil(() => GameManager.MatchOver, 30f);
+                Run(2f);
+                Assert.Equal(1, wins);
+                Assert.Equal("Victory", MatchUI.Instance.Router.Current.ScreenName);
+                Assert.Equal("VICTORY", Text("OutcomeWord"));
+                Assert.Contains("2/2", UIToolkitHost.Texts(MatchUI.Instance.Router.Current.Root.Q("CardYou")));
+                RunUntil(() => MatchCoinsService.Reported, 10f);
+                Assert.Equal(before + MatchCoinsService.LastAwarded, LaravelApiWallet());
+                Assert.True(MatchCoinsService.LastAwarded >= 2);
+
+                Assert.True(UIToolkitHost.Click(MatchUI.Instance.Router.Current.Root.Q("Lobby")));
+                RunUntil(() => SceneManager.GetActiveScene().name == "Home", 10f);
+                Assert.Equal(1, wins);
+            }
+            finally { GameManager.OnMatchWon -= Won; }
+        }
+
+        private static long LaravelApiWallet()
+        {
+            var wallet = LaravelApi.GetAsync<WalletDto>("/me/wallet");
+            RunUntil(() => wallet.IsCompleted);
+            return wallet.Result.Coins;
+        }
+
+        [Fact]
+        public void PauseFreezesSoloTimeAndLeaveAsksThenGoesHome()
+        {
+            StartMatch();
+            Run(1f);
+            Assert.True(UIToolkitHost.Click(MatchUI.Instance.Router.Current.Root.Q("Pause")));
+            Run(0.1f);
+            Assert.IsType<PausePopup>(MatchUI.Instance.Popups.Current);
+            Assert.Equal(0f, Time.timeScale);
+            float frozen = MatchSession.Elapsed;
+            Run(2f);
+            Assert.Equal(frozen, MatchSession.Elapsed);
+
+            UIToolkitHost.Click(MatchUI.Instance.Popups.Current.Root.Q("Resume"));
+            Run(1.5f);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.True(MatchSession.Elapsed > frozen + 1f);
+
+            UIToolkitHost.Click(MatchUI.Instance.Router.Current.Root.Q("Pause"));
+            Run(0.5f);
+            UIToolkitHost.Click(MatchUI.Instance.Popups.Current.Root.Q("Quit"));
+            Run(0.5f);
+            Assert.IsType<LeaveMatchPopup>(MatchUI.Instance.Popups.Current);
+            Assert.Equal(0f, Time.timeScale);
+            UIToolkitHost.Click(MatchUI.Instance.Popups.Current.Root.Q("Leave"));
+            RunUntil(() => SceneManager.GetActiveScene().name == "Home", 10f);
+            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]

@@ -136,7 +136,7 @@ namespace Player
         private static void BuildProps()
         {
             // On the route: a plank bridge (footsteps on wood), a wind zone, the jump pad.
-            Box("Bridge_Plank", new Vector3(0f, 0.05f, 9f), new Vector3(3f, 0.1f, 3f));
+            Box("Bridge_Plank", new Vector3(0f, 0.05f, 9f), new Vector3(3f, 0.1f, 4f));
             Trigger("WindZone", new Vector3(0f, 2f, 25f), new Vector3(20f, 4f, 4f)).AddComponent<AmbienceZone>().ambienceProfile = "Wind";
             Trigger("JumpPad", new Vector3(0f, 0.2f, 20f), new Vector3(2f, 0.4f, 2f)).AddComponent<JumpPad>();
 

@@ -163,6 +163,10 @@ namespace KinematicCharacterController
 
         internal void ApplyTransient() => transform.SetPositionAndRotation(_transientPosition, _transientRotation);
 
+        /// <summary>KCC's interpolation: between steps the transform shows the last step's start-to-end path at <paramref name="t"/> (0..1).</summary>
+        internal void Interpolate(float t) => transform.SetPositionAndRotation(
+            Vector3.Lerp(_initialSimulationPosition, _transientPosition, t), Quaternion.Slerp(_initialSimulationRotation, _transientRotation, t));
+
         /// <summary>Before movers move: the character's own update begins, MoveCharacter is applied, the ground is probed, and the ridden body carries the character.</summary>
         internal void UpdatePhase1(float deltaTime)
         {

@@ -1,4 +1,5 @@
-// Stand-in for KCC's KinematicCharacterSystem: after each FixedUpdate it steps the enabled movers and motors in KCC's order.
+// Stand-in for KCC's KinematicCharacterSystem: after each FixedUpdate it steps the enabled movers and motors in KCC's order;
+// each frame the transforms of movers and motors are interpolated along their last step, so they move every frame.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -14,6 +15,9 @@ namespace KinematicCharacterController
         internal static void RegisterHooks()
         {
             Engine.AddHook(Engine.Phase.AfterFixedUpdate, 0, () => Simulate(Time.deltaTime));
+            // Before LateUpdate, as KCC does, and at the frame's start too, so Update sees a frame without a step move.
+            Engine.AddHook(Engine.Phase.FrameStart, 0, InterpolateNow);
+            Engine.AddHook(Engine.Phase.AfterUpdate, 0, InterpolateNow);
             Engine.AddReset(() => { CharacterMotors.Clear(); PhysicsMovers.Clear(); });
         }
 
@@ -39,6 +43,18 @@ namespace KinematicCharacterController
                 Engine.Guard(() => motor.UpdatePhase2(deltaTime));
                 motor.ApplyTransient();
             }
+            // As KCC does after a step: the bodies show the step's start, from which the frames interpolate.
+            Interpolate(0f);
+        }
+
+        private static void InterpolateNow() => Interpolate(Mathf.Clamp01((Time.time - Time.fixedTime) / Time.fixedDeltaTime));
+
+        private static void Interpolate(float t)
+        {
+            foreach (var mover in PhysicsMovers)
+                if (mover != null && mover.isActiveAndEnabled) mover.Interpolate(t);
+            foreach (var motor in CharacterMotors)
+                if (motor != null && motor.isActiveAndEnabled) motor.Interpolate(t);
         }
     }
 }

@@ -79,5 +79,9 @@ namespace KinematicCharacterController
         }
 
         internal void ApplyTransient() => transform.SetPositionAndRotation(_transientPosition, _transientRotation);
+
+        /// <summary>KCC's interpolation: between steps the transform shows the last step's start-to-goal path at <paramref name="t"/> (0..1).</summary>
+        internal void Interpolate(float t) => transform.SetPositionAndRotation(
+            Vector3.Lerp(_initialSimulationPosition, _transientPosition, t), Quaternion.Slerp(_initialSimulationRotation, _transientRotation, t));
     }
 }

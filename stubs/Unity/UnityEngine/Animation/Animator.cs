@@ -397,8 +397,17 @@ namespace UnityEngine
                 a.Advance(dt * a.speed);
                 a.RootMotion(dt * a.speed);
                 a.SendToScripts("OnAnimatorMove", null);
+                a.ResetIKPass();
                 a.SendToScripts("OnAnimatorIK", 0);
             }
+        }
+
+        /// <summary>Each IK pass starts from the pose: the goals and the body set in the last pass are let go (their weights stay).</summary>
+        private void ResetIKPass()
+        {
+            for (int i = 0; i < IK.Length; i++) IK[i].hasPosition = IK[i].hasRotation = false;
+            _bodyPosition = null;
+            _bodyRotation = null;
         }
 
         private void Advance(float dt)

@@ -238,7 +238,7 @@ namespace Player
             Make("Pause", ui.transform).AddComponent<PausePopup>();
             Make("LeaveMatch", ui.transform).AddComponent<LeaveMatchPopup>();
             Make("Message", ui.transform).AddComponent<MessagePopup>();
-            ui.AddComponent<MatchUI>();
+            ui.AddComponent<MatchUI>().Set("objectives", Resources.Load<MatchObjectiveSet>("Map2Objectives"));
         }
     }
 }

@@ -321,6 +321,66 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALongFallReopensACompletedBeaconChainAtTheNearestBeacon()
+        {
+            StartMatch();
+            var navigator = Object.FindAnyObjectByType<BeaconNavigator>();
+            foreach (var z in new[] { 12f, 30f, 45f })
+            {
+                Place(new Vector3(0f, 0f, z));
+                Run(1f);
+            }
+            Assert.True(navigator.Completed);
+
+            Place(new Vector3(0f, 25f, 28f));
+            RunUntil(() => Player.IsGrounded, 5f);
+            Run(0.1f);
+            Assert.False(navigator.Completed);
+            Assert.Equal(1, navigator.ActiveIndex);
+            Assert.Equal(0, MatchSession.Falls);
+        }
+
+        [Fact]
+        public void RidePlatformKeepsATiltedRigsRotationOnceAndPowerUpSpinsReverse()
+        {
+            var rig = new GameObject("Rig").transform;
+            rig.rotation = Quaternion.Euler(30f, 0f, 0f);
+            var deck = new GameObject("Deck");
+            deck.transform.rotation = rig.rotation;
+            var ride = deck.AddComponent<KccRidePlatform>();
+            ride.followRig = rig;
+            ride.levelOnly = false;
+            Run(0.1f);
+            Assert.True(Quaternion.Angle(rig.rotation, deck.GetComponent<KinematicCharacterController.PhysicsMover>().TransientRotation) < 0.1f);
+
+            var orb = new GameObject("Orb").AddComponent<PowerUpRotation>();
+            orb.SetReverse(true);
+            Run(1f);
+            Assert.InRange(orb.transform.eulerAngles.z, 255f, 265f);
+        }
+
+        [Fact]
+        public void MapPickupsJoinThePlayersPowerUps()
+        {
+            StartMatch();
+            Place(new Vector3(-15f, 0f, -5f));
+            Assert.True(Player.HasPowerUp(PowerUp.Dash));
+            Place(new Vector3(-20f, 0f, -5f));
+            Assert.True(Player.HasPowerUp(PowerUp.DoubleJump));
+            Place(new Vector3(-25f, 0f, -5f));
+            Assert.True(Player.HasPowerUp(PowerUp.Cloak));
+            Place(new Vector3(-30f, 0f, -5f));
+            Assert.True(Player.HasPowerUp(PowerUp.Sticky));
+            Assert.Equal(~0, Player.ClimbableMask.value);
+            Assert.Equal(10, GearCharges.Get(PowerUp.Dash));
+
+            Place(new Vector3(-10f, 0f, -5f));
+            Assert.Equal(11, GearCharges.Get(PowerUp.Dash));
+            Place(new Vector3(-35f, 0f, -5f));
+            Assert.Equal(11, GearCharges.Get(PowerUp.Juice));
+        }
+
+        [Fact]
         public void ACoinCountsOnceAndLeaves()
         {
             StartMatch();

@@ -107,7 +107,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void JumpPadDashAndPowerUpPlayTheirSounds()
+        public void JumpPadsDashAndPowerUpPlayTheirSounds()
         {
             StartMatch();
             InputHost.Press("Jump");
@@ -118,6 +118,10 @@ namespace Game.Tests
             Place(new Vector3(0f, 0f, 19f));
             InputHost.Press("Move");
             RunUntil(() => Playing("jump_pad") != null, 2f);
+            Run(0.5f);
+            RunUntil(() => Player.IsGrounded, 5f);
+            Place(new Vector3(15f, 0f, 8f));
+            RunUntil(() => Playing("mushroom_bounce") != null, 2f);
             Run(0.5f);
             RunUntil(() => Player.IsGrounded, 5f);
             InputHost.Release("Move");

@@ -31,10 +31,10 @@ namespace Player
                 Run(line);
         }
 
-        /// <summary>A UI Toolkit element of that name, else a uGUI button, toggle or field.</summary>
+        /// <summary>A UI Toolkit element of that name (a button first, as a document may give a popup and a button one name), else a uGUI button, toggle or field.</summary>
         private static bool Click(string name)
         {
-            var element = UIToolkitHost.Find(name);
+            var element = UIToolkitHost.Find<Button>(name) ?? UIToolkitHost.Find(name);
             if (element != null && UIToolkitHost.Click(element)) return true;
             var go = UGuiHost.Find(name);
             return go != null && UGuiHost.Click(go);

@@ -10,15 +10,13 @@ using Xunit;
 
 namespace Game.Tests
 {
-    public class GameplayTests : EngineTest
+    /// <summary>Tests of the match on Map_2: its player, the start of play and placing the player at a prop.</summary>
+    public abstract class MatchTest : EngineTest
     {
-        private static PlayerController Player => GameManager.Instance.MyPlayer;
-
-        /// <summary>A label's text on the screen shown.</summary>
-        private static string Text(string name) => MatchUI.Instance.Router.Current.Root.Q<TextElement>(name)?.text;
+        protected static PlayerController Player => GameManager.Instance.MyPlayer;
 
         /// <summary>Loads Map_2 and runs the intro until the HUD is up.</summary>
-        private static void StartMatch()
+        protected static void StartMatch()
         {
             GlobalScript.CurrentGameMode = GameMode.Solo;
             Engine.LoadFirstScene("Map_2");
@@ -27,12 +25,18 @@ namespace Game.Tests
         }
 
         /// <summary>Puts the player at a spot, facing along <paramref name="facing"/>, and lets it settle.</summary>
-        private static void Place(Vector3 at, Vector3? facing = null)
+        protected static void Place(Vector3 at, Vector3? facing = null)
         {
             Player.Motor.SetPositionAndRotation(at, Quaternion.LookRotation(facing ?? Vector3.forward), true);
             Player.Motor.BaseVelocity = Vector3.zero;
             Run(0.2f);
         }
+    }
+
+    public class GameplayTests : MatchTest
+    {
+        /// <summary>A label's text on the screen shown.</summary>
+        private static string Text(string name) => MatchUI.Instance.Router.Current.Root.Q<TextElement>(name)?.text;
 
         [Fact]
         public void IntroPlaysThenHandsTheCameraAndHudToPlay()

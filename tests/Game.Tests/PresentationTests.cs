@@ -11,10 +11,8 @@ using AudioSettings = TELVOVIO.Audio.AudioSettings;
 
 namespace Game.Tests
 {
-    public class PresentationTests : EngineTest
+    public class PresentationTests : MatchTest
     {
-        private static PlayerController Player => GameManager.Instance.MyPlayer;
-
         /// <summary>The voice playing the named clip, if any.</summary>
         private static AudioSource Playing(string clip) =>
             Object.FindObjectsByType<AudioSource>().FirstOrDefault(s => s.isPlaying && s.clip != null && s.clip.name == clip);
@@ -22,25 +20,11 @@ namespace Game.Tests
         private static int Particles(string system) =>
             Player.GetComponentsInChildren<ParticleSystem>().First(p => p.name == system).particleCount;
 
-        private static void StartMatch()
-        {
-            GlobalScript.CurrentGameMode = GameMode.Solo;
-            Engine.LoadFirstScene("Map_2");
-            RunUntil(() => MatchUI.Instance.Router?.Current?.ScreenName == "Hud", 30f);
-            Run(1.5f);
-        }
-
-        private static void Place(Vector3 at)
-        {
-            Player.Motor.SetPositionAndRotation(at, Quaternion.identity, true);
-            Player.Motor.BaseVelocity = Vector3.zero;
-            Run(0.2f);
-        }
-
         [Fact]
         public void MusicDucksAfterTheIntroCrossfadesAndFollowsPersistedVolume()
         {
             StartMatch();
+            Run(1.5f);
             Assert.Equal("TunnelSprint", AudioManager.Instance.CurrentMusic);
             var intro = Playing("TunnelSprint");
             Assert.Equal(0.8f * 0.5f * AudioSettings.Gain(AudioChannel.Music), intro.volume, 3);
@@ -146,8 +130,9 @@ namespace Game.Tests
             Run(0.5f);
             Assert.True(lift.GetComponent<AudioSource>().isPlaying);
             Assert.Equal("lift_loop", lift.GetComponent<AudioSource>().clip.name);
-            RunUntil(() => Playing("lift_stop") != null, 5f);
-            Assert.True(lift.transform.position.y > 9f);
+            RunUntil(() => lift.transform.position.y > 10.2f, 5f);
+            Run(0.2f);
+            Assert.NotNull(Playing("lift_stop"));
         }
 
         [Fact]

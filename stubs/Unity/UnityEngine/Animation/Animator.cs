@@ -52,6 +52,8 @@ namespace UnityEngine
     {
         public string rootMotionParameter;
         public float rootMotionSpeed;
+        /// <summary>Further blend parameters whose clips move the root along a local axis (a climb's up and sideways), in metres per second at value 1.</summary>
+        public (string parameter, Vector3 localVelocity)[] axisMotions = Array.Empty<(string, Vector3)>();
     }
 
     public class Animator : Behaviour
@@ -255,6 +257,9 @@ namespace UnityEngine
             _deltaPosition = applyRootMotion && c != null && !string.IsNullOrEmpty(c.rootMotionParameter)
                 ? transform.forward * (GetFloat(c.rootMotionParameter) * c.rootMotionSpeed * dt)
                 : Vector3.zero;
+            if (applyRootMotion && c != null)
+                foreach (var (parameter, localVelocity) in c.axisMotions)
+                    _deltaPosition += transform.TransformDirection(localVelocity) * (GetFloat(parameter) * dt);
         }
 
         // ── Bones and IK ──
@@ -392,8 +397,17 @@ namespace UnityEngine
                 a.Advance(dt * a.speed);
                 a.RootMotion(dt * a.speed);
                 a.SendToScripts("OnAnimatorMove", null);
+                a.ResetIKPass();
                 a.SendToScripts("OnAnimatorIK", 0);
             }
+        }
+
+        /// <summary>Each IK pass starts from the pose: the goals and the body set in the last pass are let go (their weights stay).</summary>
+        private void ResetIKPass()
+        {
+            for (int i = 0; i < IK.Length; i++) IK[i].hasPosition = IK[i].hasRotation = false;
+            _bodyPosition = null;
+            _bodyRotation = null;
         }
 
         private void Advance(float dt)

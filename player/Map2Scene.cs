@@ -5,6 +5,7 @@ namespace Player
     {
         private static void BuildMap2()
         {
+            BuildServerParts();
         }
     }
 }

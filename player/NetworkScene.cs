@@ -1,8 +1,10 @@
 // The host's part: the NetworkManager object of the Home scene (Mirror's manager, the transport, the ticket
-// authenticator, matchmaking with the game's OnlineConfig, the game-server launcher).
+// authenticator, matchmaking with the game's OnlineConfig, the game-server launcher, the dedicated server's match
+// lifecycle) and the networked player prefab the server spawns.
 using kcp2k;
 using Mirror;
 using UnityEngine;
+using VelvoDor.Customization;
 
 namespace Player
 {
@@ -18,9 +20,26 @@ namespace Player
             manager.authenticator = authenticator;
             manager.offlineScene = "Home";
             manager.onlineScene = "Map_2";
+            manager.playerPrefab = Resources.Load<GameObject>(NetworkPlayerPrefab) ?? Engine.RegisterPrefab(NetworkPlayerPrefab, BuildNetworkPlayer);
             go.AddComponent<MatchmakingService>().Set("config", Config);
             go.AddComponent<GameServerLauncher>();
+            // The server's half of a match outlives the map reloads, so it rides the manager's DontDestroyOnLoad object.
+            go.AddComponent<MatchLifecycle>();
             return go;
+        }
+
+        public const string NetworkPlayerPrefab = "Player";
+
+        /// <summary>
+        /// The player prefab JDNetworkManager spawns: the network parts only (identity, avatar and team sync, local-player
+        /// events); the match's own player object is not joined to it here.
+        /// </summary>
+        private static void BuildNetworkPlayer(GameObject root)
+        {
+            root.AddComponent<NetworkIdentity>();
+            root.AddComponent<AvatarApplier>().Set("applyPrefsOnStart", false).Set("slotRenderers", new SkinnedMeshRenderer[0]);
+            root.AddComponent<PlayerAvatarSync>();
+            root.AddComponent<PlayerNetworkEvents>();
         }
     }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.Threading.Tasks;
+using Unity.Services.Vivox;
 using UnityEngine;
 
 /// <summary>
-/// Stubbed: no voice SDK is linked into this build. Every call resolves immediately and voice stays unavailable.
+/// Voice chat for the current match over Vivox: one channel for the whole match, or the team's own when scoped to the
+/// team. A failed Vivox login leaves voice unavailable and never blocks the match.
 /// </summary>
 public class VoiceChatService : MonoBehaviour
 {
@@ -14,7 +16,7 @@ public class VoiceChatService : MonoBehaviour
 
     public bool IsConnected { get; private set; }
     /// <summary>
-    /// Starts muted, and nothing shown here changes it.
+    /// Starts muted: the microphone goes live only when the player unmutes.
     /// </summary>
     public bool IsMuted { get; private set; } = true;
     public bool IsAvailable { get; private set; }
@@ -49,18 +51,87 @@ public class VoiceChatService : MonoBehaviour
 
     static void RaiseStateChanged() => StateChanged?.Invoke();
 
-    /// <summary>Stubbed: resolves immediately.</summary>
-    public Task JoinForMatchAsync(string matchId, int team) => Task.CompletedTask;
+    /// <summary>Logs in to Vivox if needed and joins the match's channel (the team's when scoped to the team).</summary>
+    public async Task JoinForMatchAsync(string matchId, int team)
+    {
+        _matchId = matchId;
+        _team    = team;
+        if (await EnsureLoggedInAsync()) await SwitchToAsync(CurrentChannel());
+    }
 
-    /// <summary>Stubbed.</summary>
-    public Task LeaveAsync() => Task.CompletedTask;
+    /// <summary>Leaves the match's channel; the Vivox login stays for the next match.</summary>
+    public async Task LeaveAsync()
+    {
+        _matchId = null;
+        await SwitchToAsync(null);
+    }
 
-    /// <summary>Stubbed: resolves immediately.</summary>
-    public Task SetScopeAsync(bool teamOnly) => Task.CompletedTask;
+    /// <summary>Moves to the team's channel or the whole match's; outside a match only the choice is kept.</summary>
+    public async Task SetScopeAsync(bool teamOnly)
+    {
+        _teamScope = teamOnly;
+        if (IsAvailable && _matchId != null) await SwitchToAsync(CurrentChannel());
+        else RaiseStateChanged();
+    }
 
-    public void SetMuted(bool muted) { }
+    public void SetMuted(bool muted)
+    {
+        if (!IsAvailable) return;
+        if (muted) VivoxService.Instance.MuteInputDevice();
+        else VivoxService.Instance.UnmuteInputDevice();
+        IsMuted = VivoxService.Instance.IsInputDeviceMuted;
+        RaiseStateChanged();
+    }
 
-    public void ToggleMute() { }
+    public void ToggleMute() => SetMuted(!IsMuted);
+
+    string CurrentChannel() => _teamScope ? ChannelFor(_matchId, _team) : ChannelFor(_matchId);
+
+    async Task<bool> EnsureLoggedInAsync()
+    {
+        if (IsAvailable) return true;
+        try
+        {
+            await VivoxService.Instance.InitializeAsync();
+            if (!VivoxService.Instance.IsLoggedIn) await VivoxService.Instance.LoginAsync();
+            VivoxService.Instance.MuteInputDevice();
+            IsMuted = true;
+            IsAvailable = true;
+        }
+        catch (Exception e)
+        {
+            Debug.LogWarning($"Voice: Vivox is unavailable - {e.Message}");
+        }
+        RaiseStateChanged();
+        return IsAvailable;
+    }
+
+    /// <summary>Leaves the channel it is in and joins <paramref name="channel"/> (none when null).</summary>
+    async Task SwitchToAsync(string channel)
+    {
+        if (channel == _channelName) return;
+        try
+        {
+            if (_channelName != null)
+            {
+                var left = _channelName;
+                _channelName = null;
+                IsConnected  = false;
+                await VivoxService.Instance.LeaveChannelAsync(left);
+            }
+            if (channel != null)
+            {
+                await VivoxService.Instance.JoinGroupChannelAsync(channel, ChatCapability.AudioOnly);
+                _channelName = channel;
+                IsConnected  = true;
+            }
+        }
+        catch (Exception e)
+        {
+            Debug.LogWarning($"Voice: could not switch to {channel ?? "no channel"} - {e.Message}");
+        }
+        RaiseStateChanged();
+    }
 
     /// <summary>Channel name per (match, team). <paramref name="matchId"/> is the Nakama match_id.</summary>
     public static string ChannelFor(string matchId, int team) => $"jd-{matchId}-t{team}";

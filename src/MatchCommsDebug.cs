@@ -1,6 +1,8 @@
+using System;
 using System.Text;
 using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 /// <summary>
 /// Reports the state of text and voice chat, for checking comms ACROSS MACHINES.
@@ -68,6 +70,18 @@ public class MatchCommsDebug : MonoBehaviour
         // Log what was reachable at scene load.
         LogStatus();
     }
+
+    private void Update()
+    {
+        if (Pressed(sendAllKey)) SendTest(false);
+        if (Pressed(sendTeamKey)) SendTest(true);
+        if (Pressed(toggleMuteKey)) ToggleMute();
+        if (Pressed(statusKey)) LogStatus();
+    }
+
+    /// <summary>The key's press this frame, read through the Input System (the legacy Input class is off).</summary>
+    private static bool Pressed(KeyCode code) =>
+        Keyboard.current != null && Enum.TryParse(code.ToString(), out Key key) && Keyboard.current[key].wasPressedThisFrame;
 
     private void HandleMatchReady(MatchAssignment assignment)
     {

@@ -161,7 +161,8 @@ public class NakamaConnection : MonoBehaviour
             if (Client == null)
             {
                 Client = new Client(config.Scheme, config.host, config.port, config.serverKey, UnityWebRequestAdapter.Instance);
-                Client.Logger = config.verboseLogging ? new UnityLogger() : null;
+                // Quiet, the client keeps its own silent logger: a null one breaks SessionRefreshAsync, which logs.
+                if (config.verboseLogging) Client.Logger = new UnityLogger();
                 // Failed requests are retried up to 3 times, starting from a 500 ms base delay.
                 Client.GlobalRetryConfiguration = new RetryConfiguration(baseDelayMs: 500, maxRetries: 3);
             }

@@ -11,7 +11,11 @@ namespace Game.Tests
     public sealed class StandInServer : IDisposable
     {
         private readonly Process _process;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _output = new System.Collections.Concurrent.ConcurrentQueue<string>();
         public int Port { get; }
+
+        /// <summary>The lines the stand-in has written so far (its log of what it holds and decides).</summary>
+        public string[] Output => _output.ToArray();
         public string Url => "http://127.0.0.1:" + Port;
 
         private StandInServer(string project, string[] args)
@@ -25,7 +29,7 @@ namespace Game.Tests
             info.ArgumentList.Add(Url);
             foreach (var a in args) info.ArgumentList.Add(a);
             _process = Process.Start(info);
-            _process.OutputDataReceived += (_, _) => { };
+            _process.OutputDataReceived += (_, e) => { if (e.Data != null) _output.Enqueue(e.Data); };
             _process.ErrorDataReceived += (_, _) => { };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();

@@ -1,0 +1,289 @@
+// The dedicated game server's jobs, in this process against the Nakama stand-in: configuration, registration and heartbeat,
+// ticket admission and spawning, the match's start and end, chat, and voice with the comms keys. The connecting client is a
+// second network rig of the Home scene in the same process (GameServerLauncher would stop the in-process server first), and
+// where Mirror's weaver would deliver a Command with its sender, the test calls it with the sending connection.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using kcp2k;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Game.Tests
+{
+    public class ServerTests : EngineTest
+    {
+        private const int GamePort = 7777;
+        private const string HttpKey = "defaulthttpkey", Secret = "jd_dev_gs_secret_change_me";
+        private static readonly string[] Settings = { "GS_PUBLIC_HOST", "GS_PORT", "GS_NAKAMA_URL", "NAKAMA_HTTP_KEY", "GS_SHARED_SECRET" };
+
+        private StandInServer _nakama;
+        private JDNetworkManager _rig;
+        private readonly List<PlainPlayer> _players = new List<PlainPlayer>();
+        private readonly List<string> _log = new List<string>();
+        private readonly SynchronizationContext _loop;
+
+        public ServerTests()
+        {
+            _loop = SynchronizationContext.Current;
+            // Engine.Reset drops objects without OnDisable: other tests' match lifecycles would still hear this event.
+            typeof(MirrorTicketAuthenticator).GetField(nameof(MirrorTicketAuthenticator.OnPlayerAuthenticated),
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+            foreach (var name in Settings) Environment.SetEnvironmentVariable(name, null);
+            Application.logMessageReceived += (message, _, _) => _log.Add(message);
+        }
+
+        public override void Dispose()
+        {
+            foreach (var name in Settings) Environment.SetEnvironmentVariable(name, null);
+            // The process is a game server from here on (a static, as in a server build); the next test's process is not.
+            typeof(GameServerBootstrap).GetProperty(nameof(GameServerBootstrap.IsGameServer)).SetValue(null, false);
+            OnlineTests.DropScene();
+            base.Dispose();
+            foreach (var player in _players) player.Dispose();
+            _nakama?.Dispose();
+        }
+
+        private bool Logged(string text) => _log.Any(l => l.Contains(text));
+
+        /// <summary>What AutoBoot does in a player started with -batchmode.</summary>
+        private void Boot()
+        {
+            OnlineTests.OnTheLoop(_loop);
+            var go = new GameObject("[GameServerBootstrap]");
+            Object.DontDestroyOnLoad(go);
+            go.AddComponent<GameServerBootstrap>();
+        }
+
+        private void StartServer(params string[] nakamaArgs)
+        {
+            _nakama = StandInServer.Nakama(nakamaArgs);
+            Environment.SetEnvironmentVariable("GS_PUBLIC_HOST", "127.0.0.1");
+            Environment.SetEnvironmentVariable("GS_PORT", GamePort.ToString());
+            Environment.SetEnvironmentVariable("GS_NAKAMA_URL", _nakama.Url);
+            Environment.SetEnvironmentVariable("NAKAMA_HTTP_KEY", HttpKey);
+            Environment.SetEnvironmentVariable("GS_SHARED_SECRET", Secret);
+            Boot();
+            RunUntil(() => Logged("GameServer: registered with Nakama"));
+        }
+
+        /// <summary>Two plain players queue 1v1 and are handed this server; the one on team 1 first.</summary>
+        private (PlainPlayer team1, PlainPlayer team0) MatchTwo(string first = "p1", string second = "p2")
+        {
+            var a = PlainPlayer.Connect(_nakama, first);
+            var b = PlainPlayer.Connect(_nakama, second);
+            _players.Add(a);
+            _players.Add(b);
+            a.Queue("1v1", "random");
+            b.Queue("1v1", "random");
+            RunUntil(() => a.Assignment != null && b.Assignment != null);
+            return a.Assignment.team == 1 ? (a, b) : (b, a);
+        }
+
+        /// <summary>
+        /// The Home scene's network rig as a client of this process (made again when a scene load took it), then
+        /// GameServerLauncher.Connect's steps: the ticket to the authenticator, the assigned port and host, StartClient.
+        /// </summary>
+        private void Connect(PlainPlayer player)
+        {
+            if (_rig == null)
+                Engine.Build(() =>
+                {
+                    _rig = Player.Scenes.BuildNetworkManager().GetComponent<JDNetworkManager>();
+                    _rig.dontDestroyOnLoad = false;
+                });
+            Object.DontDestroyOnLoad(_rig.gameObject);
+            var assignment = player.Assignment;
+            _rig.GetComponent<MirrorTicketAuthenticator>().SetClientCredentials(assignment.ticket, player.Session.UserId);
+            ((KcpTransport)_rig.transport).port = (ushort)assignment.port;
+            _rig.networkAddress = assignment.host;
+            _rig.StartClient();
+        }
+
+        private void Leave()
+        {
+            _rig.StopClient();
+            RunUntil(() => NetworkServer.connections.Count == 0);
+        }
+
+        [Fact]
+        public void MissingConfigurationIsLoggedAndTheServerQuitsWithOne()
+        {
+            Boot();
+            Run(0.1f);
+            Assert.True(Engine.QuitRequested);
+            Assert.Equal(1, Engine.ExitCode);
+            Assert.Contains("GameServer: missing required configuration: GS_PUBLIC_HOST/-public-host GS_NAKAMA_URL/-nakama-url " +
+                            "NAKAMA_HTTP_KEY/-http-key GS_SHARED_SECRET/-gs-secret. Shutting down.", _log);
+        }
+
+        [Fact]
+        public void RegistersHeartbeatsAtTheAnsweredIntervalAndReregistersWhenAsked()
+        {
+            using var restarted = StandInServer.Nakama();
+            StartServer("--heartbeat-sec", "2");
+            Assert.Contains("GameServer: registered with Nakama (heartbeat every 2s)", _log);
+
+            // Nakama comes back without its registry: the next heartbeat, 2 s on, is told to register again. Frames run at
+            // the player's pace here, so that game time keeps step with the stand-in's answers.
+            NakamaServerApi.Instance.Configure(restarted.Url, HttpKey, Secret);
+            float from = Time.time;
+            while (!Logged("GameServer: Nakama asked us to re-register.") && Time.time - from < 20f)
+            {
+                Engine.Step(Player.Program.FrameTime);
+                Thread.Sleep(16);
+            }
+            Assert.InRange(Time.time - from, 2f, 8f);
+            RunUntil(() => restarted.Output.Any(l => l.Contains("game server 127.0.0.1:7777 registered at 127.0.0.1:7777")));
+            Assert.Contains(_nakama.Output, l => l.Contains("game server 127.0.0.1:7777 registered at 127.0.0.1:7777"));
+        }
+
+        [Fact]
+        public void AValidTicketSpawnsOnItsTeamsMarkerAndAUsedOneIsRefused()
+        {
+            StartServer();
+            var (team1, _) = MatchTwo();
+            Connect(team1);
+            RunUntil(() => NetworkClient.localPlayer != null);
+            var player = NetworkClient.localPlayer.gameObject;
+            Assert.Equal("Player [T1:0]", player.name);
+            Assert.Equal(TeamSpawnPoint.Find(1, 0).position, player.transform.position);
+
+            Leave();
+            Connect(team1);
+            RunUntil(() => Logged("TicketAuth: server rejected us - invalid ticket"));
+            RunUntil(() => _nakama.Output.Any(l => l.Contains("ticket refused (ticket already used)")));
+            RunUntil(() => !NetworkClient.active);
+        }
+
+        [Fact]
+        public void WhenTheModesPlayersAreInTheMatchRunsInMap2AndIsReportedReady()
+        {
+            StartServer();
+            var (team1, team0) = MatchTwo();
+            Connect(team1);
+            RunUntil(() => NetworkClient.localPlayer != null);
+            Assert.Equal(MatchLifecycle.Phase.Filling, MatchLifecycle.Instance.Current);
+
+            Leave();
+            Connect(team0);
+            RunUntil(() => MatchLifecycle.Instance.Current == MatchLifecycle.Phase.Running);
+            Assert.Contains("MatchLifecycle: all 2 players present; already in Map_2.", _log);
+            RunUntil(() => _nakama.Output.Any(l => l.Contains("running on 127.0.0.1:7777 with 2 players")));
+        }
+
+        [Fact]
+        public void TheFirstGoalWinsForItsTeamIsReportedAndTheServerIdlesAfterItsHold()
+        {
+            StartServer();
+            var (team1, team0) = MatchTwo();
+            Connect(team0);
+            RunUntil(() => NetworkClient.localPlayer != null);
+            Leave();
+            Connect(team1);
+            RunUntil(() => MatchLifecycle.Instance.Current == MatchLifecycle.Phase.Running && NetworkClient.localPlayer != null);
+
+            // Map_2's GameManager (the match's scene object) starts each match undecided.
+            new GameObject("GameManager").AddComponent<GameManager>().enabled = false;
+            var wins = new List<int>();
+            GameManager.OnMatchWon += wins.Add;
+            var sender = NetworkServer.connections.Values.Single();
+            try
+            {
+                MatchGoalArbiter.Instance.CmdReportGoal(sender);
+                MatchGoalArbiter.Instance.CmdReportGoal(sender);
+            }
+            finally { GameManager.OnMatchWon -= wins.Add; }
+            Assert.Equal(new[] { 1 }, wins);
+
+            float decided = Time.unscaledTime;
+            RunUntil(() => MatchLifecycle.Instance.IsIdle, 30f);
+            Assert.True(Time.unscaledTime - decided >= 20f);
+            RunUntil(() => _nakama.Output.Any(l => l.Contains("ended on 127.0.0.1:7777, winning team 1")));
+        }
+
+        [Fact]
+        public void AFillTimeoutAndEveryoneLeavingEndWithNoWinner()
+        {
+            StartServer();
+            var (team1, _) = MatchTwo();
+            Connect(team1);
+            RunUntil(() => MatchLifecycle.Instance.Current == MatchLifecycle.Phase.Filling);
+            Run(60f);
+            RunUntil(() => MatchLifecycle.Instance.IsIdle);
+            Assert.Contains("MatchLifecycle: only 1/2 players arrived; abandoning match.", _log);
+            RunUntil(() => _nakama.Output.Count(l => l.Contains("winning team none")) == 1);
+
+            var (p3, p4) = MatchTwo("p3", "p4");
+            Connect(p3);
+            RunUntil(() => NetworkClient.localPlayer != null);
+            Leave();
+            Connect(p4);
+            RunUntil(() => MatchLifecycle.Instance.Current == MatchLifecycle.Phase.Running && NetworkClient.localPlayer != null);
+            Leave();
+            RunUntil(() => MatchLifecycle.Instance.IsIdle);
+            Assert.Contains("MatchLifecycle: everyone left; reporting and resetting.", _log);
+            RunUntil(() => _nakama.Output.Count(l => l.Contains("winning team none")) == 2);
+        }
+
+        [Fact]
+        public void ChatIsTrimmedRateLimitedAndSentToAllOrToTheTeam()
+        {
+            StartServer();
+            var (team1, _) = MatchTwo();
+            Connect(team1);
+            RunUntil(() => NetworkClient.localPlayer != null);
+            var sender = NetworkServer.connections.Values.Single();
+            // Another player of team 0 is in the match too.
+            var other = new NetworkConnectionToClient(99) { isReady = true };
+            NetworkServer.AddConnection(other);
+            MirrorTicketAuthenticator.Authed[99] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "u99", Username = "other", Team = 0 };
+
+            var received = new List<(string name, int team, string text, bool teamOnly)>();
+            void OnMessage(string id, string name, int team, int avatar, string text, bool teamOnly) => received.Add((name, team, text, teamOnly));
+            MatchChat.OnMessage += OnMessage;
+            try
+            {
+                MatchChat.Instance.CmdSend("  hello\nthere  ", false, sender);
+                MatchChat.Instance.CmdSend("too soon", false, sender);
+                Run(1.1f);
+                MatchChat.Instance.CmdSend(new string('x', 300), true, sender);
+            }
+            finally { MatchChat.OnMessage -= OnMessage; }
+
+            var name = team1.Session.Username;
+            Assert.Equal(new[] { (name, 1, "hello there", false), (name, 1, new string('x', MatchChat.MaxLength), true) }, received);
+        }
+
+        [Fact]
+        public void VoiceJoinsScopesAndMutesThroughTheCommsKeys()
+        {
+            OnlineTests.OnTheLoop(_loop);
+            Engine.LoadFirstScene("Map_2");
+            VoiceChatService.EnsureExists();
+            var voice = VoiceChatService.Instance;
+            voice.JoinForMatchAsync("m1", 1);
+            Run(0.1f);
+            Assert.True(voice.IsAvailable && voice.IsConnected && voice.IsMuted);
+            Assert.Equal("jd-m1", voice.ChannelName);
+
+            voice.SetScopeAsync(true);
+            Assert.Equal("jd-m1-t1", voice.ChannelName);
+
+            // F11 is MatchCommsDebug's mute key; the state change reaches what shows the voice state.
+            InputHost.PressKey(Key.F11);
+            Run(0.1f);
+            InputHost.ReleaseKey(Key.F11);
+            Assert.False(voice.IsMuted);
+            Assert.Contains("[Comms] VOICE available=True connected=True muted=False", _log);
+
+            voice.LeaveAsync();
+            Assert.False(voice.IsConnected);
+            Assert.Contains("[Comms] VOICE available=True connected=False muted=False", _log);
+        }
+    }
+}

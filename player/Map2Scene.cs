@@ -25,6 +25,7 @@ namespace Player
             BuildProps();
             BuildMatchCamera();
             BuildMatchUI();
+            BuildServerParts();
         }
 
         /// <summary>A solid box (Default layer) of the given size, its centre at <paramref name="center"/>.</summary>
@@ -123,12 +124,6 @@ namespace Player
             Trigger("Goal", new Vector3(0f, 1.5f, 55f), new Vector3(8f, 2f, 8f), goal.transform).AddComponent<VPlatformGoal>();
             goal.AddComponent<WinPlatformVFX>();
 
-            foreach (var (team, x) in new[] { (0, 0f), (1, 3f) })
-            {
-                var spawn = Make($"Spawn Team {team}");
-                spawn.transform.position = new Vector3(x, 0f, 0f);
-                spawn.AddComponent<TeamSpawnPoint>().teamId = team;
-            }
         }
 
         // ── Props beside the route ──

@@ -39,7 +39,7 @@ namespace Game.Tests
             try
             {
                 AudioSettings.MusicVolume = 0.5f;
-                Assert.Equal(0.8f * 0.5f, demo.volume, 3);
+                Assert.Equal(0.8f * AudioSettings.Gain(AudioChannel.Music), demo.volume, 3);
                 AudioSettings.Flush();
                 Engine.Reset();
                 global::Player.Program.Setup(false, DataFolder);

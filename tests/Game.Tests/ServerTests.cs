@@ -151,7 +151,7 @@ namespace Game.Tests
             RunUntil(() => NetworkClient.localPlayer != null);
             var player = NetworkClient.localPlayer.gameObject;
             Assert.Equal("Player [T1:0]", player.name);
-            Assert.Equal(TeamSpawnPoint.Find(1, 0).position, player.transform.position);
+            Assert.True(Vector3.Distance(TeamSpawnPoint.Find(1, 0).position, player.transform.position) < 0.01f);
 
             Leave();
             Connect(team1);

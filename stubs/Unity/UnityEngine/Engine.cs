@@ -90,6 +90,7 @@ namespace UnityEngine
         public static void LoadFirstScene(string sceneName)
         {
             if (!_booted) Boot();
+            OnLoop();
             SwitchScene(sceneName, LoadSceneMode.Single);
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
@@ -129,6 +130,7 @@ namespace UnityEngine
         /// </summary>
         public static void Build(Action build)
         {
+            OnLoop();
             _deferDepth++;
             try { build(); }
             finally { EndDefer(); }
@@ -138,6 +140,7 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             if (!_booted) Boot();
+            OnLoop();
             Time.BeginFrame(dt);
             RunPendingSceneLoads();
             RunHooks(Phase.FrameStart);
@@ -177,11 +180,14 @@ namespace UnityEngine
             while (n-- > 0 && Posted.TryDequeue(out var a)) Guard(a);
         }
 
-        /// <summary>Fresh state: every object, scene, registration, queue and clock is cleared.</summary>
+        /// <summary>
+        /// Fresh state, as leaving play mode gives: every object is destroyed (OnDisable and OnDestroy run, so the game's
+        /// static subscriptions are undone), then every scene, registration, queue and clock is cleared.
+        /// </summary>
         public static void Reset()
         {
             foreach (var go in GameObjects.ToArray())
-                if (go.transform.parent == null) DestroyHierarchy(go, false);
+                if (go.transform.parent == null) DestroyHierarchy(go, true);
             foreach (var p in Prefabs.Values) DestroyHierarchy(p, false);
             GameObjects.Clear(); Behaviours.Clear(); PendingStart.Clear(); ScriptableObjects.Clear();
             DestroyQueue.Clear(); DeferredAwake.Clear(); Coroutines.Clear(); Invokes.Clear();
@@ -202,6 +208,13 @@ namespace UnityEngine
         // ── Main thread ──
 
         public static bool IsMainThread => Environment.CurrentManagedThreadId == _mainThreadId;
+
+        /// <summary>The caller is the loop: its awaits resume on the loop, as a script's do in Unity.</summary>
+        private static void OnLoop()
+        {
+            if (_context != null && IsMainThread && SynchronizationContext.Current != _context)
+                SynchronizationContext.SetSynchronizationContext(_context);
+        }
 
         /// <summary>Queues <paramref name="action"/> to run on the loop (thread-safe).</summary>
         public static void Post(Action action) => Posted.Enqueue(action);

@@ -1,6 +1,7 @@
 // The host's part: the Home scene (the menu and its network objects), the Loading scene and the LoadingOverlay prefab.
 using UnityEngine;
 using UnityEngine.UIElements;
+using UnityEngine.Video;
 
 namespace Player
 {
@@ -14,7 +15,7 @@ namespace Player
             // document's elements, and the row, card, seat and tier templates the screens stamp.
             var menu = Make("HomeUI");
             menu.AddComponent<PanelRenderer>().visualTreeAsset = VisualTreeAsset.Load("Home");
-            menu.AddComponent<HomeUI>();
+            menu.AddComponent<HomeUI>().Set("menuVideo", BuildMenuVideo());
             // The customizer over the menu's own stage: Back and Save Look return to the home screen, not a scene.
             BuildHomeCustomizer(menu);
             Part<SignInScreen>(menu, "SignIn").Set("showsTopBar", false);
@@ -36,6 +37,19 @@ namespace Player
             Part<EmailLoginPopup>(menu, "EmailLogin");
             Part<EditRunnerPopup>(menu, "EditRunner");
             Part<QuitAndStopPopup>(menu, "QuitAndStop");
+        }
+
+        /// <summary>The menu's looping film, played out of StreamingAssets into the texture behind the menu; its sound follows the music volume.</summary>
+        private static RenderTexture BuildMenuVideo()
+        {
+            var film = new RenderTexture(1920, 1080, 0) { name = "MenuVideo" };
+            var go = Make("MenuVideo");
+            var video = go.AddComponent<VideoPlayer>();
+            video.renderMode = VideoRenderMode.RenderTexture;
+            video.targetTexture = film;
+            video.audioOutputMode = VideoAudioOutputMode.Direct;
+            go.AddComponent<VidSequencePlayer>().Set("videoFileNames", new[] { "MenuLoop.mp4" }).Set("videoPlayer", video);
+            return film;
         }
 
         /// <summary>The interstitial scene a scene load passes through: it holds nothing.</summary>

@@ -226,12 +226,7 @@ namespace Game.Tests
         public void TheMenuVideoPlaysItsFileAndFollowsTheMusicVolume()
         {
             Engine.LoadFirstScene("Home");
-            var go = new GameObject("MenuVideo");
-            var video = go.AddComponent<VideoPlayer>();
-            video.audioOutputMode = VideoAudioOutputMode.Direct;
-            var sequence = go.AddComponent<VidSequencePlayer>();
-            global::Player.Scenes.Set(sequence, "videoFileNames", new[] { "MenuLoop.mp4" });
-            global::Player.Scenes.Set(sequence, "videoPlayer", video);
+            var video = Object.FindAnyObjectByType<VidSequencePlayer>().GetComponent<VideoPlayer>();
             Run(1.5f);
             Assert.True(video.isPlaying);
             Assert.Equal(Path.Combine(Application.streamingAssetsPath, "MenuLoop.mp4"), video.url);

@@ -45,7 +45,6 @@ namespace Game.Tests
         /// <summary>The player started again on the same device: same PlayerPrefs, same servers.</summary>
         protected void Restart()
         {
-            Settle();
             Engine.Reset();
             Player.Program.Setup(false, DataFolder);
             Engine.Boot();
@@ -95,16 +94,8 @@ namespace Game.Tests
         protected void Ranked(string token, bool win) =>
             Call("POST", $"/match/{Guid.NewGuid():N}/coins", new { coins = 10, objective_bonus = win ? 5 : 0 }, token);
 
-        /// <summary>Requests the game still has in flight land (before the engine is reset or the servers go).</summary>
-        private static void Settle()
-        {
-            var settled = DateTime.UtcNow.AddSeconds(0.2);
-            RunUntil(() => DateTime.UtcNow > settled);
-        }
-
         public override void Dispose()
         {
-            Settle();
             base.Dispose();
             Account.Dispose();
             _nakama?.Dispose();
@@ -311,6 +302,7 @@ namespace Game.Tests
             Assert.Equal(("payments_unavailable", "Purchases aren't available yet."), (bought.Code, bought.Message));
             Assert.Equal("That pack is no longer available.", Await(CurrencyPackService.PurchaseAsync("coins_mythic")).Message);
             Assert.Equal("Not available.", Await(CurrencyPackService.GrantAsync("coins", 100)).Message);
+            Await(WalletService.RefreshAsync());
             Assert.Equal(10000, Wallet.Coins);
         }
 
@@ -367,8 +359,6 @@ namespace Game.Tests
         [Fact]
         public void MatchFeeIsCheckedAgainstTheCoins()
         {
-            // Fees loaded by an earlier test of this process are forgotten, as on a fresh start.
-            typeof(MatchFees).GetField("_fees", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             var signedOut = Await(MatchFees.CheckAsync(GameMode.OneVsOne));
             Assert.Equal((0L, true), (signedOut.Fee, signedOut.CanQueue));
 

@@ -20,10 +20,6 @@ namespace Game.Tests
     {
         private StandInServer _nakama = StandInServer.Nakama();
         private readonly List<string> _log = new List<string>();
-        private readonly SynchronizationContext _loop;
-
-        public OnlineTests() => _loop = SynchronizationContext.Current;
-
         public override void Dispose()
         {
             Environment.SetEnvironmentVariable("JD_DEVICE_SUFFIX", null);
@@ -35,7 +31,6 @@ namespace Game.Tests
         /// <summary>The Home scene as the player builds it, pointed at this test's stand-ins.</summary>
         private MatchmakingService LoadHome(StandInServer account = null)
         {
-            OnTheLoop(_loop);
             Scenes.Config.port = _nakama.Port;
             if (account != null) Scenes.Config.laravelBaseUrl = account.Url + "/api";
             Engine.LoadFirstScene("Home");
@@ -249,19 +244,12 @@ namespace Game.Tests
         /// (MatchmakingService.Queue, its socket handlers) finish on the loop, which runs only while the test steps it, so
         /// they start under the loop's context here, as on Unity's main thread.
         /// </summary>
-        internal static void OnTheLoop(SynchronizationContext loop) => SynchronizationContext.SetSynchronizationContext(loop);
-
-        /// <summary>
-        /// Engine.Reset drops objects without OnDisable/OnDestroy, so the game's static subscriptions (socket closes, the
-        /// authenticator's accept event) would reach the next test: close the Nakama socket and destroy the objects first.
-        /// </summary>
+        /// <summary>The Nakama socket is closed before the stand-in goes, so its close lands in this test.</summary>
         internal static void DropScene()
         {
             var socket = Object.FindAnyObjectByType<NakamaConnection>()?.Socket;
             if (socket != null) Task.Run(() => socket.CloseAsync()).Wait(2000);
             Engine.DrainPosted();
-            foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                if (t != null && t.parent == null) Object.DestroyImmediate(t.gameObject);
         }
 
         /// <summary>The test plays a dedicated game server's registration (the game's own NakamaServerApi).</summary>

@@ -25,14 +25,9 @@ namespace Game.Tests
         private JDNetworkManager _rig;
         private readonly List<PlainPlayer> _players = new List<PlainPlayer>();
         private readonly List<string> _log = new List<string>();
-        private readonly SynchronizationContext _loop;
 
         public ServerTests()
         {
-            _loop = SynchronizationContext.Current;
-            // Engine.Reset drops objects without OnDisable: other tests' match lifecycles would still hear this event.
-            typeof(MirrorTicketAuthenticator).GetField(nameof(MirrorTicketAuthenticator.OnPlayerAuthenticated),
-                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
             foreach (var name in Settings) Environment.SetEnvironmentVariable(name, null);
             Application.logMessageReceived += (message, _, _) => _log.Add(message);
         }
@@ -40,8 +35,6 @@ namespace Game.Tests
         public override void Dispose()
         {
             foreach (var name in Settings) Environment.SetEnvironmentVariable(name, null);
-            // The process is a game server from here on (a static, as in a server build); the next test's process is not.
-            typeof(GameServerBootstrap).GetProperty(nameof(GameServerBootstrap.IsGameServer)).SetValue(null, false);
             OnlineTests.DropScene();
             base.Dispose();
             foreach (var player in _players) player.Dispose();
@@ -53,7 +46,6 @@ namespace Game.Tests
         /// <summary>What AutoBoot does in a player started with -batchmode.</summary>
         private void Boot()
         {
-            OnlineTests.OnTheLoop(_loop);
             var go = new GameObject("[GameServerBootstrap]");
             Object.DontDestroyOnLoad(go);
             go.AddComponent<GameServerBootstrap>();
@@ -262,7 +254,6 @@ namespace Game.Tests
         [Fact]
         public void VoiceJoinsScopesAndMutesThroughTheCommsKeys()
         {
-            OnlineTests.OnTheLoop(_loop);
             Engine.LoadFirstScene("Map_2");
             VoiceChatService.EnsureExists();
             var voice = VoiceChatService.Instance;

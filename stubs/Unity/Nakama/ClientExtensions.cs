@@ -46,26 +46,29 @@ namespace Nakama
         internal MainThreadSocket(ISocket inner)
         {
             _inner = inner;
-            inner.Closed += e => Engine.Post(() => Closed?.Invoke(e));
-            inner.Connected += () => Engine.Post(() => Connected?.Invoke());
-            inner.ReceivedChannelMessage += e => Engine.Post(() => ReceivedChannelMessage?.Invoke(e));
-            inner.ReceivedChannelPresence += e => Engine.Post(() => ReceivedChannelPresence?.Invoke(e));
-            inner.ReceivedError += e => Engine.Post(() => ReceivedError?.Invoke(e));
-            inner.ReceivedMatchmakerMatched += e => Engine.Post(() => ReceivedMatchmakerMatched?.Invoke(e));
-            inner.ReceivedMatchState += e => Engine.Post(() => ReceivedMatchState?.Invoke(e));
-            inner.ReceivedMatchPresence += e => Engine.Post(() => ReceivedMatchPresence?.Invoke(e));
-            inner.ReceivedNotification += e => Engine.Post(() => ReceivedNotification?.Invoke(e));
-            inner.ReceivedParty += e => Engine.Post(() => ReceivedParty?.Invoke(e));
-            inner.ReceivedPartyClose += e => Engine.Post(() => ReceivedPartyClose?.Invoke(e));
-            inner.ReceivedPartyData += e => Engine.Post(() => ReceivedPartyData?.Invoke(e));
-            inner.ReceivedPartyJoinRequest += e => Engine.Post(() => ReceivedPartyJoinRequest?.Invoke(e));
-            inner.ReceivedPartyLeader += e => Engine.Post(() => ReceivedPartyLeader?.Invoke(e));
-            inner.ReceivedPartyMatchmakerTicket += e => Engine.Post(() => ReceivedPartyMatchmakerTicket?.Invoke(e));
-            inner.ReceivedPartyPresence += e => Engine.Post(() => ReceivedPartyPresence?.Invoke(e));
-            inner.ReceivedPartyUpdate += e => Engine.Post(() => ReceivedPartyUpdate?.Invoke(e));
-            inner.ReceivedStatusPresence += e => Engine.Post(() => ReceivedStatusPresence?.Invoke(e));
-            inner.ReceivedStreamPresence += e => Engine.Post(() => ReceivedStreamPresence?.Invoke(e));
-            inner.ReceivedStreamState += e => Engine.Post(() => ReceivedStreamState?.Invoke(e));
+            // The socket's events belong to the play session that opened it.
+            int session = Engine.Session;
+            void Post(Action a) => Engine.Post(session, a);
+            inner.Closed += e => Post(() => Closed?.Invoke(e));
+            inner.Connected += () => Post(() => Connected?.Invoke());
+            inner.ReceivedChannelMessage += e => Post(() => ReceivedChannelMessage?.Invoke(e));
+            inner.ReceivedChannelPresence += e => Post(() => ReceivedChannelPresence?.Invoke(e));
+            inner.ReceivedError += e => Post(() => ReceivedError?.Invoke(e));
+            inner.ReceivedMatchmakerMatched += e => Post(() => ReceivedMatchmakerMatched?.Invoke(e));
+            inner.ReceivedMatchState += e => Post(() => ReceivedMatchState?.Invoke(e));
+            inner.ReceivedMatchPresence += e => Post(() => ReceivedMatchPresence?.Invoke(e));
+            inner.ReceivedNotification += e => Post(() => ReceivedNotification?.Invoke(e));
+            inner.ReceivedParty += e => Post(() => ReceivedParty?.Invoke(e));
+            inner.ReceivedPartyClose += e => Post(() => ReceivedPartyClose?.Invoke(e));
+            inner.ReceivedPartyData += e => Post(() => ReceivedPartyData?.Invoke(e));
+            inner.ReceivedPartyJoinRequest += e => Post(() => ReceivedPartyJoinRequest?.Invoke(e));
+            inner.ReceivedPartyLeader += e => Post(() => ReceivedPartyLeader?.Invoke(e));
+            inner.ReceivedPartyMatchmakerTicket += e => Post(() => ReceivedPartyMatchmakerTicket?.Invoke(e));
+            inner.ReceivedPartyPresence += e => Post(() => ReceivedPartyPresence?.Invoke(e));
+            inner.ReceivedPartyUpdate += e => Post(() => ReceivedPartyUpdate?.Invoke(e));
+            inner.ReceivedStatusPresence += e => Post(() => ReceivedStatusPresence?.Invoke(e));
+            inner.ReceivedStreamPresence += e => Post(() => ReceivedStreamPresence?.Invoke(e));
+            inner.ReceivedStreamState += e => Post(() => ReceivedStreamState?.Invoke(e));
         }
 
         public bool IsConnected => _inner.IsConnected;

@@ -65,7 +65,13 @@ namespace UnityEngine
 
         private static EngineSynchronizationContext _context;
         private static int _mainThreadId;
-        private static readonly ConcurrentQueue<Action> Posted = new ConcurrentQueue<Action>();
+        private static readonly ConcurrentQueue<(int session, Action action)> Posted = new ConcurrentQueue<(int, Action)>();
+
+        /// <summary>
+        /// The play session; each Reset starts a new one. What an earlier session posts late (a web reply, a socket event)
+        /// is dropped, as leaving play mode drops Unity's pending continuations.
+        /// </summary>
+        internal static int Session { get; private set; }
         private static bool _booted;
 
         public static bool QuitRequested { get; internal set; }
@@ -177,7 +183,8 @@ namespace UnityEngine
         public static void DrainPosted()
         {
             int n = Posted.Count + 64;
-            while (n-- > 0 && Posted.TryDequeue(out var a)) Guard(a);
+            while (n-- > 0 && Posted.TryDequeue(out var p))
+                if (p.session == Session) Guard(p.action);
         }
 
         /// <summary>
@@ -193,6 +200,7 @@ namespace UnityEngine
             DestroyQueue.Clear(); DeferredAwake.Clear(); Coroutines.Clear(); Invokes.Clear();
             SceneRegistry.Clear(); Prefabs.Clear(); LoadedScenes.Clear(); PendingLoads.Clear();
             while (Posted.TryDequeue(out _)) { }
+            Session++;
             _deferDepth = 0; _prefabDepth = 0;
             ActiveScene = null; DontDestroyScene = null;
             QuitRequested = false; ExitCode = 0;
@@ -202,6 +210,7 @@ namespace UnityEngine
             PlayerPrefs.Reload();
             Resources.ClearCache();
             foreach (var r in ResetHooks) Guard(r);
+            ReloadDomain();
             _booted = false;
         }
 
@@ -217,17 +226,22 @@ namespace UnityEngine
         }
 
         /// <summary>Queues <paramref name="action"/> to run on the loop (thread-safe).</summary>
-        public static void Post(Action action) => Posted.Enqueue(action);
+        public static void Post(Action action) => Post(Session, action);
+
+        /// <summary>Queues work of the given play session; it is dropped if that session has ended.</summary>
+        internal static void Post(int session, Action action) => Posted.Enqueue((session, action));
 
         private sealed class EngineSynchronizationContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue(() => d(state));
+            private readonly int _session = Session;
+
+            public override void Post(SendOrPostCallback d, object state) => Engine.Post(_session, () => d(state));
 
             public override void Send(SendOrPostCallback d, object state)
             {
                 if (IsMainThread) { d(state); return; }
                 using var done = new ManualResetEventSlim();
-                Posted.Enqueue(() => { try { d(state); } finally { done.Set(); } });
+                Engine.Post(_session, () => { try { d(state); } finally { done.Set(); } });
                 done.Wait();
             }
 

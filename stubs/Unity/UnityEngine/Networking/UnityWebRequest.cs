@@ -87,6 +87,7 @@ namespace UnityEngine.Networking
 
         private async Task RunAsync(UnityWebRequestAsyncOperation op)
         {
+            int session = Engine.Session;
             Result r; long code = 0; string err = null; byte[] body = null; Dictionary<string, string> headers = null;
             using var cts = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             try
@@ -129,7 +130,7 @@ namespace UnityEngine.Networking
                 r = Result.ConnectionError; err = e.Message;
             }
 
-            Engine.Post(() =>
+            Engine.Post(session, () =>
             {
                 result = r; responseCode = code; error = err; _responseHeaders = headers; isDone = true;
                 if (downloadHandler != null) { downloadHandler.data = body; downloadHandler.isDone = true; }

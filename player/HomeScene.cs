@@ -10,6 +10,8 @@ namespace Player
         private static void BuildHome()
         {
             BuildNetworkManager();
+            // The party service lives from the menu on, so a party can form before a queue.
+            PartyService.EnsureExists();
 
             // The menu: HomeUI on a PanelRenderer showing Home.uxml, with a child per screen and popup named as the
             // document's elements, and the row, card, seat and tier templates the screens stamp.

@@ -179,8 +179,6 @@ namespace Game.Tests
             Connect(team1);
             RunUntil(() => MatchLifecycle.Instance.Current == MatchLifecycle.Phase.Running && NetworkClient.localPlayer != null);
 
-            // Map_2's GameManager (the match's scene object) starts each match undecided.
-            new GameObject("GameManager").AddComponent<GameManager>().enabled = false;
             var wins = new List<int>();
             GameManager.OnMatchWon += wins.Add;
             var sender = NetworkServer.connections.Values.Single();

@@ -3,7 +3,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -39,6 +41,14 @@ namespace Game.Tests
                 Engine.Step(Player.Program.FrameTime);
                 Thread.Sleep(1);
             }
+        }
+
+        /// <summary>A click on the shown element of that name (a button first), then time for a fade and the debounce.</summary>
+        protected static void Click(string name)
+        {
+            var target = new[] { UIToolkitHost.Find<Button>(name), UIToolkitHost.Find(name) }.FirstOrDefault(UIToolkitHost.IsShown);
+            Assert.True(UIToolkitHost.Click(target), $"nothing shown called '{name}' takes a click");
+            Run(0.6f);
         }
 
         public virtual void Dispose()

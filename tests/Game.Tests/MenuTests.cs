@@ -24,14 +24,6 @@ namespace Game.Tests
             RunUntil(() => HomeUI.Instance?.Router?.Current != null);
         }
 
-        /// <summary>A click on the shown element of that name (a button first), then time for a fade and the debounce.</summary>
-        private static void Click(string name)
-        {
-            var target = new[] { UIToolkitHost.Find<Button>(name), UIToolkitHost.Find(name) }.FirstOrDefault(UIToolkitHost.IsShown);
-            Assert.True(UIToolkitHost.Click(target), $"nothing shown called '{name}' takes a click");
-            Run(0.6f);
-        }
-
         private static void Type(string name, string text) =>
             Assert.True(UIToolkitHost.Type(UIToolkitHost.Find<TextField>(name) ?? UIToolkitHost.Find(name), text), $"nothing shown called '{name}' takes text");
 

@@ -125,7 +125,10 @@ namespace Game.Tests
             MatchmakingService.OnMatchReady += OnReady;
             try
             {
-                matchmaking.Queue(GameMode.OneVsOne);
+                // Play, as the player does: the modes, then 1 vs 1.
+                Run(0.6f);
+                Click("ToModeSelection");
+                Click("OneVsOne");
                 RunUntil(() => matchmaking.Current == MatchmakingService.State.Searching);
                 RunUntil(() => _nakama.Output.Any(l => l.Contains("'+properties.mode:1v1 +properties.queue:random +properties.tier_rank:>=0 +properties.tier_rank:<=0' count 2-2")));
 

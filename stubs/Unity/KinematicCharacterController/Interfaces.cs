@@ -42,18 +42,6 @@ namespace KinematicCharacterController
         public Vector3 OuterGroundNormal;
         public Collider GroundCollider;
         public Vector3 GroundPoint;
-
-        public void CopyFrom(CharacterTransientGroundingReport transientGroundingReport)
-        {
-            FoundAnyGround = transientGroundingReport.FoundAnyGround;
-            IsStableOnGround = transientGroundingReport.IsStableOnGround;
-            SnappingPrevented = transientGroundingReport.SnappingPrevented;
-            GroundNormal = transientGroundingReport.GroundNormal;
-            InnerGroundNormal = transientGroundingReport.InnerGroundNormal;
-            OuterGroundNormal = transientGroundingReport.OuterGroundNormal;
-            GroundCollider = null;
-            GroundPoint = Vector3.zero;
-        }
     }
 
     public struct CharacterTransientGroundingReport

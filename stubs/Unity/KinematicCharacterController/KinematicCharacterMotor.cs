@@ -39,20 +39,17 @@ namespace KinematicCharacterController
         [NonSerialized] public Rigidbody AttachedRigidbodyOverride;
         [NonSerialized] public bool LastMovementIterationFoundAnyGround;
 
-        [NonSerialized] private Vector3 _transientPosition, _initialSimulationPosition, _attachedRigidbodyVelocity, _movePositionTarget;
-        [NonSerialized] private Quaternion _transientRotation = Quaternion.identity, _initialSimulationRotation = Quaternion.identity, _moveRotationTarget;
+        [NonSerialized] private Vector3 _transientPosition, _initialSimulationPosition, _attachedRigidbodyVelocity;
+        [NonSerialized] private Quaternion _transientRotation = Quaternion.identity, _initialSimulationRotation = Quaternion.identity;
         [NonSerialized] private Rigidbody _attachedRigidbody;
         [NonSerialized] private bool _solveMovementCollisions = true, _solveGrounding = true;
-        [NonSerialized] private bool _mustUnground, _movePositionDirty, _moveRotationDirty, _isMovingFromAttachedRigidbody;
+        [NonSerialized] private bool _mustUnground, _isMovingFromAttachedRigidbody;
         [NonSerialized] private float _mustUngroundTimeCounter;
 
         public Vector3 TransientPosition => _transientPosition;
         public Quaternion TransientRotation => _transientRotation;
-        public Vector3 InitialSimulationPosition => _initialSimulationPosition;
-        public Quaternion InitialSimulationRotation => _initialSimulationRotation;
         public Vector3 CharacterUp => _transientRotation * Vector3.up;
         public Vector3 CharacterForward => _transientRotation * Vector3.forward;
-        public Vector3 CharacterRight => _transientRotation * Vector3.right;
         /// <summary>The base velocity plus the velocity of the body being ridden.</summary>
         public Vector3 Velocity => BaseVelocity + _attachedRigidbodyVelocity;
         public Rigidbody AttachedRigidbody => _attachedRigidbody;
@@ -104,20 +101,6 @@ namespace KinematicCharacterController
         {
             SetPosition(position, bypassInterpolation);
             SetRotation(rotation, bypassInterpolation);
-        }
-
-        /// <summary>Moves there (with collisions) at the next simulation step.</summary>
-        public void MoveCharacter(Vector3 toPosition)
-        {
-            _movePositionDirty = true;
-            _movePositionTarget = toPosition;
-        }
-
-        /// <summary>Turns there at the next simulation step.</summary>
-        public void RotateCharacter(Quaternion toRotation)
-        {
-            _moveRotationDirty = true;
-            _moveRotationTarget = toRotation;
         }
 
         public void SetTransientPosition(Vector3 newPos) => _transientPosition = newPos;
@@ -178,17 +161,6 @@ namespace KinematicCharacterController
             _transientPosition = _initialSimulationPosition = transform.position;
             _transientRotation = _initialSimulationRotation = transform.rotation;
 
-            if (_movePositionDirty)
-            {
-                if (_solveMovementCollisions && deltaTime > 0f)
-                {
-                    var v = (_movePositionTarget - _transientPosition) / deltaTime;
-                    InternalCharacterMove(ref v, deltaTime);
-                }
-                else _transientPosition = _movePositionTarget;
-                _movePositionDirty = false;
-            }
-
             LastGroundingStatus.CopyFrom(GroundingStatus);
             GroundingStatus = new CharacterGroundingReport { GroundNormal = CharacterUp };
 
@@ -226,11 +198,6 @@ namespace KinematicCharacterController
         {
             CharacterController?.UpdateRotation(ref _transientRotation, deltaTime);
             _transientRotation = _transientRotation.normalized;
-            if (_moveRotationDirty)
-            {
-                _transientRotation = _moveRotationTarget;
-                _moveRotationDirty = false;
-            }
 
             if (_solveMovementCollisions && InteractiveRigidbodyHandling)
             {

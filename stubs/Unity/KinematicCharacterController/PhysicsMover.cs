@@ -19,10 +19,6 @@ namespace KinematicCharacterController
         public Quaternion TransientRotation => _transientRotation;
         /// <summary>Where the mover was at the start of the current step.</summary>
         public Vector3 InitialSimulationPosition => _initialSimulationPosition;
-        public Quaternion InitialSimulationRotation => _initialSimulationRotation;
-        public Vector3 Velocity => _velocity;
-        /// <summary>Radians per second about each world axis.</summary>
-        public Vector3 AngularVelocity => _angularVelocity;
 
         private void Awake()
         {
@@ -38,24 +34,6 @@ namespace KinematicCharacterController
 
         private void OnEnable() => KinematicCharacterSystem.Register(this);
         private void OnDisable() => KinematicCharacterSystem.Unregister(this);
-
-        public void SetPosition(Vector3 position)
-        {
-            transform.position = position;
-            _initialSimulationPosition = _transientPosition = position;
-        }
-
-        public void SetRotation(Quaternion rotation)
-        {
-            transform.rotation = rotation;
-            _initialSimulationRotation = _transientRotation = rotation;
-        }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            SetPosition(position);
-            SetRotation(rotation);
-        }
 
         /// <summary>The rotation from the step's start to its goal.</summary>
         internal Quaternion StepRotation => _transientRotation * Quaternion.Inverse(_initialSimulationRotation);

@@ -27,8 +27,6 @@ namespace UniRx
 
     public static class Scheduler
     {
-        /// <summary>Runs on the loop after the due time has passed in scaled time (UniRx's default for time-based operators).</summary>
-        public static IScheduler MainThread { get; } = new LoopScheduler(false);
         /// <summary>Runs on the loop after the due time has passed in unscaled time, so it keeps going while timeScale is 0.</summary>
         public static IScheduler MainThreadIgnoreTimeScale { get; } = new LoopScheduler(true);
 
@@ -89,8 +87,6 @@ namespace UniRx
 
     public static class Observable
     {
-        public static IObservable<long> Timer(TimeSpan dueTime) => Timer(dueTime, Scheduler.MainThread);
-
         /// <summary>Emits 0 once after <paramref name="dueTime"/>, then completes; disposing the subscription first cancels it.</summary>
         public static IObservable<long> Timer(TimeSpan dueTime, IScheduler scheduler) =>
             new AnonymousObservable<long>(observer => scheduler.Schedule(dueTime, () =>

@@ -37,9 +37,6 @@ namespace Unity.Cinemachine
             set => _previousStateIsValid = value;
         }
 
-        /// <summary>True while a brain shows this camera (alone or in a blend).</summary>
-        public bool IsLive => CinemachineBrain.IsLiveInAnyBrain(this);
-
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void RegisterCameras()
         {

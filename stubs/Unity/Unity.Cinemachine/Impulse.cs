@@ -39,13 +39,9 @@ namespace Unity.Cinemachine
     public class CinemachineImpulseSource : MonoBehaviour
     {
         public CinemachineImpulseDefinition ImpulseDefinition = new CinemachineImpulseDefinition();
-        public Vector3 DefaultVelocity = Vector3.down;
 
         public void GenerateImpulseAtPositionWithVelocity(Vector3 position, Vector3 velocity) => ImpulseDefinition?.CreateEvent(position, velocity);
         public void GenerateImpulseWithVelocity(Vector3 velocity) => GenerateImpulseAtPositionWithVelocity(transform.position, velocity);
-        public void GenerateImpulseWithForce(float force) => GenerateImpulseAtPositionWithVelocity(transform.position, DefaultVelocity * force);
-        public void GenerateImpulse() => GenerateImpulseWithVelocity(DefaultVelocity);
         public void GenerateImpulse(Vector3 velocity) => GenerateImpulseWithVelocity(velocity);
-        public void GenerateImpulse(float force) => GenerateImpulseWithForce(force);
     }
 }

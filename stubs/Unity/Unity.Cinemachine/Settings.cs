@@ -18,7 +18,6 @@ namespace Unity.Cinemachine
             set { m_Value = value; Enabled = true; }
         }
 
-        public static implicit operator int(PrioritySettings p) => p.Value;
         public static implicit operator PrioritySettings(int value) => new PrioritySettings { Value = value };
     }
 

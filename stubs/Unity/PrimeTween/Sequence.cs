@@ -82,17 +82,12 @@ namespace PrimeTween
 
         public bool isAlive => core != null && core.id == _id && core.alive;
 
-        /// <summary>The duration of one cycle.</summary>
-        public float duration => isAlive ? core.duration : 0f;
-
         public static Sequence Create(int cycles = 1, SequenceCycleMode cycleMode = SequenceCycleMode.Restart, Ease sequenceEase = Ease.Linear, bool useUnscaledTime = false)
         {
             var core = new SequenceCore { cycles = cycles == 0 ? 1 : cycles < 0 ? -1 : cycles, cycleMode = cycleMode, ease = sequenceEase, unscaled = useUnscaledTime };
             TweenManager.Add(core);
             return new Sequence(core);
         }
-
-        public static Sequence Create(Tween firstTween) => Create().Group(firstTween);
 
         private bool CanAdd(Tween tween)
         {
@@ -125,16 +120,8 @@ namespace PrimeTween
 
         public Sequence ChainDelay(float duration) => Chain(Tween.Delay(duration));
 
-        public Sequence ChainCallback(Action callback, bool warnIfTargetDestroyed = true) => InsertCallback(isAlive ? core.duration : 0f, callback, warnIfTargetDestroyed);
-
         public Sequence ChainCallback<T>(T target, Action<T> callback, bool warnIfTargetDestroyed = true) where T : class
             => InsertCallback(isAlive ? core.duration : 0f, target, callback, warnIfTargetDestroyed);
-
-        public Sequence InsertCallback(float atTime, Action callback, bool warnIfTargetDestroyed = true)
-        {
-            if (!isAlive || callback == null) return this;
-            return Insert(atTime, Tween.Delay(0f, callback));
-        }
 
         public Sequence InsertCallback<T>(float atTime, T target, Action<T> callback, bool warnIfTargetDestroyed = true) where T : class
         {
@@ -149,12 +136,6 @@ namespace PrimeTween
         public void Stop()
         {
             if (isAlive) core.Stop();
-        }
-
-        /// <summary>Jumps to the end: every tween reaches its end value and every callback runs.</summary>
-        public void Complete()
-        {
-            if (isAlive) core.Complete();
         }
 
         public bool Equals(Sequence other) => core == other.core && _id == other._id;

@@ -27,14 +27,6 @@ namespace PrimeTween
             core.Stop();
         }
 
-        /// <summary>Jumps to the end value and runs onComplete.</summary>
-        public void Complete()
-        {
-            if (!isAlive) return;
-            if (core.parent != null) { Debug.LogError("PrimeTween: a tween inside a Sequence can't be completed on its own; complete the Sequence."); return; }
-            core.Complete();
-        }
-
         public Tween OnComplete(Action onComplete, bool warnIfTargetDestroyed = true)
         {
             if (isAlive && onComplete != null) core.onComplete += onComplete;
@@ -88,31 +80,13 @@ namespace PrimeTween
             => Make(target, from, to, s, get, set, Vector2.LerpUnclamped);
         internal static Tween Animate<T>(T target, Vector3? from, Vector3 to, in TweenSettings s, Func<T, Vector3> get, Action<T, Vector3> set) where T : class
             => Make(target, from, to, s, get, set, Vector3.LerpUnclamped);
-        internal static Tween Animate<T>(T target, Color? from, Color to, in TweenSettings s, Func<T, Color> get, Action<T, Color> set) where T : class
-            => Make(target, from, to, s, get, set, Color.LerpUnclamped);
-        internal static Tween Animate<T>(T target, Quaternion? from, Quaternion to, in TweenSettings s, Func<T, Quaternion> get, Action<T, Quaternion> set) where T : class
-            => Make(target, from, to, s, get, set, Quaternion.SlerpUnclamped);
 
         private static TweenSettings S(float duration, Ease ease, int cycles, CycleMode cycleMode, float startDelay, float endDelay, bool useUnscaledTime)
             => new TweenSettings(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime);
 
         // ── Custom ──
 
-        public static Tween Custom(float startValue, float endValue, float duration, Action<float> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(NoTarget, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, (_, v) => onValueChange(v));
         public static Tween Custom<T>(T target, float startValue, float endValue, float duration, Action<T, float> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false) where T : class
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, onValueChange);
-        public static Tween Custom(Vector2 startValue, Vector2 endValue, float duration, Action<Vector2> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(NoTarget, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, (_, v) => onValueChange(v));
-        public static Tween Custom<T>(T target, Vector2 startValue, Vector2 endValue, float duration, Action<T, Vector2> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false) where T : class
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, onValueChange);
-        public static Tween Custom(Vector3 startValue, Vector3 endValue, float duration, Action<Vector3> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(NoTarget, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, (_, v) => onValueChange(v));
-        public static Tween Custom<T>(T target, Vector3 startValue, Vector3 endValue, float duration, Action<T, Vector3> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false) where T : class
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, onValueChange);
-        public static Tween Custom(Color startValue, Color endValue, float duration, Action<Color> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(NoTarget, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, (_, v) => onValueChange(v));
-        public static Tween Custom<T>(T target, Color startValue, Color endValue, float duration, Action<T, Color> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false) where T : class
             => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, onValueChange);
 
         // ── Delay ──
@@ -123,22 +97,7 @@ namespace PrimeTween
             return onComplete != null ? t.OnComplete(onComplete) : t;
         }
 
-        public static Tween Delay<T>(T target, float duration, Action<T> onComplete = null, bool useUnscaledTime = false) where T : class
-        {
-            var t = Animate(target, 0f, 0f, S(duration, Ease.Linear, 1, CycleMode.Restart, 0f, 0f, useUnscaledTime), null, (_, __) => { });
-            return onComplete != null ? t.OnComplete(target, onComplete) : t;
-        }
-
         // ── Transform ──
-
-        public static Tween Position(Transform target, Vector3 endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, (Vector3?)null, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.position, (t, v) => t.position = v);
-        public static Tween Position(Transform target, Vector3 startValue, Vector3 endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.position, (t, v) => t.position = v);
-        public static Tween LocalPosition(Transform target, Vector3 endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, (Vector3?)null, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.localPosition, (t, v) => t.localPosition = v);
-        public static Tween LocalPosition(Transform target, Vector3 startValue, Vector3 endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.localPosition, (t, v) => t.localPosition = v);
 
         public static Tween Scale(Transform target, Vector3 endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
             => Animate(target, (Vector3?)null, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.localScale, (t, v) => t.localScale = v);
@@ -150,18 +109,6 @@ namespace PrimeTween
         public static Tween Scale(Transform target, float startValue, float endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
             => Scale(target, Vector3.one * startValue, Vector3.one * endValue, duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime);
 
-        public static Tween Rotation(Transform target, Quaternion endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, (Quaternion?)null, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.rotation, (t, v) => t.rotation = v);
-        public static Tween Rotation(Transform target, Quaternion startValue, Quaternion endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.rotation, (t, v) => t.rotation = v);
-        public static Tween LocalRotation(Transform target, Quaternion endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, (Quaternion?)null, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.localRotation, (t, v) => t.localRotation = v);
-        public static Tween LocalRotation(Transform target, Quaternion startValue, Quaternion endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.localRotation, (t, v) => t.localRotation = v);
-
-        /// <summary>Euler angles interpolated component by component, so a start-to-end of 0 to -360 makes a full turn.</summary>
-        public static Tween EulerAngles(Transform target, Vector3 startValue, Vector3 endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
-            => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.eulerAngles, (t, v) => t.eulerAngles = v);
         public static Tween LocalEulerAngles(Transform target, Vector3 startValue, Vector3 endValue, float duration, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false)
             => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), t => t.localEulerAngles, (t, v) => t.localEulerAngles = v);
 

@@ -8,8 +8,7 @@ using UnityEngine.UI;
 namespace TMPro
 {
     /// <summary>
-    /// value is clamped to the options (-1 allowed with a placeholder) and a change raises onValueChanged; captionText shows
-    /// the chosen option's text and placeholder is enabled while nothing is chosen.
+    /// value is clamped to the options and a change raises onValueChanged; captionText shows the chosen option's text.
     /// </summary>
     public class TMP_Dropdown : Selectable
     {
@@ -17,32 +16,22 @@ namespace TMPro
         public class OptionData
         {
             [SerializeField] private string m_Text;
-            [SerializeField] private Sprite m_Image;
 
             public OptionData() { }
             public OptionData(string text) { m_Text = text; }
 
             public string text { get => m_Text; set => m_Text = value; }
-            public Sprite image { get => m_Image; set => m_Image = value; }
         }
 
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
         [SerializeField] private TMP_Text m_CaptionText;
-        [SerializeField] private Graphic m_Placeholder;
         [SerializeField] private List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] private int m_Value;
         [SerializeField] private DropdownEvent m_OnValueChanged = new DropdownEvent();
 
         public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        public List<OptionData> options
-        {
-            get => m_Options;
-            set { m_Options = value ?? new List<OptionData>(); RefreshShownValue(); }
-        }
 
         public int value
         {
@@ -55,7 +44,7 @@ namespace TMPro
         private void SetValue(int v, bool sendCallback = true)
         {
             if (v == m_Value || m_Options.Count == 0) return;
-            m_Value = Mathf.Clamp(v, m_Placeholder != null ? -1 : 0, m_Options.Count - 1);
+            m_Value = Mathf.Clamp(v, 0, m_Options.Count - 1);
             RefreshShownValue();
             if (sendCallback) m_OnValueChanged.Invoke(m_Value);
         }
@@ -70,7 +59,6 @@ namespace TMPro
         {
             OptionData data = m_Options.Count > 0 && m_Value >= 0 ? m_Options[Mathf.Clamp(m_Value, 0, m_Options.Count - 1)] : null;
             if (m_CaptionText != null) m_CaptionText.text = data?.text ?? "";
-            if (m_Placeholder != null) m_Placeholder.enabled = m_Options.Count == 0 || m_Value == -1;
         }
 
         public void AddOptions(List<string> optionList)
@@ -82,7 +70,7 @@ namespace TMPro
         public void ClearOptions()
         {
             m_Options.Clear();
-            m_Value = m_Placeholder == null ? 0 : -1;
+            m_Value = 0;
             RefreshShownValue();
         }
 

@@ -11,7 +11,6 @@ namespace TMPro
     /// (<see cref="TypeText"/>, used by the host) focuses the field (onSelect; the first character replaces the whole
     /// text, TMP's select-all on focus), adds each character that the content type's validation and the character limit
     /// allow (onValueChanged per change), and on Enter submits: onSubmit, then onEndEdit and onDeselect as the field lets go.
-    /// textComponent shows the text (asterisks for passwords and pins); placeholder is enabled while the text is empty.
     /// </summary>
     public class TMP_InputField : Selectable
     {
@@ -24,12 +23,9 @@ namespace TMPro
 
         private const string EmailSpecialCharacters = "!#$%&'*+-/=?^_`{|}~";
 
-        [SerializeField] protected TMP_Text m_TextComponent;
-        [SerializeField] protected Graphic m_Placeholder;
         [SerializeField] private ContentType m_ContentType = ContentType.Standard;
         [SerializeField] private LineType m_LineType = LineType.SingleLine;
         [SerializeField] private int m_CharacterLimit;
-        [SerializeField] private bool m_ReadOnly;
         [SerializeField] protected string m_Text = "";
         [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
@@ -50,15 +46,9 @@ namespace TMPro
             if (m_Text == value) return;
             m_Text = (value ?? "").Replace("\0", string.Empty);
             m_OnValueChanged.Invoke(m_Text);
-            UpdateLabel();
         }
 
-        public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
         public int characterLimit { get => m_CharacterLimit; set => m_CharacterLimit = Math.Max(0, value); }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public bool isFocused => _focused;
 
         /// <summary>As TMP enforces it: every content type but Standard, Autocorrected and Custom is single-line.</summary>
         public ContentType contentType
@@ -68,21 +58,10 @@ namespace TMPro
             {
                 m_ContentType = value;
                 if (value != ContentType.Standard && value != ContentType.Autocorrected && value != ContentType.Custom) m_LineType = LineType.SingleLine;
-                UpdateLabel();
             }
         }
 
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
-        public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
-        public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            UpdateLabel();
-        }
 
         protected override void OnDisable()
         {
@@ -133,7 +112,6 @@ namespace TMPro
 
         private void Append(char c)
         {
-            if (m_ReadOnly) return;
             string current = _selectAllOnType ? "" : m_Text;
             if (m_CharacterLimit > 0 && current.Length >= m_CharacterLimit) return;
             char v = Validate(current, current.Length, c);
@@ -189,16 +167,6 @@ namespace TMPro
                 default:
                     return ch;
             }
-        }
-
-        private void UpdateLabel()
-        {
-            if (m_TextComponent != null)
-            {
-                bool hidden = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin;
-                m_TextComponent.text = hidden ? new string('*', m_Text.Length) : m_Text;
-            }
-            if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
         }
     }
 }

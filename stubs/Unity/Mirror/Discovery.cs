@@ -161,8 +161,6 @@ namespace Mirror.Discovery
     [DisallowMultipleComponent]
     public class NetworkDiscoveryHUD : MonoBehaviour
     {
-        public NetworkDiscovery networkDiscovery;
-
         /// <summary>Raised by NetworkDiscovery whenever a server answers.</summary>
         public static Action<ServerResponse> OnDiscoverServerAction;
     }

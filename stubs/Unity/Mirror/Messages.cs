@@ -16,7 +16,6 @@ namespace Mirror
     public static class Channels
     {
         public const int Reliable = 0;
-        public const int Unreliable = 1;
     }
 
     // ── Mirror's own messages (the ones this process exchanges) ──
@@ -52,25 +51,16 @@ namespace Mirror
     [AttributeUsage(AttributeTargets.Method)]
     public class CommandAttribute : Attribute
     {
-        public int channel = Channels.Reliable;
         public bool requiresAuthority = true;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ClientRpcAttribute : Attribute
     {
-        public int channel = Channels.Reliable;
         public bool includeOwner = true;
     }
 
-    [AttributeUsage(AttributeTargets.Method)]
-    public class TargetRpcAttribute : Attribute
-    {
-        public int channel = Channels.Reliable;
-    }
+    [AttributeUsage(AttributeTargets.Method)] public class TargetRpcAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Method)] public class ServerAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public class ClientAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public class ServerCallbackAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public class ClientCallbackAttribute : Attribute { }
 }

@@ -16,8 +16,6 @@ namespace Mirror
 
         /// <summary>True while connecting or connected.</summary>
         public static bool active => _state == ConnectState.Connecting || _state == ConnectState.Connected;
-        public static bool activeHost => connection != null && connection.isLocal;
-        public static bool isConnecting => _state == ConnectState.Connecting;
         public static bool isConnected => _state == ConnectState.Connected;
 
         public static NetworkConnectionToServer connection { get; internal set; }

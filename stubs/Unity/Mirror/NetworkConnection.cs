@@ -13,9 +13,6 @@ namespace Mirror
 
         public bool isAuthenticated;
 
-        /// <summary>Whatever the authenticator wants to keep with the connection.</summary>
-        public object authenticationData;
-
         /// <summary>A ready connection receives spawns and state; not ready while it loads a scene.</summary>
         public bool isReady;
 
@@ -26,8 +23,6 @@ namespace Mirror
 
         /// <summary>The objects this connection has authority over (its player included).</summary>
         public readonly HashSet<NetworkIdentity> owned = new HashSet<NetworkIdentity>();
-
-        public double remoteTimeStamp { get; internal set; }
 
         /// <summary>The other end of this connection, in this process.</summary>
         internal NetworkConnection peer;

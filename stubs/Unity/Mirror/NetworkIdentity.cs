@@ -26,16 +26,11 @@ namespace Mirror
 
         private Origin origin;
 
-        /// <summary>Only the server has this object (it is never spawned on clients).</summary>
-        public bool serverOnly;
-
         [field: NonSerialized] public uint netId { get; internal set; }
         [field: NonSerialized] public bool isServer { get; internal set; }
         [field: NonSerialized] public bool isClient { get; internal set; }
         [field: NonSerialized] public bool isLocalPlayer { get; internal set; }
         [field: NonSerialized] public bool isOwned { get; internal set; }
-        public bool isServerOnly => isServer && !isClient;
-        public bool isClientOnly => isClient && !isServer;
 
         /// <summary>Server side: the connection that owns this object.</summary>
         [field: NonSerialized] public NetworkConnectionToClient connectionToClient { get; internal set; }
@@ -53,18 +48,6 @@ namespace Mirror
 
         public NetworkIdentity() { origin = new Origin { first = this }; }
 
-        /// <summary>Non-zero for a prefab and the objects instantiated from it.</summary>
-        public uint assetId
-        {
-            get
-            {
-                if (gameObject == null) return 0;
-                if (gameObject.isAsset) return Hash(name);
-                var first = origin?.first;
-                return first != null && !ReferenceEquals(first, this) && first.go != null && first.go.isAsset ? Hash(first.go.name) : 0;
-            }
-        }
-
         /// <summary>Non-zero for an object that was built with its scene (not instantiated).</summary>
         public ulong sceneId
         {
@@ -79,13 +62,6 @@ namespace Mirror
         /// <summary>The NetworkBehaviours of this object and of its children without an identity of their own.</summary>
         public NetworkBehaviour[] NetworkBehaviours =>
             _behaviours ??= GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.netIdentity == this).ToArray();
-
-        private static uint Hash(string s)
-        {
-            uint h = 2166136261;
-            foreach (char c in s ?? "") { h ^= c; h *= 16777619; }
-            return h == 0 ? 1 : h;
-        }
 
         internal static uint GetNextNetworkId() => _nextNetworkId++;
 

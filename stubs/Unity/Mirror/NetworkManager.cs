@@ -50,9 +50,7 @@ namespace Mirror
         [Tooltip("Round Robin or Random order of Start Position selection")]
         public PlayerSpawnMethod playerSpawnMethod;
 
-        public List<GameObject> spawnPrefabs = new List<GameObject>();
-
-        /// <summary>Where players may spawn (RegisterStartPosition).</summary>
+        /// <summary>Where players may spawn.</summary>
         public static List<Transform> startPositions = new List<Transform>();
         public static int startPositionIndex;
 
@@ -72,10 +70,6 @@ namespace Mirror
         private static bool _clientOnlyLoad;
 
         internal static NetworkConnection clientReadyConnection;
-
-        public int numPlayers => NetworkServer.connections.Count(kv => kv.Value.identity != null);
-
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
 
         [field: NonSerialized] public NetworkManagerMode mode { get; private set; }
 
@@ -452,8 +446,6 @@ namespace Mirror
             }
         }
 
-        protected void FinishLoadScene() => FinishLoadSceneAll();
-
         /// <summary>After a load: the server spawns the scene's objects (OnServerSceneChanged), then its client's OnClientSceneChanged.</summary>
         private static void FinishLoadSceneAll()
         {
@@ -491,14 +483,6 @@ namespace Mirror
         }
 
         // ── Start positions ──
-
-        public static void RegisterStartPosition(Transform start)
-        {
-            startPositions.Add(start);
-            startPositions = startPositions.OrderBy(t => t.GetSiblingIndex()).ToList();
-        }
-
-        public static void UnRegisterStartPosition(Transform start) => startPositions.Remove(start);
 
         /// <summary>The next start position, by playerSpawnMethod (null when there is none).</summary>
         public virtual Transform GetStartPosition()

@@ -18,9 +18,6 @@ namespace Mirror
         /// <summary>True while the server listens.</summary>
         public static bool active { get; internal set; }
 
-        /// <summary>True while the server has its own (host) client.</summary>
-        public static bool activeHost => localConnection != null;
-
         /// <summary>While the server loads a scene, messages from clients wait until it is done.</summary>
         public static bool isLoadingScene;
 
@@ -181,8 +178,6 @@ namespace Mirror
 
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Remove(typeof(T));
 
-        public static void ClearHandlers() => handlers.Clear();
-
         private static Action<NetworkConnectionToClient, object> Wrap<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication) =>
             (conn, message) =>
             {
@@ -226,9 +221,6 @@ namespace Mirror
                 conn.Send(message, channelId);
             }
         }
-
-        public static void SendToReady<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
-            => SendToAll(message, channelId, true);
 
         // ── Ready ──
 
@@ -308,37 +300,6 @@ namespace Mirror
             return true;
         }
 
-        public static bool ReplacePlayerForConnection(NetworkConnectionToClient conn, GameObject player, bool keepAuthority = false)
-        {
-            if (player == null || !player.TryGetComponent(out NetworkIdentity identity))
-            {
-                Debug.LogError($"ReplacePlayer: playerGameObject has no NetworkIdentity. Please add a NetworkIdentity to {player}");
-                return false;
-            }
-            if (identity.connectionToClient != null && identity.connectionToClient != conn)
-            {
-                Debug.LogError($"Cannot replace player for connection. New player is already owned by a different connection{player}");
-                return false;
-            }
-            var previous = conn.identity;
-            conn.identity = identity;
-            identity.SetClientOwner(conn);
-            if (IsOwnClient(conn))
-            {
-                if (previous != null && previous.isLocalPlayer)
-                {
-                    previous.OnStopLocalPlayer();
-                    previous.isLocalPlayer = false;
-                }
-                identity.isOwned = true;
-                NetworkClient.InternalAddPlayer(identity);
-            }
-            SpawnObserversForConnection(conn);
-            Respawn(identity);
-            if (previous != null && previous != identity && !keepAuthority) previous.RemoveClientAuthority();
-            return true;
-        }
-
         /// <summary>Destroys the connection's objects (its player included).</summary>
         public static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
         {
@@ -401,21 +362,6 @@ namespace Mirror
                 if (conn.isReady) identity.AddObserver(conn);
         }
 
-        public static void Spawn(GameObject obj, GameObject ownerPlayer)
-        {
-            if (ownerPlayer == null || !ownerPlayer.TryGetComponent(out NetworkIdentity owner))
-            {
-                Debug.LogError("Player object has no NetworkIdentity");
-                return;
-            }
-            if (owner.connectionToClient == null)
-            {
-                Debug.LogError("Player object is not a player.");
-                return;
-            }
-            Spawn(obj, owner.connectionToClient);
-        }
-
         /// <summary>Spawns the NetworkIdentity objects of the loaded scenes (activating them first, as Mirror does).</summary>
         public static bool SpawnObjects()
         {
@@ -432,9 +378,6 @@ namespace Mirror
 
         /// <summary>Unspawns and destroys the object (a scene object is reset and deactivated instead).</summary>
         public static void Destroy(GameObject obj) => DestroyObject(obj, obj != null && obj.TryGetComponent(out NetworkIdentity i) && i.sceneId != 0 ? DestroyMode.Reset : DestroyMode.Destroy);
-
-        /// <summary>Unspawns the object and deactivates it.</summary>
-        public static void UnSpawn(GameObject obj) => DestroyObject(obj, DestroyMode.Reset);
 
         private enum DestroyMode { Destroy, Reset }
 

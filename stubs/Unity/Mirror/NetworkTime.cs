@@ -10,8 +10,5 @@ namespace Mirror
 
         /// <summary>The server's time; the client of this process reads the same clock.</summary>
         public static double time => localTime;
-
-        /// <summary>Round trip time to the server: nothing travels outside this process.</summary>
-        public static double rtt => 0;
     }
 }

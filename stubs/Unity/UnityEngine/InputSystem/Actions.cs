@@ -42,8 +42,6 @@ namespace UnityEngine.InputSystem
         [NonSerialized] private float m_Magnitude;
         [NonSerialized] private InputControl m_ActiveControl;
         [NonSerialized] private int m_ActiveBinding = -1;
-        [NonSerialized] private double m_StartTime;
-        [NonSerialized] private int m_PressStamp = -1, m_ReleaseStamp = -1, m_PerformStamp = -1;
 
         internal static readonly List<InputAction> Enabled = new List<InputAction>();
         private static readonly List<InputAction> PendingChecks = new List<InputAction>();
@@ -61,16 +59,12 @@ namespace UnityEngine.InputSystem
         public event Action<CallbackContext> canceled;
 
         public string name => m_Name;
-        public Guid id => Guid.Parse(m_Id);
         public InputActionType type => m_Type;
         public string expectedControlType { get => m_ExpectedControlType; set => m_ExpectedControlType = value; }
         public InputActionMap actionMap => m_ActionMap;
         public bool enabled => m_Enabled;
-        public InputActionPhase phase => m_Phase;
         /// <summary>The control driving the action while it is in progress (null when the host drives it by name).</summary>
         public InputControl activeControl => m_ActiveControl;
-        public ReadOnlyArray<InputBinding> bindings => m_Bindings.ToArray();
-        public bool triggered => m_PerformStamp == InputSystem.s_Update;
 
         public void Enable()
         {
@@ -95,24 +89,12 @@ namespace UnityEngine.InputSystem
         }
 
         public TValue ReadValue<TValue>() where TValue : struct => InputSystem.ReadAs<TValue>(m_Value, this);
-        public object ReadValueAsObject() => m_Value;
-        public bool IsPressed() => m_Enabled && m_Magnitude >= ButtonControl.DefaultPressPoint;
         public bool IsInProgress() => m_Phase is InputActionPhase.Started or InputActionPhase.Performed;
-        public bool WasPressedThisFrame() => m_PressStamp == InputSystem.s_Update;
-        public bool WasReleasedThisFrame() => m_ReleaseStamp == InputSystem.s_Update;
-        public bool WasPerformedThisFrame() => m_PerformStamp == InputSystem.s_Update;
 
         public BindingSyntax AddBinding(string path, string interactions = null, string processors = null, string groups = null)
         {
             m_Bindings.Add(new InputBinding { path = path, interactions = interactions, processors = processors, groups = groups, action = m_Name });
             return new BindingSyntax(this, m_Bindings.Count - 1);
-        }
-
-        /// <summary>A composite ("2DVector", "Dpad", "1DAxis"); its parts are added with CompositeSyntax.With.</summary>
-        public CompositeSyntax AddCompositeBinding(string composite, string interactions = null, string processors = null)
-        {
-            m_Bindings.Add(new InputBinding { name = composite, path = composite, interactions = interactions, processors = processors, isComposite = true, action = m_Name });
-            return new CompositeSyntax(this);
         }
 
         public override string ToString() => m_ActionMap != null ? $"{m_ActionMap.name}/{m_Name}" : m_Name ?? "<Unnamed>";
@@ -124,10 +106,7 @@ namespace UnityEngine.InputSystem
         {
             if (!m_Enabled) return;
             PendingChecks.Remove(this);
-            bool wasPressed = m_Magnitude >= ButtonControl.DefaultPressPoint;
             bool pressed = magnitude >= ButtonControl.DefaultPressPoint;
-            if (!wasPressed && pressed) m_PressStamp = InputSystem.Stamp;
-            if (wasPressed && !pressed) m_ReleaseStamp = InputSystem.Stamp;
             m_Value = value;
             m_Magnitude = magnitude;
 
@@ -147,7 +126,6 @@ namespace UnityEngine.InputSystem
             if (m_Phase == InputActionPhase.Waiting)
             {
                 m_Phase = InputActionPhase.Started;
-                m_StartTime = Now;
                 Fire(started, InputActionPhase.Started);
             }
             if (!m_Enabled) return;
@@ -165,7 +143,6 @@ namespace UnityEngine.InputSystem
         private void Perform()
         {
             m_Phase = InputActionPhase.Performed;
-            m_PerformStamp = InputSystem.Stamp;
             Fire(performed, InputActionPhase.Performed);
         }
 
@@ -184,8 +161,7 @@ namespace UnityEngine.InputSystem
         {
             var ctx = new CallbackContext
             {
-                m_Action = this, m_Phase = phase, m_Value = m_Value, m_Magnitude = m_Magnitude,
-                m_Control = control ?? m_ActiveControl, m_Time = Now, m_StartTime = m_StartTime,
+                m_Action = this, m_Phase = phase, m_Value = m_Value, m_Control = control ?? m_ActiveControl, m_Time = Now,
             };
             Invoke(handlers, ctx, phase);
             m_ActionMap?.RaiseTriggered(ctx);
@@ -310,23 +286,14 @@ namespace UnityEngine.InputSystem
             internal InputAction m_Action;
             internal InputActionPhase m_Phase;
             internal object m_Value;
-            internal float m_Magnitude;
             internal InputControl m_Control;
-            internal double m_Time, m_StartTime;
+            internal double m_Time;
 
             public InputAction action => m_Action;
             public InputActionPhase phase => m_Phase;
-            public bool started => m_Phase == InputActionPhase.Started;
             public bool performed => m_Phase == InputActionPhase.Performed;
             public bool canceled => m_Phase == InputActionPhase.Canceled;
-            public InputControl control => m_Control;
-            public double time => m_Time;
-            public double startTime => m_StartTime;
-            public double duration => m_Time - m_StartTime;
-            public Type valueType => m_Value?.GetType();
             public TValue ReadValue<TValue>() where TValue : struct => InputSystem.ReadAs<TValue>(m_Value, m_Action);
-            public object ReadValueAsObject() => m_Value;
-            public bool ReadValueAsButton() => m_Magnitude >= ButtonControl.DefaultPressPoint;
             public override string ToString() => $"{{ action={m_Action} phase={m_Phase} time={m_Time} control={m_Control} value={m_Value} }}";
         }
 
@@ -335,19 +302,6 @@ namespace UnityEngine.InputSystem
             private readonly InputAction _action;
             private readonly int _index;
             internal BindingSyntax(InputAction action, int index) { _action = action; _index = index; }
-        }
-
-        public readonly struct CompositeSyntax
-        {
-            private readonly InputAction _action;
-            internal CompositeSyntax(InputAction action) { _action = action; }
-
-            /// <summary>Adds a part ("up", "down", "left", "right", "negative", "positive") bound to a control path.</summary>
-            public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
-            {
-                _action.m_Bindings.Add(new InputBinding { name = name, path = binding, groups = groups, processors = processors, isPartOfComposite = true, action = _action.m_Name });
-                return this;
-            }
         }
     }
 
@@ -365,10 +319,6 @@ namespace UnityEngine.InputSystem
         public event Action<InputAction.CallbackContext> actionTriggered;
 
         public string name => m_Name;
-        public Guid id => Guid.Parse(m_Id);
-        public InputActionAsset asset => m_Asset;
-        public ReadOnlyArray<InputAction> actions => m_Actions.ToArray();
-        public bool enabled => m_Actions.Any(a => a.enabled);
 
         public void Enable() { foreach (var a in m_Actions) a.Enable(); }
         public void Disable() { foreach (var a in m_Actions) a.Disable(); }
@@ -410,8 +360,6 @@ namespace UnityEngine.InputSystem
         }
 
         public string name => m_Name;
-        public string bindingGroup => m_BindingGroup;
-        public ReadOnlyArray<DeviceRequirement> deviceRequirements => m_DeviceRequirements;
 
         /// <summary>Whether one of the scheme's device requirements names this device ("&lt;Gamepad&gt;" takes any gamepad).</summary>
         public bool SupportsDevice(InputDevice device) => device != null && (m_DeviceRequirements ?? Array.Empty<DeviceRequirement>()).Any(r => r.Accepts(device));
@@ -440,9 +388,7 @@ namespace UnityEngine.InputSystem
         [SerializeField] internal List<InputActionMap> m_ActionMaps = new List<InputActionMap>();
         [SerializeField] internal List<InputControlScheme> m_ControlSchemes = new List<InputControlScheme>();
 
-        public ReadOnlyArray<InputActionMap> actionMaps => m_ActionMaps.ToArray();
         public ReadOnlyArray<InputControlScheme> controlSchemes => m_ControlSchemes.ToArray();
-        public bool enabled => m_ActionMaps.Any(m => m.enabled);
 
         public void Enable() { foreach (var m in m_ActionMaps) m.Enable(); }
         public void Disable() { foreach (var m in m_ActionMaps) m.Disable(); }
@@ -454,18 +400,6 @@ namespace UnityEngine.InputSystem
             return m;
         }
 
-        /// <summary>"Map/Action", or an action name or id looked up in every map.</summary>
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            InputAction a = null;
-            int slash = actionNameOrId?.IndexOf('/') ?? -1;
-            if (slash > 0) a = FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1));
-            else if (actionNameOrId != null)
-                foreach (var m in m_ActionMaps) if ((a = m.FindAction(actionNameOrId)) != null) break;
-            if (a == null && throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in '{this}'", nameof(actionNameOrId));
-            return a;
-        }
-
         public InputActionMap AddActionMap(string name)
         {
             if (FindActionMap(name) != null) throw new InvalidOperationException($"An action map called '{name}' already exists in the asset");
@@ -473,8 +407,6 @@ namespace UnityEngine.InputSystem
             m_ActionMaps.Add(m);
             return m;
         }
-
-        public void AddControlScheme(InputControlScheme scheme) => m_ControlSchemes.Add(scheme);
 
         /// <summary>Reads the .inputactions JSON format: name, maps (actions, bindings with composites) and controlSchemes.</summary>
         public static InputActionAsset FromJson(string json)
@@ -540,8 +472,6 @@ namespace UnityEngine.InputSystem
             return r;
         }
 
-        public InputAction ToInputAction() => m_Action;
-        public static implicit operator InputAction(InputActionReference reference) => reference?.action;
         public override string ToString() => m_Action != null ? $"{name} ({m_Action})" : base.ToString();
     }
 }

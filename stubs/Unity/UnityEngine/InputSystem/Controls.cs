@@ -23,8 +23,6 @@ namespace UnityEngine.InputSystem
         public string displayName { get; internal set; }
         public string path => m_Parent == null ? "/" + m_Name : m_Parent.path + "/" + m_Name;
         public InputDevice device => m_Device;
-        public InputControl parent => m_Parent;
-        public ReadOnlyArray<InputControl> children => m_Children.ToArray();
         public abstract Type valueType { get; }
         public abstract object ReadValueAsObject();
         public float EvaluateMagnitude() => Magnitude;
@@ -35,19 +33,6 @@ namespace UnityEngine.InputSystem
         internal abstract void Store(object value);
         /// <summary>A child was written: derived values of this control follow it.</summary>
         internal virtual void ChildWritten(InputControl child) { }
-
-        public InputControl this[string path] => TryGetChildControl(path) ?? throw new KeyNotFoundException($"Cannot find control '{path}' as child of '{this}'");
-
-        public InputControl TryGetChildControl(string path)
-        {
-            InputControl c = this;
-            foreach (var part in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
-            {
-                c = c.m_Children.Find(x => string.Equals(x.m_Name, part, StringComparison.OrdinalIgnoreCase));
-                if (c == null) return null;
-            }
-            return c;
-        }
 
         internal T Add<T>(string controlName, T control, string display = null) where T : InputControl
         {
@@ -81,7 +66,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public TValue value => ReadValue();
         public override Type valueType => typeof(TValue);
         public override object ReadValueAsObject() => ReadValue();
         internal override object DefaultValue => default(TValue);
@@ -103,21 +87,19 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : AxisControl
     {
         public const float DefaultPressPoint = 0.5f;
-        private int _pressStamp = -1, _releaseStamp = -1;
+        private int _pressStamp = -1;
 
         /// <summary>Negative means the default press point (0.5).</summary>
         public float pressPoint = -1f;
         public float pressPointOrDefault => pressPoint > 0f ? pressPoint : DefaultPressPoint;
         public bool isPressed => m_Value >= pressPointOrDefault;
         public bool wasPressedThisFrame => _pressStamp == InputSystem.s_Update;
-        public bool wasReleasedThisFrame => _releaseStamp == InputSystem.s_Update;
 
         internal override void StoreValue(float v)
         {
             bool was = isPressed;
             m_Value = v;
             if (!was && isPressed) _pressStamp = InputSystem.Stamp;
-            else if (was && !isPressed) _releaseStamp = InputSystem.Stamp;
         }
     }
 
@@ -191,19 +173,11 @@ namespace UnityEngine.InputSystem.Controls
     public class StickControl : Vector2Control
     {
         public StickControl() : base(true) { }
-        public ButtonControl up => m_Up;
-        public ButtonControl down => m_Down;
-        public ButtonControl left => m_Left;
-        public ButtonControl right => m_Right;
     }
 
     public class DpadControl : Vector2Control
     {
         public DpadControl() : base(true) { }
-        public ButtonControl up => m_Up;
-        public ButtonControl down => m_Down;
-        public ButtonControl left => m_Left;
-        public ButtonControl right => m_Right;
     }
 
     /// <summary>One touch of a touchscreen; its value is the TouchState made of its children.</summary>
@@ -258,7 +232,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 delta;
         public Vector2 startPosition;
         public TouchPhase phase;
-        public bool isInProgress => phase is TouchPhase.Began or TouchPhase.Moved or TouchPhase.Stationary;
     }
 }
 

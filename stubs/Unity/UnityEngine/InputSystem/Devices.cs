@@ -13,15 +13,11 @@ namespace UnityEngine.InputSystem
     /// <summary>A device: the root of its controls. Added and removed through InputSystem.</summary>
     public class InputDevice : InputControl
     {
-        internal int m_DeviceId;
         internal bool m_Added;
 
-        public int deviceId => m_DeviceId;
         public bool added => m_Added;
-        public bool enabled => m_Added;
         /// <summary>The layout name: the device's type name (Mouse, Gamepad, ...).</summary>
         public string layout => GetType().Name;
-        public ReadOnlyArray<InputControl> allControls => Descendants().ToArray();
         public override Type valueType => typeof(byte[]);
         public override object ReadValueAsObject() => null;
         internal override float Magnitude => 0f;
@@ -86,36 +82,19 @@ namespace UnityEngine.InputSystem
         }
 
         public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl numpadEnterKey => this[Key.NumpadEnter];
         public KeyControl leftBracketKey => this[Key.LeftBracket];
         public KeyControl rightBracketKey => this[Key.RightBracket];
         public KeyControl leftShiftKey => this[Key.LeftShift];
         public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
         public KeyControl rightArrowKey => this[Key.RightArrow];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl aKey => this[Key.A]; public KeyControl bKey => this[Key.B]; public KeyControl cKey => this[Key.C];
-        public KeyControl dKey => this[Key.D]; public KeyControl eKey => this[Key.E]; public KeyControl fKey => this[Key.F];
-        public KeyControl gKey => this[Key.G]; public KeyControl hKey => this[Key.H]; public KeyControl iKey => this[Key.I];
-        public KeyControl jKey => this[Key.J]; public KeyControl kKey => this[Key.K]; public KeyControl lKey => this[Key.L];
-        public KeyControl mKey => this[Key.M]; public KeyControl nKey => this[Key.N]; public KeyControl oKey => this[Key.O];
-        public KeyControl pKey => this[Key.P]; public KeyControl qKey => this[Key.Q]; public KeyControl rKey => this[Key.R];
-        public KeyControl sKey => this[Key.S]; public KeyControl tKey => this[Key.T]; public KeyControl uKey => this[Key.U];
-        public KeyControl vKey => this[Key.V]; public KeyControl wKey => this[Key.W]; public KeyControl xKey => this[Key.X];
-        public KeyControl yKey => this[Key.Y]; public KeyControl zKey => this[Key.Z];
-        public KeyControl f1Key => this[Key.F1]; public KeyControl f2Key => this[Key.F2]; public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4]; public KeyControl f5Key => this[Key.F5]; public KeyControl f6Key => this[Key.F6];
-        public KeyControl f7Key => this[Key.F7]; public KeyControl f8Key => this[Key.F8]; public KeyControl f9Key => this[Key.F9];
-        public KeyControl f10Key => this[Key.F10]; public KeyControl f11Key => this[Key.F11]; public KeyControl f12Key => this[Key.F12];
+        public KeyControl aKey => this[Key.A];
+        public KeyControl dKey => this[Key.D];
+        public KeyControl sKey => this[Key.S];
+        public KeyControl wKey => this[Key.W];
     }
 
     /// <summary>A device with a screen position and a press: the mouse or a touchscreen.</summary>
@@ -230,10 +209,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl selectButton { get; }
         public ButtonControl leftStickButton { get; }
         public ButtonControl rightStickButton { get; }
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
 
         public Gamepad()
         {

@@ -25,14 +25,11 @@ namespace UnityEngine.InputSystem.EnhancedTouch
     /// <summary>A finger slot of a touchscreen (index 0 is the first finger).</summary>
     public class Finger
     {
-        internal Touch m_CurrentTouch;
-
         internal Finger(Touchscreen screen, int index) { this.screen = screen; this.index = index; }
 
         public Touchscreen screen { get; }
         public int index { get; }
         public bool isActive { get; internal set; }
-        public Touch currentTouch => isActive ? m_CurrentTouch : default;
     }
 
     /// <summary>One touch as seen in one frame: Began on its first frame, Moved or Stationary after, Ended on the frame after it lifts.</summary>
@@ -42,8 +39,7 @@ namespace UnityEngine.InputSystem.EnhancedTouch
         {
             public Finger finger;
             public int touchId;
-            public Vector2 position, start, lastFramePosition;
-            public double startTime;
+            public Vector2 position, lastFramePosition;
             public bool beganReported, ended;
         }
 
@@ -54,9 +50,8 @@ namespace UnityEngine.InputSystem.EnhancedTouch
 
         private Finger _finger;
         private TouchPhase _phase;
-        private Vector2 _position, _start, _delta;
+        private Vector2 _position, _delta;
         private int _touchId;
-        private double _time, _startTime;
 
         /// <summary>The touches of the current frame; enhanced touch support must be enabled.</summary>
         public static ReadOnlyArray<Touch> activeTouches
@@ -70,18 +65,10 @@ namespace UnityEngine.InputSystem.EnhancedTouch
 
         public bool valid => _finger != null;
         public Finger finger => _finger;
-        public Touchscreen screen => _finger?.screen;
         public TouchPhase phase => _phase;
-        public bool began => _phase == TouchPhase.Began;
-        public bool ended => _phase is TouchPhase.Ended or TouchPhase.Canceled;
-        public bool isInProgress => _phase is TouchPhase.Began or TouchPhase.Moved or TouchPhase.Stationary;
-        public int touchId => _touchId;
         public Vector2 screenPosition => _position;
-        public Vector2 startScreenPosition => _start;
         /// <summary>How far the finger moved since the previous frame.</summary>
         public Vector2 delta => _delta;
-        public double time => _time;
-        public double startTime => _startTime;
 
         public override string ToString() => valid ? $"{{id={_touchId} finger={_finger.index} phase={_phase} position={_position} delta={_delta}}}" : "<None>";
 
@@ -91,7 +78,7 @@ namespace UnityEngine.InputSystem.EnhancedTouch
         {
             End(screen, fingerIndex);
             if (!Fingers.TryGetValue((screen, fingerIndex), out var finger)) Fingers[(screen, fingerIndex)] = finger = new Finger(screen, fingerIndex);
-            var r = new Record { finger = finger, touchId = ++_nextTouchId, position = position, start = position, lastFramePosition = position, startTime = Time.realtimeSinceStartupAsDouble };
+            var r = new Record { finger = finger, touchId = ++_nextTouchId, position = position, lastFramePosition = position };
             Records.Add(r);
             return r.touchId;
         }
@@ -112,7 +99,6 @@ namespace UnityEngine.InputSystem.EnhancedTouch
         internal static void BuildFrame()
         {
             var list = new List<Touch>();
-            double now = Time.realtimeSinceStartupAsDouble;
             foreach (var r in Records.ToArray())
             {
                 if (!r.finger.screen.added) { Records.Remove(r); r.finger.isActive = false; continue; }
@@ -124,10 +110,8 @@ namespace UnityEngine.InputSystem.EnhancedTouch
                 r.lastFramePosition = r.position;
                 var t = new Touch
                 {
-                    _finger = r.finger, _phase = phase, _position = r.position, _start = r.start, _delta = delta,
-                    _touchId = r.touchId, _time = now, _startTime = r.startTime,
+                    _finger = r.finger, _phase = phase, _position = r.position, _delta = delta, _touchId = r.touchId,
                 };
-                r.finger.m_CurrentTouch = t;
                 r.finger.isActive = phase != TouchPhase.Ended;
                 list.Add(t);
             }

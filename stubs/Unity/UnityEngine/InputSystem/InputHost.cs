@@ -1,4 +1,4 @@
-// Stand-in host API (a stand-in name, not Unity's): the host presses and releases actions by name, writes device controls, moves the mouse and puts fingers down. Nothing is pressed unless the host presses it.
+// Stand-in host API (a stand-in name, not Unity's): the host presses and releases actions by name, presses keys and puts fingers down. Nothing is pressed unless the host presses it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,9 +10,8 @@ namespace UnityEngine.InputSystem
     /// <summary>
     /// Host-facing input. Action calls act at once on every enabled action of that name ("Jump" or "Map/Jump", any case),
     /// wherever it was made (in code, in an InputActionReference or an InputActionAsset): started/performed/canceled fire
-    /// during the call, and the per-frame answers (WasPressedThisFrame, triggered, ...) hold during the next frame.
-    /// A held value is remembered, so a Value action enabled later (or re-enabled) picks it up, as it would a held stick.
-    /// Device calls write the control now; actions bound to its path follow.
+    /// during the call. A press is remembered until its release, so an action enabled later (or re-enabled) picks it up,
+    /// as it would a held stick. Device calls write the control now; actions bound to its path follow.
     /// </summary>
     public static class InputHost
     {
@@ -33,19 +32,6 @@ namespace UnityEngine.InputSystem
             Held.Remove(action);
             return ForEach(action, a => a.Drive(a.IsVector2() ? Vector2.zero : 0f, 0f, null));
         }
-
-        /// <summary>Gives the actions a value (a float, an int, a bool or a Vector2); a zero value releases them.</summary>
-        public static int SetValue(string action, object value)
-        {
-            if (value is int or double or long) value = Convert.ToSingle(value);
-            if (value is bool b) value = b ? 1f : 0f;
-            float magnitude = InputSystem.MagnitudeOf(value);
-            if (magnitude > 0f) Held[action] = value; else Held.Remove(action);
-            return ForEach(action, a => a.Drive(value, magnitude, null));
-        }
-
-        /// <summary>The names of the enabled actions (as "Map/Action" when in a map).</summary>
-        public static string[] EnabledActions() => InputAction.Enabled.Select(a => a.ToString()).Distinct().ToArray();
 
         private static int ForEach(string name, Action<InputAction> drive)
         {
@@ -75,41 +61,8 @@ namespace UnityEngine.InputSystem
 
         // ── Device controls ──
 
-        /// <summary>
-        /// Writes a control by path ("&lt;Gamepad&gt;/leftStick", "&lt;Mouse&gt;/scroll", "&lt;Keyboard&gt;/f9", "/Gamepad1/buttonSouth") on the
-        /// most recently added device that has it; a device of the named layout is added first if there is none (plugged in).
-        /// </summary>
-        public static InputControl SetControl(string path, object value)
-        {
-            var control = InputSystem.FindControls(path).FirstOrDefault();
-            if (control == null)
-            {
-                var layout = InputSystem.DeviceLayoutOf(path);
-                if (InputSystem.LayoutType(layout) == null) throw new ArgumentException($"No device has a control at '{path}'", nameof(path));
-                control = InputSystem.FindControl(InputSystem.AddDevice(layout), path) ?? throw new ArgumentException($"A {layout} has no control at '{path}'", nameof(path));
-            }
-            if (value is int or double or long) value = Convert.ToSingle(value);
-            InputSystem.Write(control, value);
-            return control;
-        }
-
         public static void PressKey(Key key) => InputSystem.Write(KeyboardNow[key], 1f);
         public static void ReleaseKey(Key key) => InputSystem.Write(KeyboardNow[key], 0f);
-
-        /// <summary>Moves the mouse to a screen position; its delta for the next frame grows by the move.</summary>
-        public static void MoveMouse(Vector2 position)
-        {
-            var m = Mouse.current ?? InputSystem.AddDevice<Mouse>();
-            InputSystem.Write(m.delta, m.delta.ReadValue() + (position - m.position.ReadValue()));
-            InputSystem.Write(m.position, position);
-        }
-
-        /// <summary>Scrolls the wheel (y: 120 is one notch up on most platforms); it is back to zero after the next frame.</summary>
-        public static void Scroll(Vector2 delta)
-        {
-            var m = Mouse.current ?? InputSystem.AddDevice<Mouse>();
-            InputSystem.Write(m.scroll, m.scroll.ReadValue() + delta);
-        }
 
         // ── Touch ──
 

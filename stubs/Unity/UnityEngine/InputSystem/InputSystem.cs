@@ -17,7 +17,6 @@ namespace UnityEngine.InputSystem
         private static readonly List<InputControl> ToReset = new List<InputControl>();
         private static readonly Dictionary<string, Type> Layouts = new[] { typeof(Keyboard), typeof(Mouse), typeof(Pointer), typeof(Touchscreen), typeof(Gamepad), typeof(Joystick) }
             .ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
-        private static int _nextDeviceId;
         private static bool _inUpdate;
 
         /// <summary>The input update of the current frame (one per Engine.Step, at its start).</summary>
@@ -48,7 +47,7 @@ namespace UnityEngine.InputSystem
             var old = Devices.ToArray();
             Devices.Clear(); Queue.Clear(); ToReset.Clear();
             foreach (var d in old) { d.m_Added = false; d.OnRemoved(); }
-            _nextDeviceId = 0; s_Update = 0; _inUpdate = false;
+            s_Update = 0; _inUpdate = false;
             InputAction.ResetAll();
             OnScreenControl.ResetDevices();
             Touch.ResetAll();
@@ -77,7 +76,6 @@ namespace UnityEngine.InputSystem
             for (int i = 1; Devices.Any(d => string.Equals(d.name, unique, StringComparison.OrdinalIgnoreCase)); i++) unique = baseName + i;
             device.m_Name = unique;
             device.displayName = unique;
-            device.m_DeviceId = ++_nextDeviceId;
             device.m_Added = true;
             Devices.Add(device);
             device.MakeCurrent();

@@ -9,9 +9,6 @@ namespace UnityEngine.InputSystem.Layouts
     public sealed class InputControlAttribute : PropertyAttribute
     {
         public string layout { get; set; }
-        public string name { get; set; }
-        public string displayName { get; set; }
-        public string usage { get; set; }
     }
 }
 
@@ -38,8 +35,6 @@ namespace UnityEngine.InputSystem.OnScreen
         }
 
         protected abstract string controlPathInternal { get; set; }
-
-        public InputControl control => m_Control;
 
         protected virtual void OnEnable() => SetupInputControl();
 

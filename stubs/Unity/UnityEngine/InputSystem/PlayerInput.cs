@@ -16,9 +16,7 @@ namespace UnityEngine.InputSystem
     {
         internal InputAction.CallbackContext? m_Context;
 
-        public object Get() => Context.ReadValueAsObject();
         public TValue Get<TValue>() where TValue : struct => Context.ReadValue<TValue>();
-        public bool isPressed => Get<float>() >= ButtonControl.DefaultPressPoint;
 
         private InputAction.CallbackContext Context => m_Context ?? throw new InvalidOperationException("Values can only be retrieved while in message callbacks");
     }
@@ -56,13 +54,8 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public PlayerNotifications notificationBehavior { get => m_NotificationBehavior; set => m_NotificationBehavior = value; }
-        public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
-        public string defaultControlScheme { get => m_DefaultControlScheme; set => m_DefaultControlScheme = value; }
         public InputUser user => m_User;
         public string currentControlScheme => m_CurrentControlScheme;
-        public bool inputIsActive => m_InputActive;
-        public ReadOnlyArray<InputDevice> devices => m_User.valid ? m_User.pairedDevices : new ReadOnlyArray<InputDevice>(Array.Empty<InputDevice>());
 
         public InputActionMap currentActionMap
         {
@@ -195,8 +188,6 @@ namespace UnityEngine.InputSystem.Users
         private uint _id;
 
         public bool valid => _id != 0 && Users.ContainsKey(_id);
-        public uint id => _id;
-        public ReadOnlyArray<InputDevice> pairedDevices => valid ? Users[_id].ToArray() : Array.Empty<InputDevice>();
 
         public static InputUser CreateUserWithoutPairedDevices()
         {
@@ -240,8 +231,6 @@ namespace UnityEngine.InputSystem.Users
         public bool Equals(InputUser other) => _id == other._id;
         public override bool Equals(object obj) => obj is InputUser u && Equals(u);
         public override int GetHashCode() => (int)_id;
-        public static bool operator ==(InputUser a, InputUser b) => a._id == b._id;
-        public static bool operator !=(InputUser a, InputUser b) => a._id != b._id;
         public override string ToString() => valid ? $"User #{_id}" : "<Invalid>";
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine.UIElements
 {
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions
@@ -17,13 +15,6 @@ namespace UnityEngine.UIElements
         {
             if (!(control is CallbackEventHandler handler)) return false;
             handler.RegisterCallback(callback);
-            return true;
-        }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (!(control is CallbackEventHandler handler)) return false;
-            handler.UnregisterCallback(callback);
             return true;
         }
     }
@@ -68,7 +59,6 @@ namespace UnityEngine.UIElements
         private int _pointer = -1;
 
         public Clickable(Action handler) { if (handler != null) clicked += handler; }
-        public Clickable(Action<EventBase> handler) { if (handler != null) clickedWithEventInfo += handler; }
 
         public event Action clicked;
         public event Action<EventBase> clickedWithEventInfo;
@@ -227,12 +217,8 @@ namespace UnityEngine.UIElements
 
     public interface ITextEdition
     {
-        bool isReadOnly { get; set; }
-        int maxLength { get; set; }
         string placeholder { get; set; }
         bool hidePlaceholderOnFocus { get; set; }
-        bool isPassword { get; set; }
-        char maskChar { get; set; }
     }
 
     public class TextField : BaseField<string>, ITextEdition
@@ -255,7 +241,6 @@ namespace UnityEngine.UIElements
 
         public override string value { get => base.value; set => base.value = value ?? string.Empty; }
         public override void SetValueWithoutNotify(string newValue) => base.SetValueWithoutNotify(newValue ?? string.Empty);
-        public string text { get => value; set => this.value = value; }
 
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
@@ -266,7 +251,6 @@ namespace UnityEngine.UIElements
         public ITextEdition textEdition => this;
         string ITextEdition.placeholder { get => placeholderText; set => placeholderText = value ?? string.Empty; }
         bool ITextEdition.hidePlaceholderOnFocus { get => hidePlaceholderOnFocus; set => hidePlaceholderOnFocus = value; }
-        bool ITextEdition.isPassword { get => isPasswordField; set => isPasswordField = value; }
 
         internal string placeholderText = string.Empty;
         internal bool hidePlaceholderOnFocus;
@@ -354,19 +338,6 @@ namespace UnityEngine.UIElements
         public override void SetValueWithoutNotify(float newValue) => base.SetValueWithoutNotify(Clamp(newValue));
     }
 
-    public class Image : VisualElement
-    {
-        public static readonly string ussClassName = "unity-image";
-        private Texture _image;
-        private Sprite _sprite;
-
-        public Image() { AddToClassList(ussClassName); }
-
-        public Texture image { get => _image; set { _image = value; if (value != null) _sprite = null; MarkDirtyRepaint(); } }
-        public Sprite sprite { get => _sprite; set { _sprite = value; if (value != null) _image = null; MarkDirtyRepaint(); } }
-        public Color tintColor { get; set; } = Color.white;
-    }
-
     // ── Scrolling ──
 
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
@@ -392,7 +363,6 @@ namespace UnityEngine.UIElements
         public event Action<float> valueChanged;
         public Slider slider { get; }
         public SliderDirection direction { get; set; }
-        public float lowValue { get => slider.lowValue; set { var before = slider.value; slider.lowValue = value; if (slider.value != before) valueChanged?.Invoke(slider.value); } }
         public float highValue { get => slider.highValue; set { var before = slider.value; slider.highValue = value; if (slider.value != before) valueChanged?.Invoke(slider.value); } }
 
         /// <summary>Kept within lowValue..highValue; a change raises valueChanged.</summary>
@@ -447,7 +417,6 @@ namespace UnityEngine.UIElements
         public Scroller horizontalScroller { get; }
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
 
         public Vector2 scrollOffset
         {
@@ -458,18 +427,6 @@ namespace UnityEngine.UIElements
                 horizontalScroller.value = value.x;
                 verticalScroller.value = value.y;
             }
-        }
-
-        /// <summary>Scrolls just enough for <paramref name="child"/>'s layout to be inside the viewport.</summary>
-        public void ScrollTo(VisualElement child)
-        {
-            if (child == null || !_content.Contains(child)) return;
-            var c = child.worldBound;
-            var v = contentViewport.worldBound;
-            var o = scrollOffset;
-            if (c.yMin < v.yMin) o.y -= v.yMin - c.yMin; else if (c.yMax > v.yMax) o.y += c.yMax - v.yMax;
-            if (c.xMin < v.xMin) o.x -= v.xMin - c.xMin; else if (c.xMax > v.xMax) o.x += c.xMax - v.xMax;
-            scrollOffset = o;
         }
 
         internal void UpdateRanges()

@@ -47,7 +47,6 @@ namespace UnityEngine.UIElements
 
         internal Texture texture { get; }
         public int vertexCount => _vertices.Length;
-        public int indexCount => _indices.Length;
 
         public void SetNextVertex(Vertex vertex)
         {
@@ -59,20 +58,6 @@ namespace UnityEngine.UIElements
         {
             if (_nextIndex >= _indices.Length) throw new ArgumentOutOfRangeException(nameof(index), "More indices written than allocated.");
             _indices[_nextIndex++] = index;
-        }
-
-        public void SetAllVertices(Vertex[] vertices)
-        {
-            if (vertices == null || vertices.Length != _vertices.Length) throw new ArgumentException("The vertex count doesn't match the allocation.");
-            vertices.CopyTo(_vertices, 0);
-            _nextVertex = _vertices.Length;
-        }
-
-        public void SetAllIndices(ushort[] indices)
-        {
-            if (indices == null || indices.Length != _indices.Length) throw new ArgumentException("The index count doesn't match the allocation.");
-            indices.CopyTo(_indices, 0);
-            _nextIndex = _indices.Length;
         }
     }
 

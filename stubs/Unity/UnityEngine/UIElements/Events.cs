@@ -20,7 +20,6 @@ namespace UnityEngine.UIElements
         public bool isImmediatePropagationStopped { get; private set; }
 
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
 
         /// <summary>Input events are not delivered to disabled elements.</summary>
         internal virtual bool skipDisabledElements => false;
@@ -76,7 +75,6 @@ namespace UnityEngine.UIElements
     {
         public static readonly string mouse = "mouse";
         public static readonly string touch = "touch";
-        public static readonly string pen = "pen";
     }
 
     public static class PointerId
@@ -88,16 +86,6 @@ namespace UnityEngine.UIElements
     public interface IPointerEvent
     {
         int pointerId { get; }
-        string pointerType { get; }
-        bool isPrimary { get; }
-        int button { get; }
-        int pressedButtons { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-        Vector3 deltaPosition { get; }
-        float deltaTime { get; }
-        int clickCount { get; }
-        float pressure { get; }
     }
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
@@ -110,9 +98,7 @@ namespace UnityEngine.UIElements
         public int button { get; internal set; }
         public int pressedButtons { get; internal set; }
         public Vector3 position { get; internal set; }
-        public Vector3 localPosition => currentTarget is VisualElement ve ? (Vector3)ve.WorldToLocal(position) : position;
         public Vector3 deltaPosition { get; internal set; }
-        public float deltaTime { get; internal set; }
         public int clickCount { get; internal set; }
         public float pressure { get; internal set; }
 
@@ -127,10 +113,6 @@ namespace UnityEngine.UIElements
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
-    public sealed class PointerOverEvent : PointerEventBase<PointerOverEvent> { }
-    public sealed class PointerOutEvent : PointerEventBase<PointerOutEvent> { }
-    public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { public PointerEnterEvent() { bubbles = false; tricklesDown = false; } }
-    public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public PointerLeaveEvent() { bubbles = false; tricklesDown = false; } }
 
     public interface IPointerCaptureEvent { }
 
@@ -160,10 +142,6 @@ namespace UnityEngine.UIElements
             if (handler is VisualElement ve && ve.runtimePanel != null && ve.runtimePanel.GetCapture(pointerId) == ve)
                 ve.runtimePanel.Capture(null, pointerId);
         }
-
-        public static IEventHandler GetCapturingElement(this IPanel panel, int pointerId) => (panel as RuntimePanel)?.GetCapture(pointerId);
-
-        public static void ReleasePointer(this IPanel panel, int pointerId) => (panel as RuntimePanel)?.Capture(null, pointerId);
     }
 
     // ── Other events ──
@@ -213,7 +191,6 @@ namespace UnityEngine.UIElements
     {
         public KeyCode keyCode { get; set; }
         protected KeyboardEventBase() { bubbles = true; tricklesDown = true; }
-        public char character { get; internal set; }
         internal override bool skipDisabledElements => true;
     }
 

@@ -138,9 +138,6 @@ namespace UnityEngine.UIElements
         public static void PointerUp(VisualElement e, Vector2 position, int pointerId = 0, string pointerType = null)
             => Send(new PointerUpEvent(), e, position, pointerId, pointerType ?? TypeOf(pointerId));
 
-        public static void PointerCancel(VisualElement e, Vector2 position, int pointerId = 0, string pointerType = null)
-            => Send(new PointerCancelEvent(), e, position, pointerId, pointerType ?? TypeOf(pointerId));
-
         private static string TypeOf(int pointerId) => pointerId == PointerId.mousePointerId ? PointerType.mouse : PointerType.touch;
 
         private static void Send<T>(T evt, VisualElement under, Vector2 position, int pointerId, string pointerType, bool toCapture = true) where T : PointerEventBase<T>, new()

@@ -9,9 +9,6 @@ namespace UnityEngine.UIElements
 
     public interface IPanel
     {
-        VisualElement visualTree { get; }
-        FocusController focusController { get; }
-        ContextType contextType { get; }
     }
 
     /// <summary>A panel: the root a document component's tree hangs from, its focus and its pointer captures.</summary>
@@ -34,7 +31,6 @@ namespace UnityEngine.UIElements
         internal readonly Func<float> sortingOrder;
         public VisualElement visualTree { get; }
         public FocusController focusController { get; } = new FocusController();
-        public ContextType contextType => ContextType.Player;
 
         internal void Open()
         {
@@ -168,9 +164,6 @@ namespace UnityEngine.UIElements
             set { m_VisualTreeAsset = value; Host.Refresh(value); }
         }
 
-        public float sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-        public VisualElement rootVisualElement => Host.root;
-
         /// <summary>Registers a callback; it is called at once when the tree is already up, then after every reload.</summary>
         public void RegisterUIReloadCallback(VersionedUIReloadCallback callback)
         {
@@ -196,15 +189,6 @@ namespace UnityEngine.UIElements
         [NonSerialized] private DocumentHost _host;
 
         private DocumentHost Host => _host ??= new DocumentHost(this, () => m_SortingOrder);
-
-        public VisualTreeAsset visualTreeAsset
-        {
-            get => m_VisualTreeAsset;
-            set { m_VisualTreeAsset = value; Host.Refresh(value); }
-        }
-
-        public float sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-        public VisualElement rootVisualElement => Host.root;
 
         private void OnEnable() => Host.Enable(m_VisualTreeAsset);
         private void OnDisable() => Host.Disable();

@@ -26,13 +26,6 @@ namespace UnityEngine.UIElements
 
         public UQueryBuilder<T> Name(string id) => id == null ? this : With(e => e.name == id);
         public UQueryBuilder<T> Class(string classname) => classname == null ? this : With(e => e.ClassListContains(classname));
-        public UQueryBuilder<T> Where(Func<T, bool> selectorPredicate) => With(e => e is T t && selectorPredicate(t));
-
-        public UQueryBuilder<T2> OfType<T2>(string name = null, string className = null) where T2 : VisualElement
-        {
-            var q = new UQueryBuilder<T2>(_root, new List<Func<VisualElement, bool>>(_filters ?? new List<Func<VisualElement, bool>>()));
-            return q.Name(name).Class(className);
-        }
 
         private List<T> Run()
         {
@@ -52,10 +45,7 @@ namespace UnityEngine.UIElements
         }
 
         public T First() { var l = Run(); return l.Count > 0 ? l[0] : null; }
-        public T Last() { var l = Run(); return l.Count > 0 ? l[l.Count - 1] : null; }
-        public T AtIndex(int index) { var l = Run(); return index >= 0 && index < l.Count ? l[index] : null; }
         public List<T> ToList() => Run();
-        public void ToList(List<T> results) => results.AddRange(Run());
         public void ForEach(Action<T> funcCall) { foreach (var e in Run()) funcCall(e); }
 
         public List<T2> ForEach<T2>(Func<T, T2> funcCall)

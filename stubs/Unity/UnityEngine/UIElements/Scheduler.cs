@@ -8,7 +8,6 @@ namespace UnityEngine.UIElements
     {
         public long start { get; set; }
         public long now { get; set; }
-        public long deltaTime => now - start;
     }
 
     public interface IVisualElementScheduler
@@ -19,15 +18,10 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         void Resume();
         void Pause();
-        void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     public partial class VisualElement : IVisualElementScheduler
@@ -70,17 +64,8 @@ namespace UnityEngine.UIElements
                 Active.Remove(this);
             }
 
-            public void ExecuteLater(long delay)
-            {
-                if (!isActive) Resume();
-                startMs = Now;
-                delayMs = delay;
-            }
-
             public IVisualElementScheduledItem StartingIn(long delay) { delayMs = delay; return this; }
             public IVisualElementScheduledItem Every(long interval) { intervalMs = interval; repeat = true; return this; }
-            public IVisualElementScheduledItem Until(Func<bool> condition) { stopCondition = condition; repeat = true; return this; }
-            public IVisualElementScheduledItem ForDuration(long duration) { durationMs = duration; repeat = true; return this; }
         }
 
         private static readonly List<Item> Active = new List<Item>();

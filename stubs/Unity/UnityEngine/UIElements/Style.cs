@@ -23,13 +23,9 @@ namespace UnityEngine.UIElements
         public Length(float value, LengthUnit unit) { m_Value = value; m_Unit = unit; m_Mode = Mode.Value; }
         private Length(Mode mode) { m_Value = 0f; m_Unit = LengthUnit.Pixel; m_Mode = mode; }
 
-        public float value => m_Value;
-        public LengthUnit unit => m_Unit;
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
         public static Length Auto() => new Length(Mode.Auto);
         public static Length None() => new Length(Mode.None);
-        public bool IsAuto() => m_Mode == Mode.Auto;
-        public bool IsNone() => m_Mode == Mode.None;
 
         /// <summary>Pixels, or a percentage of <paramref name="reference"/>; auto and none resolve to 0 (no layout is computed).</summary>
         internal float Resolve(float reference)
@@ -54,13 +50,9 @@ namespace UnityEngine.UIElements
         private readonly float m_Value;
         private readonly AngleUnit m_Unit;
 
-        public Angle(float value) : this(value, AngleUnit.Degree) { }
         public Angle(float value, AngleUnit unit) { m_Value = value; m_Unit = unit; }
 
-        public float value => m_Value;
-        public AngleUnit unit => m_Unit;
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
 
         public float ToDegrees() => m_Unit switch
         {
@@ -70,7 +62,6 @@ namespace UnityEngine.UIElements
             _ => m_Value,
         };
 
-        public static implicit operator Angle(float value) => new Angle(value);
         public static bool operator ==(Angle a, Angle b) => a.Equals(b);
         public static bool operator !=(Angle a, Angle b) => !a.Equals(b);
         public bool Equals(Angle o) => m_Value == o.m_Value && m_Unit == o.m_Unit;
@@ -83,7 +74,6 @@ namespace UnityEngine.UIElements
     {
         public Translate(Length x, Length y) : this(x, y, 0f) { }
         public Translate(Length x, Length y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Translate None() => new Translate(0f, 0f, 0f);
 
         public Length x { get; set; }
         public Length y { get; set; }
@@ -98,8 +88,6 @@ namespace UnityEngine.UIElements
     public struct Scale : IEquatable<Scale>
     {
         public Scale(Vector2 scale) { value = new Vector3(scale.x, scale.y, 1f); }
-        public Scale(Vector3 scale) { value = scale; }
-        public static Scale None() => new Scale(Vector3.one);
 
         public Vector3 value { get; set; }
 
@@ -113,7 +101,6 @@ namespace UnityEngine.UIElements
     {
         public Rotate(Angle angle) : this(angle, Vector3.forward) { }
         public Rotate(Angle angle, Vector3 axis) { this.angle = angle; this.axis = axis; }
-        public static Rotate None() => new Rotate(Angle.Degrees(0f));
 
         public Angle angle { get; set; }
         public Vector3 axis { get; set; }
@@ -129,7 +116,6 @@ namespace UnityEngine.UIElements
         public Texture2D texture { get; set; }
         public Sprite sprite { get; set; }
 
-        public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
         public static Background FromSprite(Sprite s) => new Background { sprite = s };
         public RenderTexture renderTexture { get; set; }
         public static Background FromRenderTexture(RenderTexture t) => new Background { renderTexture = t };
@@ -172,19 +158,6 @@ namespace UnityEngine.UIElements
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString(CultureInfo.InvariantCulture) : keyword.ToString();
     }
 
-    public struct StyleColor : IEquatable<StyleColor>
-    {
-        public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleColor(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public Color value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public static implicit operator StyleColor(StyleKeyword k) => new StyleColor(k);
-        public static implicit operator StyleColor(Color v) => new StyleColor(v);
-        public bool Equals(StyleColor o) => keyword == o.keyword && value == o.value;
-        public override bool Equals(object o) => o is StyleColor s && Equals(s);
-        public override int GetHashCode() => HashCode.Combine(value, keyword);
-    }
-
     public struct StyleEnum<T> : IEquatable<StyleEnum<T>> where T : struct, IConvertible
     {
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
@@ -202,14 +175,11 @@ namespace UnityEngine.UIElements
     public struct StyleBackground : IEquatable<StyleBackground>
     {
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
-        public StyleBackground(Sprite v) : this(Background.FromSprite(v)) { }
         public StyleBackground(StyleKeyword keyword) { value = default; this.keyword = keyword; }
         public Background value { get; set; }
         public StyleKeyword keyword { get; set; }
         public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
         public static implicit operator StyleBackground(Background v) => new StyleBackground(v);
-        public static implicit operator StyleBackground(Texture2D v) => new StyleBackground(v);
         public bool Equals(StyleBackground o) => keyword == o.keyword && value.Equals(o.value);
         public override bool Equals(object o) => o is StyleBackground s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
@@ -248,7 +218,6 @@ namespace UnityEngine.UIElements
         public Rotate value { get; set; }
         public StyleKeyword keyword { get; set; }
         public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate(k);
-        public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
         public bool Equals(StyleRotate o) => keyword == o.keyword && value.Equals(o.value);
         public override bool Equals(object o) => o is StyleRotate s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
@@ -320,9 +289,6 @@ namespace UnityEngine.UIElements
     public interface IResolvedStyle
     {
         float width { get; }
-        float height { get; }
-        float left { get; }
-        float top { get; }
         float opacity { get; }
         DisplayStyle display { get; }
         Visibility visibility { get; }
@@ -331,9 +297,6 @@ namespace UnityEngine.UIElements
         float paddingTop { get; }
         float paddingBottom { get; }
         Vector3 translate { get; }
-        Scale scale { get; }
-        Rotate rotate { get; }
-        Background backgroundImage { get; }
     }
 
     internal sealed class ResolvedStyle : IResolvedStyle
@@ -345,9 +308,6 @@ namespace UnityEngine.UIElements
         private float Pad(StyleLength l) => InlineStyle.IsSet(l.keyword) ? l.value.Resolve(_e.ParentWidth()) : 0f;
 
         public float width => _e.layout.width;
-        public float height => _e.layout.height;
-        public float left => _e.layout.x;
-        public float top => _e.layout.y;
         public float opacity => InlineStyle.IsSet(S.opacity.keyword) ? Mathf.Clamp01(S.opacity.value) : 1f;
         public DisplayStyle display => InlineStyle.IsSet(S.display.keyword) ? S.display.value : DisplayStyle.Flex;
 
@@ -377,10 +337,6 @@ namespace UnityEngine.UIElements
                 return new Vector3(t.x.Resolve(l.width), t.y.Resolve(l.height), t.z);
             }
         }
-
-        public Scale scale => InlineStyle.IsSet(S.scale.keyword) ? S.scale.value : Scale.None();
-        public Rotate rotate => InlineStyle.IsSet(S.rotate.keyword) ? S.rotate.value : Rotate.None();
-        public Background backgroundImage => InlineStyle.IsSet(S.backgroundImage.keyword) ? S.backgroundImage.value : default;
     }
 
     // ── Custom style properties (--name in USS). There is no USS here: nothing resolves unless something sets a value. ──
@@ -403,12 +359,9 @@ namespace UnityEngine.UIElements
     public interface ICustomStyle
     {
         bool TryGetValue(CustomStyleProperty<float> property, out float value);
-        bool TryGetValue(CustomStyleProperty<int> property, out int value);
-        bool TryGetValue(CustomStyleProperty<bool> property, out bool value);
         bool TryGetValue(CustomStyleProperty<Color> property, out Color value);
         bool TryGetValue(CustomStyleProperty<Texture2D> property, out Texture2D value);
         bool TryGetValue(CustomStyleProperty<Sprite> property, out Sprite value);
-        bool TryGetValue(CustomStyleProperty<string> property, out string value);
     }
 
     internal sealed class CustomStyleData : ICustomStyle
@@ -423,12 +376,9 @@ namespace UnityEngine.UIElements
         }
 
         public bool TryGetValue(CustomStyleProperty<float> p, out float value) => Get(p.name, out value);
-        public bool TryGetValue(CustomStyleProperty<int> p, out int value) => Get(p.name, out value);
-        public bool TryGetValue(CustomStyleProperty<bool> p, out bool value) => Get(p.name, out value);
         public bool TryGetValue(CustomStyleProperty<Color> p, out Color value) => Get(p.name, out value);
         public bool TryGetValue(CustomStyleProperty<Texture2D> p, out Texture2D value) => Get(p.name, out value);
         public bool TryGetValue(CustomStyleProperty<Sprite> p, out Sprite value) => Get(p.name, out value);
-        public bool TryGetValue(CustomStyleProperty<string> p, out string value) => Get(p.name, out value);
     }
 
     /// <summary>A style sheet asset: kept by name on the elements it is added to; its rules are not applied (there is no USS here).</summary>
@@ -443,8 +393,5 @@ namespace UnityEngine.UIElements
         public int count => _e.styleSheetList?.Count ?? 0;
         public StyleSheet this[int index] => List[index];
         public void Add(StyleSheet styleSheet) { if (styleSheet == null) throw new ArgumentNullException(nameof(styleSheet)); if (!List.Contains(styleSheet)) List.Add(styleSheet); }
-        public bool Remove(StyleSheet styleSheet) => List.Remove(styleSheet);
-        public bool Contains(StyleSheet styleSheet) => List.Contains(styleSheet);
-        public void Clear() => _e.styleSheetList?.Clear();
     }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine.UIElements
     {
         public readonly string name;
         public UxmlElementAttribute() { }
-        public UxmlElementAttribute(string uxmlName) { name = uxmlName; }
     }
 
     /// <summary>Marks a property or field that UXML sets, by its kebab-case name (or <see cref="name"/>).</summary>
@@ -26,8 +25,6 @@ namespace UnityEngine.UIElements
         public string name { get; set; }
         public string[] obsoleteNames { get; set; }
         public UxmlAttributeAttribute() { }
-        public UxmlAttributeAttribute(string name) { this.name = name; }
-        public UxmlAttributeAttribute(string name, params string[] obsoleteNames) { this.name = name; this.obsoleteNames = obsoleteNames; }
     }
 
     /// <summary>
@@ -79,8 +76,6 @@ namespace UnityEngine.UIElements
             CloneTree(container);
             return container;
         }
-
-        public TemplateContainer Instantiate() => CloneTree();
 
         /// <summary>Builds the document's elements as children of <paramref name="target"/>.</summary>
         public void CloneTree(VisualElement target)

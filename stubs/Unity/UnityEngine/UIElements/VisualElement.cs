@@ -73,10 +73,8 @@ namespace UnityEngine.UIElements
 
     public abstract class Focusable : CallbackEventHandler
     {
-        public abstract FocusController focusController { get; }
         public virtual bool focusable { get; set; }
         public virtual void Focus() { }
-        public virtual void Blur() { }
     }
 
     public partial class VisualElement : Focusable
@@ -110,7 +108,6 @@ namespace UnityEngine.UIElements
 
         // ── Class list ──
 
-        public IEnumerable<string> GetClasses() => _classes.ToArray();
         public bool ClassListContains(string cls) => cls != null && _classes.Contains(cls);
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) _classes.Add(className); }
         public void RemoveFromClassList(string className) => _classes.Remove(className);
@@ -127,26 +124,12 @@ namespace UnityEngine.UIElements
 
         // ── Enabled, visible, focus ──
 
-        public bool enabledSelf => _enabledSelf;
         public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
         public void SetEnabled(bool value) => _enabledSelf = value;
-
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
-
-        public override FocusController focusController => _panel?.focusController;
 
         public override void Focus()
         {
             if (focusable && _panel != null && enabledInHierarchy) _panel.focusController.SwitchFocus(this);
-        }
-
-        public override void Blur()
-        {
-            if (_panel != null && _panel.focusController.focusedElement == this) _panel.focusController.SwitchFocus(null);
         }
 
         // ── Hierarchy (physical) ──
@@ -158,8 +141,6 @@ namespace UnityEngine.UIElements
 
             public VisualElement parent => _owner._parent;
             public int childCount => _owner._children.Count;
-            public VisualElement this[int key] => _owner._children[key];
-            public VisualElement ElementAt(int index) => _owner._children[index];
             public int IndexOf(VisualElement element) => _owner._children.IndexOf(element);
             public IEnumerable<VisualElement> Children() => _owner._children.ToArray();
             public void Add(VisualElement child) => Insert(childCount, child);
@@ -225,9 +206,6 @@ namespace UnityEngine.UIElements
 
         public int childCount => contentContainer == this ? _children.Count : contentContainer?.childCount ?? 0;
         public VisualElement this[int key] => contentContainer == this ? _children[key] : contentContainer[key];
-        public VisualElement ElementAt(int index) => this[index];
-        public int IndexOf(VisualElement element) => contentContainer == this ? _children.IndexOf(element) : contentContainer?.IndexOf(element) ?? -1;
-        public IEnumerable<VisualElement> Children() => contentContainer == this ? _children.ToArray() : contentContainer?.Children() ?? Array.Empty<VisualElement>();
 
         public void Add(VisualElement child) => Insert(childCount, child);
 
@@ -240,18 +218,6 @@ namespace UnityEngine.UIElements
             element._logicalParent = this;
         }
 
-        public void Remove(VisualElement element)
-        {
-            var cc = contentContainer;
-            if (cc == this) hierarchy.Remove(element); else cc?.Remove(element);
-        }
-
-        public void RemoveAt(int index)
-        {
-            var cc = contentContainer;
-            if (cc == this) hierarchy.RemoveAt(index); else cc?.RemoveAt(index);
-        }
-
         public void Clear()
         {
             var cc = contentContainer;
@@ -260,7 +226,6 @@ namespace UnityEngine.UIElements
 
         public void RemoveFromHierarchy() => _parent?.hierarchy.Remove(this);
         public void BringToFront() => _parent?.hierarchy.Move(this, true);
-        public void SendToBack() => _parent?.hierarchy.Move(this, false);
 
         /// <summary>True when <paramref name="child"/> is a descendant of this element.</summary>
         public bool Contains(VisualElement child)
@@ -369,7 +334,6 @@ namespace UnityEngine.UIElements
         }
 
         public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
-        public Vector2 LocalToWorld(Vector2 p) => p + worldBound.position;
         public virtual bool ContainsPoint(Vector2 localPoint) => new Rect(0f, 0f, layout.width, layout.height).Contains(localPoint);
 
         // ── Drawing (nothing is drawn: the repaint pass only calls generateVisualContent) ──

@@ -23,9 +23,4 @@ namespace UnityEngine
     public partial class Material : Object { }
     public sealed partial class Mesh : Object { }
     public sealed partial class AudioClip : Object { }
-
-    public partial class TextAsset : Object
-    {
-        public string text { get; internal set; } = "";
-    }
 }

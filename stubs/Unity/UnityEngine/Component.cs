@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -37,22 +36,16 @@ namespace UnityEngine
         public Component GetComponent(Type type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => go.GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => go.GetComponentsInParent<T>(includeInactive);
 
-        public void SendMessage(string methodName) => go.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => go.SendMessage(methodName, value);
         public void SendMessage(string methodName, object value, SendMessageOptions options) => go.SendMessage(methodName, value, options);
-        public void SendMessage(string methodName, SendMessageOptions options) => go.SendMessage(methodName, options);
         public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => go.BroadcastMessage(methodName, value, options);
     }
 
@@ -78,38 +71,13 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool started;
-        [NonSerialized] private CancellationTokenSource _destroyCts;
-
-        public bool useGUILayout { get; set; } = true;
-
-        public CancellationToken destroyCancellationToken => (_destroyCts ??= new CancellationTokenSource()).Token;
-
-        internal override void OnEngineDestroy()
-        {
-            base.OnEngineDestroy();
-            _destroyCts?.Cancel();
-        }
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine, null);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var routine = Engine.CallForEnumerator(this, methodName, value);
-            return routine == null ? null : Engine.StartCoroutine(this, routine, methodName);
-        }
 
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(this, routine);
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-        public void StopCoroutine(string methodName) => Engine.StopCoroutine(this, methodName);
         public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
 
         public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-        public bool IsInvoking() => Engine.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
 
         public static void print(object message) => Debug.Log(message);
     }

@@ -17,45 +17,6 @@ namespace UnityEngine
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private float _until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (_until < 0f) _until = Time.realtimeSinceStartup + waitTime;
-                if (Time.realtimeSinceStartup < _until) return true;
-                _until = -1f;
-                return false;
-            }
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
@@ -95,16 +56,6 @@ namespace UnityEngine
         {
             if (co == null || co.owner != owner) return;
             Finish(co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in Coroutines.Where(c => c.owner == owner && c.root == routine).ToArray()) Finish(co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, string methodName)
-        {
-            foreach (var co in Coroutines.Where(c => c.owner == owner && c.methodName == methodName).ToArray()) Finish(co);
         }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)
@@ -199,9 +150,6 @@ namespace UnityEngine
 
         internal static void CancelInvoke(MonoBehaviour owner, string method)
             => Invokes.RemoveAll(i => i.owner == owner && (method == null || i.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => Invokes.Any(i => i.owner == owner && (method == null || i.method == method));
 
         private static void RunInvokes()
         {

@@ -108,8 +108,6 @@ namespace UnityEngine
         }
 
         internal static bool IsSceneRegistered(string sceneName) => sceneName != null && SceneRegistry.ContainsKey(sceneName);
-        internal static int SceneIndex(string sceneName) => SceneRegistry.TryGetValue(sceneName, out var e) ? e.index : -1;
-        internal static string SceneNameAt(int index) => SceneRegistry.FirstOrDefault(kv => kv.Value.index == index).Key;
 
         /// <summary>
         /// The host registers a prefab under a Resources path: <paramref name="build"/> fills a template object
@@ -225,9 +223,6 @@ namespace UnityEngine
                 SynchronizationContext.SetSynchronizationContext(_context);
         }
 
-        /// <summary>Queues <paramref name="action"/> to run on the loop (thread-safe).</summary>
-        public static void Post(Action action) => Post(Session, action);
-
         /// <summary>Queues work of the given play session; it is dropped if that session has ended.</summary>
         internal static void Post(int session, Action action) => Posted.Enqueue((session, action));
 
@@ -293,8 +288,6 @@ namespace UnityEngine
             LoadedScenes.Add(ActiveScene);
             return ActiveScene;
         }
-
-        internal static int RootIndex(Transform t) => GameObjects.Where(g => g.transform.parent == null && g.sceneData == t.go.sceneData).ToList().IndexOf(t.go);
 
         internal static void AttachComponent(GameObject go, Component c)
         {
@@ -632,8 +625,6 @@ namespace UnityEngine
             return null;
         }
 
-        internal static IEnumerator CallForEnumerator(MonoBehaviour mb, string method, object arg) => Call(mb, method, arg == null ? null : new[] { arg }, out _) as IEnumerator;
-
         /// <summary>Runs <paramref name="a"/>, logging what it throws as Unity logs a script exception.</summary>
         internal static void Guard(Action a)
         {
@@ -701,7 +692,5 @@ namespace UnityEngine
             if (ActiveScene == s) ActiveScene = LoadedScenes.LastOrDefault();
             SceneManager.RaiseUnloaded(new Scene(s));
         }
-
-        internal static IEnumerable<GameObject> RootsOf(SceneData s) => GameObjects.Where(g => g.sceneData == s && g.transform.parent == null && !g.destroyed).ToArray();
     }
 }

@@ -38,7 +38,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)ComponentList[0];
-        public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
 
@@ -98,7 +97,6 @@ namespace UnityEngine
         }
 
         public Component GetComponent(Type type) => ComponentList.FirstOrDefault(c => type.IsInstanceOfType(c) && !IsNull(c));
-        public Component GetComponent(string typeName) => ComponentList.FirstOrDefault(c => c.GetType().Name == typeName && !IsNull(c));
 
         public bool TryGetComponent<T>(out T component)
         {
@@ -107,8 +105,6 @@ namespace UnityEngine
         }
 
         public T[] GetComponents<T>() => ComponentList.Where(c => !IsNull(c)).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => ComponentList.Where(c => type.IsInstanceOfType(c) && !IsNull(c)).ToArray();
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -119,7 +115,6 @@ namespace UnityEngine
                     yield return g;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (var g in SelfAndDescendants(includeInactive))
@@ -130,12 +125,9 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = transform; t != null; t = t.parent)
@@ -158,10 +150,6 @@ namespace UnityEngine
 
         // ── Messages ──
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             bool received = false;
@@ -176,12 +164,6 @@ namespace UnityEngine
         {
             foreach (var g in SelfAndDescendants(true).ToArray())
                 g.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
-
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            for (var t = transform; t != null; t = t.parent)
-                t.gameObject.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
         }
 
         // ── Find ──
@@ -202,8 +184,6 @@ namespace UnityEngine
             return Engine.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) => Engine.AllGameObjects().FirstOrDefault(g => g._tag == tag && g.activeInHierarchy);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.AllGameObjects().Where(g => g._tag == tag && g.activeInHierarchy).ToArray();
     }
 }

@@ -5,8 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
 
     public partial class Object
@@ -18,8 +17,6 @@ namespace UnityEngine
         /// <summary>Set once the object is destroyed: from then on it compares equal to null.</summary>
         [NonSerialized] internal bool destroyed;
         [NonSerialized] internal bool destroyQueued;
-
-        public HideFlags hideFlags;
 
         public virtual string name
         {
@@ -76,12 +73,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Engine.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, true, position, rotation);
 
         // ── Find ──
 
@@ -108,14 +100,8 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Live<T>(inactive == FindObjectsInactive.Include).ToArray();
         public static T[] FindObjectsByType<T>() where T : Object => Live<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object => Live<T>(inactive == FindObjectsInactive.Include).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => Live<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => LiveObjects(false).Where(type.IsInstanceOfType).ToArray();
         public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => Live<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => Live<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).FirstOrDefault();
     }
 }

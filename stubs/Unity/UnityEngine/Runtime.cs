@@ -20,13 +20,9 @@ namespace UnityEngine
         public static float time => _inFixed ? _fixedTime : _time;
         public static double timeAsDouble => time;
         public static float deltaTime => _inFixed ? fixedDeltaTime : _deltaTime;
-        public static float smoothDeltaTime => _deltaTime;
         public static float unscaledTime => _unscaledTime;
         public static float unscaledDeltaTime => _unscaledDeltaTime;
         public static float fixedTime => _fixedTime;
-        public static float fixedUnscaledTime => _fixedUnscaledTime;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime / Mathf.Max(timeScale, 1e-6f);
-        public static bool inFixedTimeStep => _inFixed;
         /// <summary>Advances with the loop's frames, so runs and tests see the same clock.</summary>
         public static float realtimeSinceStartup => _unscaledTime;
         public static double realtimeSinceStartupAsDouble => _unscaledTime;
@@ -65,7 +61,6 @@ namespace UnityEngine
     {
         /// <summary>Where log lines go (stderr by default); the host or a test may redirect it.</summary>
         public static TextWriter Output { get; set; } = Console.Error;
-        public static bool isDebugBuild => true;
 
         private static void Write(LogType type, string message, string stack = "")
         {
@@ -85,14 +80,9 @@ namespace UnityEngine
         public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void Assert(bool condition, string message = null) { if (!condition) Write(LogType.Assert, message ?? "Assertion failed"); }
-        public static void DrawLine(Vector3 a, Vector3 b, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color color = default, float duration = 0f, bool depthTest = true) { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, OSXPlayer = 1, LinuxPlayer = 13, Android = 11, IPhonePlayer = 8, WebGLPlayer = 17, WindowsEditor = 7, LinuxServer = 44 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
-    public enum SystemLanguage { English = 10, Unknown = 42 }
+    public enum RuntimePlatform { LinuxPlayer = 13, Android = 11, IPhonePlayer = 8 }
 
     public static class Application
     {
@@ -117,31 +107,16 @@ namespace UnityEngine
             set { _persistentDataPath = value; PlayerPrefs.Reload(); }
         }
 
-        public static string temporaryCachePath => Path.GetTempPath();
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         /// <summary>True when the player was started with -batchmode (set by the host).</summary>
         public static bool isBatchMode { get; set; }
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "Company";
-        public static string identifier { get; set; } = "com.company.game";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-
-        /// <summary>The player's command line as the host gives it (Environment's by default).</summary>
-        public static string[] CommandLine { get; set; }
 
         public static bool CanStreamedLevelBeLoaded(string levelName) => Engine.IsSceneRegistered(levelName);
-        public static bool CanStreamedLevelBeLoaded(int levelIndex) => Engine.SceneNameAt(levelIndex) != null;
-
-        public static void OpenURL(string url) => Debug.Log($"Application.OpenURL: {url}");
 
         public static void Quit() => Quit(0);
 
@@ -169,8 +144,6 @@ namespace UnityEngine
             catch (Exception) { /* a listener's fault must not recurse into the log */ }
         }
 
-        internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
-
         internal static void ResetState()
         {
             logMessageReceived = null; logMessageReceivedThreaded = null; quitting = null; wantsToQuit = null; focusChanged = null;
@@ -193,15 +166,11 @@ namespace UnityEngine
             }
         }
 
-        public static string deviceModel => "PC";
-        public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
         public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 8192;
         public static int graphicsMemorySize => 4096;
     }
 
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Unknown = 0 }
+    public enum ScreenOrientation { LandscapeLeft = 3, Unknown = 0 }
 
     public static class Screen
     {
@@ -210,9 +179,6 @@ namespace UnityEngine
         public static float dpi { get; set; } = 96f;
         public static Rect safeArea => new Rect(0, 0, width, height);
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static bool fullScreen { get; set; } = true;
-        public static int sleepTimeout { get; set; }
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
     public static class PlayerPrefs
@@ -250,7 +216,6 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out var v) && v.Type == JTokenType.String ? v.Value<string>() : defaultValue;
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
 
         public static void Save()
         {
@@ -275,7 +240,7 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     /// <summary>Stand-in for the OS cursor: its lock state is kept.</summary>
     public static class Cursor

@@ -15,24 +15,14 @@ namespace UnityEngine
         public static Color black => new Color(0, 0, 0, 1);
         public static Color red => new Color(1, 0, 0, 1);
         public static Color green => new Color(0, 1, 0, 1);
-        public static Color blue => new Color(0, 0, 1, 1);
         public static Color yellow => new Color(1, 0.921568632f, 0.0156862754f, 1);
         public static Color cyan => new Color(0, 1, 1, 1);
         public static Color magenta => new Color(1, 0, 1, 1);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
-        public static Color grey => gray;
         public static Color clear => new Color(0, 0, 0, 0);
-        public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
-        public Color linear => this;
-        public Color gamma => this;
-        public float this[int i] => i switch { 0 => r, 1 => g, 2 => b, _ => a };
         public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(x, y, t); }
         public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static Color operator *(float d, Color c) => c * d;
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
         public static Color operator /(Color c, float d) => new Color(c.r / d, c.g / d, c.b / d, c.a / d);
         public static bool operator ==(Color x, Color y) => x.Equals(y);
         public static bool operator !=(Color x, Color y) => !x.Equals(y);
@@ -78,7 +68,6 @@ namespace UnityEngine
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
         private static byte B(float f) => (byte)Mathf.Round(Mathf.Clamp01(f) * 255f);
-        public static Color32 Lerp(Color32 x, Color32 y, float t) => Color.Lerp(x, y, t);
     }
 
     [Serializable]
@@ -98,8 +87,6 @@ namespace UnityEngine
         public float xMax { get => x + width; set => width = value - x; }
         public float yMax { get => y + height; set => height = value - y; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);
         public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
         public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
@@ -121,34 +108,10 @@ namespace UnityEngine
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
         public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
 
-        /// <summary>Slab test; distance along the ray to the first hit, or false.</summary>
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-            for (int i = 0; i < 3; i++)
-            {
-                float o = ray.origin[i], d = ray.direction[i], lo = min[i], hi = max[i];
-                if (Mathf.Abs(d) < 1e-9f)
-                {
-                    if (o < lo || o > hi) { distance = 0; return false; }
-                    continue;
-                }
-                float t1 = (lo - o) / d, t2 = (hi - o) / d;
-                if (t1 > t2) (t1, t2) = (t2, t1);
-                tmin = Mathf.Max(tmin, t1);
-                tmax = Mathf.Min(tmax, t2);
-                if (tmin > tmax) { distance = 0; return false; }
-            }
-            if (tmax < 0) { distance = 0; return false; }
-            distance = Mathf.Max(tmin, 0f);
-            return true;
-        }
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 
@@ -158,7 +121,6 @@ namespace UnityEngine
         public Vector3 origin;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
         public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-        public Vector3 GetPoint(float d) => origin + _direction * d;
     }
 
     [Serializable]
@@ -176,12 +138,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask(v);
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Names.IndexOf(name);
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Count ? Names[layer] : "";
-        public static int GetMask(params string[] names)
-        {
-            int m = 0;
-            foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 
     [Serializable]
@@ -192,16 +148,12 @@ namespace UnityEngine
         public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-
     [Serializable]
     public class AnimationCurve
     {
         public Keyframe[] keys;
-        public WrapMode preWrapMode, postWrapMode;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
         public int length => keys.Length;
-        public Keyframe this[int i] => keys[i];
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             float s = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0;
@@ -217,13 +169,6 @@ namespace UnityEngine
             keys[index].inTangent = keys[index].outTangent = slope;
         }
         public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
-        public int AddKey(float time, float value)
-        {
-            var l = new List<Keyframe>(keys) { new Keyframe(time, value) };
-            l.Sort((a, b) => a.time.CompareTo(b.time));
-            keys = l.ToArray();
-            return l.FindIndex(k => k.time == time);
-        }
 
         /// <summary>Cubic Hermite between keys, clamped at the ends.</summary>
         public float Evaluate(float t)
@@ -275,12 +220,10 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random _rng = new System.Random();
-        public static void InitState(int seed) { _rng = new System.Random(seed); }
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (float)_rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
         public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
         public static Vector3 onUnitSphere
         {
             get
@@ -289,6 +232,5 @@ namespace UnityEngine
                 return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z);
             }
         }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

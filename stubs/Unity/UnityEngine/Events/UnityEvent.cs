@@ -6,13 +6,10 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     [Serializable]
     public abstract class UnityEventBase
     {
-        public int GetPersistentEventCount() => 0;
     }
 
     [Serializable]
@@ -35,16 +32,5 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0> call) => Listeners.Remove(call);
         public void RemoveAllListeners() => Listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in Listeners.ToArray()) l(arg0); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        [NonSerialized] private List<UnityAction<T0, T1>> _listeners = new List<UnityAction<T0, T1>>();
-        private List<UnityAction<T0, T1>> Listeners => _listeners ??= new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => Listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => Listeners.Remove(call);
-        public void RemoveAllListeners() => Listeners.Clear();
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var l in Listeners.ToArray()) l(arg0, arg1); }
     }
 }

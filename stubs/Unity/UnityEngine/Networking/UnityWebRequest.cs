@@ -41,9 +41,6 @@ namespace UnityEngine.Networking
 
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
-        public const string kHttpVerbHEAD = "HEAD";
 
         private static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
@@ -59,24 +56,14 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
 
         public UnityWebRequest() { method = kHttpVerbGET; }
-        public UnityWebRequest(string url) : this() { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-            : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
 
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
         public string GetRequestHeader(string name) => _headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => _responseHeaders != null && _responseHeaders.TryGetValue(name.ToLowerInvariant(), out var v) ? v : null;
 
         public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s).Replace("%20", "+");
-        public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s.Replace("+", " "));
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -137,8 +124,6 @@ namespace UnityEngine.Networking
                 op.Complete();
             });
         }
-
-        public void Abort() { }
 
         public void Dispose() { }
     }

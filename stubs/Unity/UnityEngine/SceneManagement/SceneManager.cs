@@ -13,17 +13,11 @@ namespace UnityEngine.SceneManagement
         internal Scene(Engine.SceneData data) { _data = data; }
 
         public string name => _data?.name;
-        public int buildIndex => _data?.buildIndex ?? -1;
         public int handle => _data?.handle ?? 0;
-        public bool isLoaded => _data != null && _data.isLoaded;
         public string path => _data == null ? null : "Assets/Scenes/" + _data.name + ".unity";
-        public int rootCount => _data == null ? 0 : Engine.RootsOf(_data).Count();
         public bool IsValid() => _data != null;
-        public GameObject[] GetRootGameObjects() => _data == null ? new GameObject[0] : Engine.RootsOf(_data).ToArray();
         internal Engine.SceneData Data => _data;
 
-        public static bool operator ==(Scene a, Scene b) => a._data == b._data;
-        public static bool operator !=(Scene a, Scene b) => a._data != b._data;
         public bool Equals(Scene o) => _data == o._data;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -35,26 +29,12 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => Engine.LoadedScenes.Count;
-        public static int sceneCountInBuildSettings => Enumerable.Range(0, 1000).TakeWhile(i => Engine.SceneNameAt(i) != null).Count();
-
         public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
-        public static Scene GetSceneAt(int index) => new Scene(Engine.LoadedScenes[index]);
         public static Scene GetSceneByName(string name) => new Scene(Engine.LoadedScenes.FirstOrDefault(s => s.name == name));
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var old = Engine.ActiveScene;
-            Engine.ActiveScene = scene.Data;
-            RaiseActiveChanged(new Scene(old), scene);
-            return true;
-        }
 
         /// <summary>As in Unity, the load happens at the start of the next frame.</summary>
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Engine.QueueSceneLoad(sceneName, mode, null);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(Engine.SceneNameAt(sceneBuildIndex));
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
 
@@ -69,8 +49,6 @@ namespace UnityEngine.SceneManagement
             Engine.QueueSceneLoad(sceneName, mode, op);
             return op;
         }
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(Engine.SceneNameAt(sceneBuildIndex));
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
 
@@ -121,7 +99,6 @@ namespace UnityEngine
         public bool isDone { get; private set; }
         public float progress { get; private set; }
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
 
         /// <summary>Fires when done; a handler added after that runs at once, as in Unity.</summary>
         public event Action<AsyncOperation> completed

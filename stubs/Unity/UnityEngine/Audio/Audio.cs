@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public sealed partial class AudioClip
     {
@@ -24,16 +24,12 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
-        public int priority = 128;
         public float spatialBlend;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public float dopplerLevel = 1f;
-        public float spread;
-        public bool ignoreListenerPause;
 
         [NonSerialized] private bool _playing, _paused;
         [NonSerialized] private float _time, _delay;
@@ -86,12 +82,6 @@ namespace UnityEngine
             _paused = false;
             _delay = 0f;
             if (!Sounding.Contains(this)) Sounding.Add(this);
-        }
-
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            if (_playing) _delay = Mathf.Max(0f, delay);
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public sealed partial class Camera : Behaviour
     {
         /// <summary>Enabled cameras on active objects, in the order they were enabled.</summary>
@@ -16,10 +14,6 @@ namespace UnityEngine
         public float farClipPlane = 1000f;
         public bool orthographic;
         public float orthographicSize = 5f;
-        public int cullingMask = -1;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public float depth;
         public RenderTexture targetTexture;
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
         private float _aspect = -1f;
@@ -53,9 +47,6 @@ namespace UnityEngine
             set => _aspect = value;
         }
 
-        /// <summary>Nothing is drawn.</summary>
-        public void Render() { }
-
         // ── Projection ──
 
         private float HalfHeightAt(float z) => orthographic ? orthographicSize : z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
@@ -78,38 +69,10 @@ namespace UnityEngine
             return ViewportToScreenPoint(v);
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            var t = transform;
-            float z = position.z;
-            float hh = HalfHeightAt(z);
-            float hw = hh * aspect;
-            var local = new Vector3((position.x - 0.5f) * 2f * hw, (position.y - 0.5f) * 2f * hh, z);
-            return t.position + t.rotation * local;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
         private Vector3 ViewportToScreenPoint(Vector3 position)
         {
             var pr = PixelRect;
             return new Vector3(pr.x + position.x * pr.width, pr.y + position.y * pr.height, position.z);
         }
-
-        private Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            var pr = PixelRect;
-            return new Vector3((position.x - pr.x) / pr.width, (position.y - pr.y) / pr.height, position.z);
-        }
-
-        /// <summary>A ray from the near plane through the viewport point.</summary>
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            var start = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            var dir = orthographic ? transform.forward : start - transform.position;
-            return new Ray(start, dir);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
     }
 }

@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine.Light: keeps what is set on it; nothing is lit.
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
 
     public sealed partial class Light : Behaviour
     {

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
 }
 
 namespace UnityEngine
@@ -59,10 +59,7 @@ namespace UnityEngine
 
         internal static string NameOf(int id) { lock (Ids) return Names.TryGetValue(id, out var n) ? n : ""; }
 
-        public static void SetGlobalVector(string name, Vector4 value) => Globals.SetVector(PropertyToID(name), value);
         public static void SetGlobalVector(int id, Vector4 value) => Globals.SetVector(id, value);
-        public static Vector4 GetGlobalVector(string name) => Globals.GetVector(PropertyToID(name), Vector4.zero);
-        public static Vector4 GetGlobalVector(int id) => Globals.GetVector(id, Vector4.zero);
     }
 
     /// <summary>Values of shader properties by id: floats, vectors (colours too) and textures.</summary>
@@ -79,7 +76,6 @@ namespace UnityEngine
         internal void SetFloat(int id, float v) => Floats[id] = v;
         internal void SetVector(int id, Vector4 v) => Vectors[id] = v;
         internal void SetTexture(int id, Texture t) => Textures[id] = t;
-        internal float GetFloat(int id) => Floats.TryGetValue(id, out var v) ? v : 0f;
         internal Vector4 GetVector(int id, Vector4 fallback) => Vectors.TryGetValue(id, out var v) ? v : fallback;
         internal Texture GetTexture(int id) => Textures.TryGetValue(id, out var t) ? t : null;
 
@@ -100,8 +96,6 @@ namespace UnityEngine
         private Shader _shader;
         private int _renderQueue = -1;
 
-        private static readonly int BaseColorId = Shader.PropertyToID("_BaseColor");
-        private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int BaseMapId = Shader.PropertyToID("_BaseMap");
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
@@ -135,50 +129,26 @@ namespace UnityEngine
             set => _renderQueue = value;
         }
 
-        private int MainColorId => shader.Declared.Contains(BaseColorId) || Values.Has(BaseColorId) ? BaseColorId : ColorId;
         private int MainTexIdFor => shader.Declared.Contains(BaseMapId) || Values.Has(BaseMapId) ? BaseMapId : MainTexId;
 
-        public Color color { get => GetColor(MainColorId); set => SetColor(MainColorId, value); }
         public Texture mainTexture { get => GetTexture(MainTexIdFor); set => SetTexture(MainTexIdFor, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTexIdFor); set => SetTextureOffset(MainTexIdFor, value); }
-        public Vector2 mainTextureScale { get => GetTextureScale(MainTexIdFor); set => SetTextureScale(MainTexIdFor, value); }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int id) => Values.Has(id) || shader.Declared.Contains(id);
 
         public void SetFloat(string name, float value) => Values.SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int id, float value) => Values.SetFloat(id, value);
-        public float GetFloat(string name) => Values.GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => Values.GetFloat(id);
-        public void SetInt(string name, int value) => Values.SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int id, int value) => Values.SetFloat(id, value);
-        public int GetInt(string name) => (int)Values.GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int id) => (int)Values.GetFloat(id);
 
         public void SetColor(string name, Color value) => Values.SetVector(Shader.PropertyToID(name), value);
-        public void SetColor(int id, Color value) => Values.SetVector(id, value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         /// <summary>An unset colour the shader declares reads white (the pipeline shaders' default), otherwise clear.</summary>
         public Color GetColor(int id) => Values.GetVector(id, shader.Declared.Contains(id) ? (Vector4)Color.white : Vector4.zero);
 
-        public void SetVector(string name, Vector4 value) => Values.SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => Values.SetVector(id, value);
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         /// <summary>Unset tiling-offset (_ST) vectors read (1, 1, 0, 0).</summary>
         public Vector4 GetVector(int id) => Values.GetVector(id, Shader.NameOf(id).EndsWith("_ST") ? new Vector4(1, 1, 0, 0) : Vector4.zero);
 
-        public void SetTexture(string name, Texture value) => Values.SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => Values.SetTexture(id, value);
-        public Texture GetTexture(string name) => Values.GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Values.GetTexture(id);
-
-        private int StId(int texId) => Shader.PropertyToID(Shader.NameOf(texId) + "_ST");
-
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
-        public void SetTextureOffset(int id, Vector2 value) { var st = GetVector(StId(id)); st.z = value.x; st.w = value.y; SetVector(StId(id), st); }
-        private Vector2 GetTextureOffset(int id) { var st = GetVector(StId(id)); return new Vector2(st.z, st.w); }
-        private void SetTextureScale(int id, Vector2 value) { var st = GetVector(StId(id)); st.x = value.x; st.y = value.y; SetVector(StId(id), st); }
-        private Vector2 GetTextureScale(int id) { var st = GetVector(StId(id)); return new Vector2(st.x, st.y); }
 
         public bool doubleSidedGI { get; set; }
 
@@ -188,11 +158,8 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(val)) _tags.Remove(tag); else _tags[tag] = val;
         }
 
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
-
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         private void CopyPropertiesFromMaterial(Material source)
         {
@@ -213,27 +180,8 @@ namespace UnityEngine
         public bool isEmpty => Values.IsEmpty;
         public void Clear() => Values.Clear();
 
-        public void SetFloat(string name, float value) => Values.SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => Values.SetFloat(id, value);
-        public float GetFloat(string name) => Values.GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => Values.GetFloat(id);
-        public void SetInt(string name, int value) => Values.SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int id, int value) => Values.SetFloat(id, value);
-        public int GetInt(string name) => (int)Values.GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int id) => (int)Values.GetFloat(id);
-        public void SetColor(string name, Color value) => Values.SetVector(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => Values.SetVector(id, value);
-        public Color GetColor(string name) => Values.GetVector(Shader.PropertyToID(name), Vector4.zero);
-        public Color GetColor(int id) => Values.GetVector(id, Vector4.zero);
-        public void SetVector(string name, Vector4 value) => Values.SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int id, Vector4 value) => Values.SetVector(id, value);
-        public Vector4 GetVector(string name) => Values.GetVector(Shader.PropertyToID(name), Vector4.zero);
-        public Vector4 GetVector(int id) => Values.GetVector(id, Vector4.zero);
-        public void SetTexture(string name, Texture value) => Values.SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int id, Texture value) => Values.SetTexture(id, value);
-        public Texture GetTexture(string name) => Values.GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => Values.GetTexture(id);
-        public bool HasProperty(string name) => Values.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => Values.Has(id);
     }
 }

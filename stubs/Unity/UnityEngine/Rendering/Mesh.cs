@@ -8,14 +8,10 @@ namespace UnityEngine
     {
         private Vector3[] _vertices = new Vector3[0];
         private Vector3[] _normals = new Vector3[0];
-        private Vector2[] _uv = new Vector2[0];
         private int[] _triangles = new int[0];
         private Bounds? _bounds;
 
         public Mesh() { name = ""; }
-
-        public int vertexCount => _vertices.Length;
-        public int subMeshCount => 1;
 
         public Vector3[] vertices
         {
@@ -27,12 +23,6 @@ namespace UnityEngine
         {
             get => (Vector3[])_normals.Clone();
             set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0];
-        }
-
-        public Vector2[] uv
-        {
-            get => (Vector2[])_uv.Clone();
-            set => _uv = value != null ? (Vector2[])value.Clone() : new Vector2[0];
         }
 
         public int[] triangles
@@ -56,23 +46,9 @@ namespace UnityEngine
             _bounds = b;
         }
 
-        /// <summary>Area-weighted face normals summed per vertex.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            for (int i = 0; i + 2 < _triangles.Length; i += 3)
-            {
-                int a = _triangles[i], b = _triangles[i + 1], c = _triangles[i + 2];
-                var f = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
-
         public void Clear()
         {
-            _vertices = new Vector3[0]; _normals = new Vector3[0]; _uv = new Vector2[0]; _triangles = new int[0];
+            _vertices = new Vector3[0]; _normals = new Vector3[0]; _triangles = new int[0];
             _bounds = null;
         }
 
@@ -88,7 +64,6 @@ namespace UnityEngine
             if (IsNull(src)) { Clear(); return; }
             _vertices = (Vector3[])src._vertices.Clone();
             _normals = (Vector3[])src._normals.Clone();
-            _uv = (Vector2[])src._uv.Clone();
             _triangles = (int[])src._triangles.Clone();
             _bounds = src._bounds;
         }

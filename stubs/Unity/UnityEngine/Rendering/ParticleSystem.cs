@@ -5,19 +5,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
-    public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, RandomColor = 4 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2 }
+    public enum ParticleSystemRenderSpace { View = 0, Velocity = 4 }
+    public enum ParticleSystemAnimationType { WholeSheet = 0 }
 
     public enum ParticleSystemShapeType
     {
-        Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12,
-        MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20,
+        Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10,
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -38,7 +36,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { m_Mode = ParticleSystemCurveMode.Constant; m_ConstantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_ConstantMin = min; m_ConstantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { m_Mode = ParticleSystemCurveMode.Curve; m_CurveMultiplier = multiplier; m_CurveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { m_Mode = ParticleSystemCurveMode.TwoCurves; m_CurveMultiplier = multiplier; m_CurveMin = min; m_CurveMax = max; }
 
             internal ParticleSystemCurveMode mode => m_Mode;
             internal float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
@@ -65,7 +62,6 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             [SerializeField] private ParticleSystemGradientMode m_Mode;
-            [SerializeField] private Gradient m_GradientMin;
             [SerializeField] private Gradient m_GradientMax;
             [SerializeField] private Color m_ColorMin;
             [SerializeField] private Color m_ColorMax;
@@ -73,23 +69,8 @@ namespace UnityEngine
             public MinMaxGradient(Color color) : this() { m_Mode = ParticleSystemGradientMode.Color; m_ColorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { m_Mode = ParticleSystemGradientMode.TwoColors; m_ColorMin = min; m_ColorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { m_Mode = ParticleSystemGradientMode.Gradient; m_GradientMax = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { m_Mode = ParticleSystemGradientMode.TwoGradients; m_GradientMin = min; m_GradientMax = max; }
 
             public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-            public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-
-            internal Color Evaluate(float time, float lerpFactor)
-            {
-                switch (m_Mode)
-                {
-                    case ParticleSystemGradientMode.Color: return m_ColorMax;
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor);
-                    case ParticleSystemGradientMode.TwoGradients:
-                        return Color.Lerp(m_GradientMin?.Evaluate(time) ?? Color.white, m_GradientMax?.Evaluate(time) ?? Color.white, lerpFactor);
-                    default: return m_GradientMax?.Evaluate(m_Mode == ParticleSystemGradientMode.RandomColor ? lerpFactor : time) ?? Color.white;
-                }
-            }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -103,16 +84,6 @@ namespace UnityEngine
             [SerializeField] private int m_RepeatCount;
             [SerializeField] private float m_RepeatInterval;
             [SerializeField] private float m_InvProbability;
-
-            public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count)) { }
-            public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount)) { }
-            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval)
-                : this(_time, new MinMaxCurve(_minCount, _maxCount), _cycleCount, _repeatInterval) { }
-            public Burst(float _time, MinMaxCurve _count) : this(_time, _count, 1, 0.01f) { }
-            public Burst(float _time, MinMaxCurve _count, int _cycleCount, float _repeatInterval)
-            {
-                m_Time = _time; m_Count = _count; m_RepeatCount = _cycleCount - 1; m_RepeatInterval = _repeatInterval; m_InvProbability = 0f;
-            }
 
             internal float time => m_Time;
             internal MinMaxCurve count => m_Count;
@@ -141,7 +112,6 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier = 0f;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
             public bool useUnscaledTime;
-            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public bool playOnAwake = true;
             public int maxParticles = 1000;
         }
@@ -160,16 +130,16 @@ namespace UnityEngine
         {
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float radius = 1f, radiusThickness = 1f, angle = 25f, arc = 360f, length = 5f;
-            public Vector3 position, rotation, scale = Vector3.one, boxThickness;
+            public float radius = 1f, radiusThickness = 1f, angle = 25f;
+            public Vector3 position, scale = Vector3.one, boxThickness;
         }
 
         [Serializable]
         internal sealed class NoiseData
         {
-            public bool enabled, separateAxes;
+            public bool enabled;
             public MinMaxCurve strength = 1f, scrollSpeed = 0f;
-            public float frequency = 0.5f, damping = 1f;
+            public float frequency = 0.5f;
             public bool dampingOn = true;
             public int octaveCount = 1;
         }
@@ -185,8 +155,8 @@ namespace UnityEngine
         [Serializable]
         internal sealed class SizeData
         {
-            public bool enabled, separateAxes;
-            public MinMaxCurve x = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f)), y = 1f, z = 1f;
+            public bool enabled;
+            public MinMaxCurve x = new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f));
         }
 
         [Serializable]
@@ -199,8 +169,8 @@ namespace UnityEngine
         [Serializable]
         internal sealed class LimitData
         {
-            public bool enabled, separateAxes;
-            public MinMaxCurve limit = 1f, drag = 0f;
+            public bool enabled;
+            public MinMaxCurve limit = 1f;
             public float dampen = 1f;
         }
 
@@ -243,10 +213,8 @@ namespace UnityEngine
             internal MainModule(ParticleSystem ps) { m_ParticleSystem = ps; }
             private MainData D => m_ParticleSystem.m_Main;
 
-            public float duration { get => D.duration; set => D.duration = Mathf.Max(0.05f, value); }
             public bool loop { get => D.loop; set => D.loop = value; }
             public bool prewarm { get => D.prewarm; set => D.prewarm = value; }
-            public MinMaxCurve startDelay { get => D.startDelay; set => D.startDelay = value; }
             public MinMaxCurve startLifetime { get => D.startLifetime; set => D.startLifetime = value; }
             public MinMaxCurve startSpeed { get => D.startSpeed; set => D.startSpeed = value; }
             public bool startSize3D { get => D.startSize3D; set => D.startSize3D = value; }
@@ -263,8 +231,6 @@ namespace UnityEngine
             public MinMaxGradient startColor { get => D.startColor; set => D.startColor = value; }
             public MinMaxCurve gravityModifier { get => D.gravityModifier; set => D.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => D.simulationSpace; set => D.simulationSpace = value; }
-            public bool useUnscaledTime { get => D.useUnscaledTime; set => D.useUnscaledTime = value; }
-            public ParticleSystemScalingMode scalingMode { get => D.scalingMode; set => D.scalingMode = value; }
             public bool playOnAwake { get => D.playOnAwake; set => D.playOnAwake = value; }
             public int maxParticles { get => D.maxParticles; set => D.maxParticles = Mathf.Max(0, value); }
         }
@@ -310,10 +276,7 @@ namespace UnityEngine
             public float radius { get => D.radius; set => D.radius = value; }
             public float radiusThickness { get => D.radiusThickness; set => D.radiusThickness = Mathf.Clamp01(value); }
             public float angle { get => D.angle; set => D.angle = value; }
-            public float arc { get => D.arc; set => D.arc = value; }
-            public float length { get => D.length; set => D.length = value; }
             public Vector3 position { get => D.position; set => D.position = value; }
-            public Vector3 rotation { get => D.rotation; set => D.rotation = value; }
             public Vector3 scale { get => D.scale; set => D.scale = value; }
             public Vector3 boxThickness { get => D.boxThickness; set => D.boxThickness = value; }
         }
@@ -325,7 +288,6 @@ namespace UnityEngine
             private NoiseData D => m_ParticleSystem.m_Noise;
 
             public bool enabled { get => D.enabled; set => D.enabled = value; }
-            public bool separateAxes { get => D.separateAxes; set => D.separateAxes = value; }
             public MinMaxCurve strength { get => D.strength; set => D.strength = value; }
             public float frequency { get => D.frequency; set => D.frequency = value; }
             public MinMaxCurve scrollSpeed { get => D.scrollSpeed; set => D.scrollSpeed = value; }
@@ -348,11 +310,7 @@ namespace UnityEngine
             private SizeData D => m_ParticleSystem.m_SizeOverLifetime;
 
             public bool enabled { get => D.enabled; set => D.enabled = value; }
-            public bool separateAxes { get => D.separateAxes; set => D.separateAxes = value; }
             public MinMaxCurve size { get => D.x; set => D.x = value; }
-            public MinMaxCurve x { get => D.x; set => D.x = value; }
-            public MinMaxCurve y { get => D.y; set => D.y = value; }
-            public MinMaxCurve z { get => D.z; set => D.z = value; }
         }
 
         public struct RotationOverLifetimeModule
@@ -389,10 +347,8 @@ namespace UnityEngine
             private LimitData D => m_ParticleSystem.m_LimitVelocityOverLifetime;
 
             public bool enabled { get => D.enabled; set => D.enabled = value; }
-            public bool separateAxes { get => D.separateAxes; set => D.separateAxes = value; }
             public MinMaxCurve limit { get => D.limit; set => D.limit = value; }
             public float dampen { get => D.dampen; set => D.dampen = value; }
-            public MinMaxCurve drag { get => D.drag; set => D.drag = value; }
         }
 
         public struct TextureSheetAnimationModule
@@ -458,8 +414,6 @@ namespace UnityEngine
 
         /// <summary>True from Play until it is stopped or paused and, after a Stop that lets particles finish, until the last one dies.</summary>
         public bool isPlaying => _playing && !_paused;
-        public bool isEmitting => _playing && !_paused && _emitting;
-        public bool isStopped => !_playing && !_paused;
         public int particleCount => _particles.Count;
 
         private IEnumerable<ParticleSystem> Systems(bool withChildren)
@@ -493,7 +447,6 @@ namespace UnityEngine
         }
 
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Systems(withChildren))
@@ -506,13 +459,6 @@ namespace UnityEngine
                     ps._playing = false;
                 }
             }
-        }
-
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren)
-        {
-            foreach (var ps in Systems(withChildren))
-                if (ps._playing) ps._paused = true;
         }
 
         public void Clear() => Clear(true);
@@ -533,23 +479,6 @@ namespace UnityEngine
             {
                 float life = m_Main.startLifetime.Evaluate(norm, (float)Rng.NextDouble());
                 if (life > 0f) _particles.Add((0f, life));
-            }
-        }
-
-        /// <summary>Fast-forwards by t seconds (from the start when restart), then pauses, as Unity does.</summary>
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (var ps in Systems(withChildren))
-            {
-                if (restart) { ps._particles.Clear(); ps._playing = false; ps._paused = false; }
-                if (!ps._playing) ps.PlaySelf();
-                ps._paused = false;
-                float step = Time.fixedDeltaTime > 0 ? Time.fixedDeltaTime : 0.02f;
-                for (float left = t; left > 1e-6f; left -= step) ps.Advance(Mathf.Min(step, left));
-                ps._paused = true;
             }
         }
 
@@ -650,7 +579,6 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode = ParticleSystemRenderMode.Billboard;
         public ParticleSystemRenderSpace alignment = ParticleSystemRenderSpace.View;
-        public Material trailMaterial;
         public float velocityScale;
         public float lengthScale = 2f;
         public float sortingFudge;

@@ -6,13 +6,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3, Static = 4 }
-    public enum LineAlignment { View = 0, Local = 1, TransformZ = 1 }
+    public enum LineTextureMode { Stretch = 0 }
+    public enum LineAlignment { View = 0 }
 
     public partial class Renderer : Component
     {
@@ -24,9 +24,6 @@ namespace UnityEngine
 
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public int sortingOrder;
-        public uint renderingLayerMask = 1;
-        public bool forceRenderingOff;
 
         public bool enabled
         {
@@ -41,9 +38,6 @@ namespace UnityEngine
 
         internal override bool EngineEnabled => m_Enabled;
 
-        /// <summary>True while the renderer is enabled on an active object (there is no culling here).</summary>
-        public bool isVisible => m_Enabled && !forceRenderingOff && go != null && go.activeInHierarchy && !destroyed;
-
         // ── Materials ──
 
         public Material sharedMaterial
@@ -57,12 +51,6 @@ namespace UnityEngine
             }
         }
 
-        public Material[] sharedMaterials
-        {
-            get => (Material[])m_Materials.Clone();
-            set { m_Materials = value != null ? (Material[])value.Clone() : new Material[0]; _instanced = new bool[m_Materials.Length]; }
-        }
-
         /// <summary>This renderer's own copy of its first material, made on first access as Unity does.</summary>
         public Material material
         {
@@ -73,16 +61,6 @@ namespace UnityEngine
                 return m_Materials[0];
             }
             set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_Materials.Length; i++) Instance(i);
-                return (Material[])m_Materials.Clone();
-            }
-            set => sharedMaterials = value;
         }
 
         private void Instance(int i)
@@ -103,16 +81,11 @@ namespace UnityEngine
             _block.Values.CopyFrom(properties.Values);
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
-
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             if (_block != null) dest.Values.CopyFrom(_block.Values);
             else dest.Clear();
         }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
-        public bool HasPropertyBlock() => _block != null;
 
         // ── Bounds ──
 
@@ -224,7 +197,6 @@ namespace UnityEngine
         [SerializeField] private Vector3[] m_Positions = { Vector3.zero, new Vector3(0, 0, 1) };
 
         public bool useWorldSpace = true;
-        public bool loop;
         public AnimationCurve widthCurve = AnimationCurve.Constant(0f, 1f, 1f);
         public float widthMultiplier = 1f;
         public Gradient colorGradient = new Gradient();
@@ -238,14 +210,6 @@ namespace UnityEngine
             get => m_Positions.Length;
             set => Array.Resize(ref m_Positions, Mathf.Max(0, value));
         }
-
-        public void SetPosition(int index, Vector3 position)
-        {
-            if (index < 0 || index >= m_Positions.Length) { Debug.LogError($"LineRenderer.SetPosition index {index} out of bounds!"); return; }
-            m_Positions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index) => index >= 0 && index < m_Positions.Length ? m_Positions[index] : Vector3.zero;
 
         public void SetPositions(Vector3[] positions)
         {
@@ -270,26 +234,6 @@ namespace UnityEngine
             float start = end == 0 ? w : startWidth, stop = end == 1 ? w : endWidth;
             widthMultiplier = 1f;
             widthCurve = start == stop ? AnimationCurve.Constant(0f, 1f, start) : AnimationCurve.Linear(0f, start, 1f, stop);
-        }
-
-        public Color startColor
-        {
-            get => colorGradient.Evaluate(0f);
-            set => SetColorKey(0, value);
-        }
-
-        public Color endColor
-        {
-            get => colorGradient.Evaluate(1f);
-            set => SetColorKey(1, value);
-        }
-
-        private void SetColorKey(int end, Color c)
-        {
-            Color a = end == 0 ? c : startColor, b = end == 1 ? c : endColor;
-            var g = new Gradient();
-            g.SetKeys(new[] { new GradientColorKey(a, 0f), new GradientColorKey(b, 1f) }, new[] { new GradientAlphaKey(a.a, 0f), new GradientAlphaKey(b.a, 1f) });
-            colorGradient = g;
         }
 
         /// <summary>Around the points (in world or local space) grown by the widest width.</summary>

@@ -5,17 +5,12 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBAHalf = 17, RGBAFloat = 20, BC7 = 25, ETC2_RGBA8 = 47, ASTC_6x6 = 50 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, Default = 7, ARGBFloat = 11, R8 = 16, DefaultHDR = 9 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
 
     public partial class Texture
     {
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-
         /// <summary>Colour per texel, row by row from the bottom; null until something writes it (a blank texture reads clear).</summary>
         [NonSerialized] internal Color[] texels;
 
@@ -42,14 +37,6 @@ namespace UnityEngine
         public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { format = textureFormat; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height) { format = textureFormat; }
-
-        public Color GetPixel(int x, int y)
-        {
-            if (width <= 0 || height <= 0) return Color.clear;
-            x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1);
-            return Texels[y * width + x];
-        }
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -58,12 +45,6 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() => (Color[])Texels.Clone();
-
-        public void SetPixels(Color[] colors)
-        {
-            var t = Texels;
-            Array.Copy(colors, t, Mathf.Min(colors.Length, t.Length));
-        }
 
         /// <summary>Copies a block of the active render texture (the screen reads blank) into this texture at destX, destY.</summary>
         public void ReadPixels(Rect source, int destX, int destY)
@@ -79,18 +60,13 @@ namespace UnityEngine
                 }
         }
 
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadPixels(source, destX, destY);
-
         /// <summary>Uploading is a no-op: the texels are already what reads see.</summary>
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public partial class RenderTexture : Texture
     {
         private static readonly List<RenderTexture> Pool = new List<RenderTexture>();
-        private bool _created;
 
         public int depth;
         public RenderTextureFormat format = RenderTextureFormat.Default;
@@ -107,14 +83,11 @@ namespace UnityEngine
         }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
 
         /// <summary>The render target reads and Blit write go to; null is the screen.</summary>
         public static RenderTexture active { get; set; }
 
-        public bool Create() { _created = true; return true; }
-        public void Release() { _created = false; texels = null; }
-        public bool IsCreated() => _created;
+        public bool Create() { return true; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
@@ -133,19 +106,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed partial class Sprite
-    {
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-
-        /// <summary>In world units: the rect's size over pixels per unit, around the pivot.</summary>
-        public Bounds bounds => new Bounds(new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f),
-                                           new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
-    }
-
     public static class Graphics
     {
         /// <summary>Copies the source's texels into the destination (scaled, nearest texel); a material's shader is not run; a null destination is the screen.</summary>
@@ -159,7 +119,6 @@ namespace UnityEngine
         }
 
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
     }
 
     /// <summary>Editor drawing aids: calls are accepted and nothing is drawn.</summary>

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 
     [Serializable]
     public abstract class VolumeParameter
@@ -22,7 +22,6 @@ namespace UnityEngine.Rendering
     {
         [SerializeField] protected T m_Value;
 
-        public VolumeParameter() { }
         protected VolumeParameter(T value, bool overrideState) { m_Value = value; m_OverrideState = overrideState; }
 
         public virtual T value { get => m_Value; set => m_Value = value; }
@@ -68,8 +67,6 @@ namespace UnityEngine.Rendering
     /// <summary>A set of overrides in a profile; its parameters are its VolumeParameter fields.</summary>
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
-
         internal IReadOnlyList<VolumeParameter> parameters
             => GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
                 .Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType))
@@ -99,12 +96,6 @@ namespace UnityEngine.Rendering
         }
 
         private bool Has(Type type) => components.Any(c => c != null && c.GetType() == type);
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.FirstOrDefault(c => c != null && c.GetType() == typeof(T)) as T;
-            return component != null;
-        }
     }
 
     /// <summary>A volume in the scene: its profile's overrides apply with its weight (nothing is rendered here).</summary>
@@ -138,8 +129,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum DepthOfFieldMode { Off = 0, Gaussian = 1, Bokeh = 2 }
-    public enum FilmGrainLookup { Thin1 = 0, Thin2 = 1, Medium1 = 2, Medium2 = 3, Medium3 = 4, Medium4 = 5, Medium5 = 6, Medium6 = 7, Large01 = 8, Large02 = 9, Custom = 10 }
+    public enum DepthOfFieldMode { Off = 0, Bokeh = 2 }
+    public enum FilmGrainLookup { Thin1 = 0, Medium1 = 2 }
 
     [Serializable] public sealed class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode> { public DepthOfFieldModeParameter(DepthOfFieldMode value, bool overrideState = false) : base(value, overrideState) { } }
     [Serializable] public sealed class FilmGrainLookupParameter : VolumeParameter<FilmGrainLookup> { public FilmGrainLookupParameter(FilmGrainLookup value, bool overrideState = false) : base(value, overrideState) { } }

@@ -6,21 +6,13 @@ using System.IO;
 namespace UnityEngine.Video
 {
     public enum VideoSource { VideoClip = 0, Url = 1 }
-    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
+    public enum VideoRenderMode { CameraFarPlane = 0, RenderTexture = 2 }
+    public enum VideoAudioOutputMode { AudioSource = 1, Direct = 2 }
 
     public sealed class VideoPlayer : Behaviour
     {
         /// <summary>How long a playable file runs here (its frames are not read).</summary>
         private const double PlaceholderLength = 10.0;
-
-        public delegate void EventHandler(VideoPlayer source);
-        public delegate void ErrorEventHandler(VideoPlayer source, string message);
-
-        public event EventHandler prepareCompleted;
-        public event EventHandler started;
-        public event EventHandler loopPointReached;
-        public event ErrorEventHandler errorReceived;
 
         private static readonly List<VideoPlayer> Active = new List<VideoPlayer>();
 
@@ -28,17 +20,11 @@ namespace UnityEngine.Video
         public VideoSource source = VideoSource.VideoClip;
         public bool isLooping;
         public bool playOnAwake = true;
-        public bool waitForFirstFrame = true;
-        public bool skipOnDrop = true;
         public VideoRenderMode renderMode = VideoRenderMode.CameraFarPlane;
         public RenderTexture targetTexture;
-        public Camera targetCamera;
-        public Renderer targetMaterialRenderer;
         public VideoAudioOutputMode audioOutputMode = VideoAudioOutputMode.AudioSource;
         [SerializeField] private ushort m_ControlledAudioTrackCount = 1;
         [SerializeField] private float[] m_TrackVolume = { 1f };
-        [SerializeField] private bool[] m_TrackMute = { false };
-        [SerializeField] private bool[] m_TrackEnabled = { true };
 
         [NonSerialized] private bool _preparing, _prepared, _playing, _paused, _playWhenPrepared, _startedSent;
         [NonSerialized] private double _time;
@@ -64,16 +50,7 @@ namespace UnityEngine.Video
             }
         }
 
-        public bool isPrepared => _prepared;
         public bool isPlaying => _playing && !_paused;
-        public double length => _prepared ? PlaceholderLength : 0.0;
-        public long frame => _prepared ? (long)(_time * 30.0) : -1L;
-
-        public double time
-        {
-            get => _time;
-            set => _time = Math.Max(0.0, Math.Min(value, length));
-        }
 
         public ushort controlledAudioTrackCount
         {
@@ -81,14 +58,12 @@ namespace UnityEngine.Video
             set
             {
                 m_ControlledAudioTrackCount = value;
-                Array.Resize(ref m_TrackVolume, value); Array.Resize(ref m_TrackMute, value); Array.Resize(ref m_TrackEnabled, value);
+                Array.Resize(ref m_TrackVolume, value);
             }
         }
 
         public void SetDirectAudioVolume(ushort trackIndex, float volume) { if (trackIndex < m_TrackVolume.Length) m_TrackVolume[trackIndex] = Mathf.Clamp01(volume); }
         public float GetDirectAudioVolume(ushort trackIndex) => trackIndex < m_TrackVolume.Length ? m_TrackVolume[trackIndex] : 0f;
-        public void SetDirectAudioMute(ushort trackIndex, bool mute) { if (trackIndex < m_TrackMute.Length) m_TrackMute[trackIndex] = mute; }
-        public void EnableAudioTrack(ushort trackIndex, bool enabled) { if (trackIndex < m_TrackEnabled.Length) m_TrackEnabled[trackIndex] = enabled; }
 
         internal override void OnEngineEnable()
         {
@@ -119,13 +94,6 @@ namespace UnityEngine.Video
             _paused = false;
             _playing = true;
             if (!_prepared) { _playWhenPrepared = true; Prepare(); }
-        }
-
-        public void Pause()
-        {
-            if (!_prepared && !_preparing) Prepare();
-            _playing = true;
-            _paused = true;
         }
 
         /// <summary>Stops and releases the content: the next Play prepares it again from the start.</summary>
@@ -164,11 +132,9 @@ namespace UnityEngine.Video
                     _playing = _playWhenPrepared = false;
                     string message = $"VideoPlayer cannot play url : {m_Url}";
                     Debug.LogWarning(message);
-                    errorReceived?.Invoke(this, message);
                     return;
                 }
                 _prepared = true;
-                prepareCompleted?.Invoke(this);
                 _playWhenPrepared = false;
                 return;
             }
@@ -176,12 +142,10 @@ namespace UnityEngine.Video
             if (!_startedSent)
             {
                 _startedSent = true;
-                started?.Invoke(this);
                 return;
             }
             _time += dt;
             if (_time < PlaceholderLength) return;
-            loopPointReached?.Invoke(this);
             if (isLooping) _time %= PlaceholderLength;
             else { _playing = false; _time = 0; _startedSent = false; }
         }

@@ -32,7 +32,7 @@ namespace UnityEngine
         public float dopplerLevel = 1f;
 
         [NonSerialized] private bool _playing, _paused;
-        [NonSerialized] private float _time, _delay;
+        [NonSerialized] private float _time;
         /// <summary>Seconds left on each sound started with PlayOneShot.</summary>
         [NonSerialized] private readonly List<float> _oneShots = new List<float>();
 
@@ -65,7 +65,7 @@ namespace UnityEngine
         private void Halt()
         {
             _playing = _paused = false;
-            _time = _delay = 0f;
+            _time = 0f;
             _oneShots.Clear();
             Sounding.Remove(this);
         }
@@ -80,7 +80,6 @@ namespace UnityEngine
             if (_playing || _paused) _time = 0f;
             _playing = true;
             _paused = false;
-            _delay = 0f;
             if (!Sounding.Contains(this)) Sounding.Add(this);
         }
 
@@ -97,7 +96,7 @@ namespace UnityEngine
         public void Stop()
         {
             _playing = _paused = false;
-            _time = _delay = 0f;
+            _time = 0f;
             _oneShots.Clear();
             Sounding.Remove(this);
         }
@@ -149,13 +148,6 @@ namespace UnityEngine
 
             if (_playing)
             {
-                if (_delay > 0f)
-                {
-                    _delay -= dt;
-                    if (_delay > 0f) return;
-                    step = -_delay * Mathf.Abs(pitch);
-                    _delay = 0f;
-                }
                 float len = clip != null ? clip.length : 0f;
                 _time += step;
                 if (_time >= len)

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
     public sealed partial class AudioClip
     {
@@ -24,19 +24,15 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
-        public int priority = 128;
         public float spatialBlend;
         public float minDistance = 1f;
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode = AudioRolloffMode.Logarithmic;
         public float dopplerLevel = 1f;
-        public float spread;
-        public bool ignoreListenerPause;
 
         [NonSerialized] private bool _playing, _paused;
-        [NonSerialized] private float _time, _delay;
+        [NonSerialized] private float _time;
         /// <summary>Seconds left on each sound started with PlayOneShot.</summary>
         [NonSerialized] private readonly List<float> _oneShots = new List<float>();
 
@@ -69,7 +65,7 @@ namespace UnityEngine
         private void Halt()
         {
             _playing = _paused = false;
-            _time = _delay = 0f;
+            _time = 0f;
             _oneShots.Clear();
             Sounding.Remove(this);
         }
@@ -84,14 +80,7 @@ namespace UnityEngine
             if (_playing || _paused) _time = 0f;
             _playing = true;
             _paused = false;
-            _delay = 0f;
             if (!Sounding.Contains(this)) Sounding.Add(this);
-        }
-
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            if (_playing) _delay = Mathf.Max(0f, delay);
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -107,7 +96,7 @@ namespace UnityEngine
         public void Stop()
         {
             _playing = _paused = false;
-            _time = _delay = 0f;
+            _time = 0f;
             _oneShots.Clear();
             Sounding.Remove(this);
         }
@@ -159,13 +148,6 @@ namespace UnityEngine
 
             if (_playing)
             {
-                if (_delay > 0f)
-                {
-                    _delay -= dt;
-                    if (_delay > 0f) return;
-                    step = -_delay * Mathf.Abs(pitch);
-                    _delay = 0f;
-                }
                 float len = clip != null ? clip.length : 0f;
                 _time += step;
                 if (_time >= len)

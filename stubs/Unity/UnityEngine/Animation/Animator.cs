@@ -7,40 +7,30 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4, Trigger = 9 }
     public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
 
     public enum HumanBodyBones
     {
-        Hips = 0, LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4, LeftFoot = 5, RightFoot = 6,
-        Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftShoulder = 11, RightShoulder = 12, LeftUpperArm = 13, RightUpperArm = 14,
-        LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, LeftToes = 19, RightToes = 20, LeftEye = 21,
-        RightEye = 22, Jaw = 23, UpperChest = 54,
+        Hips = 0, LeftFoot = 5, RightFoot = 6, LeftHand = 17, RightHand = 18,
     }
 
     public class AnimatorControllerParameter
     {
         public string name = "";
-        public AnimatorControllerParameterType type;
         internal int? hash;
         public int nameHash => hash ?? Animator.StringToHash(name);
-        public float defaultFloat;
-        public int defaultInt;
-        public bool defaultBool;
     }
 
     public struct AnimatorStateInfo
     {
         internal int m_ShortName, m_FullPath;
-        internal float m_Time, m_Length, m_Speed;
+        internal float m_Time, m_Length;
 
         public int shortNameHash => m_ShortName;
-        public int fullPathHash => m_FullPath;
         /// <summary>Time in the state over its length (the stand-in's states last one second): 0..1 on the first loop, then on.</summary>
         public float normalizedTime => m_Length > 0f ? m_Time / m_Length : 0f;
-        public float length => m_Length;
-        public float speed => m_Speed;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_ShortName || h == m_FullPath; }
     }
 
@@ -69,9 +59,7 @@ namespace UnityEngine
         private sealed class Param
         {
             public string name;
-            public AnimatorControllerParameterType type;
             public float f, dampVelocity;
-            public int i;
             public bool b;
         }
 
@@ -96,7 +84,6 @@ namespace UnityEngine
         [NonSerialized] private Dictionary<int, Layer> _layers;
         [NonSerialized] private IKGoal[] _ik;
         [NonSerialized] private Vector3? _bodyPosition;
-        [NonSerialized] private Quaternion? _bodyRotation;
 
         private Dictionary<int, Param> Params => _params ??= new Dictionary<int, Param>();
         private Dictionary<int, Layer> Layers => _layers ??= new Dictionary<int, Layer>();
@@ -138,17 +125,14 @@ namespace UnityEngine
         {
             if (Params.TryGetValue(id, out var p)) return p;
             if (!create) return null;
-            return Params[id] = new Param { name = NameOf(id) ?? "", type = type };
+            return Params[id] = new Param { name = NameOf(id) ?? "" };
         }
 
         public AnimatorControllerParameter[] parameters
-            => Params.Select(p => new AnimatorControllerParameter { name = p.Value.name, type = p.Value.type, hash = p.Key }).ToArray();
-
-        public int parameterCount => Params.Count;
+            => Params.Select(p => new AnimatorControllerParameter { name = p.Value.name, hash = p.Key }).ToArray();
 
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) { var p = Get(id, AnimatorControllerParameterType.Float, true); p.f = value; p.dampVelocity = 0f; }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
 
         /// <summary>Moves the float toward <paramref name="value"/>, smoothed over about <paramref name="dampTime"/> seconds.</summary>
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
@@ -163,18 +147,10 @@ namespace UnityEngine
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Get(id, AnimatorControllerParameterType.Bool, true).b = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get(id, AnimatorControllerParameterType.Bool, false)?.b ?? false;
 
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) => Get(id, AnimatorControllerParameterType.Int, true).i = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => Get(id, AnimatorControllerParameterType.Int, false)?.i ?? 0;
-
         /// <summary>A trigger stays set until reset: with no state machine, nothing consumes it.</summary>
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Get(id, AnimatorControllerParameterType.Trigger, true).b = true;
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => Get(id, AnimatorControllerParameterType.Trigger, true).b = false;
 
         // ── States ──
@@ -194,15 +170,6 @@ namespace UnityEngine
             l.fullPath = FullPath(stateNameHash);
             l.time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * StateLength;
         }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-            => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-            => StartTransition(stateHashName, normalizedTransitionDuration * StateLength, layer, float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset * StateLength);
-
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
-            => CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
 
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
             => StartTransition(stateHashName, fixedTransitionDuration, layer, fixedTimeOffset);
@@ -225,7 +192,7 @@ namespace UnityEngine
         }
 
         private AnimatorStateInfo Info(int hash, int full, float time)
-            => new AnimatorStateInfo { m_ShortName = hash, m_FullPath = full, m_Time = time, m_Length = StateLength, m_Speed = speed };
+            => new AnimatorStateInfo { m_ShortName = hash, m_FullPath = full, m_Time = time, m_Length = StateLength };
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
@@ -267,30 +234,10 @@ namespace UnityEngine
         private static readonly Dictionary<HumanBodyBones, string[]> BoneNames = new Dictionary<HumanBodyBones, string[]>
         {
             [HumanBodyBones.Hips] = new[] { "CC_Base_Hip", "CC_Base_Pelvis", "Hips", "mixamorig:Hips" },
-            [HumanBodyBones.LeftUpperLeg] = new[] { "CC_Base_L_Thigh", "LeftUpperLeg", "mixamorig:LeftUpLeg" },
-            [HumanBodyBones.RightUpperLeg] = new[] { "CC_Base_R_Thigh", "RightUpperLeg", "mixamorig:RightUpLeg" },
-            [HumanBodyBones.LeftLowerLeg] = new[] { "CC_Base_L_Calf", "LeftLowerLeg", "mixamorig:LeftLeg" },
-            [HumanBodyBones.RightLowerLeg] = new[] { "CC_Base_R_Calf", "RightLowerLeg", "mixamorig:RightLeg" },
             [HumanBodyBones.LeftFoot] = new[] { "CC_Base_L_Foot", "LeftFoot", "mixamorig:LeftFoot" },
             [HumanBodyBones.RightFoot] = new[] { "CC_Base_R_Foot", "RightFoot", "mixamorig:RightFoot" },
-            [HumanBodyBones.Spine] = new[] { "CC_Base_Spine01", "Spine", "mixamorig:Spine" },
-            [HumanBodyBones.Chest] = new[] { "CC_Base_Spine02", "Chest", "mixamorig:Spine1" },
-            [HumanBodyBones.Neck] = new[] { "CC_Base_NeckTwist01", "Neck", "mixamorig:Neck" },
-            [HumanBodyBones.Head] = new[] { "CC_Base_Head", "Head", "mixamorig:Head" },
-            [HumanBodyBones.LeftShoulder] = new[] { "CC_Base_L_Clavicle", "LeftShoulder", "mixamorig:LeftShoulder" },
-            [HumanBodyBones.RightShoulder] = new[] { "CC_Base_R_Clavicle", "RightShoulder", "mixamorig:RightShoulder" },
-            [HumanBodyBones.LeftUpperArm] = new[] { "CC_Base_L_Upperarm", "LeftUpperArm", "mixamorig:LeftArm" },
-            [HumanBodyBones.RightUpperArm] = new[] { "CC_Base_R_Upperarm", "RightUpperArm", "mixamorig:RightArm" },
-            [HumanBodyBones.LeftLowerArm] = new[] { "CC_Base_L_Forearm", "LeftLowerArm", "mixamorig:LeftForeArm" },
-            [HumanBodyBones.RightLowerArm] = new[] { "CC_Base_R_Forearm", "RightLowerArm", "mixamorig:RightForeArm" },
             [HumanBodyBones.LeftHand] = new[] { "CC_Base_L_Hand", "LeftHand", "mixamorig:LeftHand" },
             [HumanBodyBones.RightHand] = new[] { "CC_Base_R_Hand", "RightHand", "mixamorig:RightHand" },
-            [HumanBodyBones.LeftToes] = new[] { "CC_Base_L_ToeBase", "LeftToes", "mixamorig:LeftToeBase" },
-            [HumanBodyBones.RightToes] = new[] { "CC_Base_R_ToeBase", "RightToes", "mixamorig:RightToeBase" },
-            [HumanBodyBones.LeftEye] = new[] { "CC_Base_L_Eye", "LeftEye", "mixamorig:LeftEye" },
-            [HumanBodyBones.RightEye] = new[] { "CC_Base_R_Eye", "RightEye", "mixamorig:RightEye" },
-            [HumanBodyBones.Jaw] = new[] { "CC_Base_JawRoot", "Jaw" },
-            [HumanBodyBones.UpperChest] = new[] { "CC_Base_Spine02", "UpperChest", "mixamorig:Spine2" },
         };
 
         /// <summary>The bone of the rig under the animator, found by its name (Character Creator "CC_Base_*" names, then plain and Mixamo names).</summary>
@@ -346,7 +293,6 @@ namespace UnityEngine
         public void SetIKPositionWeight(AvatarIKGoal goal, float value) => IK[(int)goal].positionWeight = Mathf.Clamp01(value);
         public void SetIKRotationWeight(AvatarIKGoal goal, float value) => IK[(int)goal].rotationWeight = Mathf.Clamp01(value);
         public float GetIKPositionWeight(AvatarIKGoal goal) => IK[(int)goal].positionWeight;
-        public float GetIKRotationWeight(AvatarIKGoal goal) => IK[(int)goal].rotationWeight;
 
         /// <summary>The body (hips) position: as last set, else the hips bone, else the animator's transform.</summary>
         public Vector3 bodyPosition
@@ -358,17 +304,6 @@ namespace UnityEngine
                 return hips != null ? hips.position : transform.position;
             }
             set => _bodyPosition = value;
-        }
-
-        public Quaternion bodyRotation
-        {
-            get
-            {
-                if (_bodyRotation.HasValue) return _bodyRotation.Value;
-                var hips = GetBoneTransform(HumanBodyBones.Hips);
-                return hips != null ? hips.rotation : transform.rotation;
-            }
-            set => _bodyRotation = value;
         }
 
         // ── The update ──
@@ -407,7 +342,6 @@ namespace UnityEngine
         {
             for (int i = 0; i < IK.Length; i++) IK[i].hasPosition = IK[i].hasRotation = false;
             _bodyPosition = null;
-            _bodyRotation = null;
         }
 
         private void Advance(float dt)

@@ -28,8 +28,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        protected readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -43,22 +42,15 @@ namespace UnityEngine.EventSystems
 
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
-        public int clickCount { get; set; }
         public bool eligibleForClick { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
     }
 
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public BaseRaycaster module;
-        public int index;
         public int depth;
         public int sortingOrder;
-        public Vector2 screenPosition;
     }
 
     /// <summary>What finds the UI objects under a screen point for the EventSystem (GraphicRaycaster is the one uGUI uses).</summary>
@@ -114,7 +106,7 @@ namespace UnityEngine.EventSystems
                 if (r != null && r.IsActive()) r.Raycast(eventData, raycastResults);
             var sorted = raycastResults.OrderByDescending(h => h.sortingOrder).ThenByDescending(h => h.depth).ToList();
             raycastResults.Clear();
-            for (int i = 0; i < sorted.Count; i++) { var h = sorted[i]; h.index = i; raycastResults.Add(h); }
+            for (int i = 0; i < sorted.Count; i++) { var h = sorted[i]; raycastResults.Add(h); }
         }
     }
 }

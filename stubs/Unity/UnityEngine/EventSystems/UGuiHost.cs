@@ -34,23 +34,17 @@ namespace UnityEngine.EventSystems
             TryTapPoint(target, out var point, out _);
             var data = PointerAt(point);
             ExecuteHierarchy<IPointerEnterHandler>(target, h => h.OnPointerEnter(data), all: true);
-            data.pointerEnter = target;
             var pressed = ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data)) ?? HandlerOf<IPointerClickHandler>(target);
-            data.pointerPress = pressed;
             data.eligibleForClick = true;
-            data.clickCount = 1;
             if (pressed != null) Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
             var clickHandler = HandlerOf<IPointerClickHandler>(target);
             if (clickHandler != null && clickHandler == pressed && data.eligibleForClick) Execute<IPointerClickHandler>(clickHandler, h => h.OnPointerClick(data));
-            data.pointerPress = null;
             ExecuteHierarchy<IPointerExitHandler>(target, h => h.OnPointerExit(data), all: true);
-            data.pointerEnter = null;
             return true;
         }
 
         /// <summary>
-        /// Types into <paramref name="target"/>: a TMP_InputField gets the text typed and Enter pressed (see
-        /// <see cref="Type(TMP_InputField, string)"/>); a TMP_Dropdown picks the option with that text (or index); a Slider
+        /// Types into <paramref name="target"/>: a TMP_InputField gets the text typed and Enter pressed; a TMP_Dropdown picks the option with that text (or index); a Slider
         /// is dragged to that number. False when refused or when the object takes no typing.
         /// </summary>
         public static bool Type(GameObject target, string text)
@@ -64,26 +58,6 @@ namespace UnityEngine.EventSystems
                 return true;
             }
             return false;
-        }
-
-        /// <summary>
-        /// Types <paramref name="text"/> into the field as a player does and presses Enter: the field takes focus (onSelect),
-        /// the characters the content type and the character limit allow replace its text (onValueChanged per change), then
-        /// Enter submits (onSubmit) and the field lets go (onEndEdit, onDeselect).
-        /// </summary>
-        public static bool Type(TMP_InputField field, string text) => field != null && Type(field.gameObject, text);
-
-        /// <summary>
-        /// Whether <paramref name="c"/> is on screen as far as uGUI decides it: active and enabled, under enabled canvases only,
-        /// with a visible alpha from its CanvasGroups (and its colour, for a graphic).
-        /// </summary>
-        public static bool IsShown(Component c)
-        {
-            if (c == null || !c.gameObject.activeInHierarchy) return false;
-            if (c is Behaviour b && !b.enabled) return false;
-            if (c.GetComponentsInParent<Canvas>().Any(cv => !cv.enabled)) return false;
-            if (c is Graphic g && g.color.a <= 0f) return false;
-            return CanvasGroup.AlphaOf(c.transform) > 0f;
         }
 
         private static bool CanReceive(GameObject target, out string why)
@@ -125,7 +99,7 @@ namespace UnityEngine.EventSystems
 
         private static PointerEventData PointerAt(Vector2 position) => new PointerEventData(EventSystem.current)
         {
-            button = PointerEventData.InputButton.Left, position = position, pressPosition = position,
+            button = PointerEventData.InputButton.Left, position = position,
         };
 
         private static IEnumerable<T> Handlers<T>(GameObject go) where T : class, IEventSystemHandler =>

@@ -4,27 +4,19 @@ using System;
 namespace UnityEngine
 {
     [Flags]
-    public enum CollisionFlags { None = 0, Sides = 1, CollidedSides = 1, Above = 2, CollidedAbove = 2, Below = 4, CollidedBelow = 4 }
+    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
     public class CharacterController : Collider
     {
         public Vector3 center;
         public float radius = 0.5f;
         public float height = 2f;
-        public float slopeLimit = 45f;
         public float stepOffset = 0.3f;
-        public float skinWidth = 0.08f;
         public float minMoveDistance = 0.001f;
-        public bool detectCollisions = true;
-        public bool enableOverlapRecovery = true;
 
         [NonSerialized] private CollisionFlags _flags;
-        [NonSerialized] private Vector3 _velocity;
 
         public bool isGrounded => (_flags & CollisionFlags.Below) != 0;
-        public CollisionFlags collisionFlags => _flags;
-        /// <summary>The displacement of the last Move over the frame's delta time.</summary>
-        public Vector3 velocity => _velocity;
 
         internal override Bounds BoundsAt(Vector3 position, Quaternion rotation)
         {
@@ -48,7 +40,7 @@ namespace UnityEngine
             var start = transform.position;
             _flags = CollisionFlags.None;
             if (!enabled || !gameObject.activeInHierarchy) return _flags;
-            if (motion.magnitude < minMoveDistance) { _velocity = Vector3.zero; return _flags; }
+            if (motion.magnitude < minMoveDistance) return _flags;
 
             const float offset = 0.01f;
             var pos = start;
@@ -83,17 +75,7 @@ namespace UnityEngine
                 remaining = Vector3.ProjectOnPlane(remaining, hit.normal);
             }
             transform.position = pos;
-            _velocity = Time.deltaTime > 0f ? (pos - start) / Time.deltaTime : Vector3.zero;
             return _flags;
-        }
-
-        /// <summary>Moves at <paramref name="speed"/> (per second, horizontal) plus gravity over the frame's delta time.</summary>
-        public bool SimpleMove(Vector3 speed)
-        {
-            float fall = isGrounded ? 0f : _velocity.y;
-            var v = new Vector3(speed.x, fall + Physics.gravity.y * Time.deltaTime, speed.z);
-            Move(v * Time.deltaTime);
-            return isGrounded;
         }
     }
 }

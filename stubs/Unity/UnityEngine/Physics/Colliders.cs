@@ -3,12 +3,10 @@ using System;
 
 namespace UnityEngine
 {
-    /// <summary>Kept values only; surfaces are told apart by the material's name.</summary>
+    /// <summary>Surfaces are told apart by the material's name.</summary>
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
         public PhysicsMaterial() { }
-        public PhysicsMaterial(string name) { this.name = name; }
     }
 
     public class Collider : Component
@@ -47,8 +45,6 @@ namespace UnityEngine
 
         /// <summary>The Rigidbody on this object or the nearest parent that has one.</summary>
         public Rigidbody attachedRigidbody => go?.GetComponentInParent<Rigidbody>(true);
-
-        public Vector3 ClosestPoint(Vector3 position) => WorldBounds().ClosestPoint(position);
 
         /// <summary>The shape's world box at the transform's current pose.</summary>
         internal Bounds WorldBounds() => BoundsAt(transform.position, transform.rotation);
@@ -122,7 +118,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
 
         internal override Bounds BoundsAt(Vector3 position, Quaternion rotation) => LocalBoxAt(Vector3.zero, Vector3.one, position, rotation);
     }

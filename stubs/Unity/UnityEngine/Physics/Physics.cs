@@ -16,15 +16,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Transform transform
-        {
-            get
-            {
-                var rb = rigidbody;
-                return rb != null ? rb.transform : m_Collider != null ? m_Collider.transform : null;
-            }
-        }
     }
 
     public static class Physics
@@ -33,7 +24,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = ~0;
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
         public static float defaultContactOffset { get; set; } = 0.01f;
 
@@ -49,7 +39,7 @@ namespace UnityEngine
             Engine.AddReset(() =>
             {
                 Live.Clear(); _touching.Clear();
-                gravity = new Vector3(0f, -9.81f, 0f); queriesHitTriggers = true; defaultContactOffset = 0.01f;
+                queriesHitTriggers = true; defaultContactOffset = 0.01f;
             });
         }
 
@@ -145,33 +135,15 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, Vector3.zero, direction, maxDistance, c => Accepts(c, layerMask, queryTriggerInteraction), out hitInfo);
 
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, Vector3.zero, direction, maxDistance, c => Accepts(c, layerMask, queryTriggerInteraction)).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         // ── Shape casts (the shape's box swept along the direction) ──
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, Vector3.one * radius, direction, maxDistance, c => Accepts(c, layerMask, queryTriggerInteraction), out hitInfo);
 
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var d = point2 - point1;
-            var half = new Vector3(Mathf.Abs(d.x), Mathf.Abs(d.y), Mathf.Abs(d.z)) * 0.5f + Vector3.one * radius;
-            return CastFirst((point1 + point2) * 0.5f, half, direction, maxDistance, c => Accepts(c, layerMask, queryTriggerInteraction), out hitInfo);
-        }
-
         // ── Overlaps ──
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -183,12 +155,6 @@ namespace UnityEngine
                                 Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z));
             return Overlapping(new Bounds(center, e * 2f), c => Accepts(c, layerMask, queryTriggerInteraction)).ToArray();
         }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => LiveColliders().Where(c => Accepts(c, layerMask, queryTriggerInteraction) && c.WorldBounds().SqrDistance(position) <= radius * radius).ToArray();
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => LiveColliders().Any(c => Accepts(c, layerMask, queryTriggerInteraction) && c.WorldBounds().SqrDistance(position) <= radius * radius);
 
         // ── Trigger messages ──
 

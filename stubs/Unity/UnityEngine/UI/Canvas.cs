@@ -92,24 +92,6 @@ namespace UnityEngine
             }
             return true;
         }
-
-        /// <summary>The alpha the groups on the object and above multiply into, up to a group that ignores its parents.</summary>
-        internal static float AlphaOf(Transform t)
-        {
-            float a = 1f;
-            for (; t != null; t = t.parent)
-            {
-                bool stop = false;
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.enabled) continue;
-                    a *= g.alpha;
-                    if (g.ignoreParentGroups) stop = true;
-                }
-                if (stop) break;
-            }
-            return a;
-        }
     }
 }
 
@@ -166,8 +148,8 @@ namespace UnityEngine.UI
                 if (!CanvasGroup.AllowRaycasts(g.transform)) continue;
                 resultAppendList.Add(new RaycastResult
                 {
-                    gameObject = g.gameObject, module = this, depth = depth,
-                    sortingOrder = root.sortingOrder, screenPosition = eventData.position,
+                    gameObject = g.gameObject, depth = depth,
+                    sortingOrder = root.sortingOrder,
                 });
             }
         }

@@ -34,7 +34,7 @@ namespace UnityEngine.UI
     /// <summary>Keeps its sprite, image type, fill amount (clamped to 0..1) and aspect settings.</summary>
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced, Filled }
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;

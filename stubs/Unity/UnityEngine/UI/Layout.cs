@@ -8,16 +8,11 @@ namespace UnityEngine.UI
     /// <summary>Keeps the sizes a layout group would read; -1 means unset, as in Unity.</summary>
     public class LayoutElement : UIBehaviour
     {
-        [SerializeField] private bool m_IgnoreLayout;
-        [SerializeField] private float m_MinWidth = -1, m_MinHeight = -1, m_PreferredWidth = -1, m_PreferredHeight = -1, m_FlexibleWidth = -1, m_FlexibleHeight = -1;
+        [SerializeField] private float m_MinHeight = -1, m_PreferredHeight = -1, m_FlexibleWidth = -1;
 
-        public bool ignoreLayout { get => m_IgnoreLayout; set => m_IgnoreLayout = value; }
-        public float minWidth { get => m_MinWidth; set => m_MinWidth = value; }
         public float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
-        public float preferredWidth { get => m_PreferredWidth; set => m_PreferredWidth = value; }
         public float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
         public float flexibleWidth { get => m_FlexibleWidth; set => m_FlexibleWidth = value; }
-        public float flexibleHeight { get => m_FlexibleHeight; set => m_FlexibleHeight = value; }
     }
 
     /// <summary>
@@ -33,8 +28,6 @@ namespace UnityEngine.UI
         [SerializeField] private RectTransform m_Viewport;
         [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
-        public RectTransform content { get => m_Content; set => m_Content = value; }
-        public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         private RectTransform ViewRect => m_Viewport != null ? m_Viewport : transform as RectTransform;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rigidbody and its enums: kept values; position moves apply to the transform; forces change the kept velocity (no integration).
+// Stand-in for UnityEngine.Rigidbody and its enums: kept values; position moves apply to the transform; velocities are kept (no integration).
 using System;
 
 namespace UnityEngine

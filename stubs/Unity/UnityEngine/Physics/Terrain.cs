@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Terrain, TerrainData and TerrainLayer: kept values and splat weights (alphamaps); nothing is drawn.
+// Stand-in for UnityEngine.Terrain, TerrainData and TerrainLayer: kept values; the splat map (alphamaps) is all first layer; nothing is drawn.
 using System;
 
 namespace UnityEngine
@@ -19,22 +19,13 @@ namespace UnityEngine
         public int alphamapHeight => _alphamapResolution;
         public int alphamapLayers => terrainLayers?.Length ?? 0;
 
-        private float Weight(int z, int x, int layer)
-        {
-            return layer == 0 ? 1f : 0f;
-        }
-
         public float[,,] GetAlphamaps(int x, int y, int width, int height)
         {
             int layers = alphamapLayers;
             var result = new float[height, width, layers];
             for (int j = 0; j < height; j++)
                 for (int i = 0; i < width; i++)
-                    for (int l = 0; l < layers; l++)
-                    {
-                        int zz = Mathf.Clamp(y + j, 0, alphamapHeight - 1), xx = Mathf.Clamp(x + i, 0, alphamapWidth - 1);
-                        result[j, i, l] = Weight(zz, xx, l);
-                    }
+                    if (layers > 0) result[j, i, 0] = 1f;
             return result;
         }
     }

@@ -15,14 +15,9 @@ namespace TELVOVIO.Audio
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Install()
         {
-            // Removed first, so a second install (a fresh boot in the same process) never doubles a sound.
-            MushroomJumperBounce.OnBounced -= OnMushroomBounce;
             MushroomJumperBounce.OnBounced += OnMushroomBounce;
-            MushroomKingLauncher.OnCharge -= OnKingCharge;
             MushroomKingLauncher.OnCharge += OnKingCharge;
-            MushroomKingLauncher.OnLaunch -= OnKingLaunch;
             MushroomKingLauncher.OnLaunch += OnKingLaunch;
-            NavBeacon.OnReached -= OnBeaconReached;
             NavBeacon.OnReached += OnBeaconReached;
         }
 

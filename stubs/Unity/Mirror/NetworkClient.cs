@@ -177,21 +177,7 @@ namespace Mirror
             };
 
         internal static void Handle(NetworkConnectionToServer conn, object message)
-        {
-            if (!handlers.TryGetValue(message.GetType(), out var handler))
-            {
-                Debug.LogWarning($"Unknown message {message.GetType().FullName}. This can happen if no handler was registered for this message.");
-                return;
-            }
-            conn.lastMessageTime = Time.time;
-            try { handler(conn, message); }
-            catch (Exception e)
-            {
-                var inner = e is System.Reflection.TargetInvocationException t && t.InnerException != null ? t.InnerException : e;
-                Debug.LogError($"Disconnecting connId={conn.connectionId} to prevent exploits from an Exception in MessageHandler: {inner.GetType().Name} {inner.Message}\n{inner.StackTrace}");
-                if (exceptionsDisconnect) conn.Disconnect();
-            }
-        }
+            => NetworkConnection.Dispatch(handlers, conn, message, exceptionsDisconnect);
 
         /// <summary>Sends a message to the server (handled there on the next frame).</summary>
         public static void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage

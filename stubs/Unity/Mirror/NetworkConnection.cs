@@ -1,6 +1,8 @@
 // Stand-in for Mirror's NetworkConnection, NetworkConnectionToClient and NetworkConnectionToServer: the two ends of a connection
 // inside this process; Send hands the message to the other end, which gets it on the next frame.
+using System;
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace Mirror
 {
@@ -41,6 +43,25 @@ namespace Mirror
         public abstract void Disconnect();
 
         public override string ToString() => $"connection({connectionId})";
+
+        /// <summary>Hands a message that arrived on <paramref name="conn"/> to its handler; a throwing handler disconnects it when asked to.</summary>
+        internal static void Dispatch<TConn>(Dictionary<Type, Action<TConn, object>> handlers, TConn conn, object message, bool exceptionsDisconnect)
+            where TConn : NetworkConnection
+        {
+            if (!handlers.TryGetValue(message.GetType(), out var handler))
+            {
+                Debug.LogWarning($"Unknown message {message.GetType().FullName} for {conn}. This can happen if no handler was registered for this message.");
+                return;
+            }
+            conn.lastMessageTime = Time.time;
+            try { handler(conn, message); }
+            catch (Exception e)
+            {
+                var inner = e is System.Reflection.TargetInvocationException t && t.InnerException != null ? t.InnerException : e;
+                Debug.LogError($"Disconnecting connId={conn.connectionId} to prevent exploits from an Exception in MessageHandler: {inner.GetType().Name} {inner.Message}\n{inner.StackTrace}");
+                if (exceptionsDisconnect) conn.Disconnect();
+            }
+        }
     }
 
     /// <summary>The server's end of a client's connection.</summary>

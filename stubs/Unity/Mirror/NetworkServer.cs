@@ -192,21 +192,7 @@ namespace Mirror
 
         /// <summary>Hands a message that arrived on <paramref name="conn"/> to its handler.</summary>
         internal static void Handle(NetworkConnectionToClient conn, object message)
-        {
-            if (!handlers.TryGetValue(message.GetType(), out var handler))
-            {
-                Debug.LogWarning($"Unknown message {message.GetType().FullName} for {conn}. This can happen if no handler was registered for this message.");
-                return;
-            }
-            conn.lastMessageTime = Time.time;
-            try { handler(conn, message); }
-            catch (Exception e)
-            {
-                var inner = e is System.Reflection.TargetInvocationException t && t.InnerException != null ? t.InnerException : e;
-                Debug.LogError($"Disconnecting connId={conn.connectionId} to prevent exploits from an Exception in MessageHandler: {inner.GetType().Name} {inner.Message}\n{inner.StackTrace}");
-                if (exceptionsDisconnect) conn.Disconnect();
-            }
-        }
+            => NetworkConnection.Dispatch(handlers, conn, message, exceptionsDisconnect);
 
         public static void SendToAll<T>(T message, int channelId = Channels.Reliable, bool sendToReadyOnly = false) where T : struct, NetworkMessage
         {

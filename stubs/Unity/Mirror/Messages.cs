@@ -1,4 +1,5 @@
-// Stand-in for Mirror's messages, attributes and enums: messages are structs handed over in this process; the attributes are plain (no weaver).
+// Stand-in for Mirror's messages, attributes and enums: messages are structs sent as bytes (NetworkWriter); the weaver stand-in
+// (stubs/MirrorWeaver) turns the [Command]/[ClientRpc]/[TargetRpc] methods into sends.
 using System;
 using UnityEngine;
 
@@ -31,15 +32,58 @@ namespace Mirror
         public bool customHandling;
     }
 
-    /// <summary>Tells the client that an object the server spawned is now visible to it (the object itself is shared in this process).</summary>
+    /// <summary>
+    /// Tells the client that an object the server spawned is now visible to it: a scene object by its place in the scene
+    /// (sceneId), else a new copy of the prefab registered under assetId; with its place and its SyncVar values (payload).
+    /// </summary>
     public struct SpawnMessage : NetworkMessage
     {
         public uint netId;
         public bool isLocalPlayer;
         public bool isOwner;
+        public ulong sceneId;
+        public string assetId;
+        public Vector3 position;
+        public Quaternion rotation;
+        public Vector3 scale;
+        public byte[] payload;
     }
 
-    // ── Attributes: without a weaver a [Command]/[ClientRpc]/[TargetRpc] runs where it is called and a [SyncVar] is a plain field ──
+    public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
+
+    public struct ChangeOwnerMessage : NetworkMessage
+    {
+        public uint netId;
+        public bool isOwner;
+        public bool isLocalPlayer;
+    }
+
+    /// <summary>The SyncVars that changed on an object: (component, field, value) entries.</summary>
+    public struct EntityStateMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte[] payload;
+    }
+
+    /// <summary>A [Command] call, client to server (Mirror names the method by a hash; here by its name).</summary>
+    public struct CommandMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte componentIndex;
+        public string functionName;
+        public byte[] payload;
+    }
+
+    /// <summary>A [ClientRpc] or [TargetRpc] call, server to client.</summary>
+    public struct RpcMessage : NetworkMessage
+    {
+        public uint netId;
+        public byte componentIndex;
+        public string functionName;
+        public byte[] payload;
+    }
+
+    // ── Attributes: read by the weaver stand-in (remote calls) and by NetworkBehaviour (SyncVars and their hooks) ──
 
     [AttributeUsage(AttributeTargets.Field)]
     public class SyncVarAttribute : PropertyAttribute

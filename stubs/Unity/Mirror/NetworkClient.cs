@@ -1,6 +1,9 @@
-// Stand-in for Mirror's NetworkClient: this process's one client. It connects to the server of this process listening on
-// the address's port (or fails on the next frame), hands messages to the registered handlers, and starts the objects the
-// server shows it (the server's own objects: OnStartClient, OnStartAuthority, OnStartLocalPlayer, as Mirror's host client).
+// Stand-in for Mirror's NetworkClient: this process's one client. It connects to the server at the address and the
+// transport's port (or fails on a later frame), hands messages to the registered handlers, and spawns the objects the server
+// shows it: a scene object found by its place in the scene, a prefab instantiated by its registered name, with their SyncVar
+// values (hooks on later changes), ownership and the local player; OnStartClient, OnStartAuthority, OnStartLocalPlayer in
+// Mirror's order. A client whose server runs in this same process (tests) shares the server's objects, as Mirror's host
+// client does: it takes their flags and callbacks, not copies.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,7 +60,12 @@ namespace Mirror
                 Debug.LogError("There was no active transport when calling NetworkClient.Connect, If you are calling Connect manually then make sure to set 'Transport.active' first");
                 return false;
             }
-            handlers[typeof(SpawnMessage)] = Wrap<SpawnMessage>(OnSpawn, true);
+            ReplaceHandler<SpawnMessage>(OnSpawn);
+            ReplaceHandler<ObjectDestroyMessage>(OnObjectDestroy);
+            ReplaceHandler<ChangeOwnerMessage>(OnChangeOwner);
+            ReplaceHandler<EntityStateMessage>(OnEntityState);
+            ReplaceHandler<RpcMessage>(OnRpcMessage);
+            ReplaceHandler<NetworkTransformMessage>(NetworkTransform.OnClientMessage);
             isLoadingScene = false;
             return true;
         }
@@ -68,7 +76,7 @@ namespace Mirror
             if (!Initialize()) return;
             _state = ConnectState.Connecting;
             connection = new NetworkConnectionToServer { address = address };
-            InProcessNetwork.ClientConnect(connection, address, Transport.active.ListenPort);
+            SocketNetwork.ClientConnect(connection, address, Transport.active.ListenPort);
         }
 
         /// <summary>Connects to the server at the Uri's host and port (the transport's port when the Uri has none).</summary>
@@ -80,7 +88,7 @@ namespace Mirror
             if (!Initialize()) return;
             _state = ConnectState.Connecting;
             connection = new NetworkConnectionToServer { address = uri.Host };
-            InProcessNetwork.ClientConnect(connection, uri.Host, uri.IsDefaultPort || uri.Port <= 0 ? Transport.active.ListenPort : uri.Port);
+            SocketNetwork.ClientConnect(connection, uri.Host, uri.IsDefaultPort || uri.Port <= 0 ? Transport.active.ListenPort : uri.Port);
         }
 
         /// <summary>Mirror's host client: connected to this process's server at once.</summary>
@@ -89,7 +97,7 @@ namespace Mirror
             if (!Initialize()) return;
             _state = ConnectState.Connected;
             connection = new NetworkConnectionToServer();
-            NetworkServer.SetLocalConnection(InProcessNetwork.ConnectHost(connection));
+            NetworkServer.SetLocalConnection(SocketNetwork.ConnectHost(connection));
         }
 
         /// <summary>The host's connection arrives on the server now and on the client on the next frame.</summary>
@@ -97,7 +105,7 @@ namespace Mirror
         {
             if (NetworkServer.localConnection == null || connection == null) return;
             NetworkServer.OnConnected(NetworkServer.localConnection);
-            InProcessNetwork.QueueHostConnected(connection);
+            SocketNetwork.QueueHostConnected(connection);
         }
 
         internal static void OnTransportConnected()
@@ -139,7 +147,11 @@ namespace Mirror
                 if (identity != null) StopIdentity(identity);
             spawned.Clear();
             handlers.Clear();
-            if (connection != null) InProcessNetwork.ClientDisconnect(connection, false);
+            if (connection != null && !connection.closed)
+            {
+                connection.closed = true;
+                SocketNetwork.Close(connection);
+            }
             _state = ConnectState.None;
             connection = null;
             localPlayer = null;
@@ -154,13 +166,17 @@ namespace Mirror
 
         public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
         {
+            MessagePacking.Register(typeof(T));
             if (handlers.ContainsKey(typeof(T)))
                 Debug.LogWarning($"NetworkClient.RegisterHandler replacing handler for {typeof(T).FullName}. If replacement is intentional, use ReplaceHandler instead to avoid this warning.");
             handlers[typeof(T)] = Wrap(handler, requireAuthentication);
         }
 
         public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
-            => handlers[typeof(T)] = Wrap(handler, requireAuthentication);
+        {
+            MessagePacking.Register(typeof(T));
+            handlers[typeof(T)] = Wrap(handler, requireAuthentication);
+        }
 
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Remove(typeof(T));
 
@@ -176,8 +192,8 @@ namespace Mirror
                 handler((T)message);
             };
 
-        internal static void Handle(NetworkConnectionToServer conn, object message)
-            => NetworkConnection.Dispatch(handlers, conn, message, exceptionsDisconnect);
+        internal static void HandleBytes(NetworkConnectionToServer conn, byte[] bytes)
+            => NetworkConnection.Dispatch(handlers, conn, bytes, exceptionsDisconnect);
 
         /// <summary>Sends a message to the server (handled there on the next frame).</summary>
         public static void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
@@ -245,12 +261,31 @@ namespace Mirror
             else Debug.LogWarning("NetworkClient can't AddPlayer before being ready. Please call NetworkClient.Ready() first. Clients are considered ready after joining the game world.");
         }
 
-        // ── Spawning: the server's object is the client's too ──
+        // ── Spawning ──
+
+        /// <summary>The object this client knows by <paramref name="netId"/>, or null.</summary>
+        internal static NetworkIdentity FindSpawned(uint netId) => spawned.TryGetValue(netId, out var i) && i != null ? i : null;
+
+        /// <summary>A server of this process has this object: its client shares it (host-style) rather than making a copy.</summary>
+        private static NetworkIdentity Shared(uint netId) =>
+            NetworkServer.active && NetworkServer.spawned.TryGetValue(netId, out var i) && i != null ? i : null;
 
         private static void OnSpawn(SpawnMessage message)
         {
-            if (!NetworkServer.spawned.TryGetValue(message.netId, out var identity) || identity == null) return;
+            var identity = Shared(message.netId);
+            bool shared = identity != null;
+            if (!shared)
+            {
+                identity = FindSpawned(message.netId) ?? Spawn(message);
+                if (identity == null) return;
+                identity.netId = message.netId;
+                identity.transform.localPosition = message.position;
+                identity.transform.localRotation = message.rotation;
+                identity.transform.localScale = message.scale;
+                if (!identity.gameObject.activeSelf) identity.gameObject.SetActive(true);
+            }
             spawned[message.netId] = identity;
+            identity.DeserializeAll(message.payload, shared);
             if (message.isOwner) connection?.owned.Add(identity);
             if (message.isLocalPlayer) InternalAddPlayer(identity);
             identity.isOwned = message.isOwner;
@@ -259,10 +294,85 @@ namespace Mirror
             identity.isLocalPlayer = localPlayer == identity;
             if (identity.isLocalPlayer) identity.connectionToServer = connection;
 
-            foreach (var nb in identity.NetworkBehaviours) nb.RecordSyncVars();
             identity.OnStartClient();
             identity.NotifyAuthority();
             if (identity.isLocalPlayer) identity.OnStartLocalPlayer();
+        }
+
+        /// <summary>The client's copy: the scene object at that place, or a new instance of the registered prefab.</summary>
+        private static NetworkIdentity Spawn(SpawnMessage message)
+        {
+            if (message.sceneId != 0)
+            {
+                var found = UnityEngine.Object.FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                    .FirstOrDefault(i => i.netId == 0 && i.sceneId == message.sceneId);
+                if (found == null)
+                    Debug.LogError($"Spawn scene object not found for {message.sceneId:X}. Make sure that client and server use exactly the same project. This only happens if the hierarchy gets out of sync.");
+                return found;
+            }
+            var manager = NetworkManager.singleton;
+            var prefab = manager != null && manager.playerPrefab != null && manager.playerPrefab.name == message.assetId
+                ? manager.playerPrefab : Resources.Load<GameObject>(message.assetId);
+            if (prefab == null)
+            {
+                Debug.LogError($"Failed to spawn server object, did you forget to add it to the NetworkManager? assetId={message.assetId} netId={message.netId}");
+                return null;
+            }
+            return UnityEngine.Object.Instantiate(prefab, message.position, message.rotation).GetComponent<NetworkIdentity>();
+        }
+
+        private static void OnObjectDestroy(ObjectDestroyMessage message)
+        {
+            var identity = FindSpawned(message.netId);
+            if (identity == null || identity.isServer) return;
+            StopIdentity(identity);
+            if (identity.sceneId != 0)
+            {
+                identity.ResetState();
+                identity.gameObject.SetActive(false);
+            }
+            else UnityEngine.Object.Destroy(identity.gameObject);
+        }
+
+        private static void OnChangeOwner(ChangeOwnerMessage message)
+        {
+            var identity = FindSpawned(message.netId);
+            if (identity == null) return;
+            if (identity.isLocalPlayer && !message.isLocalPlayer)
+            {
+                identity.OnStopLocalPlayer();
+                identity.isLocalPlayer = false;
+                if (localPlayer == identity) localPlayer = null;
+            }
+            identity.isOwned = message.isOwner;
+            if (message.isOwner) connection?.owned.Add(identity); else connection?.owned.Remove(identity);
+            identity.NotifyAuthority();
+            if (message.isLocalPlayer && !identity.isLocalPlayer)
+            {
+                InternalAddPlayer(identity);
+                identity.isLocalPlayer = true;
+                identity.connectionToServer = connection;
+                identity.OnStartLocalPlayer();
+            }
+        }
+
+        private static void OnEntityState(EntityStateMessage message) =>
+            FindSpawned(message.netId)?.DeserializeChanges(message.payload, Shared(message.netId) != null);
+
+        /// <summary>A [ClientRpc] or [TargetRpc] from the server, run on this client's object.</summary>
+        private static void OnRpcMessage(RpcMessage message)
+        {
+            var identity = FindSpawned(message.netId);
+            if (identity == null)
+            {
+                Debug.LogWarning($"Spawned object not found when handling ClientRpc message {message.functionName} netId={message.netId}");
+                return;
+            }
+            var behaviours = identity.NetworkBehaviours;
+            if (message.componentIndex >= behaviours.Length) return;
+            var nb = behaviours[message.componentIndex];
+            var method = NetworkBehaviour.Remote(nb.GetType(), message.functionName);
+            if (method != null) NetworkBehaviour.InvokeRemote(nb, method, message.payload, connection);
         }
 
         /// <summary>The client side of an object stops: OnStopLocalPlayer, OnStopClient, OnStopAuthority.</summary>
@@ -274,18 +384,8 @@ namespace Mirror
             identity.isOwned = false;
             identity.NotifyAuthority();
             identity.isClient = false;
-            foreach (var nb in identity.NetworkBehaviours) nb.ForgetSyncVars();
             connection?.owned.Remove(identity);
             if (spawned.TryGetValue(identity.netId, out var i) && i == identity) spawned.Remove(identity.netId);
-        }
-
-        /// <summary>Calls the hooks of the SyncVars that changed on the objects this client was shown.</summary>
-        internal static void PollSyncVarHooks()
-        {
-            if (spawned.Count == 0) return;
-            foreach (var identity in spawned.Values.ToList())
-                if (identity != null)
-                    foreach (var nb in identity.NetworkBehaviours) nb.PollSyncVars();
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Mirror's NetworkConnection, NetworkConnectionToClient and NetworkConnectionToServer: the two ends of a connection
-// inside this process; Send hands the message to the other end, which gets it on the next frame.
+// (a socket, or the host's own client joined without one); Send writes the message's bytes, handled at the other end on a later frame.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,18 +26,17 @@ namespace Mirror
         /// <summary>The objects this connection has authority over (its player included).</summary>
         public readonly HashSet<NetworkIdentity> owned = new HashSet<NetworkIdentity>();
 
-        /// <summary>The other end of this connection, in this process.</summary>
-        internal NetworkConnection peer;
+        /// <summary>The socket this end writes to; for the host's own client, the other end instead.</summary>
+        internal System.Net.Sockets.Socket socket;
+        internal NetworkConnection localPeer;
         internal bool closed;
-        internal bool isLocal;
 
         internal NetworkConnection() { }
         internal NetworkConnection(int networkConnectionId) { connectionId = networkConnectionId; }
 
-        /// <summary>Sends a message to the other end; it is handled there on the next frame.</summary>
-        public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage => Transmit(message);
-
-        internal abstract void Transmit(object message);
+        /// <summary>Sends a message to the other end; it is handled there on a later frame.</summary>
+        public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
+            => SocketNetwork.Send(this, MessagePacking.Pack(message));
 
         /// <summary>Closes the connection: this end at once, the other on the next frame.</summary>
         public abstract void Disconnect();
@@ -45,12 +44,20 @@ namespace Mirror
         public override string ToString() => $"connection({connectionId})";
 
         /// <summary>Hands a message that arrived on <paramref name="conn"/> to its handler; a throwing handler disconnects it when asked to.</summary>
-        internal static void Dispatch<TConn>(Dictionary<Type, Action<TConn, object>> handlers, TConn conn, object message, bool exceptionsDisconnect)
+        internal static void Dispatch<TConn>(Dictionary<Type, Action<TConn, object>> handlers, TConn conn, byte[] bytes, bool exceptionsDisconnect)
             where TConn : NetworkConnection
         {
-            if (!handlers.TryGetValue(message.GetType(), out var handler))
+            object message;
+            try { message = MessagePacking.Unpack(bytes, out ushort id) ?? (object)id; }
+            catch (Exception e)
             {
-                Debug.LogWarning($"Unknown message {message.GetType().FullName} for {conn}. This can happen if no handler was registered for this message.");
+                Debug.LogWarning($"{conn} sent an unreadable message ({e.Message}): disconnecting.");
+                conn.Disconnect();
+                return;
+            }
+            if (message is ushort || !handlers.TryGetValue(message.GetType(), out var handler))
+            {
+                Debug.LogWarning($"Unknown message id: {(message is ushort u ? u : MessagePacking.Id(message.GetType()))} for connection: {conn}. This can happen if no handler was registered for this message.");
                 return;
             }
             conn.lastMessageTime = Time.time;
@@ -77,12 +84,14 @@ namespace Mirror
             address = clientAddress;
         }
 
-        internal override void Transmit(object message) => InProcessNetwork.SendToClient(this, message);
-
+        /// <summary>The server drops the connection: its side at once, the client's when the close reaches it.</summary>
         public override void Disconnect()
         {
             isReady = false;
-            InProcessNetwork.ServerDisconnect(this);
+            if (closed) return;
+            closed = true;
+            NetworkServer.OnTransportDisconnected(this);
+            SocketNetwork.Close(this);
         }
 
         internal void AddToObserving(NetworkIdentity netIdentity)
@@ -116,13 +125,15 @@ namespace Mirror
         /// <summary>The address the client connected to.</summary>
         public string address { get; internal set; } = "localhost";
 
-        internal override void Transmit(object message) => InProcessNetwork.SendToServer(this, message);
-
+        /// <summary>The client leaves: its side at once, the server's when the close reaches it.</summary>
         public override void Disconnect()
         {
             isReady = false;
             NetworkClient.ready = false;
-            InProcessNetwork.ClientDisconnect(this, true);
+            if (closed) return;
+            closed = true;
+            SocketNetwork.Close(this);
+            if (NetworkClient.connection == this) NetworkClient.OnTransportDisconnected();
         }
     }
 }

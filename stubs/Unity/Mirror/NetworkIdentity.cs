@@ -1,5 +1,6 @@
-// Stand-in for Mirror's NetworkIdentity: the network id and flags of an object and the start/stop callbacks of its
-// NetworkBehaviours, in Mirror's order. In this process one GameObject is both the server's and the client's copy.
+// Stand-in for Mirror's NetworkIdentity: the network id and flags of an object, what identifies it to a client (a scene
+// object by its place in the scene, else its prefab's name), its SyncVars' bytes, and the start/stop callbacks of its
+// NetworkBehaviours, in Mirror's order. A client of a server in the same process shares the server's object.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,11 +18,9 @@ namespace Mirror
         internal sealed class Origin
         {
             internal NetworkIdentity first;
-            internal ulong sceneId;
         }
 
         private static uint _nextNetworkId = 1;
-        private static ulong _nextSceneId = 1;
         private static NetworkIdentity _previousLocalPlayer;
 
         private Origin origin;
@@ -48,16 +47,30 @@ namespace Mirror
 
         public NetworkIdentity() { origin = new Origin { first = this }; }
 
-        /// <summary>Non-zero for an object that was built with its scene (not instantiated).</summary>
+        /// <summary>
+        /// Non-zero for an object that was built with its scene (not instantiated): a hash of the scene's name and the object's
+        /// place in it (the names on its path, each with its place among same-named siblings), the same in every process.
+        /// </summary>
         public ulong sceneId
         {
             get
             {
                 if (go == null || go.isAsset || origin == null || !ReferenceEquals(origin.first, this)) return 0;
-                if (origin.sceneId == 0) origin.sceneId = _nextSceneId++;
-                return origin.sceneId;
+                var path = new System.Text.StringBuilder(go.scene.name);
+                for (var t = transform; t != null; t = t.parent)
+                {
+                    var siblings = t.parent != null ? Enumerable.Range(0, t.parent.childCount).Select(t.parent.GetChild)
+                        : FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(x => x.parent == null && x.go.sceneData == go.sceneData);
+                    path.Append('/').Append(t.name).Append('#').Append(siblings.TakeWhile(x => x != t).Count(x => x.name == t.name));
+                }
+                ulong hash = 14695981039346656037;
+                foreach (char c in path.ToString()) hash = (hash ^ c) * 1099511628211;
+                return hash == 0 ? 1 : hash;
             }
         }
+
+        /// <summary>The name of the prefab this object was instantiated from (Mirror's assetId).</summary>
+        internal string AssetId => origin?.first != null && origin.first != this ? origin.first.gameObject.name : null;
 
         /// <summary>The NetworkBehaviours of this object and of its children without an identity of their own.</summary>
         public NetworkBehaviour[] NetworkBehaviours =>
@@ -68,7 +81,6 @@ namespace Mirror
         internal static void ResetStatics()
         {
             _nextNetworkId = 1;
-            _nextSceneId = 1;
             _previousLocalPlayer = null;
         }
 
@@ -99,16 +111,50 @@ namespace Mirror
             var previous = connectionToClient;
             connectionToClient = null;
             previous.owned.Remove(this);
-            if (!NetworkServer.IsOwnClient(previous)) return;
-            if (isLocalPlayer)
+            if (previous.isReady && observers.ContainsKey(previous.connectionId))
+                previous.Send(new ChangeOwnerMessage { netId = netId, isOwner = false, isLocalPlayer = false });
+        }
+
+        // ── SyncVars: all of them (spawn), or the ones that changed since the last send (server) ──
+
+        internal byte[] SerializeAll()
+        {
+            var w = new NetworkWriter();
+            foreach (var nb in NetworkBehaviours) nb.WriteSyncVars(w, null);
+            return w.ToArray();
+        }
+
+        internal void DeserializeAll(byte[] payload, bool shared)
+        {
+            var r = new NetworkReader(payload);
+            foreach (var nb in NetworkBehaviours) nb.ReadSyncVars(r, shared);
+        }
+
+        internal void MarkSent()
+        {
+            foreach (var nb in NetworkBehaviours) nb.MarkSent();
+        }
+
+        /// <summary>The changed SyncVars as (component, field, value) entries, or null when none changed.</summary>
+        internal byte[] SerializeChanges()
+        {
+            var w = new NetworkWriter();
+            bool any = false;
+            var behaviours = NetworkBehaviours;
+            for (int i = 0; i < behaviours.Length; i++)
+                any |= behaviours[i].WriteSyncVars(w, (byte)i);
+            return any ? w.ToArray() : null;
+        }
+
+        internal void DeserializeChanges(byte[] payload, bool shared)
+        {
+            var r = new NetworkReader(payload);
+            var behaviours = NetworkBehaviours;
+            while (r.HasMore)
             {
-                OnStopLocalPlayer();
-                isLocalPlayer = false;
-                if (NetworkClient.localPlayer == this) NetworkClient.localPlayer = null;
+                int component = (byte)r.Read(typeof(byte));
+                behaviours[component].ReadSyncVarChange(r, shared);
             }
-            isOwned = false;
-            NotifyAuthority();
-            NetworkClient.connection?.owned.Remove(this);
         }
 
         internal void AddObserver(NetworkConnectionToClient conn)
@@ -187,6 +233,7 @@ namespace Mirror
             if (_previousLocalPlayer == this) _previousLocalPlayer = null;
             isLocalPlayer = false;
             destroyCalled = false;
+            foreach (var nb in NetworkBehaviours) nb.ForgetSyncVars();
             _behaviours = null;
         }
     }

@@ -1,9 +1,10 @@
-// Stand-in for Mirror's NetworkServer: listens on the active transport's port inside this process, keeps the connections,
-// hands messages to the registered handlers, spawns objects (the one GameObject is both the server's and the client's copy,
-// as in Mirror's host mode) and tells ready connections about them.
+// Stand-in for Mirror's NetworkServer: listens on the active transport's port, keeps the connections, hands messages to the
+// registered handlers, spawns objects and tells ready connections about them (spawn, destroy, owner, SyncVar changes), runs the
+// Commands that arrive and sends the Rpcs the game calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -63,9 +64,11 @@ namespace Mirror
             }
             maxConnections = maxConns;
             isLoadingScene = false;
-            if (!InProcessNetwork.StartListening(Transport.active)) return;
+            if (!SocketNetwork.StartListening(Transport.active)) return;
             active = true;
             ReplaceHandler<ReadyMessage>(OnClientReadyMessage);
+            ReplaceHandler<CommandMessage>(OnCommandMessage);
+            ReplaceHandler<NetworkTransformMessage>(NetworkTransform.OnServerMessage);
         }
 
         /// <summary>Disconnects everyone, stops listening, unspawns what was spawned and clears the handlers.</summary>
@@ -74,7 +77,7 @@ namespace Mirror
             if (_initialized)
             {
                 DisconnectAll();
-                InProcessNetwork.StopListening(Transport.active);
+                SocketNetwork.StopListening();
                 _initialized = false;
             }
             isLoadingScene = false;
@@ -168,13 +171,17 @@ namespace Mirror
 
         public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
         {
+            MessagePacking.Register(typeof(T));
             if (handlers.ContainsKey(typeof(T)))
                 Debug.LogWarning($"NetworkServer.RegisterHandler replacing handler for {typeof(T).FullName}. If replacement is intentional, use ReplaceHandler instead to avoid this warning.");
             handlers[typeof(T)] = Wrap(handler, requireAuthentication);
         }
 
         public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
-            => handlers[typeof(T)] = Wrap(handler, requireAuthentication);
+        {
+            MessagePacking.Register(typeof(T));
+            handlers[typeof(T)] = Wrap(handler, requireAuthentication);
+        }
 
         public static bool UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Remove(typeof(T));
 
@@ -191,8 +198,48 @@ namespace Mirror
             };
 
         /// <summary>Hands a message that arrived on <paramref name="conn"/> to its handler.</summary>
-        internal static void Handle(NetworkConnectionToClient conn, object message)
-            => NetworkConnection.Dispatch(handlers, conn, message, exceptionsDisconnect);
+        internal static void HandleBytes(NetworkConnectionToClient conn, byte[] bytes)
+            => NetworkConnection.Dispatch(handlers, conn, bytes, exceptionsDisconnect);
+
+        /// <summary>A client's [Command]: run on the object with its sender, if the sender may call it.</summary>
+        private static void OnCommandMessage(NetworkConnectionToClient conn, CommandMessage msg)
+        {
+            if (!spawned.TryGetValue(msg.netId, out var identity) || identity == null)
+            {
+                Debug.LogWarning($"Spawned object not found when handling Command message {msg.functionName} netId={msg.netId}");
+                return;
+            }
+            var behaviours = identity.NetworkBehaviours;
+            if (msg.componentIndex >= behaviours.Length) return;
+            var nb = behaviours[msg.componentIndex];
+            var method = NetworkBehaviour.Remote(nb.GetType(), msg.functionName);
+            if (method?.GetCustomAttribute<CommandAttribute>() is not CommandAttribute command) return;
+            if (command.requiresAuthority && identity.connectionToClient != conn)
+            {
+                Debug.LogWarning($"Command for object without authority [netId={msg.netId}]");
+                return;
+            }
+            NetworkBehaviour.InvokeRemote(nb, method, msg.payload, conn);
+        }
+
+        /// <summary>Sends to the ready connections that see the object (not its owner unless <paramref name="includeOwner"/>).</summary>
+        internal static void SendToReadyObservers<T>(NetworkIdentity identity, T message, bool includeOwner = true) where T : struct, NetworkMessage
+        {
+            foreach (var conn in identity.observers.Values.ToList())
+                if (conn.isReady && (includeOwner || conn != identity.connectionToClient)) conn.Send(message);
+        }
+
+        /// <summary>After every LateUpdate: each spawned object's changed SyncVars go to the connections that see it.</summary>
+        internal static void Broadcast()
+        {
+            if (!active) return;
+            foreach (var identity in spawned.Values.ToList())
+            {
+                if (identity == null || identity.observers.Count == 0) continue;
+                var payload = identity.SerializeChanges();
+                if (payload != null) SendToReadyObservers(identity, new EntityStateMessage { netId = identity.netId, payload = payload });
+            }
+        }
 
         public static void SendToAll<T>(T message, int channelId = Channels.Reliable, bool sendToReadyOnly = false) where T : struct, NetworkMessage
         {
@@ -253,13 +300,15 @@ namespace Mirror
                 netId = identity.netId,
                 isLocalPlayer = conn.identity == identity,
                 isOwner = identity.connectionToClient == conn,
+                sceneId = identity.sceneId,
+                assetId = identity.sceneId == 0 ? identity.AssetId : null,
+                position = identity.transform.localPosition,
+                rotation = identity.transform.localRotation,
+                scale = identity.transform.localScale,
+                payload = identity.SerializeAll(),
             });
 
         // ── Players ──
-
-        /// <summary>True for a connection whose client is this process's own client (the host's, or one connected in-process).</summary>
-        internal static bool IsOwnClient(NetworkConnectionToClient conn) =>
-            conn != null && conn.peer != null && conn.peer == NetworkClient.connection;
 
         public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
         {
@@ -275,12 +324,6 @@ namespace Mirror
             }
             conn.identity = identity;
             identity.SetClientOwner(conn);
-            if (IsOwnClient(conn))
-            {
-                // the client's copy is this same object: as Mirror's host client, it is its player at once
-                identity.isOwned = true;
-                NetworkClient.InternalAddPlayer(identity);
-            }
             SetClientReady(conn);
             Respawn(identity);
             return true;
@@ -331,16 +374,14 @@ namespace Mirror
                 return;
             }
             if (ownerConnection != null) identity.SetClientOwner(ownerConnection);
-            if (IsOwnClient(ownerConnection)) identity.isOwned = true;
 
             if (!identity.isServer && identity.netId == 0)
             {
-                identity.isLocalPlayer = NetworkClient.localPlayer == identity;
-                identity.isClient = NetworkClient.active;
                 identity.isServer = true;
                 identity.netId = NetworkIdentity.GetNextNetworkId();
                 spawned[identity.netId] = identity;
                 identity.OnStartServer();
+                identity.MarkSent();
             }
 
             // every ready connection sees every object (no interest management)
@@ -393,10 +434,11 @@ namespace Mirror
         {
             spawned.Remove(identity.netId);
             identity.connectionToClient?.owned.Remove(identity);
+            SendToReadyObservers(identity, new ObjectDestroyMessage { netId = identity.netId });
             identity.ClearObservers();
 
-            // this process's client shares the object: its client side stops now, as Mirror's host client does
-            NetworkClient.StopIdentity(identity);
+            // a client of this process shares the object: its client side stops now, as Mirror's host client does
+            if (identity.isClient) NetworkClient.StopIdentity(identity);
 
             identity.OnStopServer();
 

@@ -1,4 +1,5 @@
-// The host's display: the texts of the shown screen and popup of each UI host, else of every live panel.
+// The host's display: the texts of the shown screen and popup of each UI host, else of every live panel; in an online
+// match, where each runner is.
 using System.Linq;
 using System.Text;
 using UnityEngine;
@@ -23,6 +24,8 @@ namespace Player
             }
             if (hosts.Length == 0)
                 foreach (var root in UIToolkitHost.Roots) Append(sb, "panel", root);
+            foreach (var runner in Mirror.NetworkClient.spawned.Values.Where(i => i != null && i.GetComponent<PlayerController>() != null))
+                sb.Append($"[runner {runner.name}{(runner.isLocalPlayer ? " (you)" : "")}] at {runner.transform.position}").AppendLine();
             return sb.ToString().TrimEnd();
         }
 

@@ -20,6 +20,8 @@ namespace Player
             manager.authenticator = authenticator;
             manager.offlineScene = "Home";
             manager.onlineScene = "Map_2";
+            // JDNetworkManager asks for the player itself once the match scene is loaded.
+            manager.autoCreatePlayer = false;
             manager.playerPrefab = Resources.Load<GameObject>(NetworkPlayerPrefab) ?? Engine.RegisterPrefab(NetworkPlayerPrefab, BuildNetworkPlayer);
             go.AddComponent<MatchmakingService>().Set("config", Config);
             go.AddComponent<GameServerLauncher>();
@@ -32,7 +34,7 @@ namespace Player
 
         /// <summary>
         /// The player prefab JDNetworkManager spawns: the match's player (as in Map_2) with the network parts (identity,
-        /// avatar and team sync, animation and power-up sync, local-player events).
+        /// avatar and team sync, animation and power-up sync, local-player events, Mirror's NetworkTransform: the owner sends its place).
         /// </summary>
         private static void BuildNetworkPlayer(GameObject root)
         {
@@ -43,6 +45,7 @@ namespace Player
             root.AddComponent<PlayerAnimationSync>();
             root.AddComponent<PlayerPowerUpSync>();
             root.AddComponent<PlayerNetworkEvents>();
+            root.AddComponent<NetworkTransform>();
         }
     }
 }

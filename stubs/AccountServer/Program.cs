@@ -1,6 +1,6 @@
 // Stand-in for the game's account service (REST, in memory): the "Laravel" backend the client reaches through
 // LaravelApi. Every path is under /api; errors are {message, code, errors}; 401 when the bearer token is unknown.
-// Start: dotnet run --project stubs/AccountServer [-- [--urls http://127.0.0.1:PORT] [--GrantsEnabled=true]]
+// Start: dotnet run --project stubs/AccountServer [-- [--urls http://127.0.0.1:PORT] [--GrantsEnabled=true] [--ServerKey=KEY]]
 using System.Text.Json.Nodes;
 using AccountServer;
 
@@ -13,6 +13,8 @@ var store = new Store();
 // Real-money packs are never fulfilled (billing stand-in), so grants are off and the dev grant answers not_found,
 // unless started with --GrantsEnabled=true.
 bool grantsEnabled = app.Configuration.GetValue<bool>("GrantsEnabled");
+// The game's servers (Nakama) call with this key, not with a player's token.
+string serverKey = app.Configuration["ServerKey"] ?? "jd_dev_account_server_key";
 
 void Map(string method, string pattern, Func<Call, object> handler, bool auth = true)
 {
@@ -199,6 +201,28 @@ Map("GET", "/match/fees", _ => new { fees = Tables.Fees });
 // An online match's coins: keyed by the match id; online matches count towards ranks.
 Map("POST", "/match/{id}/coins", c =>
     store.BankCoins(c.Me, "match:" + c.Route("id"), c.Route("id"), "Online", ranked: true, c.Body.Long("coins"), c.Body.Long("objective_bonus")));
+
+// Nakama, when a match forms: the mode's entry fee from every player (custom ids "lv_<id>"), or from none; once per match.
+Map("POST", "/server/match/{id}/entry", c =>
+{
+    if (c.Http.Request.Headers["X-Server-Key"] != serverKey) throw new ApiError(401, "unauthenticated", "Unauthenticated.");
+    long fee = Tables.Fees.GetValueOrDefault(c.Body.Str("mode") ?? "");
+    var ids = (c.Body["players"] as JsonArray)?.Select(p => p?.ToString() ?? "").ToList() ?? new();
+    var players = ids.Select(id => (id, a: id.StartsWith("lv_") && long.TryParse(id[3..], out var n) ? store.Find(n) : null)).ToList();
+    if (players.FirstOrDefault(p => p.a == null) is { id: not null } unknown)
+        throw new ApiError(404, "player_not_found", $"No account {unknown.id}.");
+    var key = "entry:" + c.Route("id");
+    var due = players.Where(p => !p.a!.Replies.ContainsKey(key)).ToList();
+    var poor = due.Where(p => p.a!.Coins < fee).Select(p => p.id).ToList();
+    if (poor.Count > 0)
+        throw new ApiError(409, "insufficient_funds", "Not enough coins for the entry fee.", new() { ["players"] = poor.ToArray() });
+    foreach (var (_, a) in due)
+    {
+        a!.Coins -= fee;
+        a.Replies[key] = fee;
+    }
+    return new { fee, wallets = players.ToDictionary(p => p.id, p => p.a!.Coins) };
+}, auth: false);
 
 // ---------------------------------------------------------------- shop and store
 

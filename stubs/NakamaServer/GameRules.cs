@@ -305,7 +305,10 @@ sealed class GameRules(Hub hub)
         if (joined.Count == m.Seats.Count) Assign(m);
     }
 
-    /// <summary>Everyone is in: hand the match a free registered game server and each player a one-use ticket to it.</summary>
+    /// <summary>
+    /// Everyone is in: hand the match a free registered game server, take each player's entry fee (through the account
+    /// service, for the players who signed in with an account), then give each player a one-use ticket to the server.
+    /// </summary>
     void Assign(GameMatch m)
     {
         var alive = TimeSpan.FromSeconds(3 * S.HeartbeatSec);
@@ -315,6 +318,55 @@ sealed class GameRules(Hub hub)
         gs.MatchId = m.Id;
         gs.AllocatedAt = DateTime.UtcNow;
         m.ServerId = gs.Id;
+        m.State = "paying";
+        // An account's user signed in to Nakama with the account's custom id (lv_<account id>); a device-only user pays nothing.
+        var paying = m.Seats.Select(s => hub.Accounts.Find(s.UserId)?.CustomId).Where(id => id?.StartsWith("lv_") == true).ToList();
+        if (paying.Count == 0) { HandOut(m, gs); return; }
+        _ = TakeFees(m, paying).ContinueWith(t =>
+        {
+            lock (hub.Gate)
+            {
+                var (ok, poor) = t.IsCompletedSuccessfully ? t.Result : (false, null);
+                if (ok) { HandOut(m, gs); return; }
+                Release(gs, "entry fee not taken");
+                if (poor != null)
+                    Cancel(m, "insufficient coins for the entry fee", s => poor.Contains(hub.Accounts.Find(s.UserId)?.CustomId) ? null : "another player could not pay; match cancelled");
+                else Cancel(m, "could not take the entry fee");
+            }
+        });
+    }
+
+    static readonly HttpClient AccountHttp = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    /// <summary>The account service takes the mode's fee (its own fee table) from every paying player, or from none.
+    /// Returns ok, or the custom ids short of coins (null when the service could not be asked).</summary>
+    async Task<(bool ok, List<string> poor)> TakeFees(GameMatch m, List<string> customIds)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, $"{S.AccountUrl.TrimEnd('/')}/server/match/{Uri.EscapeDataString(m.Id)}/entry")
+        {
+            Content = new StringContent(J.Write(new JsonObject { ["mode"] = m.Mode, ["players"] = new JsonArray(customIds.Select(id => (JsonNode)id).ToArray()) }),
+                System.Text.Encoding.UTF8, "application/json"),
+        };
+        request.Headers.Add("X-Server-Key", S.AccountKey);
+        try
+        {
+            using var response = await AccountHttp.SendAsync(request);
+            var body = J.Parse(await response.Content.ReadAsStringAsync());
+            if (response.IsSuccessStatusCode)
+            {
+                Hub.Log($"match {m.Id}: entry fee {J.Num(body, "fee") ?? 0} taken from {string.Join(", ", customIds)}");
+                return (true, null);
+            }
+            Hub.Log($"match {m.Id}: entry fee refused ({(int)response.StatusCode} {J.Str(body, "code")}: {J.Str(body, "message")})");
+            if (J.Str(body, "code") == "insufficient_funds" && body?["errors"]?["players"] is JsonArray players)
+                return (false, players.Select(p => p?.ToString()).ToList());
+        }
+        catch (Exception e) { Hub.Log($"match {m.Id}: account service unreachable ({e.Message})"); }
+        return (false, null);
+    }
+
+    void HandOut(GameMatch m, GameServer gs)
+    {
         m.State = "assigned";
         foreach (var s in m.Seats)
         {
@@ -334,11 +386,13 @@ sealed class GameRules(Hub hub)
         Hub.Log($"match {m.Id} assigned to game server {gs.Id} ({gs.Host}:{gs.Port})");
     }
 
-    void Cancel(GameMatch m, string reason)
+    /// <summary>Tells each joined player why (<paramref name="reasonFor"/> a seat's own reason, null for the common one).</summary>
+    void Cancel(GameMatch m, string reason, Func<Seat, string> reasonFor = null)
     {
         m.State = "cancelled";
         _matches.Remove(m.Id);
-        foreach (var s in m.Seats.Where(s => s.Joined != null)) SendState(s.Joined, m, OpCancel, new JsonObject { ["reason"] = reason });
+        foreach (var s in m.Seats.Where(s => s.Joined != null))
+            SendState(s.Joined, m, OpCancel, new JsonObject { ["reason"] = reasonFor?.Invoke(s) ?? reason });
         Hub.Log($"match {m.Id} cancelled: {reason}");
     }
 

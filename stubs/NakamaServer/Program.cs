@@ -23,7 +23,7 @@ app.MapGet("/v2/account", (HttpContext c) => hub.Accounts.Account(c));
 app.MapMethods("/v2/rpc/{id}", new[] { "GET", "POST" }, (HttpContext c, string id) => hub.Rules.HttpRpc(c, id));
 app.Map("/ws", (HttpContext c) => hub.Realtime.Accept(c));
 
-Hub.Log($"settings: server key '{hub.S.ServerKey}', http key '{hub.S.HttpKey}', gs secret '{hub.S.GsSecret}', scene '{hub.S.Scene}'");
+Hub.Log($"settings: server key '{hub.S.ServerKey}', http key '{hub.S.HttpKey}', gs secret '{hub.S.GsSecret}', scene '{hub.S.Scene}', account service {hub.S.AccountUrl}");
 app.Run();
 
 namespace NakamaServer
@@ -52,7 +52,8 @@ namespace NakamaServer
 
     /// <summary>Command line (--name value) first, then the environment, then the dev default.</summary>
     sealed record Settings(string ServerKey, string HttpKey, string GsSecret, string TokenKey, string RefreshKey,
-        int TokenExpirySec, int RefreshExpirySec, int HeartbeatSec, int TicketTtlSec, int JoinTimeoutSec, string Scene)
+        int TokenExpirySec, int RefreshExpirySec, int HeartbeatSec, int TicketTtlSec, int JoinTimeoutSec, string Scene,
+        string AccountUrl, string AccountKey)
     {
         public static Settings From(IConfiguration c)
         {
@@ -69,7 +70,10 @@ namespace NakamaServer
                 HeartbeatSec: Int("heartbeat-sec", "NAKAMA_GS_HEARTBEAT_SEC", 10),
                 TicketTtlSec: Int("ticket-ttl-sec", "NAKAMA_TICKET_TTL_SEC", 60),
                 JoinTimeoutSec: Int("join-timeout-sec", "NAKAMA_JOIN_TIMEOUT_SEC", 15),
-                Scene: Get("scene", "NAKAMA_MATCH_SCENE", "Map_2"));
+                Scene: Get("scene", "NAKAMA_MATCH_SCENE", "Map_2"),
+                // The account service that holds the wallets: entry fees are taken there when a match forms.
+                AccountUrl: Get("account-url", "ACCOUNT_URL", "http://127.0.0.1:8090/api"),
+                AccountKey: Get("account-key", "ACCOUNT_SERVER_KEY", "jd_dev_account_server_key"));
         }
     }
 

@@ -113,9 +113,12 @@ namespace Game.Tests
         public void PlayQueuesWithTheTierWindowFillsTheRosterCountsDownAndConnectsToTheAssignedServer()
         {
             using var account = StandInServer.Account();
+            _nakama.Dispose();
+            _nakama = StandInServer.Nakama("--account-url", account.Url + "/api");
             var matchmaking = LoadHome(account);
             SignInAsGuest();
-            RegisterGameServer(_nakama, "127.0.0.1", 7777);
+            int port = StandInServer.FreePort();
+            RegisterGameServer(_nakama, "127.0.0.1", port);
             var rosters = new List<MatchRoster>();
             MatchAssignment ready = null;
             float countdown = 0f;
@@ -144,15 +147,15 @@ namespace Game.Tests
 
             Assert.Equal(2, rosters.Last().Count);
             Assert.All(rosters.Last().players, p => Assert.True(p.joined));
-            Assert.Equal(("127.0.0.1", 7777, "Map_2", "1v1"), (ready.host, ready.port, ready.scene, ready.mode));
+            Assert.Equal(("127.0.0.1", port, "Map_2", "1v1"), (ready.host, ready.port, ready.scene, ready.mode));
             Assert.Equal(Scenes.Config.matchIntroSeconds, countdown, 2);
             Assert.Equal(MatchmakingService.State.Launching, matchmaking.Current);
 
-            // The countdown runs out and the client connects to the assigned server: none listens in this process.
+            // The countdown runs out and the client connects to the assigned server: none listens on its port.
             RunUntil(() => matchmaking.Current != MatchmakingService.State.Launching);
-            Assert.Contains("GameServerLauncher: connecting to 127.0.0.1:7777", _log);
+            Assert.Contains($"GameServerLauncher: connecting to 127.0.0.1:{port}", _log);
             Assert.Equal(MatchmakingService.State.Failed, matchmaking.Current);
-            Assert.Contains("Matchmaking failed: Could not reach the game server at 127.0.0.1:7777. Is a game server running?", _log);
+            Assert.Contains($"Matchmaking failed: Could not reach the game server at 127.0.0.1:{port}. Is a game server running?", _log);
         }
 
         [Fact]

@@ -1,7 +1,8 @@
-// The dedicated game server's jobs, in this process against the Nakama stand-in: configuration, registration and heartbeat,
-// ticket admission and spawning, the match's start and end, chat, and voice with the comms keys. The connecting client is a
-// second network rig of the Home scene in the same process (GameServerLauncher would stop the in-process server first), and
-// where Mirror's weaver would deliver a Command with its sender, the test calls it with the sending connection.
+// The dedicated game server's jobs against the Nakama stand-in: configuration, registration and heartbeat, ticket admission
+// and spawning, the match's start and end, chat, and voice with the comms keys. Most run the server in this process with a
+// second network rig of the Home scene as its client (GameServerLauncher would stop the in-process server first): the client
+// shares the server's objects, and its Commands cross the socket and arrive with their sender. The first test runs the
+// dedicated server as its own process and this process as the player, from the queue through GameServerLauncher.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -87,6 +88,8 @@ namespace Game.Tests
                 {
                     _rig = Player.Scenes.BuildNetworkManager().GetComponent<JDNetworkManager>();
                     _rig.dontDestroyOnLoad = false;
+                    // This process is the game server too, so JDNetworkManager leaves the player's request to Mirror's own.
+                    _rig.autoCreatePlayer = true;
                 });
             Object.DontDestroyOnLoad(_rig.gameObject);
             var assignment = player.Assignment;
@@ -100,6 +103,45 @@ namespace Game.Tests
         {
             _rig.StopClient();
             RunUntil(() => NetworkServer.connections.Count == 0);
+        }
+
+        [Fact]
+        public void AQueuedPlayerPaysTheFeeJoinsTheDedicatedServerThroughTheLauncherAndItsGoalWins()
+        {
+            using var account = StandInServer.Account();
+            _nakama = StandInServer.Nakama("--account-url", account.Url + "/api");
+            var serverData = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(DataFolder, "server")).FullName;
+            using var server = StandInServer.GameServer(_nakama, serverData);
+            RunUntil(() => server.Output.Any(l => l.Contains("GameServer: registered with Nakama")), 30f);
+
+            Player.Scenes.Config.port = _nakama.Port;
+            Player.Scenes.Config.laravelBaseUrl = account.Url + "/api";
+            Engine.LoadFirstScene("Home");
+            var matchmaking = NetworkManager.singleton.GetComponent<MatchmakingService>();
+            AuthFlow.ConfigureApi();
+            var signIn = AuthFlow.RunAsync(AuthFlow.GuestAsync);
+            RunUntil(() => signIn.IsCompleted, 20f);
+            matchmaking.Queue(GameMode.OneVsOne);
+            RunUntil(() => matchmaking.Current == MatchmakingService.State.Searching);
+            _players.Add(PlainPlayer.Connect(_nakama, "second-player"));
+            _players[0].Queue("1v1", "random");
+
+            // The assignment, the intro, GameServerLauncher's connect, the ticket, Map_2 from the server, the spawn.
+            RunUntil(() => NetworkClient.localPlayer != null, 30f);
+            Assert.Contains(_nakama.Output, l => l.Contains("entry fee 100 taken from lv_"));
+            Assert.Equal("Map_2", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+
+            int team = matchmaking.Assignment.team;
+            var wins = new List<int>();
+            GameManager.OnMatchWon += wins.Add;
+            try
+            {
+                GameManager.ReportLocalPlayerReachedGoal();
+                RunUntil(() => wins.Count > 0);
+            }
+            finally { GameManager.OnMatchWon -= wins.Add; }
+            Assert.Equal(new[] { team }, wins);
+            Assert.Contains(server.Output, l => l.Contains($"MatchGoalArbiter: team {team} reached the summit; ending match."));
         }
 
         [Fact]
@@ -181,18 +223,19 @@ namespace Game.Tests
 
             var wins = new List<int>();
             GameManager.OnMatchWon += wins.Add;
-            var sender = NetworkServer.connections.Values.Single();
+            float reported = Time.unscaledTime;
             try
             {
-                MatchGoalArbiter.Instance.CmdReportGoal(sender);
-                MatchGoalArbiter.Instance.CmdReportGoal(sender);
+                MatchGoalArbiter.Instance.CmdReportGoal();
+                MatchGoalArbiter.Instance.CmdReportGoal();
+                RunUntil(() => wins.Count > 0);
+                Run(0.5f);
             }
             finally { GameManager.OnMatchWon -= wins.Add; }
             Assert.Equal(new[] { 1 }, wins);
 
-            float decided = Time.unscaledTime;
             RunUntil(() => MatchLifecycle.Instance.IsIdle, 30f);
-            Assert.True(Time.unscaledTime - decided >= 20f);
+            Assert.True(Time.unscaledTime - reported >= 20f);
             RunUntil(() => _nakama.Output.Any(l => l.Contains("ended on 127.0.0.1:7777, winning team 1")));
         }
 
@@ -227,7 +270,6 @@ namespace Game.Tests
             var (team1, _) = MatchTwo();
             Connect(team1);
             RunUntil(() => NetworkClient.localPlayer != null);
-            var sender = NetworkServer.connections.Values.Single();
             // Another player of team 0 is in the match too.
             var other = new NetworkConnectionToClient(99) { isReady = true };
             NetworkServer.AddConnection(other);
@@ -238,10 +280,12 @@ namespace Game.Tests
             MatchChat.OnMessage += OnMessage;
             try
             {
-                MatchChat.Instance.CmdSend("  hello\nthere  ", false, sender);
-                MatchChat.Instance.CmdSend("too soon", false, sender);
+                Assert.True(MatchChat.Send("  hello\nthere  ", false));
+                Assert.True(MatchChat.Send("too soon", false));
                 Run(1.1f);
-                MatchChat.Instance.CmdSend(new string('x', 300), true, sender);
+                Assert.True(MatchChat.Send(new string('x', 300), true));
+                RunUntil(() => received.Count == 2);
+                Run(0.5f);
             }
             finally { MatchChat.OnMessage -= OnMessage; }
 

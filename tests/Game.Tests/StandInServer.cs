@@ -1,7 +1,9 @@
-// Test helper: starts a server stand-in (stubs/AccountServer, stubs/NakamaServer) as a child process on a free loopback port.
+// Test helper: starts a server stand-in (stubs/AccountServer, stubs/NakamaServer) or the dedicated game server (the player with
+// -batchmode) as a child process on a free loopback port.
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -18,26 +20,35 @@ namespace Game.Tests
         public string[] Output => _output.ToArray();
         public string Url => "http://127.0.0.1:" + Port;
 
-        private StandInServer(string project, string[] args)
+        private StandInServer(string dll, Func<int, string[]> args, string dataHome = null)
         {
             Port = FreePort();
-            var configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-            var dll = Path.Combine(RepoRoot(), "stubs", project, "bin", configuration, "net10.0", project + ".dll");
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             info.ArgumentList.Add(dll);
-            info.ArgumentList.Add("--urls");
-            info.ArgumentList.Add(Url);
-            foreach (var a in args) info.ArgumentList.Add(a);
+            foreach (var a in args(Port)) info.ArgumentList.Add(a);
+            if (dataHome != null) info.Environment["XDG_DATA_HOME"] = dataHome;
             _process = Process.Start(info);
             _process.OutputDataReceived += (_, e) => { if (e.Data != null) _output.Enqueue(e.Data); };
-            _process.ErrorDataReceived += (_, _) => { };
+            _process.ErrorDataReceived += (_, e) => { if (e.Data != null) _output.Enqueue(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             WaitListening();
         }
 
-        public static StandInServer Account(params string[] args) => new StandInServer("AccountServer", args);
-        public static StandInServer Nakama(params string[] args) => new StandInServer("NakamaServer", args);
+        private static string Configuration => AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+
+        private static StandInServer Stub(string project, string[] args) =>
+            new StandInServer(Path.Combine(RepoRoot(), "stubs", project, "bin", Configuration, "net10.0", project + ".dll"),
+                port => new[] { "--urls", "http://127.0.0.1:" + port }.Concat(args).ToArray());
+
+        public static StandInServer Account(params string[] args) => Stub("AccountServer", args);
+        public static StandInServer Nakama(params string[] args) => Stub("NakamaServer", args);
+
+        /// <summary>The dedicated game server (README's command), registering with <paramref name="nakama"/>; PlayerPrefs under dataHome.</summary>
+        public static StandInServer GameServer(StandInServer nakama, string dataHome) =>
+            new StandInServer(Path.Combine(RepoRoot(), "player", "bin", Configuration, "net10.0", "Player.dll"),
+                port => new[] { "-batchmode", "-public-host", "127.0.0.1", "-port", port.ToString(), "-nakama-url", nakama.Url,
+                                "-http-key", "defaulthttpkey", "-gs-secret", "jd_dev_gs_secret_change_me" }, dataHome);
 
         private void WaitListening()
         {

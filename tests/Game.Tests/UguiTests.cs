@@ -785,15 +785,21 @@ namespace Game.Tests
             manager.StartHost();
             var chat = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity)).AddComponent<MatchChat>();
             Mirror.NetworkServer.Spawn(chat.gameObject);
+            // The host's client gets its player, and with it the objects it sees.
+            Mirror.NetworkServer.AddPlayerForConnection(Mirror.NetworkServer.localConnection, new GameObject("Player", typeof(Mirror.NetworkIdentity)));
             hud.SetActive(true);   // the HUD comes up with the match
+            Run(0.1f);
             Assert.False(badge.activeSelf);
 
-            // A line from the other player reaches the server as their command.
-            var rival = new Mirror.NetworkConnectionToClient(42);
-            MirrorTicketAuthenticator.Authed[rival.connectionId] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "rival", Username = "Rival", Team = 1 };
-            try { chat.CmdSend("see you at the top", false, rival); }
-            finally { MirrorTicketAuthenticator.Authed.Remove(rival.connectionId); }
-            Run(0.1f);
+            // A line reaches the server as its sender's command; the ticket on that connection names another player.
+            var sender = Mirror.NetworkServer.localConnection.connectionId;
+            MirrorTicketAuthenticator.Authed[sender] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "rival", Username = "Rival", Team = 1 };
+            try
+            {
+                Assert.True(MatchChat.Send("see you at the top", false));
+                Run(0.1f);
+            }
+            finally { MirrorTicketAuthenticator.Authed.Remove(sender); }
             Assert.Equal(1, content.childCount);
             Assert.Equal("<noparse>Rival</noparse>", content.GetChild(0).Find("Name").GetComponent<TMP_Text>().text);
             Assert.True(badge.activeSelf);

@@ -1,6 +1,7 @@
 // The host's input and display: typed commands read on stdin, run between frames on the loop.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
@@ -15,6 +16,8 @@ namespace Player
         private readonly TextWriter _out;
         private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
         private float _waitUntil = -1f;
+        /// <summary>A drag under way: one step a frame; the commands after it wait for its end.</summary>
+        private IEnumerator<bool> _gesture;
 
         public Commands(TextWriter output) { _out = output; }
 
@@ -24,28 +27,60 @@ namespace Player
             while ((line = reader.ReadLine()) != null) _lines.Add(line);
         }
 
-        /// <summary>Runs the commands that are due: all typed lines, up to the next unfinished wait.</summary>
+        /// <summary>Runs the commands that are due: the next step of a drag, then the typed lines up to the next unfinished wait or drag.</summary>
         public void RunDue()
         {
-            while (Time.unscaledTime >= _waitUntil && _lines.TryTake(out var line))
+            if (_gesture != null && _gesture.MoveNext()) return;
+            _gesture = null;
+            while (_gesture == null && Time.unscaledTime >= _waitUntil && _lines.TryTake(out var line))
                 Run(line);
         }
 
-        /// <summary>A UI Toolkit element of that name (a button first), else a uGUI button, toggle or field.</summary>
-        private static bool Click(string name)
+        /// <summary>The Nth shown UI Toolkit element of that name or ".class" (a button first), else the Nth uGUI button, toggle or field.</summary>
+        private static bool Click(string name, int n)
         {
-            foreach (var element in new[] { UIToolkitHost.Find<Button>(name), UIToolkitHost.Find(name) })
-                if (element != null && UIToolkitHost.Click(element)) return true;
-            var go = UGuiHost.Find(name);
-            return go != null && UGuiHost.Click(go);
+            foreach (var shown in new IReadOnlyList<VisualElement>[] { UIToolkitHost.FindShown<Button>(name), UIToolkitHost.FindShown<VisualElement>(name) })
+                if (shown.Count >= n && UIToolkitHost.Click(shown[n - 1])) return true;
+            var objects = UGuiHost.FindAll(name);
+            return objects.Count >= n && UGuiHost.Click(objects[n - 1]);
         }
 
-        private static bool Type(string name, string text)
+        private static bool Type(string name, int n, string text)
         {
-            foreach (var element in new[] { UIToolkitHost.Find<TextField>(name), UIToolkitHost.Find(name) })
-                if (element != null && UIToolkitHost.Type(element, text)) return true;
+            foreach (var shown in new IReadOnlyList<VisualElement>[] { UIToolkitHost.FindShown<TextField>(name), UIToolkitHost.FindShown<VisualElement>(name) })
+                if (shown.Count >= n && UIToolkitHost.Type(shown[n - 1], text)) return true;
+            var objects = UGuiHost.FindAll(name);
+            return objects.Count >= n && UGuiHost.Type(objects[n - 1], text);
+        }
+
+        /// <summary>A drag across the first shown UI Toolkit element of that name, else the uGUI object: a move a frame for that long.</summary>
+        private static IEnumerator<bool> Drag(string name, Vector2 delta, float seconds)
+        {
+            int moves = Mathf.Max(1, Mathf.RoundToInt(seconds / Program.FrameTime));
+            var shown = UIToolkitHost.FindShown<VisualElement>(name);
+            if (shown.Count > 0) return UIToolkitHost.Drag(shown[0], delta, moves);
             var go = UGuiHost.Find(name);
-            return go != null && UGuiHost.Type(go, text);
+            return go != null ? UGuiHost.Drag(go, delta, moves) : null;
+        }
+
+        /// <summary>"NAME [N] REST": the target, which of that name (1 unless a whole number follows the name, with more after it when
+        /// <paramref name="restFollows"/>), and the rest.</summary>
+        private static (string name, int n, string rest) Target(string words, bool restFollows)
+        {
+            var parts = words.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length > 1 && int.TryParse(parts[1], out int n) && n > 0 && (!restFollows || parts.Length > 2))
+                return (parts[0], n, parts.Length > 2 ? parts[2] : "");
+            int gap = words.IndexOf(' ');
+            return gap < 0 ? (words, 1, "") : (words.Substring(0, gap), 1, words.Substring(gap + 1));
+        }
+
+        private static bool TryVector(string[] words, int at, out Vector2 v)
+        {
+            v = default;
+            if (words.Length < at + 2 || !float.TryParse(words[at], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(words[at + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) return false;
+            v = new Vector2(x, y);
+            return true;
         }
 
         public void Run(string line)
@@ -63,18 +98,34 @@ namespace Player
                     else _out.WriteLine("wait: seconds expected");
                     break;
                 case "click":
-                    if (!Click(rest)) _out.WriteLine($"click: nothing shown called '{rest}' takes a click");
+                    var (clicked, n, _) = Target(rest, false);
+                    if (!Click(clicked, n)) _out.WriteLine($"click: nothing shown called '{clicked}' ({n}) takes a click");
                     break;
                 case "type":
-                    int gap = rest.IndexOf(' ');
-                    string target = gap < 0 ? rest : rest.Substring(0, gap);
-                    if (!Type(target, gap < 0 ? "" : rest.Substring(gap + 1))) _out.WriteLine($"type: nothing shown called '{target}' takes text");
+                    var (target, nth, text) = Target(rest, true);
+                    if (!Type(target, nth, text)) _out.WriteLine($"type: nothing shown called '{target}' ({nth}) takes text");
                     break;
                 case "press":
-                    if (InputHost.Press(rest) == 0) _out.WriteLine($"press: no enabled input action '{rest}'");
+                    var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    int reached = words.Length == 0 ? 0 : TryVector(words, 1, out var stick) ? InputHost.Press(words[0], stick) : InputHost.Press(rest);
+                    if (reached == 0) _out.WriteLine($"press: no enabled input action '{rest}'");
                     break;
                 case "release":
                     if (InputHost.Release(rest) == 0) _out.WriteLine($"release: no enabled input action '{rest}'");
+                    break;
+                case "key":
+                case "keyup":
+                    if (!Enum.TryParse<Key>(rest, true, out var key) || key == Key.None) _out.WriteLine($"{verb}: no key '{rest}'");
+                    else if (verb == "key") InputHost.PressKey(key);
+                    else InputHost.ReleaseKey(key);
+                    break;
+                case "drag":
+                    var dragWords = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float dragSeconds = 1f / 6f;
+                    if (!TryVector(dragWords, 1, out var delta) || dragWords.Length > 3
+                        && !float.TryParse(dragWords[3], NumberStyles.Float, CultureInfo.InvariantCulture, out dragSeconds))
+                        _out.WriteLine("drag: NAME DX DY [SECONDS] expected");
+                    else if ((_gesture = Drag(dragWords[0], delta, dragSeconds)) == null) _out.WriteLine($"drag: nothing shown called '{dragWords[0]}' takes a drag");
                     break;
                 case "show":
                     _out.WriteLine(Display.Show());

@@ -1,7 +1,9 @@
-// The host's display: the texts of the shown screen and popup of each UI host, else of every live panel.
+// The host's display: the texts of the shown screen, popup and top bar of each UI host (else of every live panel), and of
+// every shown uGUI canvas.
 using System.Linq;
 using System.Text;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 
@@ -21,8 +23,17 @@ namespace Player
                 var popup = host.Popups?.Current;
                 if (popup != null) Append(sb, "popup " + popup.PopupName, popup.Root);
             }
-            if (hosts.Length == 0)
-                foreach (var root in UIToolkitHost.Roots) Append(sb, "panel", root);
+            foreach (var root in UIToolkitHost.Roots)
+                if (hosts.Length == 0) Append(sb, "panel", root);
+                else Append(sb, "top bar", root.Q("TopBar"));
+            foreach (var canvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None))
+            {
+                if (!canvas.isActiveAndEnabled || !canvas.isRootCanvas) continue;
+                var lines = UGuiHost.Texts(canvas.gameObject);
+                if (lines.Count == 0) continue;
+                sb.Append("[canvas ").Append(canvas.name).Append(']').AppendLine();
+                foreach (var line in lines) sb.Append("  ").Append(line).AppendLine();
+            }
             return sb.ToString().TrimEnd();
         }
 

@@ -17,13 +17,14 @@ namespace Player
 
         private static void BuildMap2()
         {
-            var player = AddMatchPlayer(Make("Player"));
+            var actions = PlayerActions();
+            var player = AddMatchPlayer(Make("Player"), actions);
             var game = Make("GameManager").AddComponent<GameManager>().Set("localPlayer", player);
             game.minimumHeight = -20f;
             game.maximumHeight = 60f;
             BuildRoute();
             BuildProps();
-            BuildMatchCamera();
+            BuildMatchCamera(actions);
             BuildMatchUI();
             BuildServerParts();
         }
@@ -59,8 +60,8 @@ namespace Player
             return map;
         }
 
-        /// <summary>The match's player on <paramref name="go"/>: motor and capsule, animator, controller with its input actions, presentation.</summary>
-        public static PlayerController AddMatchPlayer(GameObject go)
+        /// <summary>The match's player on <paramref name="go"/>: motor and capsule, animator, controller with its input actions (the scene's, or its own), presentation.</summary>
+        public static PlayerController AddMatchPlayer(GameObject go, InputActionMap actions = null)
         {
             go.tag = "Player";
             go.layer = LayerMask.NameToLayer("Player");
@@ -76,7 +77,7 @@ namespace Player
             look.transform.localPosition = new Vector3(0f, 1.5f, 0f);
 
             var pc = go.AddComponent<PlayerController>();
-            var actions = PlayerActions();
+            actions ??= PlayerActions();
             foreach (var (field, action) in new[] { ("moveAction", "Move"), ("sprintAction", "Sprint"), ("jumpAction", "Jump"),
                          ("crouchAction", "Crouch"), ("diveAction", "Dive"), ("dashAction", "Dash"), ("dashEnableAction", "DashEnable"),
                          ("cloakAction", "Cloak"), ("juiceAction", "Juice"), ("stickyAction", "Sticky"), ("doubleJumpAction", "DoubleJump") })
@@ -180,6 +181,7 @@ namespace Player
             var mouth = flower.AddComponent<SphereCollider>();
             mouth.radius = 1.5f;
             mouth.center = Vector3.up;
+            mouth.isTrigger = true;
             flower.AddComponent<FlowerTrap>().mouth = mouth;
 
             // South-west: the map's pickups, one of each kind.
@@ -199,7 +201,7 @@ namespace Player
 
         // ── Cameras: the main camera with its brain, and the player's orbit rig ──
 
-        private static void BuildMatchCamera()
+        private static void BuildMatchCamera(InputActionMap actions)
         {
             var main = Make("Main Camera");
             main.tag = "MainCamera";
@@ -209,7 +211,16 @@ namespace Player
             var rig = Make("ThirdPersonCam");
             rig.AddComponent<CinemachineCamera>();
             rig.AddComponent<CinemachineOrbitalFollow>();
-            rig.AddComponent<CinemachineInputAxisController>();
+            // Aims at the LookAt target LocalPlayerCameraBinder hands it (the player's CamLook).
+            rig.AddComponent<CinemachineRotationComposer>();
+            // The orbit reads the player's Look action: a full stick turns it 180 degrees a second, and tilts it 90 (Y inverted,
+            // as Cinemachine has it).
+            var look = InputActionReference.Create(actions.FindAction("Look"));
+            rig.AddComponent<CinemachineInputAxisController>().Controllers.AddRange(new[]
+            {
+                new CinemachineInputAxisController.Controller { Name = "Look Orbit X", Input = { InputAction = look, Gain = 180f } },
+                new CinemachineInputAxisController.Controller { Name = "Look Orbit Y", Input = { InputAction = look, Gain = -90f } },
+            });
             rig.AddComponent<ThirdPersonCameraController>();
             rig.AddComponent<LocalPlayerCameraBinder>();
         }

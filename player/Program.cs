@@ -1,6 +1,6 @@
 // The start: does the Unity player's part for the game's scripts. It sets the application's paths, boots the
 // engine stand-in, registers the scenes and prefabs, loads the first scene and runs 60 frames a second until
-// Application.Quit, reading the host's typed commands (click, type, press, release, wait, show, quit) on stdin.
+// Application.Quit, reading the host's typed commands (click, type, press, release, key, keyup, drag, wait, show, quit) on stdin.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -52,7 +52,7 @@ namespace Player
             foreach (var provider in SignIn.PlatformSignIn.Offered) LoginProviders.Register(provider);
             // The game's style sheets are not here, so the host names what they hide: the UI kit's pages until current,
             // its popups until open, and the hiding classes.
-            UIToolkitHost.HiddenClasses.UnionWith(new[] { "is-hidden", "topbar--hidden", "overlay--hidden", "lb-me--hidden", "match--hidden" });
+            UIToolkitHost.HiddenClasses.UnionWith(new[] { "is-hidden", "topbar--hidden", "overlay--hidden", "lb-me--hidden", "match--hidden", "hud-square--gone" });
             UIToolkitHost.HiddenByStyle = e => e.parent?.name switch
             {
                 "Screens" => !e.ClassListContains(UITKScreen.CurrentClass),

@@ -13,7 +13,9 @@ namespace Unity.Cinemachine
             partial void ReadInput(AxisHint hint, ref float value)
             {
                 var action = InputAction != null ? InputAction.action : null;
-                if (action == null || !action.enabled) return;
+                if (action == null) return;
+                // The controller enables the actions it reads, as Cinemachine's AutoEnableInputs does.
+                if (!action.enabled) action.Enable();
                 if (action.expectedControlType == "Vector2")
                 {
                     var v = action.ReadValue<Vector2>();

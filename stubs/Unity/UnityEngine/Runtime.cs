@@ -103,7 +103,8 @@ namespace UnityEngine
 
         public static string persistentDataPath
         {
-            get => _persistentDataPath ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "game-player");
+            get => _persistentDataPath ??= Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                Environment.SpecialFolderOption.Create), "game-player")).FullName;
             set { _persistentDataPath = value; PlayerPrefs.Reload(); }
         }
 

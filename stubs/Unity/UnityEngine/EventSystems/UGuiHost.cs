@@ -18,14 +18,12 @@ namespace UnityEngine.EventSystems
     /// </summary>
     public static class UGuiHost
     {
-        /// <summary>The active GameObject of that name that can be clicked or typed into (a Selectable or a pointer-click handler).</summary>
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Engine.AllGameObjects())
-                if (go.name == name && go.activeInHierarchy && (go.GetComponent<Selectable>() != null || go.GetComponent<IPointerClickHandler>() != null))
-                    return go;
-            return null;
-        }
+        /// <summary>The first active GameObject of that name that can be clicked, typed into or dragged.</summary>
+        public static GameObject Find(string name) => FindAll(name).FirstOrDefault();
+
+        /// <summary>The active GameObjects of that name that can be clicked, typed into or dragged (a Selectable, a pointer-click or a drag handler).</summary>
+        public static List<GameObject> FindAll(string name) => Engine.AllGameObjects().Where(go => go.name == name && go.activeInHierarchy
+            && (go.GetComponent<Selectable>() != null || go.GetComponent<IPointerClickHandler>() != null || go.GetComponent<IDragHandler>() != null)).ToList();
 
         /// <summary>Clicks (taps) <paramref name="target"/> where a tap reaches it (see the class summary); false when the click is refused.</summary>
         public static bool Click(GameObject target)
@@ -44,6 +42,37 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>
+        /// A drag by <paramref name="delta"/> from where a tap reaches the target, one step a frame: pointer down, then
+        /// <paramref name="moves"/> moves (BeginDrag before the first, Drag on each, to the nearest drag handler), then EndDrag
+        /// and pointer up. Null when refused (as a click is).
+        /// </summary>
+        public static IEnumerator<bool> Drag(GameObject target, Vector2 delta, int moves)
+        {
+            if (!CanReceive(target, out var why)) { Debug.LogWarning($"UGuiHost: drag on '{target?.name}' refused: {why}."); return null; }
+            TryTapPoint(target, out var point, out _);
+            return DragSteps(target, point, delta, moves);
+        }
+
+        private static IEnumerator<bool> DragSteps(GameObject target, Vector2 from, Vector2 delta, int moves)
+        {
+            var data = PointerAt(from);
+            var pressed = ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data));
+            var dragged = HandlerOf<IDragHandler>(target);
+            for (int i = 1; i <= moves; i++)
+            {
+                yield return true;
+                data.delta = delta / moves;
+                data.position = from + delta * i / moves;
+                if (dragged == null) continue;
+                if (i == 1) Execute<IBeginDragHandler>(dragged, h => h.OnBeginDrag(data));
+                Execute<IDragHandler>(dragged, h => h.OnDrag(data));
+            }
+            yield return true;
+            if (dragged != null) Execute<IEndDragHandler>(dragged, h => h.OnEndDrag(data));
+            if (pressed != null) Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(data));
+        }
+
+        /// <summary>
         /// Types into <paramref name="target"/>: a TMP_InputField gets the text typed and Enter pressed; a TMP_Dropdown picks the option with that text (or index); a Slider
         /// is dragged to that number. False when refused or when the object takes no typing.
         /// </summary>
@@ -58,6 +87,42 @@ namespace UnityEngine.EventSystems
                 return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The texts shown under <paramref name="root"/>, one a line in hierarchy order: a control as "[name] its texts" (a toggle
+        /// with on/off, a slider with its value), an input field as "name: text", other texts as they read. Inactive objects,
+        /// disabled components and what a CanvasGroup at alpha 0 holds are left out.
+        /// </summary>
+        public static List<string> Texts(GameObject root)
+        {
+            var lines = new List<string>();
+            Collect(root.transform, lines);
+            return lines;
+        }
+
+        private static void Collect(Transform t, List<string> lines)
+        {
+            if (!t.gameObject.activeInHierarchy || t.GetComponents<CanvasGroup>().Any(g => g.enabled && g.alpha <= 0f)) return;
+            if (t.GetComponent<TMP_InputField>() is TMP_InputField field && field.enabled)
+            {
+                bool masked = field.contentType == TMP_InputField.ContentType.Password;
+                lines.Add($"{t.name}: {(masked ? new string('*', field.text.Length) : field.text)}");
+                return;
+            }
+            if (t.GetComponent<Selectable>() is Selectable control && control.enabled)
+            {
+                var inner = new List<string>();
+                foreach (Transform c in t) Collect(c, inner);
+                string state = control is Toggle toggle ? toggle.isOn ? " on" : " off"
+                    : control is Slider slider ? " " + slider.value.ToString("0.##", CultureInfo.InvariantCulture) : "";
+                lines.Add($"[{t.name}] {string.Join(" ", inner)}".TrimEnd() + state);
+                return;
+            }
+            foreach (var g in t.GetComponents<Graphic>())
+                if (g.enabled && ((g as TMP_Text)?.text ?? (g as Text)?.text) is string text && text.Trim().Length > 0)
+                    lines.Add(System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", string.Empty));
+            foreach (Transform c in t) Collect(c, lines);
         }
 
         private static bool CanReceive(GameObject target, out string why)

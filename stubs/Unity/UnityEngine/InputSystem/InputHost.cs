@@ -26,6 +26,13 @@ namespace UnityEngine.InputSystem
             return ForEach(action, a => a.Drive(FullValue(a), 1f, null));
         }
 
+        /// <summary>Gives a Vector2 action (a stick) that value, held until the release. Returns how many actions it reached.</summary>
+        public static int Press(string action, Vector2 value)
+        {
+            Held[action] = value;
+            return ForEach(action, a => a.Drive(value, value.magnitude, null));
+        }
+
         /// <summary>Back to rest: Button and Value actions are canceled. Returns how many actions it reached.</summary>
         public static int Release(string action)
         {

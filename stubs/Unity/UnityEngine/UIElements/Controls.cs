@@ -404,6 +404,11 @@ namespace UnityEngine.UIElements
             verticalScroller.AddToClassList("unity-scroll-view__vertical-scroller");
             horizontalScroller = new Scroller(0f, 0f, null, SliderDirection.Horizontal) { name = "unity-horizontal-scroller" };
             horizontalScroller.AddToClassList("unity-scroll-view__horizontal-scroller");
+            // Unity's default style: the scrollers are thin bars along the right and bottom edges.
+            verticalScroller.style.width = 13f;
+            verticalScroller.style.right = 0f;
+            horizontalScroller.style.height = 13f;
+            horizontalScroller.style.bottom = 0f;
             hierarchy.Add(verticalScroller);
             hierarchy.Add(horizontalScroller);
             mode = scrollViewMode;

@@ -34,6 +34,16 @@ namespace UnityEngine.UIElements
             return found.Select((e, i) => (e, i)).OrderBy(t => IsShown(t.e) ? t.e.enabledInHierarchy ? 0 : 1 : 2).ThenBy(t => t.i).Select(t => t.e).FirstOrDefault();
         }
 
+        /// <summary>The shown elements of that name, or of that class given as ".class": the top-most panel's first, each panel's in document order.</summary>
+        public static List<T> FindShown<T>(string nameOrClass) where T : VisualElement
+        {
+            bool byClass = nameOrClass.StartsWith(".");
+            var found = new List<T>();
+            foreach (var root in Roots)
+                found.AddRange(byClass ? root.Query<T>(className: nameOrClass.Substring(1)).ToList() : root.Query<T>(nameOrClass).ToList());
+            return found.Where(IsShown).ToList();
+        }
+
         /// <summary>In a live panel, and neither it nor an ancestor is display: none, hidden, fully transparent or carries a hidden class.</summary>
         public static bool IsShown(VisualElement e)
         {
@@ -137,6 +147,37 @@ namespace UnityEngine.UIElements
 
         public static void PointerUp(VisualElement e, Vector2 position, int pointerId = 0, string pointerType = null)
             => Send(new PointerUpEvent(), e, position, pointerId, pointerType ?? TypeOf(pointerId));
+
+        /// <summary>
+        /// A mouse drag by <paramref name="delta"/> from the element's centre, one step a frame: the press on the deepest shown
+        /// element there, <paramref name="moves"/> moves, the release. Null when the element is not shown or is disabled.
+        /// </summary>
+        public static IEnumerator<bool> Drag(VisualElement e, Vector2 delta, int moves)
+        {
+            if (e == null || !IsShown(e) || !e.enabledInHierarchy) return null;
+            return DragSteps(Pick(e, e.worldBound.center) ?? e, e.worldBound.center, delta, moves);
+        }
+
+        private static IEnumerator<bool> DragSteps(VisualElement under, Vector2 from, Vector2 delta, int moves)
+        {
+            int id = PointerId.mousePointerId;
+            PointerDown(under, from, id);
+            for (int i = 1; i <= moves; i++)
+            {
+                yield return true;
+                PointerMove(under, from + delta * i / moves, delta / moves, id);
+            }
+            yield return true;
+            PointerUp(under, from + delta, id);
+        }
+
+        /// <summary>The deepest shown element at or under <paramref name="e"/> that takes the pointer at that panel point (the last child first, as it is drawn on top).</summary>
+        private static VisualElement Pick(VisualElement e, Vector2 point)
+        {
+            foreach (var c in e.hierarchy.Children().Reverse())
+                if (ShownSelf(c) && c.worldBound.Contains(point) && Pick(c, point) is VisualElement hit) return hit;
+            return e.pickingMode == PickingMode.Ignore ? null : e;
+        }
 
         private static string TypeOf(int pointerId) => pointerId == PointerId.mousePointerId ? PointerType.mouse : PointerType.touch;
 

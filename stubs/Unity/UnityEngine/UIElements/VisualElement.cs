@@ -283,7 +283,8 @@ namespace UnityEngine.UIElements
             foreach (var c in root._children) Collect(c, into);
         }
 
-        // ── Layout (not computed: what the inline style sets, else 0; a panel's root is the screen) ──
+        // ── Layout (not computed: what the inline style sets, else the parent's size within the insets set, as a stretched
+        //    or absolute child has it; a panel's root is the screen) ──
 
         internal float ParentWidth() => _parent != null ? _parent.layout.width : 0f;
 
@@ -295,7 +296,7 @@ namespace UnityEngine.UIElements
                     return new Rect(0f, 0f, Screen.width, Screen.height);
                 var s = style;
                 var pr = _parent != null ? _parent.layout : Rect.zero;
-                float w = Len(s.width, pr.width), h = Len(s.height, pr.height);
+                float w = Len(s.width, s.left, s.right, pr.width), h = Len(s.height, s.top, s.bottom, pr.height);
                 float x = InlineStyle.IsSet(s.left.keyword) ? s.left.value.Resolve(pr.width)
                     : InlineStyle.IsSet(s.right.keyword) ? pr.width - s.right.value.Resolve(pr.width) - w : 0f;
                 float y = InlineStyle.IsSet(s.top.keyword) ? s.top.value.Resolve(pr.height)
@@ -304,7 +305,10 @@ namespace UnityEngine.UIElements
             }
         }
 
-        private static float Len(StyleLength l, float reference) => InlineStyle.IsSet(l.keyword) ? Mathf.Max(0f, l.value.Resolve(reference)) : 0f;
+        private static float Len(StyleLength l, StyleLength start, StyleLength end, float reference) => Mathf.Max(0f, InlineStyle.IsSet(l.keyword)
+            ? l.value.Resolve(reference) : reference - Inset(start, reference) - Inset(end, reference));
+
+        private static float Inset(StyleLength l, float reference) => InlineStyle.IsSet(l.keyword) ? l.value.Resolve(reference) : 0f;
 
         public Rect contentRect
         {

@@ -38,7 +38,7 @@ namespace Mirror
         public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
             => SocketNetwork.Send(this, MessagePacking.Pack(message));
 
-        /// <summary>Closes the connection: this end at once, the other on the next frame.</summary>
+        /// <summary>Closes the connection: this end at once, the other when the close reaches it.</summary>
         public abstract void Disconnect();
 
         public override string ToString() => $"connection({connectionId})";
@@ -48,16 +48,17 @@ namespace Mirror
             where TConn : NetworkConnection
         {
             object message;
-            try { message = MessagePacking.Unpack(bytes, out ushort id) ?? (object)id; }
+            ushort id;
+            try { message = MessagePacking.Unpack(bytes, out id); }
             catch (Exception e)
             {
                 Debug.LogWarning($"{conn} sent an unreadable message ({e.Message}): disconnecting.");
                 conn.Disconnect();
                 return;
             }
-            if (message is ushort || !handlers.TryGetValue(message.GetType(), out var handler))
+            if (message == null || !handlers.TryGetValue(message.GetType(), out var handler))
             {
-                Debug.LogWarning($"Unknown message id: {(message is ushort u ? u : MessagePacking.Id(message.GetType()))} for connection: {conn}. This can happen if no handler was registered for this message.");
+                Debug.LogWarning($"Unknown message id: {id} for connection: {conn}. This can happen if no handler was registered for this message.");
                 return;
             }
             conn.lastMessageTime = Time.time;

@@ -1,7 +1,8 @@
 // Stand-in for Mirror's NetworkManager: starts and stops the server, client or host of this process, runs the authenticator
-// handshake, Ready/AddPlayer, ServerChangeScene and the scene hooks in Mirror's order. The client of this process shares the
-// server's scene, as Mirror's host client does: a scene the server loads is the client's too, and a scene the client is told
-// about while the server already has it loads nothing (the scene hooks still run).
+// handshake, Ready/AddPlayer, ServerChangeScene and the scene hooks in Mirror's order. A client loads the scene the server
+// names; one whose server runs in this same process shares the server's scene, as Mirror's host client does: a scene the
+// server loads is the client's too, and a scene the client is told about while the server already has it loads nothing
+// (the scene hooks still run).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -212,6 +212,8 @@ public class UIScreenRouter : MonoBehaviour
         }
         Previous = old;
         Current = next;
+        // The switch has landed: the sequence is let go here, in its last callback, so listeners see IsSwitching false.
+        _seq = default;
         if (blocker != null) blocker.SetActive(false);
         // Runs before CurrentChanged, so listeners see a screen that has already handled its own
         // show.

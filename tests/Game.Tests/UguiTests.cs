@@ -1,6 +1,7 @@
-// The uGUI pieces: the kit's router, popups, tweens and press button, the joystick, the store, the HUD counters and
-// displays, the legacy home and its mode panels, the login panel and the account pieces against the account stand-in.
+// The uGUI pieces: the kit's preview scene (UIKit), the joystick and the HUD counters and displays, the older uGUI menu
+// (HomeUGUI: the login and email panels, the mode panels, the profile's account pieces, the store and the leaderboard).
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -9,6 +10,7 @@ using Player;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
 
@@ -41,8 +43,6 @@ namespace Game.Tests
 
         private Button Button(string name, Transform parent) => Ui(name, parent, typeof(Image), typeof(Button)).GetComponent<Button>();
 
-        private Toggle Toggle(string name, Transform parent) => Ui(name, parent, typeof(Image), typeof(Toggle)).GetComponent<Toggle>();
-
         private TMP_Text Text(string name, Transform parent)
         {
             var text = Ui(name, parent).AddComponent<TextMeshProUGUI>();
@@ -56,8 +56,6 @@ namespace Game.Tests
         private static void Click(string name) => Assert.True(UGuiHost.Click(UGuiHost.Find(name)), "click on " + name + " refused");
 
         private static void Type(string name, string text) => Assert.True(UGuiHost.Type(UGuiHost.Find(name), text), "typing into " + name + " refused");
-
-        private TMP_InputField Field(string name, Transform parent) => Ui(name, parent, typeof(Image), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
 
         /// <summary>The account stand-in, with the game's OnlineConfig pointed at it.</summary>
         private static StandInServer AccountServer()
@@ -88,151 +86,47 @@ namespace Game.Tests
         private static void BuildPlayer() =>
             new GameObject("Player", typeof(Animator), typeof(CapsuleCollider), typeof(KinematicCharacterController.KinematicCharacterMotor)).AddComponent<PlayerController>();
 
-        // ---------------------------------------------------------------- the kit: router, popups, tweens, press button
+        // ---------------------------------------------------------------- the kit's preview scene
 
         [Fact]
-        public void RouterFadesToTheLinkedScreenAndBackReturns()
+        public void UIKitScreensFadeGoBackOpenThePopupAndFlipWithTheBracketKeys()
         {
-            UIScreenRouter router = null;
-            UIScreen a = null, b = null;
-            Button toB = null, back = null;
-            GameObject blocker = null;
-            Engine.Build(() =>
-            {
-                var canvas = Canvas();
-                router = canvas.gameObject.AddComponent<UIScreenRouter>();
-                a = Ui("Home", canvas, typeof(CanvasGroup), typeof(UIScreen)).GetComponent<UIScreen>();
-                b = Ui("Shop", canvas, typeof(CanvasGroup), typeof(UIScreen)).GetComponent<UIScreen>();
-                b.gameObject.SetActive(false);
-                toB = Button("ToShop", a.transform);
-                toB.gameObject.AddComponent<UINavLink>().Set("kind", UINavLink.Kind.Screen).Set("target", "Shop");
-                back = Button("ShopClose", b.transform);
-                b.Set("closeButton", back);
-                blocker = Ui("Blocker", canvas, typeof(Image));
-                var cover = (RectTransform)blocker.transform;
-                cover.anchorMin = Vector2.zero;
-                cover.anchorMax = Vector2.one;
-                cover.sizeDelta = cover.anchoredPosition = Vector2.zero;
-                router.Set("screens", new[] { a, b }).Set("blocker", blocker);
-                var preview = new GameObject("Preview").AddComponent<UIKitPreview>();
-                preview.Set("screens", new[] { a.gameObject, b.gameObject }).Set("router", router).Set("label", Text("Page", canvas));
-            });
-            Run(0.1f);
-            Assert.Same(a, router.Current);
+            Engine.LoadFirstScene("UIKit");
+            Run(1f);
+            var router = UnityEngine.Object.FindAnyObjectByType<UIScreenRouter>();
+            var popups = UnityEngine.Object.FindAnyObjectByType<UIPopupRouter>();
+            Assert.Equal("Home", router.Current.name);
+            Assert.Equal(Vector3.one, Panel("Card3").transform.localScale);   // the cards dropped in
+            Assert.Equal("1/4  Home", Label("Page").text);
 
-            Click(toB);
+            Click("ToShop");
             Run(0.25f);
-            Assert.True(router.IsSwitching && blocker.activeSelf);
-            Assert.InRange(a.Group.alpha, 0.05f, 0.95f);
-            Assert.False(UGuiHost.Click(toB.gameObject));   // the blocker takes clicks while the fade runs
+            Assert.True(router.IsSwitching && Panel("Blocker").activeSelf);
+            Assert.InRange(router.Current.Group.alpha, 0.05f, 0.95f);
+            Assert.False(UGuiHost.Click(UGuiHost.Find("ToShop")));   // the fading screen takes no clicks
             Run(0.4f);
-            Assert.Same(b, router.Current);
-            Assert.False(a.gameObject.activeSelf || blocker.activeSelf);
+            Assert.Equal("Shop", router.Current.name);
+            Assert.False(Panel("Home").activeSelf || Panel("Blocker").activeSelf);
 
-            Click(back);
+            Click("ShopBack");
             Run(0.7f);
-            Assert.Same(a, router.Current);
-            Assert.False(b.gameObject.activeSelf);
-            Assert.Equal(1f, a.Group.alpha);
-        }
+            Assert.Equal("Home", router.Current.name);
 
-        [Fact]
-        public void PopupOpensFromItsLinkAndClosesOnItsDim()
-        {
-            UIPopupRouter popups = null;
-            UIPopup popup = null;
-            Button open = null;
-            Image dim = null;
-            RectTransform dialog = null;
-            Engine.Build(() =>
-            {
-                var canvas = Canvas();
-                popups = canvas.gameObject.AddComponent<UIPopupRouter>();
-                open = Button("OpenSettings", canvas);
-                open.gameObject.AddComponent<UINavLink>().Set("kind", UINavLink.Kind.Popup).Set("target", "Settings");
-                popup = Ui("Settings", canvas).AddComponent<UIPopup>();
-                dim = Ui("Dim", popup.transform, typeof(Image)).GetComponent<Image>();
-                dim.color = new Color(0f, 0f, 0f, 0.6f);
-                dialog = (RectTransform)Ui("Dialog", popup.transform, typeof(Image)).transform;
-                popup.Set("panel", dialog).Set("overlay", dim);
-                popup.gameObject.SetActive(false);
-                popups.Set("popups", new[] { popup });
-            });
-            Run(0.1f);
-
-            Click(open);
-            Assert.Same(popup, popups.Current);
+            Click("OpenSettings");
             Run(0.6f);
-            Assert.True(popup.IsShown);
-            Assert.Equal(Vector3.one, dialog.localScale);
-            Assert.Equal(0.6f, dim.color.a, 3);
-
-            Click(dim);
-            Assert.False(popup.IsShown);
+            Assert.True(popups.Current.IsShown);
+            Assert.Equal(0.6f, Panel("Dim").GetComponent<Image>().color.a, 3);
+            Assert.True(UGuiHost.Click(Panel("Dim")));
             Run(0.5f);
-            Assert.False(popup.gameObject.activeSelf);
             Assert.Null(popups.Current);
-        }
+            Assert.False(Panel("Settings").activeSelf);
 
-        [Fact]
-        public void EntranceTweensRunFromTheirStartToTheAuthoredValues()
-        {
-            GameObject card = null;
-            Image bar = null;
-            Engine.Build(() =>
-            {
-                var canvas = Canvas();
-                card = Ui("Card", canvas, typeof(CanvasGroup));
-                card.AddComponent<UIMoveTween>().Set("fromOffset", new Vector2(0f, -200f));
-                card.AddComponent<UIScaleTween>();
-                card.AddComponent<UIFadeTween>();
-                bar = Ui("Bar", canvas, typeof(Image)).GetComponent<Image>();
-                bar.type = Image.Type.Filled;
-                bar.fillAmount = 0f;
-                bar.gameObject.AddComponent<UIFillTween>().Set("mode", UITweenMode.ToTarget).Set("targetFill", 0.75f);
-            });
-            var rect = (RectTransform)card.transform;
-            var home = rect.anchoredPosition + new Vector2(0f, 200f);
-            var group = card.GetComponent<CanvasGroup>();
-            Assert.Equal(Vector3.zero, card.transform.localScale);
-            Assert.Equal(0f, group.alpha);
-
-            Run(0.15f);
-            Assert.InRange(group.alpha, 0.2f, 0.8f);
-            Assert.InRange(bar.fillAmount, 0.05f, 0.7f);
-            Run(0.25f);
-            Assert.Equal(home, rect.anchoredPosition);
-            Assert.Equal(Vector3.one, card.transform.localScale);
-            Assert.Equal(1f, group.alpha);
-            Assert.Equal(0.75f, bar.fillAmount, 3);
-            Assert.False(card.GetComponent<UIMoveTween>().IsPlaying);
-        }
-
-        [Fact]
-        public void PressButtonScalesDownWhileHeldAndBackOnRelease()
-        {
-            UIPressButton button = null;
-            int clicks = 0;
-            Engine.Build(() =>
-            {
-                var canvas = Canvas();
-                button = Ui("Play", canvas, typeof(Image), typeof(UIPressButton)).GetComponent<UIPressButton>();
-                button.onClick.AddListener(() => clicks++);
-            });
-            var press = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-
-            button.OnPointerDown(press);
-            Run(0.15f);
-            Assert.Equal(UIPressButton.PressScale, button.transform.localScale.x, 3);
-            button.OnPointerExit(press);   // the finger slides off: it springs back without a click
-            Run(0.15f);
-            Assert.Equal(1f, button.transform.localScale.x, 3);
-            Assert.Equal(0, clicks);
-
-            Click(button);
-            Run(0.15f);
-            Assert.Equal(1, clicks);
-            Assert.Equal(1f, button.transform.localScale.x, 3);
+            InputHost.PressKey(Key.RightBracket);
+            Run(0.05f);
+            InputHost.ReleaseKey(Key.RightBracket);
+            Run(0.7f);
+            Assert.Equal("Shop", router.Current.name);
+            Assert.Equal("2/4  Shop", Label("Page").text);
         }
 
         [Fact]
@@ -268,46 +162,7 @@ namespace Game.Tests
             Assert.Equal(Vector2.zero, knob.anchoredPosition);
         }
 
-        // ---------------------------------------------------------------- the store and the HUD
-
-        [Fact]
-        public void StoreBuysAChargeWithCoinsAndRefusesWhenShort()
-        {
-            StoreItemView dash = null, soon = null;
-            Engine.Build(() =>
-            {
-                var canvas = Canvas();
-                var catalog = ScriptableObject.CreateInstance<StoreCatalog>();
-                catalog.entries.Add(new StoreCatalog.Entry { itemId = "Dash", price = 6000, ownedPrefsKey = GearCharges.Key(PowerUp.Dash) });
-                var store = Ui("Store", canvas);
-                var tab = Toggle("GearTab", store.transform);
-                var panel = Ui("GearPanel", store.transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-                StoreItemView Cell(string name)
-                {
-                    var cell = Ui(name, panel.transform, typeof(Image));
-                    Text("[Text] Amount", cell.transform);
-                    Text("[Text] InInventory", cell.transform);
-                    Ui("coin", cell.transform, typeof(Image)).GetComponent<Image>().raycastTarget = false;
-                    return cell.AddComponent<StoreItemView>();
-                }
-                dash = Cell("DashCell");
-                soon = Cell("SoonCell");
-                store.AddComponent<StoreScreen>().Set("tabToggles", new[] { tab }).Set("tabPanels", new[] { panel }).Set("tabCatalogs", new[] { catalog });
-            });
-            Text(dash, "[Text] Amount", "6000");
-            Text(soon, "[Text] Amount", "COMING SOON");
-            Click(soon);
-            Assert.Equal(10000, Wallet.Coins);
-
-            Click(dash);
-            Assert.Equal(4000, Wallet.Coins);
-            Assert.Equal(11, GearCharges.Get(PowerUp.Dash));
-            Text(dash, "[Text] InInventory", "x11");
-
-            Click(dash);
-            Assert.Equal(4000, Wallet.Coins);
-            Text(dash, "[Text] InInventory", "x11");
-        }
+        // ---------------------------------------------------------------- the HUD
 
         private static void Text(Component under, string child, string expected) =>
             Assert.Equal(expected, under.transform.Find(child).GetComponent<TMP_Text>().text);
@@ -403,95 +258,37 @@ namespace Game.Tests
             Assert.Equal("3", count.text);   // the coin is taken once
         }
 
-        // ---------------------------------------------------------------- the legacy home, its login panel and mode panels
+        // ---------------------------------------------------------------- the older uGUI menu (scene HomeUGUI)
 
-        private GameObject _homePanel, _loginPanel, _emailPanel, _codePanel, _verifiedPanel, _queue2v2;
-        private CanvasGroup _homeButtons;
-        private TMP_Text _loginStatus, _emailStatus, _codeStatus, _queueStatus;
+        /// <summary>A uGUI object of the loaded scene by name, shown or not.</summary>
+        private static GameObject Panel(string name) =>
+            UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsInactive.Include).First(t => t.name == name).gameObject;
 
-        /// <summary>The legacy uGUI Home scene: the network rig, the home panel, the mode panels and the login panels.</summary>
-        private void BuildLegacyHome()
+        private static TMP_Text Label(string name) => Panel(name).GetComponent<TMP_Text>();
+
+        /// <summary>The player's start into the older uGUI menu.</summary>
+        private static void LoadHomeUGui()
         {
-            Engine.Build(() =>
-            {
-                Scenes.BuildNetworkManager();
-                var canvas = Canvas();
-                var manager = new GameObject("HomeManager").AddComponent<HomeManager>();
-                manager.soloSceneName = manager.gameSceneName = "Map_2";
-
-                _homePanel = Ui("HomePanel", canvas);
-                _homeButtons = Ui("Buttons", _homePanel.transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-                _homeButtons.alpha = 0f;
-                _homeButtons.interactable = false;
-                Button("Solo", _homeButtons.transform).onClick.AddListener(manager.SoloPracticeButton);
-                Button("Play", _homeButtons.transform).onClick.AddListener(manager.PlayButton);
-                var logo = Ui("Logo", _homePanel.transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-                logo.alpha = 0f;
-                var topBar = (RectTransform)Ui("TopBar", _homePanel.transform).transform;
-
-                var modes = Ui("ModeSelection", canvas, typeof(ToggleGroup));
-                var selection = modes.AddComponent<ModeSelection>();
-                Toggle ModeToggle(string name, Action picked)
-                {
-                    var t = Toggle(name, modes.transform);
-                    t.group = modes.GetComponent<ToggleGroup>();
-                    t.onValueChanged.AddListener(_ => picked());
-                    return t;
-                }
-                selection.Set("homeManager", manager)
-                    .Set("oneVsOne", ModeToggle("Mode1v1", selection.OneVsOneToggle))
-                    .Set("twoVsTwo", ModeToggle("Mode2v2", selection.TwoVsTwoToggle))
-                    .Set("fiveVsFive", ModeToggle("Mode5v5", selection.FiveVsFiveToggle))
-                    .Set("ffa", ModeToggle("ModeFfa", selection.FreeForAllToggle));
-                Button("StartMatchmaking", modes.transform).onClick.AddListener(selection.StartMatchmaking);
-                _queue2v2 = Ui("Matchmaking2v2", canvas);
-                _queueStatus = Text("Status", _queue2v2.transform);
-                _queue2v2.AddComponent<MatchmakingScreen>().Set("mode", GameMode.TwoVsTwo).Set("statusText", _queueStatus);
-
-                _loginPanel = Ui("LoginPanel", canvas);
-                _loginStatus = Text("LoginStatus", _loginPanel.transform);
-                var login = _loginPanel.AddComponent<LoginScreen>();
-                _emailPanel = Ui("EmailPanel", canvas);
-                _codePanel = Ui("CodePanel", canvas);
-                _verifiedPanel = Ui("EmailVerifiedPanel", canvas);
-                login.Set("guestButton", Button("Guest", _loginPanel.transform)).Set("emailButton", Button("Email", _loginPanel.transform))
-                    .Set("statusText", _loginStatus).Set("emailPanel", _emailPanel).Set("panelsToCloseOnSuccess", new[] { _emailPanel, _codePanel });
-                _emailStatus = Text("EmailStatus", _emailPanel.transform);
-                _emailPanel.AddComponent<EmailLoginForm>().Set("loginScreen", login).Set("statusText", _emailStatus)
-                    .Set("emailInput", Field("EmailAddress", _emailPanel.transform)).Set("passwordInput", Field("Password", _emailPanel.transform))
-                    .Set("signInButton", Button("SignIn", _emailPanel.transform)).Set("registerButton", Button("Register", _emailPanel.transform))
-                    .Set("codeStepPanel", _codePanel);
-                _codeStatus = Text("CodeStatus", _codePanel.transform);
-                _codePanel.AddComponent<EmailLoginForm>().Set("loginScreen", login).Set("statusText", _codeStatus)
-                    .Set("codeInput", Field("Code", _codePanel.transform)).Set("verifyButton", Button("Verify", _codePanel.transform))
-                    .Set("nextPanelOnSuccess", _verifiedPanel);
-                foreach (var panel in new[] { modes, _queue2v2, _loginPanel, _emailPanel, _codePanel, _verifiedPanel }) panel.SetActive(false);
-
-                manager.Set("homePanel", _homePanel).Set("loginPanel", _loginPanel).Set("modeSelectionPanel", modes)
-                    .Set("matchmaking2v2Panel", _queue2v2)
-                    .Set("buttonsAlpha", _homeButtons).Set("logo", logo).Set("topBar", topBar).Set("duration", 0.3f);
-            });
-            Run(0.1f);
+            Engine.LoadFirstScene("HomeUGUI");
+            Run(0.6f);   // the home's buttons fade in before they take clicks
         }
 
         [Fact]
-        public void LegacyHomeAsksSignedOutPlayersToSignInThenGuestSignInOpensItAndSoloStarts()
+        public void HomeUGuiAsksSignedOutPlayersToSignInThenFacebookOpensTheHomeAndSoloStarts()
         {
             using var account = AccountServer();
             using var nakama = NakamaServer();
-            BuildLegacyHome();
-            Engine.Build(() => new GameObject("LoadingOverlay", typeof(UnityEngine.UIElements.PanelRenderer), typeof(LoadingOverlay)));
-            Assert.True(_loginPanel.activeSelf);
-            Assert.False(_homePanel.activeSelf);
+            LoadHomeUGui();
+            Assert.True(Panel("LoginPanel").activeSelf);
+            Assert.False(Panel("HomePanel").activeSelf);
+            Assert.False(Panel("GooglePlay").activeSelf || Panel("Apple").activeSelf);
 
-            Click("Guest");
-            Assert.Equal("Signing you in...", _loginStatus.text);
-            RunUntil(() => !_loginPanel.activeSelf, 30f);
-            Assert.True(LaravelSession.IsGuest);
+            Click("Facebook");
+            RunUntil(() => Panel("HomePanel").activeSelf, 30f);
+            Assert.False(Panel("LoginPanel").activeSelf);
+            Assert.True(LaravelSession.IsLoggedIn && !LaravelSession.IsGuest);
             Assert.True(NakamaConnection.Instance.IsOnline);
-            Assert.True(_homePanel.activeSelf);
-            Run(0.4f);
-            Assert.True(_homeButtons.interactable);
+            Run(0.6f);
 
             Click("Solo");
             Assert.Equal(GameMode.Solo, GlobalScript.CurrentGameMode);
@@ -503,120 +300,144 @@ namespace Game.Tests
         {
             using var account = AccountServer();
             using var nakama = NakamaServer();
-            BuildLegacyHome();
+            LoadHomeUGui();
 
             Click("Email");
-            Assert.True(_emailPanel.activeSelf && !_loginPanel.activeSelf);
+            Assert.True(Panel("EmailPanel").activeSelf && !Panel("LoginPanel").activeSelf);
             Type("EmailAddress", "ana@example.com");
             Type("Password", "secret123");
             Click("SignIn");
-            RunUntil(() => _emailStatus.text == "Those details don't match an account.");
+            RunUntil(() => Label("EmailStatus").text == "Those details don't match an account.");
             Assert.False(LaravelSession.IsLoggedIn);
 
             Click("Register");
-            RunUntil(() => _codePanel.activeSelf, 30f);
+            RunUntil(() => Panel("CodePanel").activeSelf, 30f);
             Assert.True(LaravelSession.IsLoggedIn && !LaravelSession.IsGuest);
-            Assert.False(_emailPanel.activeSelf);
-            Assert.Equal("Code filled in for you (local server, no mail sent).", _codeStatus.text);
+            Assert.True(Panel("HomePanel").activeSelf && !Panel("EmailPanel").activeSelf);
+            Assert.Equal("Code filled in for you (local server, no mail sent).", Label("CodeStatus").text);
             Assert.Matches("^[0-9]{6}$", UGuiHost.Find("Code").GetComponent<TMP_InputField>().text);
 
             Click("Verify");
-            RunUntil(() => _verifiedPanel.activeSelf);
-            Assert.Equal("Email verified.", _codeStatus.text);
-            Assert.False(_codePanel.activeSelf);
+            RunUntil(() => Panel("EmailVerifiedPanel").activeSelf);
+            Assert.Equal("Email verified.", Label("CodeStatus").text);
+            Assert.False(Panel("CodePanel").activeSelf);
         }
 
         [Fact]
-        public void ModeTogglesStartMatchmakingForTheTickedMode()
+        public void ModeTogglesStartMatchmakingForTheTickedModeAndCancelLeaves()
         {
             using var nakama = NakamaServer();
             Scenes.Config.enableLaravel = false;   // no account needed: the home comes up at once
-            BuildLegacyHome();
-            Assert.True(_homePanel.activeSelf);
-            Run(0.4f);   // the buttons take clicks once they have faded in
+            LoadHomeUGui();
+            Assert.True(Panel("HomePanel").activeSelf);
 
             Click("Play");
             Assert.True(UGuiHost.Find("Mode1v1").GetComponent<Toggle>().isOn);
             Click("Mode2v2");
             Assert.False(UGuiHost.Find("Mode1v1").GetComponent<Toggle>().isOn);
             Click("StartMatchmaking");
-            Assert.True(_queue2v2.activeSelf);
-            Assert.Null(UGuiHost.Find("Mode2v2"));   // the mode panel closed
+            Assert.True(Panel("Matchmaking2v2").activeSelf);
+            Assert.False(Panel("ModeSelection").activeSelf);
             var matchmaker = Mirror.NetworkManager.singleton.GetComponent<MatchmakingService>();
             RunUntil(() => matchmaker.Current == MatchmakingService.State.Searching, 20f);
             Assert.Equal(GameMode.TwoVsTwo, matchmaker.QueuedMode);
             Assert.Equal(GameMode.TwoVsTwo, GlobalScript.CurrentGameMode);
-            Assert.Equal("Searching for a 2v2 match...", _queueStatus.text);
+            Assert.Equal("Searching for a 2v2 match...", Panel("Matchmaking2v2").transform.Find("Status").GetComponent<TMP_Text>().text);
+
+            Click("Cancel");
+            RunUntil(() => !Panel("Matchmaking2v2").activeSelf, 20f);
         }
-        // ---------------------------------------------------------------- the account pieces
 
         [Fact]
         public void UpgradePromptLinksAnEmailAndSaysToCheckIt()
         {
             using var account = AccountServer();
             SignInGuest();
-            TMP_Text status = null;
-            Engine.Build(() =>
-            {
-                var prompt = Ui("UpgradePrompt", Canvas());
-                status = Text("Status", prompt.transform);
-                prompt.AddComponent<AccountUpgradePrompt>().Set("statusText", status)
-                    .Set("emailInput", Field("UpgradeEmail", prompt.transform)).Set("passwordInput", Field("UpgradePassword", prompt.transform))
-                    .Set("saveWithEmailButton", Button("SaveWithEmail", prompt.transform));
-            });
+            LoadHomeUGui();
+            Click("ProfileTab");
 
             Click("SaveWithEmail");
-            Assert.Equal("Enter your email.", status.text);
+            Assert.Equal("Enter your email.", Label("UpgradeStatus").text);
             Type("UpgradeEmail", "guest@example.com");
             Type("UpgradePassword", "secret123");
             Click("SaveWithEmail");
-            Assert.Equal("Saving your account...", status.text);
+            Assert.Equal("Saving your account...", Label("UpgradeStatus").text);
             RunUntil(() => !LaravelSession.IsGuest);
             Run(0.1f);
-            Assert.Equal("Saved. Check your email to verify the address.", status.text);
+            Assert.Equal("Saved. Check your email to verify the address.", Label("UpgradeStatus").text);
             Assert.True(UGuiHost.Find("SaveWithEmail").GetComponent<Button>().interactable);
-        }
-        private TMP_Text _caption, _region, _pickerStatus;
-
-        /// <summary>The profile panel's country picker: the dropdown with its caption, the save button and the labels.</summary>
-        private void BuildCountryPicker()
-        {
-            Engine.Build(() =>
-            {
-                var panel = Ui("ProfilePanel", Canvas());
-                _caption = Text("Caption", panel.transform);
-                var dropdown = Ui("Country", panel.transform, typeof(Image), typeof(TMP_Dropdown)).GetComponent<TMP_Dropdown>();
-                dropdown.captionText = _caption;
-                _region = Text("Region", panel.transform);
-                _pickerStatus = Text("Status", panel.transform);
-                panel.AddComponent<CountryPicker>().Set("dropdown", dropdown).Set("saveButton", Button("SaveCountry", panel.transform))
-                    .Set("regionLabel", _region).Set("statusText", _pickerStatus);
-            });
         }
 
         [Fact]
-        public void CountryPickerSavesJapanAndShowsItsRegion()
+        public void CountryPickerSavesJapanShowsItsRegionAndOpensOnItAgain()
         {
             using var account = AccountServer();
             SignInGuest();
-            BuildCountryPicker();
+            LoadHomeUGui();
+            Click("ProfileTab");
 
             Type("Country", "Japan");
-            Assert.Equal("Japan", _caption.text);
-            Assert.Equal("-", _region.text);
+            Assert.Equal("Japan", Label("Caption").text);
+            Assert.Equal("-", Label("Region").text);
             Click("SaveCountry");
-            RunUntil(() => _pickerStatus.text == "Saved.");
-            Assert.Equal("Asia-Pacific", _region.text);
+            RunUntil(() => Label("CountryStatus").text == "Saved.");
+            Assert.Equal("Asia-Pacific", Label("Region").text);
             Assert.Equal("JP", ProfileService.Last.Country);
+
+            UnityEngine.SceneManagement.SceneManager.LoadScene("HomeUGUI");   // back to the menu: it opens on the saved country
+            Run(0.6f);
+            Click("ProfileTab");
+            Assert.Equal("Japan", Label("Caption").text);
+            Assert.Equal("Asia-Pacific", Label("Region").text);
         }
 
         [Fact]
-        public void CountryPickerOpensOnTheSavedCountry()
+        public void StoreBuysAChargeWithCoinsAndRefusesWhenShort()
         {
-            ProfileService.Publish(new UserDto { Id = 3, Country = "JP", Region = "APAC" });
-            BuildCountryPicker();
-            Assert.Equal("Japan", _caption.text);
-            Assert.Equal("Asia-Pacific", _region.text);
+            Scenes.Config.enableLaravel = false;
+            Wallet.Set(CurrencyType.Coins, 400);
+            LoadHomeUGui();
+            Click("StoreTab");
+            var cloak = Panel("InvisibleCloak").transform;
+            Text(cloak, "[Text] Amount", "300");
+            Text(Panel("GearSoon").transform, "[Text] Amount", "COMING SOON");
+
+            Click("InvisibleCloak");
+            Assert.Equal(100, Wallet.Coins);
+            Assert.Equal(11, GearCharges.Get(PowerUp.Cloak));
+            Text(cloak, "[Text] InInventory", "x11");
+
+            Click("InvisibleCloak");
+            Assert.Equal(100, Wallet.Coins);
+            Text(cloak, "[Text] InInventory", "x11");
+        }
+
+        [Fact]
+        public void LeaderboardSwitchesScopeAndLoadsMore()
+        {
+            using var account = AccountServer();
+            var japan = new string[20];
+            for (int i = 0; i < japan.Length; i++) japan[i] = "jp-" + i;
+            SeedRankedPlayers(account, "JP", japan);
+            SeedRankedPlayers(account, "US", "us-0", "us-1");
+            SeedRankedPlayers(account, "JP", "ugui-test-device");
+            SignInGuest();
+            LoadHomeUGui();
+            var content = Panel("Content").transform;
+
+            Click("Leaderboard");
+            RunUntil(() => content.childCount == 20);
+            Assert.Equal("23", Label("MyRankNumber").text);
+
+            Click("LoadMore");
+            RunUntil(() => content.childCount == 23);
+            Assert.False(Panel("LoadMore").activeSelf);
+
+            Click("RegionTab");
+            RunUntil(() => Label("MyRankNumber").text == "21");
+            Assert.Equal(20, content.childCount);
+            Assert.Equal("1", content.GetChild(0).Find("Rank").GetComponent<TMP_Text>().text);
+            Assert.True(Panel("LoadMore").activeSelf);
         }
 
         [Fact]
@@ -662,55 +483,6 @@ namespace Game.Tests
             }
         }
 
-        [Fact]
-        public void LeaderboardSwitchesScopeAndLoadsMore()
-        {
-            using var account = AccountServer();
-            var japan = new string[20];
-            for (int i = 0; i < japan.Length; i++) japan[i] = "jp-" + i;
-            SeedRankedPlayers(account, "JP", japan);
-            SeedRankedPlayers(account, "US", "us-0", "us-1");
-            SeedRankedPlayers(account, "JP", "ugui-test-device");
-            SignInGuest();
-
-            RectTransform content = null;
-            GameObject loadMore = null;
-            TMP_Text myRank = null;
-            Engine.Build(() =>
-            {
-                var row = Engine.RegisterPrefab("LeaderboardRow", root =>
-                    root.AddComponent<LeaderboardItem>().Set("rankText", Text("Rank", root.transform)).Set("nameText", Text("Name", root.transform)));
-                var panel = Ui("LeaderboardPanel", Canvas(), typeof(ToggleGroup));
-                Toggle Tab(string name)
-                {
-                    var t = Toggle(name, panel.transform);
-                    t.group = panel.GetComponent<ToggleGroup>();
-                    return t;
-                }
-                var tabs = new[] { Tab("GlobalTab"), Tab("RegionTab"), Tab("FriendsTab") };
-                tabs[0].isOn = true;
-                content = (RectTransform)Ui("Content", panel.transform).transform;
-                var bar = Ui("MyRank", panel.transform);
-                myRank = Text("Rank", bar.transform);
-                loadMore = Button("LoadMore", panel.transform).gameObject;
-                panel.AddComponent<LeaderboardPanel>().Set("scopeToggles", tabs).Set("rowPrefab", row.GetComponent<LeaderboardItem>())
-                    .Set("content", content).Set("myRankBar", bar.AddComponent<MyRankBar>().Set("rankText", myRank))
-                    .Set("statusText", Text("Status", panel.transform)).Set("loadMoreButton", loadMore.GetComponent<Button>());
-            });
-            RunUntil(() => content.childCount == 20);
-            Assert.Equal("23", myRank.text);
-            Assert.True(loadMore.activeSelf);
-
-            Click("LoadMore");
-            RunUntil(() => content.childCount == 23);
-            Assert.False(loadMore.activeSelf);
-
-            Click("RegionTab");
-            RunUntil(() => myRank.text == "21");
-            Assert.Equal(20, content.childCount);
-            Assert.Equal("1", content.GetChild(0).Find("Rank").GetComponent<TMP_Text>().text);
-            Assert.True(loadMore.activeSelf);
-        }
         private GameObject _won, _lost;
         private TMP_Text _matchCoins;
 

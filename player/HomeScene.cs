@@ -39,6 +39,12 @@ namespace Player
             Part<EmailLoginPopup>(menu, "EmailLogin");
             Part<EditRunnerPopup>(menu, "EditRunner");
             Part<QuitAndStopPopup>(menu, "QuitAndStop");
+
+            // The winnings a return from a match brings, toasted on a canvas of its own over the menu.
+            var toastCanvas = Ui("WinningsCanvas", null, typeof(Canvas));
+            var toast = Ui("Toast", toastCanvas.transform, typeof(CanvasGroup));
+            toastCanvas.AddComponent<WinningsToast>().Set("root", toast).Set("amountText", Text("Amount", toast.transform))
+                .Set("fadeGroup", toast.GetComponent<CanvasGroup>());
         }
 
         /// <summary>The menu's looping film, played out of StreamingAssets into the texture behind the menu; its sound follows the music volume.</summary>
@@ -50,6 +56,7 @@ namespace Player
             video.renderMode = VideoRenderMode.RenderTexture;
             video.targetTexture = film;
             video.audioOutputMode = VideoAudioOutputMode.Direct;
+            video.isLooping = true;
             go.AddComponent<VidSequencePlayer>().Set("videoFileNames", new[] { "MenuLoop.mp4" }).Set("videoPlayer", video);
             return film;
         }

@@ -264,6 +264,7 @@ public class HomeUI : MonoBehaviour, IUITKHost
                     // on the current screen.
                     LaravelSession.Save(await LaravelApi.PostAsync<object, AuthResponse>("/auth/guest", new { device_id = deviceId }));
                     await WalletService.RefreshAsync();
+                    await ProfileService.RefreshAsync();   // the screens showing level and rank get the profile too
                     return;
                 }
                 catch (Exception ex)

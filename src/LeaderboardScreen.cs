@@ -76,7 +76,7 @@ public class LeaderboardScreen : UITKScreen
     public override void OnShown()
     {
         ProfileService.Updated += ShowLevel;
-        ShowLevel(null);
+        ShowLevel(ProfileService.Last);
 
         LoadAsync(1);
     }
@@ -284,7 +284,7 @@ public class LeaderboardScreen : UITKScreen
 
     private void ShowLevel(UserDto user)
     {
-        // A null argument (the call from OnShown) keeps the last known user; the level falls back
+        // A null argument (nothing published yet) keeps the last known user; the level falls back
         // to 1 when nothing is known.
         if (user != null) _user = user;
         if (_level != null) _level.text = (_user?.Progression?.Level ?? 1).ToString();

@@ -137,6 +137,7 @@ public class HomeManager : MonoBehaviour
             MeResponse me = await LaravelApi.GetAsync<MeResponse>("/me");
             LaravelSession.UpdateUser(me.User);
             WalletService.Apply(me.Wallet);
+            ProfileService.Publish(me.User);   // the profile's panels (country picker) open on the saved values
         }
         catch (LaravelApiException ex) when (ex.StatusCode == 401)
         {

@@ -384,10 +384,11 @@ namespace Game.Tests
             Assert.Equal("Asia-Pacific", Label("Region").text);
             Assert.Equal("JP", ProfileService.Last.Country);
 
-            UnityEngine.SceneManagement.SceneManager.LoadScene("HomeUGUI");   // back to the menu: it opens on the saved country
+            ProfileService.Clear();   // a cold start into the menu: it opens on the saved country
+            UnityEngine.SceneManagement.SceneManager.LoadScene("HomeUGUI");
             Run(0.6f);
             Click("ProfileTab");
-            Assert.Equal("Japan", Label("Caption").text);
+            RunUntil(() => Label("Caption").text == "Japan");
             Assert.Equal("Asia-Pacific", Label("Region").text);
         }
 

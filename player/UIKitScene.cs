@@ -14,9 +14,11 @@ namespace Player
             var canvas = UGuiCanvas("UIKit");
             var router = canvas.gameObject.AddComponent<UIScreenRouter>();
             var popups = canvas.gameObject.AddComponent<UIPopupRouter>();
+            // The screens in a group of their own, under the popup and the blocker: the router reorders the screens only.
+            var screens = Ui("Screens", canvas).transform;
             UIScreen Screen(string name)
             {
-                var screen = Ui(name, canvas, typeof(CanvasGroup)).AddComponent<UIScreen>();
+                var screen = Ui(name, screens, typeof(CanvasGroup)).AddComponent<UIScreen>();
                 Text("Title", screen.transform, name);
                 screen.gameObject.SetActive(false);
                 return screen;

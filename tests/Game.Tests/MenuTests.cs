@@ -68,10 +68,15 @@ namespace Game.Tests
         [Fact]
         public void RejectedSessionSignsAGuestBackInAndSendsAnAccountToSignIn()
         {
+            // This device's guest has a ranked win: level 2.
+            Ranked((string)Call("POST", "/auth/guest", new { device_id = NakamaConnection.Instance.GetOrCreateDeviceId() })["token"], win: true);
             LaravelSession.Save(new AuthResponse { Token = "9|gone", User = new UserDto { Id = 9, IsGuest = true } });
             Open();
             RunUntil(() => LaravelSession.Token != "9|gone");
             Assert.Equal(("StartGame", true), (Screen, LaravelSession.IsLoggedIn));
+            RunUntil(() => Router.Current.Root.Q<Label>("Level").text == "2");   // the profile comes with the new session
+            Click("ToLeaderboard");
+            Assert.Equal("2", Router.Current.Root.Q<Label>("Level").text);
 
             Restart();
             LaravelSession.Save(new AuthResponse { Token = "9|gone", User = new UserDto { Id = 9, IsGuest = false } });

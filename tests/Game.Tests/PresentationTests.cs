@@ -223,7 +223,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheMenuVideoPlaysItsFileAndFollowsTheMusicVolume()
+        public void TheMenuVideoLoopsItsFileAndFollowsTheMusicVolume()
         {
             Engine.LoadFirstScene("Home");
             var video = Object.FindAnyObjectByType<VidSequencePlayer>().GetComponent<VideoPlayer>();
@@ -239,6 +239,8 @@ namespace Game.Tests
                 Assert.Equal(AudioSettings.MasterVolume * 0.25f, video.GetDirectAudioVolume(0));
             }
             finally { AudioSettings.MusicVolume = saved; }
+            Run(12f);
+            Assert.True(video.isPlaying);   // the film loops past its length
         }
     }
 }

@@ -115,6 +115,7 @@ namespace Game.Tests
             Click("OpenSettings");
             Run(0.6f);
             Assert.True(popups.Current.IsShown);
+            Assert.False(UGuiHost.Click(UGuiHost.Find("ToShop")));   // the dim lies over the screen that came back
             Assert.Equal(0.6f, Panel("Dim").GetComponent<Image>().color.a, 3);
             Assert.True(UGuiHost.Click(Panel("Dim")));
             Run(0.5f);

@@ -28,9 +28,9 @@ namespace Player
             var buttons = Ui("Buttons", home.transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
             buttons.alpha = 0f;
             buttons.interactable = false;
-            var logo = Ui("Logo", home.transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
+            var logo = Ui("Logo", home.transform, typeof(CanvasGroup), typeof(Image)).GetComponent<CanvasGroup>();
             logo.alpha = 0f;
-            Text("Title", logo.transform, "CLIMB");
+            logo.GetComponent<Image>().raycastTarget = false;
             ButtonTo("Solo", buttons.transform, manager.SoloPracticeButton);
             ButtonTo("Play", buttons.transform, manager.PlayButton);
             ButtonTo("Leaderboard", buttons.transform, manager.LeaderboardButton);

@@ -198,6 +198,41 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGuestWhoseCoinsWereSpentElsewhereIsRefusedTheEntryFeeWhenTheMatchForms()
+        {
+            using var account = StandInServer.Account();
+            _nakama.Dispose();
+            _nakama = StandInServer.Nakama("--account-url", account.Url + "/api");
+            var matchmaking = LoadHome(account);
+            SignInAsGuest();
+            RegisterGameServer(_nakama, "127.0.0.1", StandInServer.FreePort());
+            // Another device of the same account spends its coins in the shop (10000 = 33 x 300 + 100).
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", LaravelSession.Token);
+                foreach (var sku in Enumerable.Repeat("InvisibleCloak", 33).Append("StaminaJuice"))
+                    http.PostAsync(account.Url + "/api/shop/purchase", new System.Net.Http.StringContent(
+                        $"{{\"sku\":\"{sku}\",\"currency\":\"coins\"}}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            }
+
+            string error = null;
+            void OnError(string e) => error = e;
+            MatchmakingService.OnError += OnError;
+            try
+            {
+                matchmaking.Queue(GameMode.OneVsOne);
+                RunUntil(() => matchmaking.Current == MatchmakingService.State.Searching);
+                using var second = PlainPlayer.Connect(_nakama, "second-player");
+                second.Queue("1v1", "random");
+                RunUntil(() => error != null);
+                Assert.Contains(second.States, s => s.op == 2 && s.json.Contains("another player could not pay"));
+            }
+            finally { MatchmakingService.OnError -= OnError; }
+            Assert.Equal("Not enough coins for the entry fee.", error);
+            Assert.Contains(_nakama.Output, l => l.Contains("entry fee refused (409 insufficient_funds"));
+        }
+
+        [Fact]
         public void APartyOfTwoIsRefusedForOneVsOneAndMatchesAsOneSideInTwoVsTwo()
         {
             var matchmaking = LoadHome();

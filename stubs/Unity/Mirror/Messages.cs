@@ -19,7 +19,7 @@ namespace Mirror
         public const int Reliable = 0;
     }
 
-    // ── Mirror's own messages (the ones this process exchanges) ──
+    // ── Mirror's own messages (the ones the game's connections exchange) ──
 
     public struct ReadyMessage : NetworkMessage { }
     public struct NotReadyMessage : NetworkMessage { }

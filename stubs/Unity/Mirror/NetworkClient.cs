@@ -131,7 +131,7 @@ namespace Mirror
             connection = null;
         }
 
-        /// <summary>Disconnects from the server (OnDisconnectedEvent at once; the server hears of it on the next frame).</summary>
+        /// <summary>Disconnects from the server (OnDisconnectedEvent at once; the server hears of it when the close reaches it).</summary>
         public static void Disconnect()
         {
             if (_state != ConnectState.Connecting && _state != ConnectState.Connected) return;
@@ -195,7 +195,7 @@ namespace Mirror
         internal static void HandleBytes(NetworkConnectionToServer conn, byte[] bytes)
             => NetworkConnection.Dispatch(handlers, conn, bytes, exceptionsDisconnect);
 
-        /// <summary>Sends a message to the server (handled there on the next frame).</summary>
+        /// <summary>Sends a message to the server (handled there on a later frame).</summary>
         public static void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
         {
             if (connection == null)

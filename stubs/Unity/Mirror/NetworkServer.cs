@@ -122,7 +122,7 @@ namespace Mirror
 
         public static bool RemoveConnection(int connectionId) => connections.Remove(connectionId);
 
-        /// <summary>A connection arrived through the transport (the next frame after the client connected).</summary>
+        /// <summary>A connection arrived through the transport (on the frame after the socket was accepted).</summary>
         internal static void OnTransportConnected(NetworkConnectionToClient conn)
         {
             if (conn.closed) return;
@@ -158,7 +158,7 @@ namespace Mirror
             else DestroyPlayerForConnection(conn);
         }
 
-        /// <summary>Disconnects every connection (each gets its OnServerDisconnect now, its client on the next frame).</summary>
+        /// <summary>Disconnects every connection (each gets its OnServerDisconnect now, its client when the close reaches it).</summary>
         public static void DisconnectAll()
         {
             foreach (var conn in connections.Values.ToList())

@@ -1,4 +1,4 @@
-// Stand-in for Mirror's NetworkTime: server and client share this process's clock, the engine's unscaled time.
+// Stand-in for Mirror's NetworkTime: each process's own clock, the engine's unscaled time (not synchronised with the server's).
 using UnityEngine;
 
 namespace Mirror
@@ -8,7 +8,7 @@ namespace Mirror
         /// <summary>This process's own time (Mirror: Time.unscaledTimeAsDouble).</summary>
         public static double localTime => Time.realtimeSinceStartupAsDouble;
 
-        /// <summary>The server's time; the client of this process reads the same clock.</summary>
+        /// <summary>The server's time; a client reads its own clock.</summary>
         public static double time => localTime;
     }
 }

@@ -37,17 +37,28 @@ namespace Player
         {
             var catalog = Resources.Load<AvatarCatalog>("AvatarCatalog");
             var avatar = Make(name, parent);
+            var renderers = SlotRenderers(avatar, catalog);
             var slots = new List<AvatarSlot>();
-            foreach (var s in catalog.slots)
+            for (int i = 0; i < catalog.slots.Count; i++)
                 slots.Add(new AvatarSlot
                 {
-                    target = Make(s.rendererName, avatar.transform).AddComponent<SkinnedMeshRenderer>(),
-                    slotName = s.slotName,
-                    variants = s.variants.ConvertAll(v => new AvatarVariant { displayName = v.displayName, mesh = v.mesh, skins = v.skins }),
+                    target = renderers[i],
+                    slotName = catalog.slots[i].slotName,
+                    variants = catalog.slots[i].variants.ConvertAll(v => new AvatarVariant { displayName = v.displayName, mesh = v.mesh, skins = v.skins }),
                 });
             avatar.AddComponent<AvatarCustomManager>().Set("slots", slots).Set("skinNames", catalog.skinNames);
             avatar.AddComponent<AvatarApplier>().Set("catalog", catalog);
             return avatar.AddComponent<AvatarCustomizerMode>().Set("player", avatar.transform);
         }
+
+        /// <summary>The model's body: one renderer per catalog slot, named as the catalog names it, showing the slot's first part and skin.</summary>
+        public static SkinnedMeshRenderer[] SlotRenderers(GameObject avatar, AvatarCatalog catalog) =>
+            catalog.slots.ConvertAll(s =>
+            {
+                var r = Make(s.rendererName, avatar.transform).AddComponent<SkinnedMeshRenderer>();
+                r.sharedMesh = s.variants[0].mesh;
+                r.sharedMaterial = s.variants[0].GetSkin(0);
+                return r;
+            }).ToArray();
     }
 }

@@ -7,6 +7,7 @@ using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
+using VelvoDor.Customization;
 
 namespace Player
 {
@@ -23,8 +24,13 @@ namespace Player
             game.maximumHeight = 60f;
             BuildRoute();
             BuildProps();
+            BuildRides();
+            BuildMovingProps();
+            BuildPresentation();
+            // The rides' cameras stand before the player's, which wins their tie at rest.
             BuildMatchCamera();
             BuildMatchUI();
+            BuildMatchCanvas();
             BuildServerParts();
         }
 
@@ -93,6 +99,13 @@ namespace Player
             go.AddComponent<RespawnPresentation>();
             go.AddComponent<FootIK>().groundLayer = 1;
             go.AddComponent<HandIK>();
+            go.AddComponent<BoostActivationCinematic>();
+            // The runner's body as the customizer's model has it: the saved look lands on these six renderers.
+            var catalog = Resources.Load<AvatarCatalog>("AvatarCatalog");
+            var body = SlotRenderers(go, catalog);
+            go.AddComponent<AvatarApplier>().Set("catalog", catalog).Set("slotRenderers", body);
+            // The limbs that are swapped for custom parts (arms, legs, shoes) draw both faces.
+            go.AddComponent<LimbVisualFixer>().targetRenderers = new[] { body[2], body[3], body[5] };
             return pc;
         }
 
@@ -100,7 +113,7 @@ namespace Player
 
         private static void BuildRoute()
         {
-            Box("Ground", new Vector3(0f, -0.5f, 30f), new Vector3(120f, 1f, 100f));
+            Box("Ground", new Vector3(0f, -0.5f, 30f), new Vector3(120f, 1f, 100f)).AddComponent<SurfaceTag>().surface = SurfaceType.Grass;
             foreach (var z in new[] { 5f, 7f })
             {
                 var coin = Trigger("Coin", new Vector3(0f, 1f, z), new Vector3(0.6f, 0.6f, 0.6f));
@@ -123,7 +136,7 @@ namespace Player
             var goal = Box("GoalPlatform", new Vector3(0f, 0.25f, 55f), new Vector3(8f, 0.5f, 8f));
             Trigger("Goal", new Vector3(0f, 1.5f, 55f), new Vector3(8f, 2f, 8f), goal.transform).AddComponent<VPlatformGoal>();
             goal.AddComponent<WinPlatformVFX>();
-
+            BuildGuidance(beacons);
         }
 
         // ── Props beside the route ──
@@ -131,7 +144,7 @@ namespace Player
         private static void BuildProps()
         {
             // On the route: a plank bridge (footsteps on wood), a wind zone, the jump pad.
-            Box("Bridge_Plank", new Vector3(0f, 0.05f, 9f), new Vector3(3f, 0.1f, 4f));
+            Box("Bridge_Plank", new Vector3(0f, 0.05f, 9f), new Vector3(3f, 0.1f, 4f)).AddComponent<SurfaceTag>().surface = SurfaceType.Wood;
             Trigger("WindZone", new Vector3(0f, 2f, 25f), new Vector3(20f, 4f, 4f)).AddComponent<AmbienceZone>().ambienceProfile = "Wind";
             Trigger("JumpPad", new Vector3(0f, 0.2f, 20f), new Vector3(2f, 0.4f, 2f)).AddComponent<JumpPad>();
 
@@ -192,6 +205,14 @@ namespace Player
             powerUp.transform.position = new Vector3(-35f, 1f, -5f);
             powerUp.AddComponent<CustomizablePowerUp>().powerUp = PowerUp.Juice;
             Trigger("Take", powerUp.transform.position, Vector3.one, powerUp.transform).AddComponent<TakeablePowerUp>();
+            // Its icon faces the camera and spins in place, inside a ring turning the other way.
+            var icon = Make("Icon", powerUp.transform);
+            icon.transform.localPosition = Vector3.zero;
+            icon.AddComponent<LookAtCamera>();
+            Visual("Glyph", icon.transform, Vector3.zero, new Vector3(0.6f, 0.6f, 0.05f)).AddComponent<PowerUpRotation>();
+            var ring = Visual("Ring", icon.transform, Vector3.zero, new Vector3(1f, 1f, 0.05f)).AddComponent<PowerUpRotation>();
+            ring.rotationSpeed = 60f;
+            ring.reverse = true;
 
             Make("PlatformVFX").AddComponent<PlatformVFX>();
             Make("MatchIntro").AddComponent<MatchIntroCutscene>();

@@ -32,14 +32,22 @@ namespace Player
 
         /// <summary>
         /// The player prefab JDNetworkManager spawns: the match's player (as in Map_2) with the network parts (identity,
-        /// avatar and team sync, animation and power-up sync, local-player events).
+        /// avatar and team sync with the team plate, animation and power-up sync, local-player events).
         /// </summary>
         private static void BuildNetworkPlayer(GameObject root)
         {
             root.AddComponent<NetworkIdentity>();
             AddMatchPlayer(root);
-            root.AddComponent<AvatarApplier>().Set("applyPrefsOnStart", false).Set("slotRenderers", new SkinnedMeshRenderer[0]);
-            root.AddComponent<PlayerAvatarSync>();
+            root.GetComponent<AvatarApplier>().Set("applyPrefsOnStart", false);
+            // The team plate above the runner, in Team A's or Team B's colour.
+            var header = Make("Header", root.transform);
+            header.transform.localPosition = new Vector3(0f, 2.6f, 0f);
+            root.AddComponent<PlayerAvatarSync>().Set("teamHeader", header.AddComponent<MeshRenderer>()).Set("teamMaterials", new[]
+            {
+                new Material(Shader.Find("Universal Render Pipeline/Unlit")) { name = "TeamA" },
+                new Material(Shader.Find("Universal Render Pipeline/Unlit")) { name = "TeamB" },
+            });
+            root.AddComponent<LocalPlayerJoinedEvents>();
             root.AddComponent<PlayerAnimationSync>();
             root.AddComponent<PlayerPowerUpSync>();
             root.AddComponent<PlayerNetworkEvents>();

@@ -52,7 +52,7 @@ namespace Game.Tests
             Run(0.5f);
             Assert.False(MatchIntroCutscene.IsPlaying);
             Assert.Equal("Hud", MatchUI.Instance.Router.Current.ScreenName);
-            var gameplayCam = Assert.Single(Object.FindObjectsByType<CinemachineCamera>());
+            var gameplayCam = Assert.Single(Object.FindObjectsByType<CinemachineCamera>(), c => c.name != "RideCam");
             Assert.Equal("ThirdPersonCam", gameplayCam.name);
             Assert.True(Vector3.Distance(Camera.main.transform.position, gameplayCam.transform.position) < 0.1f);
             Assert.Equal(1, InputHost.Press("Move"));

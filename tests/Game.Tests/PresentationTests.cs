@@ -71,7 +71,7 @@ namespace Game.Tests
         public void EnteringAZoneSwitchesTheAmbience()
         {
             StartMatch();
-            Assert.Null(AudioManager.Instance.CurrentAmbience);
+            Assert.Equal("City", AudioManager.Instance.CurrentAmbience);
             Place(new Vector3(0f, 0f, 25f));
             Assert.Equal("Wind", AudioManager.Instance.CurrentAmbience);
             Assert.NotNull(Playing("Wind"));
@@ -82,7 +82,7 @@ namespace Game.Tests
         {
             StartMatch();
             var feet = Player.GetComponent<CharacterFootsteps>();
-            Assert.Equal(SurfaceType.Default, feet.CurrentSurface);
+            Assert.Equal(SurfaceType.Grass, feet.CurrentSurface);
             Place(new Vector3(0f, 0.1f, 7.5f));
             InputHost.Press("Move");
             Run(0.8f);

@@ -102,6 +102,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheLookSavedInTheCustomizerIsOnTheRunnerInMap2()
+        {
+            Engine.LoadFirstScene("AvatarCustomization");
+            Run(0.5f);
+            Click("BodyFemale");
+            Click("SaveLook");
+            RunUntil(() => SceneManager.GetActiveScene().name == "Home");
+
+            Engine.LoadFirstScene("Map_2");
+            Run(1f);
+            var runner = GameManager.Instance.MyPlayer;
+            Assert.Equal("Head_Asha01 Head_Asha01_Sand", Part(runner, "mesh_000"));
+            Assert.Equal("Shoes_Asha01 Shoes_Asha01_Sand", Part(runner, "mesh_005"));
+        }
+
+        [Fact]
         public void SavedLookPacksToOneIntAndAppliesTheCatalogParts()
         {
             var full = new AvatarLoadout { variants = new[] { 15, 0, 7, 3, 15, 1 }, skin = 15 };

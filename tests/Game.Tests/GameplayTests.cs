@@ -345,22 +345,112 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void RidePlatformKeepsATiltedRigsRotationOnceAndPowerUpSpinsReverse()
+        public void RidesCarryTheRunnerAndTheirCameraTakesTheView()
         {
-            var rig = new GameObject("Rig").transform;
-            rig.rotation = Quaternion.Euler(30f, 0f, 0f);
-            var deck = new GameObject("Deck");
-            deck.transform.rotation = rig.rotation;
-            var ride = deck.AddComponent<KccRidePlatform>();
-            ride.followRig = rig;
-            ride.levelOnly = false;
-            Run(0.1f);
-            Assert.True(Quaternion.Angle(rig.rotation, deck.GetComponent<KinematicCharacterController.PhysicsMover>().TransientRotation) < 0.1f);
+            StartMatch();
+            foreach (var (name, deck, top) in new[] { ("Drone", new Vector3(15f, 0.5f, 30f), 9.9f), ("Helicopter", new Vector3(30f, 0.5f, 30f), 8f) })
+            {
+                var ride = GameObject.Find(name).transform;
+                Place(deck);
+                RunUntil(() => ride.position.y > top, 20f);
+                Assert.True(Player.transform.position.y > top);
+                Run(0.1f);
+                Assert.True(Vector3.Distance(Camera.main.transform.position, ride.Find("RideCamAnchor/RideCam").position) < 0.1f, name + "'s camera");
+            }
 
-            var orb = new GameObject("Orb").AddComponent<PowerUpRotation>();
-            orb.SetReverse(true);
+            // The crane slews its boom round with the runner on it.
+            var crane = GameObject.Find("Crane").transform;
+            Place(new Vector3(-30f, 0.5f, 50f));
+            Run(9f);
+            Assert.Equal(236f, crane.eulerAngles.y, 0);
+            Assert.True(Vector3.Distance(new Vector3(-38.3f, 0.4f, 34.4f), Player.transform.position) < 0.3f);
+        }
+
+        [Fact]
+        public void MovingPlatformsCarryTheRunnerAndThePowerUpRingSpinsReverse()
+        {
+            StartMatch();
+            // The piston's deck keeps its tilted rig's rotation, taken once.
+            var rig = GameObject.Find("PistonRig").transform;
+            var deck = GameObject.Find("PistonDeck").GetComponent<KinematicCharacterController.PhysicsMover>();
+            Assert.True(Quaternion.Angle(rig.rotation, deck.TransientRotation) < 0.1f);
+            RunUntil(() => deck.transform.position.y < 0.3f);
+            Place(new Vector3(15f, 1f, -10f));
+            RunUntil(() => deck.transform.position.y > 2.5f);
+            Assert.True(Player.IsGrounded && Player.transform.position.y > deck.transform.position.y + 0.3f);
+
+            Place(new Vector3(25f, 0.6f, -10f));
+            float low = 9f, high = -9f;
+            for (int i = 0; i < 400; i++)
+            {
+                Engine.Step(global::Player.Program.FrameTime);
+                low = Mathf.Min(low, Player.transform.position.y);
+                high = Mathf.Max(high, Player.transform.position.y);
+            }
+            Assert.True(high - low > 0.3f, "the raft bobs with the runner on it");
+
+            var gear = GameObject.Find("Gear").transform;
+            Place(new Vector3(37f, 0.5f, -10f));
+            var from = Player.transform.position - gear.position;
+            Run(2f);
+            Assert.Equal(60f, Vector3.Angle(from, Player.transform.position - gear.position), 0);
+
+            var ring = GameObject.Find("Ring").transform;
+            float angle = ring.localEulerAngles.z;
+            Run(0.5f);
+            Assert.Equal(-30f, Mathf.DeltaAngle(angle, ring.localEulerAngles.z), 0);
+        }
+
+        [Fact]
+        public void MushroomPadsHopTheRunnerFromPadToPad()
+        {
+            StartMatch();
+            Place(new Vector3(45f, 0f, -19f));
+            InputHost.Press("Move");
+            InputHost.Press("Jump");
+            var stoodOn = new System.Collections.Generic.HashSet<string>();
+            for (int i = 0; i < 300; i++)
+            {
+                Engine.Step(global::Player.Program.FrameTime);
+                if (Player.IsGrounded) stoodOn.Add(Player.Motor.GroundingStatus.GroundCollider.name);
+            }
+            Assert.Superset(new System.Collections.Generic.HashSet<string> { "MushroomPad (1)", "MushroomPad (2)", "MushroomPad (3)" }, stoodOn);
+        }
+
+        [Fact]
+        public void ArrowsLightTheLegAheadWarnOfTheHazardAndTheGuideSpeaks()
+        {
+            StartMatch();
+            var arrows = Object.FindObjectsByType<NavArrow>(FindObjectsInactive.Include, FindObjectsSortMode.None).OrderBy(a => a.transform.position.z).ToArray();
+            bool Lit(NavArrow a) => a.gameObject.activeInHierarchy && a.GetComponentInChildren<Renderer>().enabled;
+            Color Tint(NavArrow a)
+            {
+                var block = new MaterialPropertyBlock();
+                a.GetComponentInChildren<Renderer>().GetPropertyBlock(block);
+                return block.GetColor(Shader.PropertyToID("_ArrowColor"));
+            }
+            var bubble = GameObject.Find("Guide").GetComponentInChildren<CanvasGroup>(false);
+            var checkpoint = GameObject.Find("Waypoint_Checkpoint");
+            var guideMarker = GameObject.Find("Waypoint_NPC").GetComponent<CanvasGroup>();
+            Assert.Equal(new[] { true, true, true, true, true, false }, arrows.Take(6).Select(Lit));
+            Assert.Equal(1f, checkpoint.GetComponent<CanvasGroup>().alpha);
+            Assert.Equal(1f, guideMarker.alpha);
+            Assert.Equal("22 m", checkpoint.GetComponentInChildren<TMPro.TMP_Text>(false).text);
+            Assert.Equal(0f, bubble.alpha);
+
+            InputHost.Press("Move");
+            RunUntil(() => Player.transform.position.z > 13f);
+            Run(0.5f);
+            Assert.Equal(1f, bubble.alpha);
+            Assert.DoesNotContain(arrows.Take(5), Lit);
+            Assert.All(arrows.Skip(5).Take(5), a => Assert.True(Lit(a)));
             Run(1f);
-            Assert.InRange(orb.transform.eulerAngles.z, 255f, 265f);
+            Assert.Equal(0f, guideMarker.alpha);
+
+            RunUntil(() => Player.transform.position.z > 33f);
+            var leg = arrows.Skip(10).ToArray();
+            Assert.Equal(new[] { false, true, true, true }, leg.Select(a => Tint(a).r > 4f));
+            Assert.DoesNotContain(arrows.Skip(5).Take(5), Lit);
         }
 
         [Fact]

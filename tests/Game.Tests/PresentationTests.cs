@@ -2,6 +2,7 @@
 using System.IO;
 using System.Linq;
 using TELVOVIO.Audio;
+using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -78,7 +79,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void FootstepsPickTheSurfaceUnderThePlayer()
+        public void FootstepsPickTheTaggedSurfaceAndTheHeightPicksTheAmbience()
         {
             StartMatch();
             var feet = Player.GetComponent<CharacterFootsteps>();
@@ -88,6 +89,15 @@ namespace Game.Tests
             Run(0.8f);
             Assert.Equal(SurfaceType.Wood, feet.CurrentSurface);
             Assert.NotNull(Playing("step_wood"));
+            InputHost.Release("Move");
+
+            // Up the lift, the view is in the map's high band: the wind comes in; back down, the city's hum.
+            Assert.Equal("City", AudioManager.Instance.CurrentAmbience);
+            Place(new Vector3(35f, 0.5f, 10f));
+            RunUntil(() => AudioManager.Instance.CurrentAmbience == "Wind");
+            Assert.True(Player.transform.position.y > 9f);
+            Place(new Vector3(0f, 0f, 0f));
+            RunUntil(() => AudioManager.Instance.CurrentAmbience == "City");
         }
 
         [Fact]
@@ -195,12 +205,16 @@ namespace Game.Tests
             InputHost.Press("DashEnable");
             Run(0.1f);
             InputHost.Press("Dash");
-            Run(1.6f);
+            Run(0.1f);
+            // The activation beat gets its side-on shot, which hands back to play.
+            Assert.Equal(500, Object.FindObjectsByType<CinemachineCamera>().Single(c => c.name == "~BoostCam").Priority.Value);
+            Run(1.5f);
             InputHost.Press("Move");
             RunUntil(() => Player.IsBoosting && Player.CurrentVelocity.magnitude > 2f, 3f);
             Run(0.05f);
             Assert.True(Particles("~VFX_Stars") > 0);
             Assert.True(Player.GetComponent<LightningAura>().IsOn);
+            RunUntil(() => !Object.FindObjectsByType<CinemachineCamera>().Any(c => c.name == "~BoostCam"));
         }
 
         [Fact]

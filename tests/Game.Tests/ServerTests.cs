@@ -9,6 +9,7 @@ using System.Threading;
 using kcp2k;
 using Mirror;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -139,11 +140,15 @@ namespace Game.Tests
         {
             StartServer();
             var (team1, _) = MatchTwo();
+            PlayerPrefs.SetInt("VelvoDor.Avatar.Head", 2);   // the look saved in the customizer
             Connect(team1);
             RunUntil(() => NetworkClient.localPlayer != null);
             var player = NetworkClient.localPlayer.gameObject;
             Assert.Equal("Player [T1:0]", player.name);
             Assert.True(Vector3.Distance(TeamSpawnPoint.Find(1, 0).position, player.transform.position) < 0.01f);
+            var head = player.transform.Find("mesh_000").GetComponent<SkinnedMeshRenderer>();
+            RunUntil(() => head.sharedMesh.name == "Head_Asha01");
+            Assert.False(player.transform.Find("Header").GetComponent<MeshRenderer>().enabled);   // 1v1 has no teammates to tell apart
 
             Leave();
             Connect(team1);
@@ -247,6 +252,43 @@ namespace Game.Tests
 
             var name = team1.Session.Username;
             Assert.Equal(new[] { (name, 1, "hello there", false), (name, 1, new string('x', MatchChat.MaxLength), true) }, received);
+        }
+
+        [Fact]
+        public void ChatPanelShowsAReceivedLineWithTheUnreadBadgeAndSendsOne()
+        {
+            StartServer();
+            var (team1, _) = MatchTwo();
+            Connect(team1);
+            // The HUD canvas is back once the intro is over.
+            RunUntil(() => MatchIntroCutscene.IsPlaying);
+            RunUntil(() => !MatchIntroCutscene.IsPlaying, 30f);
+            var chat = GameObject.Find("HUDCanvas").transform.Find("Chat");
+            // A client loads Map_2 once connected; here the server of the same process loaded it first, so the chat
+            // comes up again as the client's own load would bring it.
+            chat.gameObject.SetActive(false);
+            chat.gameObject.SetActive(true);
+            var content = chat.Find("ChatPanel/Scroll View/Viewport/Content");
+            var badge = chat.Find("UnreadBadge").gameObject;
+            Assert.Equal(0, content.childCount);   // the layout's example rows are gone
+            Assert.False(badge.activeSelf);
+
+            // A line from the other player reaches the server as their command.
+            var other = new NetworkConnectionToClient(99) { isReady = true };
+            NetworkServer.AddConnection(other);
+            MirrorTicketAuthenticator.Authed[99] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "u99", Username = "Rival", Team = 0 };
+            MatchChat.Instance.CmdSend("see you at the top", false, other);
+            Run(0.1f);
+            Assert.Equal(1, content.childCount);
+            Assert.Equal("<noparse>Rival</noparse>", content.GetChild(0).Find("[Text] Player Name").GetComponent<TMPro.TMP_Text>().text);
+            Assert.True(badge.activeSelf);
+            Assert.Equal("1", badge.GetComponentInChildren<TMPro.TMP_Text>(false).text);
+
+            Assert.True(UGuiHost.Click(UGuiHost.Find("ChatButton")));
+            Assert.True(chat.Find("ChatPanel").gameObject.activeSelf);
+            Assert.False(badge.activeSelf);
+            Assert.True(UGuiHost.Type(UGuiHost.Find("ChatInput"), "gg"));
+            Assert.Equal("", UGuiHost.Find("ChatInput").GetComponent<TMPro.TMP_InputField>().text);   // MatchChat took the line
         }
 
         [Fact]

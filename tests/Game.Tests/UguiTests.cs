@@ -1,5 +1,6 @@
-// The uGUI pieces: the kit's router, popups, tweens and press button, the joystick, the store, the HUD counters and
-// displays, the legacy home and its mode panels, the login panel and the account pieces against the account stand-in.
+// The uGUI pieces no registered scene holds: the kit's router, popups, tweens and press button, the store, the legacy home
+// and its mode panels, the login panel and the account pieces against the account stand-in. (The match's uGUI HUD is in
+// Map_2: MatchCanvasTests.)
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -83,10 +84,6 @@ namespace Game.Tests
             RunUntil(() => auth.IsCompleted);
             LaravelSession.Save(auth.Result);
         }
-
-        /// <summary>The fewest objects of the player that a HUD piece reaches: its controller on the motor it needs, and a collider.</summary>
-        private static void BuildPlayer() =>
-            new GameObject("Player", typeof(Animator), typeof(CapsuleCollider), typeof(KinematicCharacterController.KinematicCharacterMotor)).AddComponent<PlayerController>();
 
         // ---------------------------------------------------------------- the kit: router, popups, tweens, press button
 
@@ -235,40 +232,7 @@ namespace Game.Tests
             Assert.Equal(1f, button.transform.localScale.x, 3);
         }
 
-        [Fact]
-        public void JoystickDragGivesTheStickValueAndReleaseCentresIt()
-        {
-            VirtualJoystickPlayerInput stick = null;
-            RectTransform knob = null;
-            Engine.Build(() =>
-            {
-                var canvas = Canvas();
-                var pad = Ui("Joystick", canvas, typeof(Image));
-                ((RectTransform)pad.transform).anchoredPosition = Vector2.zero;
-                knob = (RectTransform)Ui("Knob", pad.transform, typeof(Image)).transform;
-                knob.anchoredPosition = Vector2.zero;
-                stick = pad.AddComponent<VirtualJoystickPlayerInput>().Set("knob", knob);
-            });
-            var centre = new Vector2(Screen.width / 2f, Screen.height / 2f);
-            var touch = new PointerEventData(EventSystem.current) { position = centre + new Vector2(30f, 0f) };
-
-            stick.OnPointerDown(touch);
-            Assert.Equal(new Vector2(0.4f, 0f), stick.Value);
-            touch.position = centre + new Vector2(0f, 300f);
-            stick.OnDrag(touch);
-            Assert.Equal(new Vector2(0f, 1f), stick.Value);
-            Assert.Equal(new Vector2(0f, 75f), knob.anchoredPosition);
-            Run(0.05f);
-            Assert.Equal(new Vector2(0f, 1f), UnityEngine.InputSystem.Gamepad.current.leftStick.ReadValue());
-
-            touch.position = centre + new Vector2(5f, 0f);   // inside the dead zone
-            stick.OnDrag(touch);
-            Assert.Equal(Vector2.zero, stick.Value);
-            stick.OnPointerUp(touch);
-            Assert.Equal(Vector2.zero, knob.anchoredPosition);
-        }
-
-        // ---------------------------------------------------------------- the store and the HUD
+        // ---------------------------------------------------------------- the store
 
         [Fact]
         public void StoreBuysAChargeWithCoinsAndRefusesWhenShort()
@@ -311,97 +275,6 @@ namespace Game.Tests
 
         private static void Text(Component under, string child, string expected) =>
             Assert.Equal(expected, under.transform.Find(child).GetComponent<TMP_Text>().text);
-
-        /// <summary>The uGUI gear HUD with a Dash slot that counts its charges.</summary>
-        private GameObject GearHud(Transform canvas)
-        {
-            var slot = Ui("DashSlot", canvas, typeof(Image), typeof(Button));
-            var bar = Ui("numberBar", slot.transform);
-            Text("Count", bar.transform);
-            slot.AddComponent<GearChargeCounter>().Set("powerUp", PowerUp.Dash);
-            new GameObject("GearHUD").AddComponent<GearHUDManager>().dashIcon = slot;
-            return slot;
-        }
-
-        [Fact]
-        public void GearSlotSpendsACharge()
-        {
-            GameObject slot = null;
-            Engine.Build(() =>
-            {
-                BuildPlayer();
-                slot = GearHud(Canvas());
-            });
-            Run(0.1f);
-            Text(slot.transform.Find("numberBar"), "Count", "x10");
-
-            Assert.True(UGuiHost.Click(slot));
-            Text(slot.transform.Find("numberBar"), "Count", "x9");
-            Assert.True(PlayerController.Local.HasPowerUp(PowerUp.Dash));
-            Assert.True(UGuiHost.Click(slot));   // already on: no second charge is spent
-            Text(slot.transform.Find("numberBar"), "Count", "x9");
-        }
-
-        [Fact]
-        public void PowerUpBannerAndButtonFollowThePowerUp()
-        {
-            GameObject slot = null, banner = null;
-            CanvasGroup dashButton = null, stickyButton = null;
-            Image fill = null;
-            TMP_Text title = null;
-            Engine.Build(() =>
-            {
-                BuildPlayer();
-                var canvas = Canvas();
-                slot = GearHud(canvas);
-                banner = Ui("PowerUpBanner", canvas);
-                banner.transform.localScale = Vector3.zero;
-                title = Text("Title", banner.transform);
-                fill = Ui("Fill", banner.transform, typeof(Image)).GetComponent<Image>();
-                banner.AddComponent<PowerUpActiveDisplay>().Set("powerUpText", title).Set("fillBarPowerUp", fill);
-                dashButton = Ui("DashButton", canvas, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-                dashButton.gameObject.AddComponent<PowerUpButtonUI>().Set("powerUp", PowerUp.Dash);
-                stickyButton = Ui("StickyButton", canvas, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-                stickyButton.gameObject.AddComponent<PowerUpButtonUI>().Set("powerUp", PowerUp.Sticky);
-            });
-            Run(0.1f);
-            Assert.Equal(0f, dashButton.alpha);
-
-            Assert.True(UGuiHost.Click(slot));
-            Run(0.5f);
-            Assert.Equal("Dash", title.text);
-            Assert.Equal(0.2f, banner.transform.localScale.x, 3);
-            Assert.InRange(fill.fillAmount, 0.5f, 1f);
-            Assert.True(dashButton.alpha == 1f && dashButton.blocksRaycasts);
-            Assert.Equal(0f, stickyButton.alpha);
-
-            Run(10f);
-            Assert.Equal(0f, banner.transform.localScale.x, 3);
-            Assert.Equal(0f, fill.fillAmount, 3);
-            Assert.False(dashButton.alpha > 0f || dashButton.interactable);
-        }
-
-        [Fact]
-        public void CoinCounterShowsTheTally()
-        {
-            TMP_Text count = null;
-            Engine.Build(() =>
-            {
-                CoinTracker.Reset();
-                BuildPlayer();
-                var coin = new GameObject("Coin", typeof(SphereCollider));
-                coin.AddComponent<MapCoin>().Set("value", 3);
-                var counter = Ui("Coins", Canvas());
-                count = Text("Count", counter.transform);
-                counter.AddComponent<CoinCounterUI>().Set("countText", count).Set("punchTarget", counter.transform);
-            });
-            Assert.Equal("0", count.text);
-            Run(0.2f);
-            Assert.Equal(3, CoinTracker.Count);
-            Assert.Equal("3", count.text);
-            Run(2f);
-            Assert.Equal("3", count.text);   // the coin is taken once
-        }
 
         // ---------------------------------------------------------------- the legacy home, its login panel and mode panels
 
@@ -710,100 +583,6 @@ namespace Game.Tests
             Assert.Equal(20, content.childCount);
             Assert.Equal("1", content.GetChild(0).Find("Rank").GetComponent<TMP_Text>().text);
             Assert.True(loadMore.activeSelf);
-        }
-        private GameObject _won, _lost;
-        private TMP_Text _matchCoins;
-
-        /// <summary>The match's GameManager and the uGUI result panel.</summary>
-        private void BuildMatchEnd(GameMode mode)
-        {
-            GlobalScript.CurrentGameMode = mode;
-            Engine.Build(() =>
-            {
-                new GameObject("GameManager").AddComponent<GameManager>();
-                var panel = Ui("MatchEnd", Canvas());
-                _won = Ui("MatchWin", panel.transform);
-                _lost = Ui("MatchLoss", panel.transform);
-                _matchCoins = Text("Coins", panel.transform);
-                panel.AddComponent<MatchEndScreen>().Set("matchWin", _won).Set("matchLoss", _lost).Set("coinsText", _matchCoins);
-            });
-        }
-
-        [Fact]
-        public void MatchEndShowsTheWinAndBanksTheCoins()
-        {
-            using var account = AccountServer();
-            SignInGuest();
-            BuildMatchEnd(GameMode.Solo);
-            Assert.False(_won.activeSelf || _lost.activeSelf);
-
-            CoinTracker.Add(7);
-            Assert.Equal("7", _matchCoins.text);
-            GameManager.ReportLocalPlayerReachedGoal();
-            Assert.True(_won.activeSelf);
-            Assert.False(_lost.activeSelf);
-            RunUntil(() => MatchCoinsService.Reported);
-            Assert.Equal(7, MatchCoinsService.LastAwarded);
-        }
-
-        [Fact]
-        public void MatchEndShowsALossWhenTheOtherTeamWins()
-        {
-            BuildMatchEnd(GameMode.OneVsOne);
-            GameManager.RaiseMatchWon(1);
-            Assert.True(_lost.activeSelf);
-            Assert.False(_won.activeSelf);
-        }
-
-        [Fact]
-        public void ChatPanelShowsAReceivedLineWithTheUnreadBadgeAndSendsOne()
-        {
-            GlobalScript.CurrentGameMode = GameMode.OneVsOne;
-            GameObject hud = null, panel = null, badge = null;
-            RectTransform content = null;
-            TMP_Text unread = null;
-            Mirror.NetworkManager manager = null;
-            Engine.Build(() =>
-            {
-                var net = new GameObject("NetworkManager");
-                manager = net.AddComponent<Mirror.NetworkManager>();
-                manager.transport = net.AddComponent<kcp2k.KcpTransport>();
-                var row = Engine.RegisterPrefab("ChatRow", root => root.AddComponent<ChatMessageItemView>()
-                    .Set("nameText", Text("Name", root.transform)).Set("messageText", Text("Message", root.transform)));
-                hud = Ui("ChatHud", Canvas());
-                panel = Ui("ChatPanel", hud.transform);
-                content = (RectTransform)Ui("Content", panel.transform).transform;
-                badge = Ui("Unread", hud.transform);
-                unread = Text("UnreadCount", badge.transform);
-                hud.AddComponent<MatchChatUI>().Set("content", content).Set("theirMessagePrefab", row.GetComponent<ChatMessageItemView>())
-                    .Set("input", Ui("ChatInput", panel.transform, typeof(Image), typeof(TMP_InputField)).GetComponent<TMP_InputField>())
-                    .Set("sendButton", Button("Send", panel.transform)).Set("panel", panel).Set("toggleButton", Button("ChatButton", hud.transform))
-                    .Set("unreadBadge", badge).Set("unreadText", unread);
-                panel.SetActive(false);
-                hud.SetActive(false);
-            });
-            manager.StartHost();
-            var chat = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity)).AddComponent<MatchChat>();
-            Mirror.NetworkServer.Spawn(chat.gameObject);
-            hud.SetActive(true);   // the HUD comes up with the match
-            Assert.False(badge.activeSelf);
-
-            // A line from the other player reaches the server as their command.
-            var rival = new Mirror.NetworkConnectionToClient(42);
-            MirrorTicketAuthenticator.Authed[rival.connectionId] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "rival", Username = "Rival", Team = 1 };
-            try { chat.CmdSend("see you at the top", false, rival); }
-            finally { MirrorTicketAuthenticator.Authed.Remove(rival.connectionId); }
-            Run(0.1f);
-            Assert.Equal(1, content.childCount);
-            Assert.Equal("<noparse>Rival</noparse>", content.GetChild(0).Find("Name").GetComponent<TMP_Text>().text);
-            Assert.True(badge.activeSelf);
-            Assert.Equal("1", unread.text);
-
-            Click("ChatButton");
-            Assert.True(panel.activeSelf);
-            Assert.False(badge.activeSelf);
-            Type("ChatInput", "gg");
-            Assert.Equal("", UGuiHost.Find("ChatInput").GetComponent<TMP_InputField>().text);   // MatchChat took the line
         }
     }
 }

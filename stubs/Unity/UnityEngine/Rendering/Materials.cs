@@ -183,5 +183,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => Values.SetFloat(id, value);
         public void SetColor(int id, Color value) => Values.SetVector(id, value);
         public void SetVector(int id, Vector4 value) => Values.SetVector(id, value);
+        public Color GetColor(int id) => Values.GetVector(id, Vector4.zero);
     }
 }

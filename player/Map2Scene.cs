@@ -1,6 +1,7 @@
 // The host's part: the match scene Map_2. A straight route north (+z) from the spawn: coins, three beacons, a jump
 // pad, the goal platform; the props whose jobs the match offers stand beside it (a ledge block, a climbable wall,
-// the mushrooms, the lifts, the flower trap, the pickups). The online part adds its server objects in its own builder.
+// the mushrooms, the lifts, the flower trap, the pickups). The rides, moving props, route guidance and presentation
+// (Map2Rides.cs), the uGUI HUD canvas (MatchCanvas.cs) and the server objects (ServerScene.cs) have builders of their own.
 using KinematicCharacterController;
 using TELVOVIO.Audio;
 using Unity.Cinemachine;

@@ -406,6 +406,7 @@ namespace Game.Tests
         {
             StartMatch();
             Place(new Vector3(45f, 0f, -19f));
+            Run(2f);   // the camera settles behind the runner, whose stick is read along its view
             InputHost.Press("Move");
             InputHost.Press("Jump");
             var stoodOn = new System.Collections.Generic.HashSet<string>();

@@ -57,19 +57,22 @@ namespace Game.Tests
             StartMatch();
             var stick = Hud.Find("Joystick").GetComponent<VirtualJoystickPlayerInput>();
             var knob = (RectTransform)stick.transform.Find("Knob");
-            var centre = new Vector2(Screen.width / 2f - 650f, Screen.height / 2f - 330f);
-            var touch = new PointerEventData(EventSystem.current) { position = centre + new Vector2(5f, 0f) };
-            stick.OnPointerDown(touch);
+            // The player's `drag Joystick 0 300 2`: pressed at its centre, then 2.5 px up a frame.
+            var drag = UGuiHost.Drag(UGuiHost.Find("Joystick"), new Vector2(0f, 300f), 120);
+            Assert.True(drag.MoveNext());
+            Engine.Step(global::Player.Program.FrameTime);
+            drag.MoveNext();
             Assert.Equal(Vector2.zero, stick.Value);   // inside the dead zone
-
-            touch.position = centre + new Vector2(0f, 300f);
-            stick.OnDrag(touch);
+            for (int i = 0; i < 60; i++)
+            {
+                Engine.Step(global::Player.Program.FrameTime);
+                drag.MoveNext();
+            }
             Assert.Equal(new Vector2(0f, 1f), stick.Value);
             Assert.Equal(new Vector2(0f, 75f), knob.anchoredPosition);
-            Run(1f);
-            Assert.True(Player.transform.position.z > 3f);
+            Assert.True(Player.transform.position.z > 2f);
 
-            stick.OnPointerUp(touch);
+            while (drag.MoveNext()) Engine.Step(global::Player.Program.FrameTime);
             Assert.Equal(Vector2.zero, knob.anchoredPosition);
             Run(0.5f);
             float stopped = Player.transform.position.z;

@@ -78,9 +78,12 @@ namespace Player
             // A piston head (tilted a little) rising and sinking; its deck follows it as a mover, so it carries the runner.
             var piston = Make("PistonRig");
             piston.transform.SetPositionAndRotation(new Vector3(15f, 0f, -10f), Quaternion.Euler(0f, 0f, 6f));
-            piston.AddComponent<PlatformUpDown>();
+            // Slow enough to step on at the bottom of its stroke, and too short a stroke to walk under.
+            var stroke = piston.AddComponent<PlatformUpDown>();
+            stroke.Speed = 1f;
+            stroke.Height = 2f;
             Visual("Piston", piston.transform, new Vector3(0f, -1f, 0f), new Vector3(1f, 2f, 1f));
-            var deck = Box("PistonDeck", new Vector3(15f, 0.05f, -10f), new Vector3(4f, 0.4f, 4f));
+            var deck = Box("PistonDeck", new Vector3(15f, -0.1f, -10f), new Vector3(4f, 0.4f, 4f));
             deck.transform.rotation = piston.transform.rotation;
             var ride = deck.AddComponent<KccRidePlatform>();
             ride.followRig = piston.transform;
@@ -97,9 +100,9 @@ namespace Player
             gear.AddComponent<SurfaceTag>().surface = SurfaceType.Metal;
             gear.AddComponent<GearRotator>();
 
-            // Mushroom pads climbing north: jump onto the first, then the stick picks the next hop.
-            foreach (var (n, top, z) in new[] { (1, 0.8f, -16f), (2, 2.2f, -10f), (3, 3.6f, -4f) })
-                Box($"MushroomPad ({n})", new Vector3(45f, top - 0.2f, z), new Vector3(2.4f, 0.4f, 2.4f)).AddComponent<MushroomPad>();
+            // Mushroom pads climbing north: jump onto the first (a long cap, easy to land on), then the stick picks each hop.
+            foreach (var (n, top, z, depth) in new[] { (1, 0.8f, -15f, 4f), (2, 2.2f, -9f, 2.4f), (3, 3.6f, -3f, 2.4f) })
+                Box($"MushroomPad ({n})", new Vector3(45f, top - 0.2f, z), new Vector3(2.4f, 0.4f, depth)).AddComponent<MushroomPad>();
         }
 
         // ── Route guidance: arrows along the route to each beacon, a hazard beside it, a guide who speaks ──

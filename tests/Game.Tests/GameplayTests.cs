@@ -374,9 +374,9 @@ namespace Game.Tests
             var rig = GameObject.Find("PistonRig").transform;
             var deck = GameObject.Find("PistonDeck").GetComponent<KinematicCharacterController.PhysicsMover>();
             Assert.True(Quaternion.Angle(rig.rotation, deck.TransientRotation) < 0.1f);
-            RunUntil(() => deck.transform.position.y < 0.3f);
-            Place(new Vector3(15f, 1f, -10f));
-            RunUntil(() => deck.transform.position.y > 2.5f);
+            RunUntil(() => deck.transform.position.y < 0.1f);
+            Place(new Vector3(15f, 0.8f, -10f));
+            RunUntil(() => deck.transform.position.y > 1.5f);
             Assert.True(Player.IsGrounded && Player.transform.position.y > deck.transform.position.y + 0.3f);
 
             Place(new Vector3(25f, 0.6f, -10f));

@@ -12,6 +12,8 @@ public class HeightUI : MonoBehaviour
 
     private void UpdateHeight()
     {
+        // Online, the local player spawns a few frames after the map has loaded; until then there is no height.
+        if (GameManager.Instance.MyPlayer == null) return;
         float currentHeight = GameManager.Instance.CurrentHeight;
         float minHeight = GameManager.Instance.minimumHeight;
         float maxHeight = GameManager.Instance.maximumHeight;

@@ -1,5 +1,5 @@
-// The uGUI pieces: the kit's preview scene (UIKit), the joystick and the HUD counters and displays, the older uGUI menu
-// (HomeUGUI: the login and email panels, the mode panels, the profile's account pieces, the store and the leaderboard).
+// The uGUI pieces: the kit's preview scene (UIKit) and the older uGUI menu (HomeUGUI: the login and email panels, the mode
+// panels, the profile's account pieces, the store and the leaderboard). The match's uGUI HUD is Map_2's (MatchCanvasTests).
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -18,8 +18,6 @@ namespace Game.Tests
 {
     public class UguiTests : EngineTest
     {
-        private int _spot;
-
         /// <summary>What a uGUI scene holds for clicks: an enabled EventSystem and an overlay canvas with its raycaster.</summary>
         private static Transform Canvas()
         {
@@ -28,27 +26,8 @@ namespace Game.Tests
             return canvas.transform;
         }
 
-        /// <summary>A UI object placed at a spot of its own on the canvas, so no graphic lies over another.</summary>
-        private GameObject Ui(string name, Transform parent, params Type[] components)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            foreach (var c in components) go.AddComponent(c);
-            var at = new Vector2(_spot % 14 * 130f - 860f, 460f - _spot / 14 * 130f);
-            _spot++;
-            for (var p = parent as RectTransform; p != null && p.GetComponent<Canvas>() == null; p = p.parent as RectTransform) at -= p.anchoredPosition;
-            ((RectTransform)go.transform).anchoredPosition = at;
-            return go;
-        }
-
-        private Button Button(string name, Transform parent) => Ui(name, parent, typeof(Image), typeof(Button)).GetComponent<Button>();
-
-        private TMP_Text Text(string name, Transform parent)
-        {
-            var text = Ui(name, parent).AddComponent<TextMeshProUGUI>();
-            text.raycastTarget = false;
-            return text;
-        }
+        private static void Text(Component under, string child, string expected) =>
+            Assert.Equal(expected, under.transform.Find(child).GetComponent<TMP_Text>().text);
 
         private static void Click(Component c) => Assert.True(UGuiHost.Click(c.gameObject), "click on " + c.name + " refused");
 
@@ -81,10 +60,6 @@ namespace Game.Tests
             RunUntil(() => auth.IsCompleted);
             LaravelSession.Save(auth.Result);
         }
-
-        /// <summary>The fewest objects of the player that a HUD piece reaches: its controller on the motor it needs, and a collider.</summary>
-        private static void BuildPlayer() =>
-            new GameObject("Player", typeof(Animator), typeof(CapsuleCollider), typeof(KinematicCharacterController.KinematicCharacterMotor)).AddComponent<PlayerController>();
 
         // ---------------------------------------------------------------- the kit's preview scene
 
@@ -128,135 +103,6 @@ namespace Game.Tests
             Run(0.7f);
             Assert.Equal("Shop", router.Current.name);
             Assert.Equal("2/4  Shop", Label("Page").text);
-        }
-
-        [Fact]
-        public void JoystickDragGivesTheStickValueAndReleaseCentresIt()
-        {
-            VirtualJoystickPlayerInput stick = null;
-            RectTransform knob = null;
-            Engine.Build(() =>
-            {
-                var canvas = Canvas();
-                var pad = Ui("Joystick", canvas, typeof(Image));
-                ((RectTransform)pad.transform).anchoredPosition = Vector2.zero;
-                knob = (RectTransform)Ui("Knob", pad.transform, typeof(Image)).transform;
-                knob.anchoredPosition = Vector2.zero;
-                stick = pad.AddComponent<VirtualJoystickPlayerInput>().Set("knob", knob);
-            });
-            var centre = new Vector2(Screen.width / 2f, Screen.height / 2f);
-            var touch = new PointerEventData(EventSystem.current) { position = centre + new Vector2(30f, 0f) };
-
-            stick.OnPointerDown(touch);
-            Assert.Equal(new Vector2(0.4f, 0f), stick.Value);
-            touch.position = centre + new Vector2(0f, 300f);
-            stick.OnDrag(touch);
-            Assert.Equal(new Vector2(0f, 1f), stick.Value);
-            Assert.Equal(new Vector2(0f, 75f), knob.anchoredPosition);
-            Run(0.05f);
-            Assert.Equal(new Vector2(0f, 1f), UnityEngine.InputSystem.Gamepad.current.leftStick.ReadValue());
-
-            touch.position = centre + new Vector2(5f, 0f);   // inside the dead zone
-            stick.OnDrag(touch);
-            Assert.Equal(Vector2.zero, stick.Value);
-            stick.OnPointerUp(touch);
-            Assert.Equal(Vector2.zero, knob.anchoredPosition);
-        }
-
-        // ---------------------------------------------------------------- the HUD
-
-        private static void Text(Component under, string child, string expected) =>
-            Assert.Equal(expected, under.transform.Find(child).GetComponent<TMP_Text>().text);
-
-        /// <summary>The uGUI gear HUD with a Dash slot that counts its charges.</summary>
-        private GameObject GearHud(Transform canvas)
-        {
-            var slot = Ui("DashSlot", canvas, typeof(Image), typeof(Button));
-            var bar = Ui("numberBar", slot.transform);
-            Text("Count", bar.transform);
-            slot.AddComponent<GearChargeCounter>().Set("powerUp", PowerUp.Dash);
-            new GameObject("GearHUD").AddComponent<GearHUDManager>().dashIcon = slot;
-            return slot;
-        }
-
-        [Fact]
-        public void GearSlotSpendsACharge()
-        {
-            GameObject slot = null;
-            Engine.Build(() =>
-            {
-                BuildPlayer();
-                slot = GearHud(Canvas());
-            });
-            Run(0.1f);
-            Text(slot.transform.Find("numberBar"), "Count", "x10");
-
-            Assert.True(UGuiHost.Click(slot));
-            Text(slot.transform.Find("numberBar"), "Count", "x9");
-            Assert.True(PlayerController.Local.HasPowerUp(PowerUp.Dash));
-            Assert.True(UGuiHost.Click(slot));   // already on: no second charge is spent
-            Text(slot.transform.Find("numberBar"), "Count", "x9");
-        }
-
-        [Fact]
-        public void PowerUpBannerAndButtonFollowThePowerUp()
-        {
-            GameObject slot = null, banner = null;
-            CanvasGroup dashButton = null, stickyButton = null;
-            Image fill = null;
-            TMP_Text title = null;
-            Engine.Build(() =>
-            {
-                BuildPlayer();
-                var canvas = Canvas();
-                slot = GearHud(canvas);
-                banner = Ui("PowerUpBanner", canvas);
-                banner.transform.localScale = Vector3.zero;
-                title = Text("Title", banner.transform);
-                fill = Ui("Fill", banner.transform, typeof(Image)).GetComponent<Image>();
-                banner.AddComponent<PowerUpActiveDisplay>().Set("powerUpText", title).Set("fillBarPowerUp", fill);
-                dashButton = Ui("DashButton", canvas, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-                dashButton.gameObject.AddComponent<PowerUpButtonUI>().Set("powerUp", PowerUp.Dash);
-                stickyButton = Ui("StickyButton", canvas, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
-                stickyButton.gameObject.AddComponent<PowerUpButtonUI>().Set("powerUp", PowerUp.Sticky);
-            });
-            Run(0.1f);
-            Assert.Equal(0f, dashButton.alpha);
-
-            Assert.True(UGuiHost.Click(slot));
-            Run(0.5f);
-            Assert.Equal("Dash", title.text);
-            Assert.Equal(0.2f, banner.transform.localScale.x, 3);
-            Assert.InRange(fill.fillAmount, 0.5f, 1f);
-            Assert.True(dashButton.alpha == 1f && dashButton.blocksRaycasts);
-            Assert.Equal(0f, stickyButton.alpha);
-
-            Run(10f);
-            Assert.Equal(0f, banner.transform.localScale.x, 3);
-            Assert.Equal(0f, fill.fillAmount, 3);
-            Assert.False(dashButton.alpha > 0f || dashButton.interactable);
-        }
-
-        [Fact]
-        public void CoinCounterShowsTheTally()
-        {
-            TMP_Text count = null;
-            Engine.Build(() =>
-            {
-                CoinTracker.Reset();
-                BuildPlayer();
-                var coin = new GameObject("Coin", typeof(SphereCollider));
-                coin.AddComponent<MapCoin>().Set("value", 3);
-                var counter = Ui("Coins", Canvas());
-                count = Text("Count", counter.transform);
-                counter.AddComponent<CoinCounterUI>().Set("countText", count).Set("punchTarget", counter.transform);
-            });
-            Assert.Equal("0", count.text);
-            Run(0.2f);
-            Assert.Equal(3, CoinTracker.Count);
-            Assert.Equal("3", count.text);
-            Run(2f);
-            Assert.Equal("3", count.text);   // the coin is taken once
         }
 
         // ---------------------------------------------------------------- the older uGUI menu (scene HomeUGUI)
@@ -483,107 +329,6 @@ namespace Game.Tests
                 Send(HttpMethod.Patch, "me", new { country }, token);
                 Send(HttpMethod.Post, "match/m-" + device + "/coins", new { coins = 1 }, token);
             }
-        }
-
-        private GameObject _won, _lost;
-        private TMP_Text _matchCoins;
-
-        /// <summary>The match's GameManager and the uGUI result panel.</summary>
-        private void BuildMatchEnd(GameMode mode)
-        {
-            GlobalScript.CurrentGameMode = mode;
-            Engine.Build(() =>
-            {
-                new GameObject("GameManager").AddComponent<GameManager>();
-                var panel = Ui("MatchEnd", Canvas());
-                _won = Ui("MatchWin", panel.transform);
-                _lost = Ui("MatchLoss", panel.transform);
-                _matchCoins = Text("Coins", panel.transform);
-                panel.AddComponent<MatchEndScreen>().Set("matchWin", _won).Set("matchLoss", _lost).Set("coinsText", _matchCoins);
-            });
-        }
-
-        [Fact]
-        public void MatchEndShowsTheWinAndBanksTheCoins()
-        {
-            using var account = AccountServer();
-            SignInGuest();
-            BuildMatchEnd(GameMode.Solo);
-            Assert.False(_won.activeSelf || _lost.activeSelf);
-
-            CoinTracker.Add(7);
-            Assert.Equal("7", _matchCoins.text);
-            GameManager.ReportLocalPlayerReachedGoal();
-            Assert.True(_won.activeSelf);
-            Assert.False(_lost.activeSelf);
-            RunUntil(() => MatchCoinsService.Reported);
-            Assert.Equal(7, MatchCoinsService.LastAwarded);
-        }
-
-        [Fact]
-        public void MatchEndShowsALossWhenTheOtherTeamWins()
-        {
-            BuildMatchEnd(GameMode.OneVsOne);
-            GameManager.RaiseMatchWon(1);
-            Assert.True(_lost.activeSelf);
-            Assert.False(_won.activeSelf);
-        }
-
-        [Fact]
-        public void ChatPanelShowsAReceivedLineWithTheUnreadBadgeAndSendsOne()
-        {
-            GlobalScript.CurrentGameMode = GameMode.OneVsOne;
-            GameObject hud = null, panel = null, badge = null;
-            RectTransform content = null;
-            TMP_Text unread = null;
-            Mirror.NetworkManager manager = null;
-            Engine.Build(() =>
-            {
-                var net = new GameObject("NetworkManager");
-                manager = net.AddComponent<Mirror.NetworkManager>();
-                manager.transport = net.AddComponent<kcp2k.KcpTransport>();
-                var row = Engine.RegisterPrefab("ChatRow", root => root.AddComponent<ChatMessageItemView>()
-                    .Set("nameText", Text("Name", root.transform)).Set("messageText", Text("Message", root.transform)));
-                hud = Ui("ChatHud", Canvas());
-                panel = Ui("ChatPanel", hud.transform);
-                content = (RectTransform)Ui("Content", panel.transform).transform;
-                badge = Ui("Unread", hud.transform);
-                unread = Text("UnreadCount", badge.transform);
-                hud.AddComponent<MatchChatUI>().Set("content", content).Set("theirMessagePrefab", row.GetComponent<ChatMessageItemView>())
-                    .Set("input", Ui("ChatInput", panel.transform, typeof(Image), typeof(TMP_InputField)).GetComponent<TMP_InputField>())
-                    .Set("sendButton", Button("Send", panel.transform)).Set("panel", panel).Set("toggleButton", Button("ChatButton", hud.transform))
-                    .Set("unreadBadge", badge).Set("unreadText", unread);
-                panel.SetActive(false);
-                hud.SetActive(false);
-            });
-            manager.StartHost();
-            var chat = new GameObject("MatchChat", typeof(Mirror.NetworkIdentity)).AddComponent<MatchChat>();
-            Mirror.NetworkServer.Spawn(chat.gameObject);
-            // The host's client gets its player, and with it the objects it sees.
-            Mirror.NetworkServer.AddPlayerForConnection(Mirror.NetworkServer.localConnection, new GameObject("Player", typeof(Mirror.NetworkIdentity)));
-            hud.SetActive(true);   // the HUD comes up with the match
-            Run(0.1f);
-            Assert.False(badge.activeSelf);
-
-            // A line reaches the server as its sender's command; the ticket on that connection names another player.
-            var sender = Mirror.NetworkServer.localConnection.connectionId;
-            MirrorTicketAuthenticator.Authed[sender] = new MirrorTicketAuthenticator.AuthedPlayer { UserId = "rival", Username = "Rival", Team = 1 };
-            try
-            {
-                Assert.True(MatchChat.Send("see you at the top", false));
-                Run(0.1f);
-            }
-            finally { MirrorTicketAuthenticator.Authed.Remove(sender); }
-            Assert.Equal(1, content.childCount);
-            Assert.Equal("<noparse>Rival</noparse>", content.GetChild(0).Find("Name").GetComponent<TMP_Text>().text);
-            Assert.True(badge.activeSelf);
-            Assert.Equal("1", unread.text);
-
-            Click("ChatButton");
-            Assert.True(panel.activeSelf);
-            Assert.False(badge.activeSelf);
-            Type("ChatInput", "gg");
-            Assert.Equal("", UGuiHost.Find("ChatInput").GetComponent<TMP_InputField>().text);   // MatchChat took the line
         }
     }
 }

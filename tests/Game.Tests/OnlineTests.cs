@@ -181,6 +181,13 @@ namespace Game.Tests
         public void WithNoGameServerTheMatchIsCancelledWithTheFriendlyText()
         {
             var matchmaking = LoadHome();
+            Assert.Equal("No servers available right now. Try again shortly.", QueueWithAnotherUntilError(matchmaking));
+            Assert.Equal(MatchmakingService.State.Failed, matchmaking.Current);
+        }
+
+        /// <summary>Queues 1v1 beside a second (plain) player until the matchmaking raises an error, which it returns after <paramref name="then"/> looks at the second.</summary>
+        private string QueueWithAnotherUntilError(MatchmakingService matchmaking, Action<PlainPlayer> then = null)
+        {
             string error = null;
             void OnError(string e) => error = e;
             MatchmakingService.OnError += OnError;
@@ -191,10 +198,10 @@ namespace Game.Tests
                 using var second = PlainPlayer.Connect(_nakama, "second-player");
                 second.Queue("1v1", "random");
                 RunUntil(() => error != null);
+                then?.Invoke(second);
+                return error;
             }
             finally { MatchmakingService.OnError -= OnError; }
-            Assert.Equal("No servers available right now. Try again shortly.", error);
-            Assert.Equal(MatchmakingService.State.Failed, matchmaking.Current);
         }
 
         [Fact]
@@ -215,20 +222,8 @@ namespace Game.Tests
                         $"{{\"sku\":\"{sku}\",\"currency\":\"coins\"}}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             }
 
-            string error = null;
-            void OnError(string e) => error = e;
-            MatchmakingService.OnError += OnError;
-            try
-            {
-                matchmaking.Queue(GameMode.OneVsOne);
-                RunUntil(() => matchmaking.Current == MatchmakingService.State.Searching);
-                using var second = PlainPlayer.Connect(_nakama, "second-player");
-                second.Queue("1v1", "random");
-                RunUntil(() => error != null);
-                Assert.Contains(second.States, s => s.op == 2 && s.json.Contains("another player could not pay"));
-            }
-            finally { MatchmakingService.OnError -= OnError; }
-            Assert.Equal("Not enough coins for the entry fee.", error);
+            Assert.Equal("Not enough coins for the entry fee.", QueueWithAnotherUntilError(matchmaking,
+                second => Assert.Contains(second.States, s => s.op == 2 && s.json.Contains("another player could not pay"))));
             Assert.Contains(_nakama.Output, l => l.Contains("entry fee refused (409 insufficient_funds"));
         }
 

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -18,8 +19,46 @@ namespace Player
         private float _waitUntil = -1f;
         /// <summary>A drag under way: one step a frame; the commands after it wait for its end.</summary>
         private IEnumerator<bool> _gesture;
+        /// <summary>The latest player who asked to join this player's party.</summary>
+        private Nakama.IUserPresence _joinRequest;
 
-        public Commands(TextWriter output) { _out = output; }
+        public Commands(TextWriter output)
+        {
+            _out = output;
+            // What a party menu would show as it happens.
+            PartyService.Changed += () => Say(PartyService.Instance == null || !PartyService.Instance.InParty ? "[party] none"
+                : $"[party] {PartyService.Instance.PartyId} {(PartyService.Instance.IsLeader ? "leader" : "member")}: "
+                  + string.Join(", ", PartyService.Instance.Members.Select(m => m.Username)));
+            PartyService.JoinRequested += presence => Say($"[party] join request from {(_joinRequest = presence).Username}");
+            PartyService.Error += message => Say($"[party] error: {message}");
+            MatchmakingService.OnStatus += status => { if (PartyService.Instance != null && PartyService.Instance.InParty) Say($"[party] {status}"); };
+        }
+
+        private void Say(string line)
+        {
+            _out.WriteLine(line);
+            _out.Flush();
+        }
+
+        /// <summary>PartyService's calls, as the party menu the project lacks would make them.</summary>
+        private void Party(string words)
+        {
+            var party = PartyService.Instance;
+            var parts = words.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string verb = parts.Length > 0 ? parts[0] : "", arg = parts.Length > 1 ? parts[1] : "";
+            if (party == null) { Say("party: no party service in this scene"); return; }
+            switch (verb)
+            {
+                case "create" when Enum.TryParse<GameMode>(arg, true, out var mode): _ = party.CreateAsync(mode); break;
+                case "join": _ = party.JoinAsync(arg); break;
+                case "accept" when _joinRequest != null: _ = party.AcceptAsync(_joinRequest); break;
+                case "accept": Say("party accept: nobody has asked to join"); break;
+                case "queue": _ = party.QueueAsync(GameModeExtensions.FromModeKey(party.Current?.Label)); break;
+                case "cancel": _ = party.CancelQueueAsync(); break;
+                case "leave": _ = party.LeaveAsync(); break;
+                default: Say("party: create MODE | join ID | accept | queue | cancel | leave"); break;
+            }
+        }
 
         public void ReadFrom(TextReader reader)
         {
@@ -129,6 +168,9 @@ namespace Player
                     break;
                 case "show":
                     _out.WriteLine(Display.Show());
+                    break;
+                case "party":
+                    Party(rest);
                     break;
                 case "quit":
                     Application.Quit();

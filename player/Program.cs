@@ -1,6 +1,6 @@
 // The start: does the Unity player's part for the game's scripts. It sets the application's paths, boots the
 // engine stand-in, registers the scenes and prefabs, loads the first scene and runs 60 frames a second until
-// Application.Quit, reading the host's typed commands (click, type, press, release, key, keyup, drag, wait, show, quit) on stdin.
+// Application.Quit, reading the host's typed commands (click, type, press, release, key, keyup, drag, wait, show, party, quit) on stdin.
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -184,6 +184,9 @@ public class PartyService : MonoBehaviour
             }
         }
         catch (Exception e) { Debug.LogWarning($"Party: could not cancel the queue ({e.Message})."); }
+        // The leader leaves its own search too, as each member does on the cancel it was sent.
+        var matchmaker = Matchmaker;
+        if (matchmaker != null) matchmaker.Cancel();
     }
 
     // -------- socket wiring --------

@@ -51,12 +51,14 @@ public class VoiceChatService : MonoBehaviour
 
     static void RaiseStateChanged() => StateChanged?.Invoke();
 
-    /// <summary>Logs in to Vivox if needed and joins the match's channel (the team's when scoped to the team).</summary>
+    /// <summary>Logs in to Vivox if needed and joins the match's channel (the team's when scoped to the team), muted.</summary>
     public async Task JoinForMatchAsync(string matchId, int team)
     {
         _matchId = matchId;
         _team    = team;
-        if (await EnsureLoggedInAsync()) await SwitchToAsync(CurrentChannel());
+        if (!await EnsureLoggedInAsync()) return;
+        SetMuted(true);
+        await SwitchToAsync(CurrentChannel());
     }
 
     /// <summary>Leaves the match's channel; the Vivox login stays for the next match.</summary>
@@ -94,8 +96,6 @@ public class VoiceChatService : MonoBehaviour
         {
             await VivoxService.Instance.InitializeAsync();
             if (!VivoxService.Instance.IsLoggedIn) await VivoxService.Instance.LoginAsync();
-            VivoxService.Instance.MuteInputDevice();
-            IsMuted = true;
             IsAvailable = true;
         }
         catch (Exception e)

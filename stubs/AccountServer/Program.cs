@@ -191,26 +191,33 @@ Map("GET", "/me/matches", c =>
 Map("POST", "/me/coins", c =>
 {
     var runId = c.Body.Str("run_id") is { Length: > 0 } r ? r : Guid.NewGuid().ToString("N");
-    return store.BankCoins(c.Me, "run:" + runId, runId, "Solo", ranked: false, c.Body.Long("coins"), c.Body.Long("objective_bonus"));
+    return store.BankCoins(c.Me, "run:" + runId, runId, solo: true, c.Body.Long("coins"), c.Body.Long("objective_bonus"));
 });
 
 // ---------------------------------------------------------------- matches
 
 Map("GET", "/match/fees", _ => new { fees = Tables.Fees });
 
-// An online match's coins: keyed by the match id; online matches count towards ranks.
+// An online match's coins: keyed by the match id. Its row comes from the game server's result (below), not from here.
 Map("POST", "/match/{id}/coins", c =>
-    store.BankCoins(c.Me, "match:" + c.Route("id"), c.Route("id"), "Online", ranked: true, c.Body.Long("coins"), c.Body.Long("objective_bonus")));
+    store.BankCoins(c.Me, "match:" + c.Route("id"), c.Route("id"), solo: false, c.Body.Long("coins"), c.Body.Long("objective_bonus")));
 
-// Nakama, when a match forms: the mode's entry fee from every player (custom ids "lv_<id>"), or from none; once per match.
-Map("POST", "/server/match/{id}/entry", c =>
+// The players of a server call, by custom id ("lv_<id>"); the call must carry the server key and name known accounts.
+List<(string id, Account? a)> ServerPlayers(Call c, Func<JsonNode?, string?> idOf)
 {
     if (c.Http.Request.Headers["X-Server-Key"] != serverKey) throw new ApiError(401, "unauthenticated", "Unauthenticated.");
-    long fee = Tables.Fees.GetValueOrDefault(c.Body.Str("mode") ?? "");
-    var ids = (c.Body["players"] as JsonArray)?.Select(p => p?.ToString() ?? "").ToList() ?? new();
+    var ids = (c.Body["players"] as JsonArray)?.Select(p => idOf(p) ?? "").ToList() ?? new();
     var players = ids.Select(id => (id, a: id.StartsWith("lv_") && long.TryParse(id[3..], out var n) ? store.Find(n) : null)).ToList();
     if (players.FirstOrDefault(p => p.a == null) is { id: not null } unknown)
         throw new ApiError(404, "player_not_found", $"No account {unknown.id}.");
+    return players;
+}
+
+// Nakama, when a match forms: the mode's entry fee from every player, or from none; once per match.
+Map("POST", "/server/match/{id}/entry", c =>
+{
+    long fee = Tables.Fees.GetValueOrDefault(c.Body.Str("mode") ?? "");
+    var players = ServerPlayers(c, p => p?.ToString());
     var key = "entry:" + c.Route("id");
     var due = players.Where(p => !p.a!.Replies.ContainsKey(key)).ToList();
     var poor = due.Where(p => p.a!.Coins < fee).Select(p => p.id).ToList();
@@ -222,6 +229,19 @@ Map("POST", "/server/match/{id}/entry", c =>
         a.Replies[key] = fee;
     }
     return new { fee, wallets = players.ToDictionary(p => p.id, p => p.a!.Coins) };
+}, auth: false);
+
+// Nakama, when a game server reports a decided match {mode, players:[{id, won}]}: each player's row, once per match.
+Map("POST", "/server/match/{id}/result", c =>
+{
+    var mode = c.Body.Str("mode") ?? "";
+    var players = ServerPlayers(c, p => p?["id"]?.ToString());
+    var won = (c.Body["players"] as JsonArray)!.Select(p => p?["won"]?.GetValue<bool>() == true).ToList();
+    var key = "result:" + c.Route("id");
+    for (int i = 0; i < players.Count; i++)
+        if (players[i].a!.Replies.TryAdd(key, won[i]))
+            store.RecordMatch(players[i].a!, c.Route("id"), mode, won[i], ranked: true);
+    return new { recorded = players.Count };
 }, auth: false);
 
 // ---------------------------------------------------------------- shop and store

@@ -181,8 +181,9 @@ public sealed class Store
 
     // ---- matches
 
-    /// <summary>Banks a coin report: adds to the wallet and records the match (once per key).</summary>
-    public object BankCoins(Account a, string key, string matchId, string mode, bool ranked, long coins, long bonus)
+    /// <summary>Banks a coin report (once per key). A solo run is recorded with it; an online match's row comes from its
+    /// game server's result (<see cref="RecordMatch"/>), so its report only banks the coins.</summary>
+    public object BankCoins(Account a, string key, string matchId, bool solo, long coins, long bonus)
     {
         if (a.Replies.TryGetValue(key, out var first)) return WithWallet((MatchCoins) first, a);
         if (coins < 0) throw ApiError.Field("coins", "The coins must be at least 0.");
@@ -193,8 +194,16 @@ public sealed class Store
         var award = new MatchCoins(paidCoins + paidBonus, paidBonus, paidCoins != coins || paidBonus != bonus);
         a.Coins += award.Awarded;
 
-        // The report carries no outcome: a victory bonus marks a win, as the response's bonus_awarded says.
-        bool won = paidBonus > 0;
+        // A solo report carries no outcome: a victory bonus marks a win, as the response's bonus_awarded says.
+        if (solo) RecordMatch(a, matchId, "Solo", paidBonus > 0, ranked: false);
+
+        a.Replies[key] = award;
+        return WithWallet(award, a);
+    }
+
+    /// <summary>Records a finished match for the account: its row, XP, streak and (ranked) points.</summary>
+    public void RecordMatch(Account a, string matchId, string mode, bool won, bool ranked)
+    {
         int points = 0;
         if (ranked)
         {
@@ -207,9 +216,6 @@ public sealed class Store
         a.CurrentStreak = won ? a.CurrentStreak + 1 : 0;
         a.BestStreak = Math.Max(a.BestStreak, a.CurrentStreak);
         a.Matches.Add(new MatchRecord(matchId, mode, won ? "win" : "loss", points, xp, DateTime.UtcNow, ranked));
-
-        a.Replies[key] = award;
-        return WithWallet(award, a);
     }
 
     sealed record MatchCoins(int Awarded, int Bonus, bool Clamped);

@@ -204,7 +204,8 @@ sealed class GameRules(Hub hub)
     }
 
     // rpc_gs_match_ended {server_id, match_id, winning_team?, players:[{user_id, team, rank_points}]} -> {ok}
-    // A decided match counts for everyone listed (matches, wins/losses, rank points); an undecided one counts for nobody.
+    // A decided match counts for everyone listed (matches, wins/losses, rank points), here and, for the players who signed
+    // in with an account, in the account service (each one's match row); an undecided one counts for nobody.
     JsonObject MatchEnded(JsonObject p)
     {
         string server = J.Str(p, "server_id");
@@ -215,15 +216,19 @@ sealed class GameRules(Hub hub)
             return new JsonObject { ["ok"] = false, ["reason"] = "no such match on this server" };
         }
         var winner = J.Num(p, "winning_team");
+        var results = new JsonArray();
         if (winner != null && p["players"] is JsonArray players)
             foreach (var entry in players.OfType<JsonObject>())
             {
-                var profile = hub.Accounts.Find(J.Str(entry, "user_id"))?.Profile;
-                if (profile == null) continue;
-                profile.Matches++;
-                if ((int)(J.Num(entry, "team") ?? -1) == (int)winner) profile.Wins++; else profile.Losses++;
-                profile.RankPoints = Math.Max(0, profile.RankPoints + (int)(J.Num(entry, "rank_points") ?? 0));
+                var user = hub.Accounts.Find(J.Str(entry, "user_id"));
+                if (user == null) continue;
+                bool won = (int)(J.Num(entry, "team") ?? -1) == (int)winner;
+                user.Profile.Matches++;
+                if (won) user.Profile.Wins++; else user.Profile.Losses++;
+                user.Profile.RankPoints = Math.Max(0, user.Profile.RankPoints + (int)(J.Num(entry, "rank_points") ?? 0));
+                if (user.CustomId?.StartsWith("lv_") == true) results.Add(new JsonObject { ["id"] = user.CustomId, ["won"] = won });
             }
+        if (results.Count > 0) _ = ReportResult(m, results);
         Hub.Log($"match {m.Id} ended on {server}, winning team {(winner?.ToString() ?? "none")}");
         if (gs != null && gs.MatchId == m.Id) Release(gs, "match ended");
         m.State = "ended";
@@ -342,16 +347,9 @@ sealed class GameRules(Hub hub)
     /// Returns ok, or the custom ids short of coins (null when the service could not be asked).</summary>
     async Task<(bool ok, List<string> poor)> TakeFees(GameMatch m, List<string> customIds)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, $"{S.AccountUrl.TrimEnd('/')}/server/match/{Uri.EscapeDataString(m.Id)}/entry")
-        {
-            Content = new StringContent(J.Write(new JsonObject { ["mode"] = m.Mode, ["players"] = new JsonArray(customIds.Select(id => (JsonNode)id).ToArray()) }),
-                System.Text.Encoding.UTF8, "application/json"),
-        };
-        request.Headers.Add("X-Server-Key", S.AccountKey);
         try
         {
-            using var response = await AccountHttp.SendAsync(request);
-            var body = J.Parse(await response.Content.ReadAsStringAsync());
+            var (response, body) = await CallAccounts(m, "entry", new JsonArray(customIds.Select(id => (JsonNode)id).ToArray()));
             if (response.IsSuccessStatusCode)
             {
                 Hub.Log($"match {m.Id}: entry fee {J.Num(body, "fee") ?? 0} taken from {string.Join(", ", customIds)}");
@@ -363,6 +361,30 @@ sealed class GameRules(Hub hub)
         }
         catch (Exception e) { Hub.Log($"match {m.Id}: account service unreachable ({e.Message})"); }
         return (false, null);
+    }
+
+    /// <summary>The account service records each account player's result of a decided match ({id, won}), once.</summary>
+    async Task ReportResult(GameMatch m, JsonArray results)
+    {
+        try
+        {
+            var (response, body) = await CallAccounts(m, "result", results);
+            Hub.Log(response.IsSuccessStatusCode ? $"match {m.Id}: result recorded for {string.Join(", ", results.Select(r => $"{r["id"]} {((bool)r["won"] ? "win" : "loss")}"))}"
+                : $"match {m.Id}: result refused ({(int)response.StatusCode} {J.Str(body, "code")}: {J.Str(body, "message")})");
+        }
+        catch (Exception e) { Hub.Log($"match {m.Id}: account service unreachable ({e.Message})"); }
+    }
+
+    /// <summary>POST {account-url}/server/match/{id}/{what} with the server key: {mode, players}.</summary>
+    async Task<(HttpResponseMessage response, JsonObject body)> CallAccounts(GameMatch m, string what, JsonArray players)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, $"{S.AccountUrl.TrimEnd('/')}/server/match/{Uri.EscapeDataString(m.Id)}/{what}")
+        {
+            Content = new StringContent(J.Write(new JsonObject { ["mode"] = m.Mode, ["players"] = players }), System.Text.Encoding.UTF8, "application/json"),
+        };
+        request.Headers.Add("X-Server-Key", S.AccountKey);
+        using var response = await AccountHttp.SendAsync(request);
+        return (response, J.Parse(await response.Content.ReadAsStringAsync()));
     }
 
     void HandOut(GameMatch m, GameServer gs)

@@ -71,7 +71,8 @@ namespace NakamaServer
                 TicketTtlSec: Int("ticket-ttl-sec", "NAKAMA_TICKET_TTL_SEC", 60),
                 JoinTimeoutSec: Int("join-timeout-sec", "NAKAMA_JOIN_TIMEOUT_SEC", 15),
                 Scene: Get("scene", "NAKAMA_MATCH_SCENE", "Map_2"),
-                // The account service that holds the wallets: entry fees are taken there when a match forms.
+                // The account service that holds the wallets and match histories: entry fees are taken there when a match
+                // forms, and each decided match's results are recorded there.
                 AccountUrl: Get("account-url", "ACCOUNT_URL", "http://127.0.0.1:8090/api"),
                 AccountKey: Get("account-key", "ACCOUNT_SERVER_KEY", "jd_dev_account_server_key"));
         }

@@ -89,9 +89,9 @@ namespace Game.Tests
             return token;
         }
 
-        /// <summary>A ranked match reported for that player: a win (a victory bonus) or a loss.</summary>
+        /// <summary>A ranked match of that player's, a win or a loss, as its game server's result reaches the account service.</summary>
         protected void Ranked(string token, bool win) =>
-            Call("POST", $"/match/{Guid.NewGuid():N}/coins", new { coins = 10, objective_bonus = win ? 5 : 0 }, token);
+            Account.RecordMatch("lv_" + Call("GET", "/me", token: token)["user"]["id"], win);
 
         public override void Dispose()
         {
@@ -373,9 +373,9 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void MatchCoinsAreBankedForASoloRunAndAnOnlineMatch()
+        public void MatchCoinsAreBankedForASoloRunAndAnOnlineMatchWhoseRowIsItsServersResult()
         {
-            SignIn();
+            var me = SignIn();
             CoinTracker.Reset();
             CoinTracker.Add(7);
             MatchCoinsService.Reset();
@@ -388,9 +388,11 @@ namespace Game.Tests
             typeof(MatchmakingService).GetProperty("Assignment").SetValue(matchmaking, new MatchAssignment { matchId = "match-1" });
             MatchCoinsService.Reset();
             Assert.True(Await(MatchCoinsService.BankAsync()));
+            Assert.Single(Await(RecentMatchesService.FetchAsync(1, 5)).Data.Matches);   // the coins alone add no row
+            Account.RecordMatch(me.NakamaCustomId, true, "match-1");
 
             var matches = Await(RecentMatchesService.FetchAsync(1, 5)).Data.Matches;
-            Assert.Equal(new[] { "Online", "Solo" }, matches.Select(m => m.Mode));
+            Assert.Equal(new[] { "1v1", "Solo" }, matches.Select(m => m.Mode));
             Assert.Equal("match-1", matches[0].MatchId);
             Assert.Equal(10014, Wallet.Coins);
         }

@@ -285,6 +285,7 @@ namespace Game.Tests
         public void TopBarShowsTheBalancesAndLevelAndMarksTheTab()
         {
             var me = SignIn();
+            Call("POST", "/match/m-1/coins", new { coins = 10, objective_bonus = 5 }, me.Token);
             Ranked(me.Token, win: true);
             Open();
             var bar = UIToolkitHost.Find("TopBar");

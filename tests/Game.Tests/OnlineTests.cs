@@ -255,6 +255,10 @@ namespace Game.Tests
                 Assert.True(Await(party.QueueAsync(GameMode.TwoVsTwo)));
                 Assert.Equal(MatchmakingService.State.Searching, matchmaking.Current);
                 RunUntil(() => member.PartyData.Contains((1L, "2v2")));
+                // A cancel tells the members and ends the leader's own search; then the party queues again.
+                Await(party.CancelQueueAsync().ContinueWith(_ => true));
+                RunUntil(() => member.PartyData.Contains((2L, "")) && matchmaking.Current == MatchmakingService.State.Idle);
+                Assert.True(Await(party.QueueAsync(GameMode.TwoVsTwo)));
                 using var third = PlainPlayer.Connect(_nakama, "third");
                 using var fourth = PlainPlayer.Connect(_nakama, "fourth");
                 third.Queue("2v2", "party");
@@ -273,6 +277,28 @@ namespace Game.Tests
             var ours = Team(NakamaConnection.Instance.UserId);
             Assert.Equal(ours, Team(roster.players.Single(p => p.username == "member").userId));
             Assert.Equal(2, roster.Team(1 - ours).Count);
+        }
+
+        [Fact]
+        public void AMemberJoinsByTheIdAndFollowsTheLeadersQueueStartAndCancel()
+        {
+            var matchmaking = LoadHome();
+            Assert.True(Await(NakamaConnection.Instance.ConnectAsync(Scenes.Config)));
+            using var leader = PlainPlayer.Connect(_nakama, "leader");
+            IParty party = null;
+            leader.Run(async s => party = await s.CreatePartyAsync(false, false, 2, "2v2"));
+            var member = PartyService.Instance;
+            Assert.True(Await(member.JoinAsync(party.Id)));
+            RunUntil(() => leader.JoinRequests.Count == 1);
+            leader.Run(s => s.AcceptPartyMemberAsync(party.Id, leader.JoinRequests.Single().Presences.Single()));
+            RunUntil(() => member.Members.Count == 2);
+            Assert.False(member.IsLeader);
+
+            leader.Run(s => s.SendPartyDataAsync(party.Id, 1, "2v2"));
+            RunUntil(() => matchmaking.Current == MatchmakingService.State.Searching);
+            Assert.Equal(GameMode.TwoVsTwo, matchmaking.QueuedMode);
+            leader.Run(s => s.SendPartyDataAsync(party.Id, 2, ""));
+            RunUntil(() => matchmaking.Current == MatchmakingService.State.Idle);
         }
 
         /// <summary>
@@ -310,19 +336,22 @@ namespace Game.Tests
         private readonly ISocket _socket;
         public readonly ConcurrentQueue<(long op, string json)> States = new ConcurrentQueue<(long, string)>();
         public readonly ConcurrentBag<(long op, string data)> PartyData = new ConcurrentBag<(long, string)>();
+        public readonly ConcurrentQueue<IPartyJoinRequest> JoinRequests = new ConcurrentQueue<IPartyJoinRequest>();
 
-        private PlainPlayer(StandInServer nakama, string deviceId)
+        private PlainPlayer(StandInServer nakama, string deviceId, string customId)
         {
             var client = new Client("http", "127.0.0.1", nakama.Port, "jd_dev_serverkey_change_me");
-            Session = Task.Run(() => client.AuthenticateDeviceAsync(deviceId, deviceId)).Result;
+            Session = Task.Run(() => customId == null ? client.AuthenticateDeviceAsync(deviceId, deviceId) : client.AuthenticateCustomAsync(customId, deviceId)).Result;
             _socket = Socket.From(client);
             _socket.ReceivedMatchmakerMatched += m => Task.Run(() => _socket.JoinMatchAsync(m));
             _socket.ReceivedMatchState += s => States.Enqueue((s.OpCode, Encoding.UTF8.GetString(s.State)));
             _socket.ReceivedPartyData += d => PartyData.Add((d.OpCode, Encoding.UTF8.GetString(d.Data)));
+            _socket.ReceivedPartyJoinRequest += JoinRequests.Enqueue;
             Task.Run(() => _socket.ConnectAsync(Session)).Wait();
         }
 
-        public static PlainPlayer Connect(StandInServer nakama, string deviceId) => new PlainPlayer(nakama, deviceId);
+        /// <summary>Signed in by device, or with an account's custom id (lv_N) as the game signs an account in.</summary>
+        public static PlainPlayer Connect(StandInServer nakama, string deviceId, string customId = null) => new PlainPlayer(nakama, deviceId, customId);
 
         public void Run(Func<ISocket, Task> call) => Task.Run(() => call(_socket)).Wait();
 

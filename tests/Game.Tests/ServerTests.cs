@@ -66,10 +66,11 @@ namespace Game.Tests
         }
 
         /// <summary>Two plain players queue 1v1 and are handed this server; the one on team 1 first.</summary>
-        private (PlainPlayer team1, PlainPlayer team0) MatchTwo(string first = "p1", string second = "p2")
+        private (PlainPlayer team1, PlainPlayer team0) MatchTwo(string first = "p1", string second = "p2") =>
+            MatchTwo(PlainPlayer.Connect(_nakama, first), PlainPlayer.Connect(_nakama, second));
+
+        private (PlainPlayer team1, PlainPlayer team0) MatchTwo(PlainPlayer a, PlainPlayer b)
         {
-            var a = PlainPlayer.Connect(_nakama, first);
-            var b = PlainPlayer.Connect(_nakama, second);
             _players.Add(a);
             _players.Add(b);
             a.Queue("1v1", "random");
@@ -216,10 +217,22 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheFirstGoalWinsForItsTeamIsReportedAndTheServerIdlesAfterItsHold()
+        public void TheFirstGoalWinsForItsTeamIsReportedToEachPlayersAccountAndTheServerIdlesAfterItsHold()
         {
-            StartServer();
-            var (team1, team0) = MatchTwo();
+            using var account = StandInServer.Account();
+            StartServer("--account-url", account.Url + "/api");
+            // Two guests of the account service, signed in to Nakama with their accounts' custom ids.
+            var tokens = new Dictionary<PlainPlayer, string>();
+            PlainPlayer Guest(string device)
+            {
+                using var http = new System.Net.Http.HttpClient();
+                var auth = System.Text.Json.Nodes.JsonNode.Parse(http.PostAsync(account.Url + "/api/auth/guest", System.Net.Http.Json.JsonContent.Create(new { device_id = device }))
+                    .Result.Content.ReadAsStringAsync().Result);
+                var player = PlainPlayer.Connect(_nakama, device, (string)auth["nakama_custom_id"]);
+                tokens[player] = (string)auth["token"];
+                return player;
+            }
+            var (team1, team0) = MatchTwo(Guest("p1"), Guest("p2"));
             Connect(team0);
             RunUntil(() => NetworkClient.localPlayer != null);
             Leave();
@@ -242,6 +255,17 @@ namespace Game.Tests
             RunUntil(() => MatchLifecycle.Instance.IsIdle, 30f);
             Assert.True(Time.unscaledTime - reported >= 20f);
             RunUntil(() => _nakama.Output.Any(l => l.Contains("ended on 127.0.0.1:7777, winning team 1")));
+
+            // Each player's match history holds the match once: the winner's a win, the loser's a loss, with its XP.
+            RunUntil(() => _nakama.Output.Any(l => l.Contains("result recorded")));
+            string Matches(PlainPlayer p)
+            {
+                using var http = new System.Net.Http.HttpClient();
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", tokens[p]);
+                var page = System.Text.Json.Nodes.JsonNode.Parse(http.GetStringAsync(account.Url + "/api/me/matches").Result)["matches"].AsArray();
+                return string.Join(";", page.Select(m => $"{m["mode"]} {m["outcome"]} {m["xp_delta"]}"));
+            }
+            Assert.Equal(("1v1 win 100", "1v1 loss 40"), (Matches(team1), Matches(team0)));
         }
 
         [Fact]
@@ -355,6 +379,11 @@ namespace Game.Tests
             voice.LeaveAsync();
             Assert.False(voice.IsConnected);
             Assert.Contains("[Comms] VOICE available=True connected=False muted=False", _log);
+
+            // The next match starts muted again.
+            voice.JoinForMatchAsync("m2", 0);
+            Run(0.1f);
+            Assert.True(voice.IsConnected && voice.IsMuted);
         }
     }
 }

@@ -83,6 +83,19 @@ namespace Game.Tests
             throw new DirectoryNotFoundException("Game.csproj not found above the test folder");
         }
 
+        /// <summary>The account stand-in records a ranked match of the account behind <paramref name="customId"/> (lv_N), as Nakama
+        /// hands on a game server's result.</summary>
+        public void RecordMatch(string customId, bool won, string matchId = null)
+        {
+            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, $"{Url}/api/server/match/{matchId ?? Guid.NewGuid().ToString("N")}/result")
+            {
+                Content = System.Net.Http.Json.JsonContent.Create(new { mode = "1v1", players = new[] { new { id = customId, won } } }),
+            };
+            request.Headers.Add("X-Server-Key", "jd_dev_account_server_key");
+            using var http = new System.Net.Http.HttpClient();
+            http.Send(request).EnsureSuccessStatusCode();
+        }
+
         public void Dispose()
         {
             try { if (!_process.HasExited) _process.Kill(true); } catch (InvalidOperationException) { }

@@ -311,7 +311,7 @@ namespace Game.Tests
             Assert.True(input.enabled);
             Assert.Same(input, EventSystem.current);
         }
-        /// <summary>Ranked players on the account stand-in: each the guest of its own device, with a country and one online match banked.</summary>
+        /// <summary>Ranked players on the account stand-in: each the guest of its own device, with a country and one online match recorded.</summary>
         private static void SeedRankedPlayers(StandInServer server, string country, params string[] devices)
         {
             using var http = new HttpClient { BaseAddress = new Uri(server.Url + "/api/") };
@@ -325,9 +325,9 @@ namespace Game.Tests
             }
             foreach (var device in devices)
             {
-                var token = (string)Send(HttpMethod.Post, "auth/guest", new { device_id = device })["token"];
-                Send(HttpMethod.Patch, "me", new { country }, token);
-                Send(HttpMethod.Post, "match/m-" + device + "/coins", new { coins = 1 }, token);
+                var auth = Send(HttpMethod.Post, "auth/guest", new { device_id = device });
+                Send(HttpMethod.Patch, "me", new { country }, (string)auth["token"]);
+                server.RecordMatch((string)auth["nakama_custom_id"], false);
             }
         }
     }

@@ -203,10 +203,10 @@ Map("POST", "/match/{id}/coins", c =>
     store.BankCoins(c.Me, "match:" + c.Route("id"), c.Route("id"), solo: false, c.Body.Long("coins"), c.Body.Long("objective_bonus")));
 
 // The players of a server call, by custom id ("lv_<id>"); the call must carry the server key and name known accounts.
-List<(string id, Account? a)> ServerPlayers(Call c, Func<JsonNode?, string?> idOf)
+List<(string id, Account? a)> ServerPlayers(Call c)
 {
     if (c.Http.Request.Headers["X-Server-Key"] != serverKey) throw new ApiError(401, "unauthenticated", "Unauthenticated.");
-    var ids = (c.Body["players"] as JsonArray)?.Select(p => idOf(p) ?? "").ToList() ?? new();
+    var ids = (c.Body["players"] as JsonArray)?.Select(p => p?.ToString() ?? "").ToList() ?? new();
     var players = ids.Select(id => (id, a: id.StartsWith("lv_") && long.TryParse(id[3..], out var n) ? store.Find(n) : null)).ToList();
     if (players.FirstOrDefault(p => p.a == null) is { id: not null } unknown)
         throw new ApiError(404, "player_not_found", $"No account {unknown.id}.");
@@ -217,7 +217,7 @@ List<(string id, Account? a)> ServerPlayers(Call c, Func<JsonNode?, string?> idO
 Map("POST", "/server/match/{id}/entry", c =>
 {
     long fee = Tables.Fees.GetValueOrDefault(c.Body.Str("mode") ?? "");
-    var players = ServerPlayers(c, p => p?.ToString());
+    var players = ServerPlayers(c);
     var key = "entry:" + c.Route("id");
     var due = players.Where(p => !p.a!.Replies.ContainsKey(key)).ToList();
     var poor = due.Where(p => p.a!.Coins < fee).Select(p => p.id).ToList();
@@ -231,16 +231,15 @@ Map("POST", "/server/match/{id}/entry", c =>
     return new { fee, wallets = players.ToDictionary(p => p.id, p => p.a!.Coins) };
 }, auth: false);
 
-// Nakama, when a game server reports a decided match {mode, players:[{id, won}]}: each player's row, once per match.
+// Nakama, when a game server reports a decided match {mode, players, winners}: each player's row, once per match.
 Map("POST", "/server/match/{id}/result", c =>
 {
-    var mode = c.Body.Str("mode") ?? "";
-    var players = ServerPlayers(c, p => p?["id"]?.ToString());
-    var won = (c.Body["players"] as JsonArray)!.Select(p => p?["won"]?.GetValue<bool>() == true).ToList();
+    var players = ServerPlayers(c);
+    var winners = (c.Body["winners"] as JsonArray)?.Select(p => p?.ToString()).ToHashSet() ?? new();
     var key = "result:" + c.Route("id");
-    for (int i = 0; i < players.Count; i++)
-        if (players[i].a!.Replies.TryAdd(key, won[i]))
-            store.RecordMatch(players[i].a!, c.Route("id"), mode, won[i], ranked: true);
+    foreach (var (id, a) in players)
+        if (a!.Replies.TryAdd(key, true))
+            store.RecordMatch(a, c.Route("id"), c.Body.Str("mode") ?? "", winners.Contains(id), ranked: true);
     return new { recorded = players.Count };
 }, auth: false);
 

@@ -216,7 +216,7 @@ sealed class GameRules(Hub hub)
             return new JsonObject { ["ok"] = false, ["reason"] = "no such match on this server" };
         }
         var winner = J.Num(p, "winning_team");
-        var results = new JsonArray();
+        JsonArray accounts = new(), winners = new();
         if (winner != null && p["players"] is JsonArray players)
             foreach (var entry in players.OfType<JsonObject>())
             {
@@ -226,9 +226,11 @@ sealed class GameRules(Hub hub)
                 user.Profile.Matches++;
                 if (won) user.Profile.Wins++; else user.Profile.Losses++;
                 user.Profile.RankPoints = Math.Max(0, user.Profile.RankPoints + (int)(J.Num(entry, "rank_points") ?? 0));
-                if (user.CustomId?.StartsWith("lv_") == true) results.Add(new JsonObject { ["id"] = user.CustomId, ["won"] = won });
+                if (user.CustomId?.StartsWith("lv_") != true) continue;
+                accounts.Add(user.CustomId);
+                if (won) winners.Add(user.CustomId);
             }
-        if (results.Count > 0) _ = ReportResult(m, results);
+        if (accounts.Count > 0) _ = ReportResult(m, new JsonObject { ["players"] = accounts, ["winners"] = winners });
         Hub.Log($"match {m.Id} ended on {server}, winning team {(winner?.ToString() ?? "none")}");
         if (gs != null && gs.MatchId == m.Id) Release(gs, "match ended");
         m.State = "ended";
@@ -349,7 +351,7 @@ sealed class GameRules(Hub hub)
     {
         try
         {
-            var (response, body) = await CallAccounts(m, "entry", new JsonArray(customIds.Select(id => (JsonNode)id).ToArray()));
+            var (response, body) = await CallAccounts(m, "entry", new JsonObject { ["players"] = new JsonArray(customIds.Select(id => (JsonNode)id).ToArray()) });
             if (response.IsSuccessStatusCode)
             {
                 Hub.Log($"match {m.Id}: entry fee {J.Num(body, "fee") ?? 0} taken from {string.Join(", ", customIds)}");
@@ -363,24 +365,25 @@ sealed class GameRules(Hub hub)
         return (false, null);
     }
 
-    /// <summary>The account service records each account player's result of a decided match ({id, won}), once.</summary>
-    async Task ReportResult(GameMatch m, JsonArray results)
+    /// <summary>The account service records each account player's result of a decided match ({players, winners}), once.</summary>
+    async Task ReportResult(GameMatch m, JsonObject result)
     {
         try
         {
-            var (response, body) = await CallAccounts(m, "result", results);
-            Hub.Log(response.IsSuccessStatusCode ? $"match {m.Id}: result recorded for {string.Join(", ", results.Select(r => $"{r["id"]} {((bool)r["won"] ? "win" : "loss")}"))}"
+            var (response, body) = await CallAccounts(m, "result", result);
+            Hub.Log(response.IsSuccessStatusCode ? $"match {m.Id}: result recorded for {J.Write(result)}"
                 : $"match {m.Id}: result refused ({(int)response.StatusCode} {J.Str(body, "code")}: {J.Str(body, "message")})");
         }
         catch (Exception e) { Hub.Log($"match {m.Id}: account service unreachable ({e.Message})"); }
     }
 
-    /// <summary>POST {account-url}/server/match/{id}/{what} with the server key: {mode, players}.</summary>
-    async Task<(HttpResponseMessage response, JsonObject body)> CallAccounts(GameMatch m, string what, JsonArray players)
+    /// <summary>POST {account-url}/server/match/{id}/{what} with the server key: the body with the match's mode.</summary>
+    async Task<(HttpResponseMessage response, JsonObject body)> CallAccounts(GameMatch m, string what, JsonObject payload)
     {
+        payload["mode"] = m.Mode;
         var request = new HttpRequestMessage(HttpMethod.Post, $"{S.AccountUrl.TrimEnd('/')}/server/match/{Uri.EscapeDataString(m.Id)}/{what}")
         {
-            Content = new StringContent(J.Write(new JsonObject { ["mode"] = m.Mode, ["players"] = players }), System.Text.Encoding.UTF8, "application/json"),
+            Content = new StringContent(J.Write(payload), System.Text.Encoding.UTF8, "application/json"),
         };
         request.Headers.Add("X-Server-Key", S.AccountKey);
         using var response = await AccountHttp.SendAsync(request);

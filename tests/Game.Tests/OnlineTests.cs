@@ -44,6 +44,16 @@ namespace Game.Tests
             return task.Result;
         }
 
+        /// <summary>Home with a guest signed in, the Nakama stand-in taking entry fees through <paramref name="account"/>.</summary>
+        private MatchmakingService LoadHomeAsGuest(StandInServer account)
+        {
+            _nakama.Dispose();
+            _nakama = StandInServer.Nakama("--account-url", account.Url + "/api");
+            var matchmaking = LoadHome(account);
+            SignInAsGuest();
+            return matchmaking;
+        }
+
         private void SignInAsGuest()
         {
             AuthFlow.ConfigureApi();
@@ -113,10 +123,7 @@ namespace Game.Tests
         public void PlayQueuesWithTheTierWindowFillsTheRosterCountsDownAndConnectsToTheAssignedServer()
         {
             using var account = StandInServer.Account();
-            _nakama.Dispose();
-            _nakama = StandInServer.Nakama("--account-url", account.Url + "/api");
-            var matchmaking = LoadHome(account);
-            SignInAsGuest();
+            var matchmaking = LoadHomeAsGuest(account);
             int port = StandInServer.FreePort();
             RegisterGameServer(_nakama, "127.0.0.1", port);
             var rosters = new List<MatchRoster>();
@@ -208,10 +215,7 @@ namespace Game.Tests
         public void AGuestWhoseCoinsWereSpentElsewhereIsRefusedTheEntryFeeWhenTheMatchForms()
         {
             using var account = StandInServer.Account();
-            _nakama.Dispose();
-            _nakama = StandInServer.Nakama("--account-url", account.Url + "/api");
-            var matchmaking = LoadHome(account);
-            SignInAsGuest();
+            var matchmaking = LoadHomeAsGuest(account);
             RegisterGameServer(_nakama, "127.0.0.1", StandInServer.FreePort());
             // Another device of the same account spends its coins in the shop (10000 = 33 x 300 + 100).
             using (var http = new System.Net.Http.HttpClient())

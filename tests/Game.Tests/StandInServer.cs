@@ -89,7 +89,7 @@ namespace Game.Tests
         {
             using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, $"{Url}/api/server/match/{matchId ?? Guid.NewGuid().ToString("N")}/result")
             {
-                Content = System.Net.Http.Json.JsonContent.Create(new { mode = "1v1", players = new[] { new { id = customId, won } } }),
+                Content = System.Net.Http.Json.JsonContent.Create(new { mode = "1v1", players = new[] { customId }, winners = won ? new[] { customId } : new string[0] }),
             };
             request.Headers.Add("X-Server-Key", "jd_dev_account_server_key");
             using var http = new System.Net.Http.HttpClient();

@@ -34,8 +34,10 @@ public class PartyService : MonoBehaviour
     public IParty Current { get; private set; }
     public IReadOnlyList<IUserPresence> Members { get; private set; } = new List<IUserPresence>();
     public bool  InParty  => Current != null;
-    public bool  IsLeader => Current?.Leader != null && Current.Self != null
-                             && Current.Leader.SessionId == Current.Self.SessionId;
+    public bool  IsLeader => Leader != null && Current.Self != null
+                             && Leader.SessionId == Current.Self.SessionId;
+    /// <summary>The leader Nakama last named for this party (after the leader left), else the one it came with.</summary>
+    IUserPresence Leader => _promoted != null && _promoted.PartyId == Current?.Id ? _promoted.Presence : Current?.Leader;
     public string PartyId => Current?.Id;
 
     static ISocket Socket => NakamaConnection.Instance?.Socket;
@@ -50,6 +52,7 @@ public class PartyService : MonoBehaviour
     /// every event twice.
     /// </summary>
     bool          _bound;
+    IPartyLeader  _promoted;
 
     /// <summary>Create the singleton up front so the main menu can show party state without any UI of its own.</summary>
     public static void EnsureExists()
@@ -220,6 +223,7 @@ public class PartyService : MonoBehaviour
     void HandleParty(IParty party)
     {
         Current = party;
+        _promoted = null;
         RefreshMembers();
         Changed?.Invoke();
     }
@@ -239,7 +243,8 @@ public class PartyService : MonoBehaviour
 
     void HandleLeader(IPartyLeader leader)
     {
-        // Nothing local to tear down; the UI re-reads IsLeader.
+        // Kept, so IsLeader follows the promotion; the UI re-reads IsLeader.
+        _promoted = leader;
         Changed?.Invoke();
     }
 

@@ -284,7 +284,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AMemberJoinsByTheIdAndFollowsTheLeadersQueueStartAndCancel()
+        public void AMemberJoinsByTheIdFollowsTheLeadersQueueAndLeadsWhenTheLeaderLeaves()
         {
             var matchmaking = LoadHome();
             Assert.True(Await(NakamaConnection.Instance.ConnectAsync(Scenes.Config)));
@@ -303,6 +303,20 @@ namespace Game.Tests
             Assert.Equal(GameMode.TwoVsTwo, matchmaking.QueuedMode);
             leader.Run(s => s.SendPartyDataAsync(party.Id, 2, ""));
             RunUntil(() => matchmaking.Current == MatchmakingService.State.Idle);
+
+            // The leader leaves: Nakama promotes the member, who accepts the next player and queues the party.
+            leader.Run(s => s.LeavePartyAsync(party.Id));
+            RunUntil(() => member.IsLeader && member.Members.Count == 1);
+            var requests = new List<IUserPresence>();
+            PartyService.JoinRequested += requests.Add;
+            using var third = PlainPlayer.Connect(_nakama, "third");
+            third.Run(s => s.JoinPartyAsync(party.Id));
+            RunUntil(() => requests.Count == 1);
+            PartyService.JoinRequested -= requests.Add;
+            Await(member.AcceptAsync(requests[0]).ContinueWith(_ => true));
+            RunUntil(() => member.Members.Count == 2);
+            Assert.True(Await(member.QueueAsync(GameMode.TwoVsTwo)));
+            RunUntil(() => _nakama.Output.Any(l => l.Contains("for a party of 2")));
         }
 
         /// <summary>

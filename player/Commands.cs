@@ -75,7 +75,8 @@ namespace Player
                 Run(line);
         }
 
-        /// <summary>The Nth shown UI Toolkit element of that name or ".class" (a button first), else the Nth uGUI button, toggle or field.</summary>
+        /// <summary>The Nth shown UI Toolkit element of that name or ".class" (a button first), else the Nth uGUI button, toggle or field.
+        /// A click tries the whole of its words as the name first, for names with spaces (the gear panel's "Tab_Upper Body").</summary>
         private static bool Click(string name, int n)
         {
             foreach (var shown in new IReadOnlyList<VisualElement>[] { UIToolkitHost.FindShown<Button>(name), UIToolkitHost.FindShown<VisualElement>(name) })
@@ -138,7 +139,7 @@ namespace Player
                     break;
                 case "click":
                     var (clicked, n, _) = Target(rest, false);
-                    if (!Click(clicked, n)) _out.WriteLine($"click: nothing shown called '{clicked}' ({n}) takes a click");
+                    if (!Click(rest, 1) && !Click(clicked, n)) _out.WriteLine($"click: nothing shown called '{clicked}' ({n}) takes a click");
                     break;
                 case "type":
                     var (target, nth, text) = Target(rest, true);

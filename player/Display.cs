@@ -1,5 +1,5 @@
 // The host's display: the texts of the shown screen, popup and top bar of each UI host (else of every live panel), and of
-// every shown uGUI canvas; in an online match, where each runner is.
+// every shown uGUI canvas; in an online match, where each runner is; each dressed avatar's facing and parts.
 using System.Linq;
 using System.Text;
 using UnityEngine;
@@ -36,6 +36,12 @@ namespace Player
             }
             foreach (var runner in Mirror.NetworkClient.spawned.Values.Where(i => i != null && i.GetComponent<PlayerController>() != null))
                 sb.Append($"[runner {runner.name}{(runner.isLocalPlayer ? " (you)" : "")}] at {runner.transform.position}").AppendLine();
+            foreach (var avatar in Object.FindObjectsByType<VelvoDor.Customization.AvatarApplier>(FindObjectsSortMode.None))
+            {
+                var mode = avatar.GetComponent<VelvoDor.Customization.AvatarCustomizerMode>();
+                sb.Append($"[avatar {avatar.name}{(mode != null && mode.IsActive ? " (customizing)" : "")}] facing {avatar.transform.eulerAngles.y:0}: ")
+                    .AppendJoin(", ", avatar.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.sharedMaterial?.name ?? r.sharedMesh?.name)).AppendLine();
+            }
             return sb.ToString().TrimEnd();
         }
 

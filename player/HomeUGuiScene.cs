@@ -22,6 +22,7 @@ namespace Player
             canvas.gameObject.AddComponent<UIAudioAutoHook>();
             var manager = Make("HomeManager").AddComponent<HomeManager>();
             manager.gameSceneName = manager.soloSceneName = "Map_2";
+            manager.avatarSceneName = "AvatarCustomizationUGUI";
 
             // The home: the intro's buttons and logo, and the top bar whose tabs show the stats, profile, store and social screens.
             var home = Ui("HomePanel", canvas);

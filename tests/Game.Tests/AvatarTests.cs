@@ -1,18 +1,14 @@
 // Avatar customization: the Customize screen in the menu and in its own scene, the look's packing and its apply at
-// runtime, the Home stage's customizer mode and the three uGUI customizers.
+// runtime, the Home stage's customizer mode, and the three uGUI customizers and the drag area in their scene.
 using System.Linq;
 using Player;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using UnityEngine.UIElements;
 using VelvoDor.Customization;
 using Xunit;
-using Button = UnityEngine.UI.Button;
-using Image = UnityEngine.UI.Image;
-using Toggle = UnityEngine.UI.Toggle;
 
 namespace Game.Tests
 {
@@ -166,46 +162,32 @@ namespace Game.Tests
             Assert.Equal(0f, runner.eulerAngles.y, 2);
         }
 
-        // ── uGUI customizers, built as a scene holds them: a canvas with a raycaster, an EventSystem, Images on controls ──
+        // ── The three uGUI customizers and the drag area, in the scene that HomeUGUI's Avatar button opens ──
 
-        private static RectTransform Canvas()
+        private static AvatarCustomizerMode LoadUGuiCustomizer()
         {
-            Scenes.Make("EventSystem", null, typeof(EventSystem));
-            return (RectTransform)Scenes.Make("Canvas", null, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster)).transform;
+            Engine.LoadFirstScene("AvatarCustomizationUGUI");
+            Run(0.2f);
+            return Object.FindAnyObjectByType<AvatarCustomizerMode>();
         }
 
-        private static T Control<T>(string name, Transform parent, float x, float y) where T : Component
+        private static void Tap(string name)
         {
-            var go = Scenes.Make(name, parent, typeof(RectTransform), typeof(Image), typeof(T));
-            ((RectTransform)go.transform).anchoredPosition = new Vector2(x, y);
-            return go.GetComponent<T>();
+            Assert.True(UGuiHost.Click(UGuiHost.Find(name)), "click on " + name + " refused");
+            Run(0.05f);   // generated tiles are laid out in a row by the next frame
         }
 
-        private static void Tap(string name) => Assert.True(UGuiHost.Click(UGuiHost.Find(name)));
+        private static string Label(string name) => GameObject.Find(name).GetComponent<TextMeshProUGUI>().text;
 
         [Fact]
         public void BinderPicksASetStepsSwitchesBodyAndSkinAndSaves()
         {
-            AvatarCustomizerBinder binder = null;
-            Engine.Build(() =>
-            {
-                Scenes.BuildAvatar("Avatar");
-                var canvas = Canvas();
-                Toggle T(string name, float x, float y) => Control<Toggle>(name, canvas, x, y);
-                binder = Scenes.Make("Binder").AddComponent<AvatarCustomizerBinder>()
-                    .Set("categories", new[] { new AvatarCustomizerBinder.Category { label = "Shoes", toggle = T("CatShoes", -600, 300), slots = new[] { 5, 4 } } })
-                    .Set("maleToggle", T("Male", -400, 300)).Set("femaleToggle", T("Female", -200, 300))
-                    .Set("setToggles", new[] { T("Set0", -600, 0), T("Set1", -400, 0), T("Set2", -200, 0) })
-                    .Set("skinToggles", new[] { T("Skin0", -600, -300), T("Skin1", -400, -300), T("Skin2", -200, -300) })
-                    .Set("saveButton", Control<Button>("Save", canvas, 400, -300));
-                // The scene's UnityEvent on the arrow.
-                Control<Button>("Next", canvas, 400, 0).onClick.AddListener(binder.NextVariant);
-            });
-            Run(0.2f);
+            LoadUGuiCustomizer();
             var look = Look;
 
+            Tap("CatUpperBody");
             Tap("Set1");
-            Assert.Equal(new[] { 0, 0, 0, 0, 1, 1 }, Variants(look));
+            Assert.Equal(new[] { 0, 1, 1, 0, 0, 0 }, Variants(look));
             Tap("Next");
             Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, Variants(look));
             Tap("Female");
@@ -215,88 +197,69 @@ namespace Game.Tests
             Assert.Equal("Shoes_Asha01 Shoes_Asha01_Ember", Part(look, "mesh_005"));
 
             Tap("Save");
-            Run(0.2f);
-            Assert.Equal("Home", SceneManager.GetActiveScene().name);
+            Assert.Equal("HomeUGUI", SceneManager.GetActiveScene().name);
             Assert.Equal(2, PlayerPrefs.GetInt(Prefix + "Torso"));
             Assert.Equal(1, PlayerPrefs.GetInt(Prefix + "__skin"));
-        }
-
-        /// <summary>Lays the panel's generated tiles side by side, as the containers' layout groups do in the scene.</summary>
-        private static void Spread(params RectTransform[] containers)
-        {
-            foreach (var c in containers)
-                for (int i = 0; i < c.childCount; i++)
-                    ((RectTransform)c.GetChild(i)).anchoredPosition = new Vector2(i * 120f, 0f);
+            // Opened again, the customizer starts on the saved look.
+            LoadUGuiCustomizer();
+            Assert.Equal(new[] { 2, 2, 2, 2, 2, 2 }, Variants(Look));
         }
 
         [Fact]
-        public void PanelStepsACategorySwitchesBodyAndSkinAndSaves()
+        public void PanelStepsACategorySwitchesBodyAndSkinAndDoneLeavesCustomizerMode()
         {
-            RectTransform tabs = null, items = null, skins = null;
-            AvatarCustomizerMode mode = null;
-            Engine.Build(() =>
-            {
-                mode = Scenes.BuildAvatar("Avatar");
-                var canvas = Canvas();
-                RectTransform Row(string name, float y) { var r = (RectTransform)Scenes.Make(name, canvas, typeof(RectTransform)).transform; r.anchoredPosition = new Vector2(-800, y); return r; }
-                tabs = Row("Tabs", 300); items = Row("Items", 0); skins = Row("Skins", -300);
-                Scenes.Make("Panel").AddComponent<AvatarCustomizerPanel>()
-                    .Set("tabBar", tabs).Set("itemGrid", items).Set("skinRow", skins)
-                    .Set("doneButton", Control<Button>("Done", canvas, 600, -300));
-            });
-            Run(0.2f);
-            mode.Enter();
+            var mode = LoadUGuiCustomizer();
             var look = Look;
-            Spread(tabs, items, skins);
+            Assert.True(mode.IsActive);
 
             Tap("Tab_Upper Body");
-            Run(0.1f);
-            Spread(items);
             Tap("Item_1");
             Assert.Equal(new[] { 0, 1, 1, 0, 0, 0 }, Variants(look));
+            Assert.Equal(("UPPER BODY", "Kai 02"), (Label("CategoryTitle"), Label("Selection")));
 
             Tap("Tab_Body");
-            Run(0.1f);
-            Spread(items);
             Tap("Body_1");
             Assert.Equal(new[] { 2, 2, 2, 2, 2, 2 }, Variants(look));
             Tap("Skin_2");
             Assert.Equal("Torso_Asha01 Torso_Asha01_Night", Part(look, "mesh_001"));
-            Assert.Equal(2, PlayerPrefs.GetInt(Prefix + "Legs"));
-            Assert.Equal(2, PlayerPrefs.GetInt(Prefix + "__skin"));
 
             Tap("Done");
             Assert.False(mode.IsActive);
+            Assert.Null(UGuiHost.Find("Done"));
         }
 
         [Fact]
-        public void ArrowCustomizerStepsTheChosenSlotAndSkinAndSaves()
+        public void ArrowCustomizerStepsTheChosenSlotAndSkinAndItsPanelHidesAndShows()
         {
-            TextMeshProUGUI slot = null, variant = null, counter = null, skin = null;
-            Engine.Build(() =>
-            {
-                Scenes.BuildAvatar("Avatar");
-                var canvas = Canvas();
-                TextMeshProUGUI Text(string name) => Scenes.Make(name, canvas, typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
-                slot = Text("Slot"); variant = Text("Variant"); counter = Text("Counter"); skin = Text("SkinName");
-                Scenes.Make("Customizer").AddComponent<AvatarCustomizerUI>()
-                    .Set("previousButton", Control<Button>("Previous", canvas, -400, 0)).Set("nextButton", Control<Button>("Next", canvas, 400, 0))
-                    .Set("skinButton", Control<Button>("Skin", canvas, 0, -300))
-                    .Set("slotButtons", Enumerable.Range(0, 6).Select(i => Control<Button>("Slot" + i, canvas, -750 + i * 150, 300)).ToList())
-                    .Set("slotLabel", slot).Set("variantLabel", variant).Set("counterLabel", counter).Set("skinLabel", skin);
-            });
-            Run(0.2f);
+            LoadUGuiCustomizer();
             var look = Look;
 
-            Tap("Slot3");
-            Tap("Previous");
+            Tap("SlotLegs");
+            Tap("SlotPrevious");
             Assert.Equal(new[] { 0, 0, 0, 2, 0, 0 }, Variants(look));
-            Assert.Equal(("LEGS", "Asha 01", "3 / 3"), (slot.text, variant.text, counter.text));
-            Tap("Skin");
-            Assert.Equal("Ember", skin.text);
+            Assert.Equal(("LEGS", "Asha 01", "3 / 3"), (Label("SlotName"), Label("VariantName"), Label("Counter")));
+            Tap("NextSkin");
+            Assert.Equal("Ember", Label("SkinName"));
             Assert.Equal("Legs_Asha01 Legs_Asha01_Ember", Part(look, "mesh_003"));
-            Assert.Equal(2, PlayerPrefs.GetInt(Prefix + "Legs"));
-            Assert.Equal(1, PlayerPrefs.GetInt(Prefix + "__skin"));
+
+            Tap("ToggleSlots");
+            Assert.Null(UGuiHost.Find("SlotNext"));
+            Tap("ToggleSlots");
+            Assert.NotNull(UGuiHost.Find("SlotNext"));
+        }
+
+        [Fact]
+        public void TheAvatarSpinsWhenIdleAndADragTurnsIt()
+        {
+            var avatar = LoadUGuiCustomizer().transform;
+            float before = avatar.eulerAngles.y;
+            Run(1f);
+            Assert.Equal(before + 8f, avatar.eulerAngles.y, 0);
+
+            before = avatar.eulerAngles.y;
+            var drag = UGuiHost.Drag(UGuiHost.Find("PreviewArea"), new Vector2(100f, 0f), 4);
+            while (drag.MoveNext()) { }
+            Assert.Equal(Mathf.Repeat(before - 35f, 360f), avatar.eulerAngles.y, 2);
         }
     }
 }

@@ -121,7 +121,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void HomeUGuiAsksSignedOutPlayersToSignInThenFacebookOpensTheHomeAndSoloStarts()
+        public void HomeUGuiAsksSignedOutPlayersToSignInThenFacebookOpensTheHomeTheCustomizerAndSolo()
         {
             using var account = AccountServer();
             using var nakama = NakamaServer();
@@ -137,6 +137,13 @@ namespace Game.Tests
             Assert.True(NakamaConnection.Instance.IsOnline);
             Run(0.6f);
 
+            // Avatar opens the uGUI customizer, whose Back returns here.
+            Click("Avatar");
+            RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "AvatarCustomizationUGUI"
+                           && UnityEngine.EventSystems.EventSystem.current != null);   // once the loading overlay lets input through
+            Click("Back");
+            RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "HomeUGUI"
+                           && Panel("Buttons").GetComponent<CanvasGroup>().interactable);
             Click("Solo");
             Assert.Equal(GameMode.Solo, GlobalScript.CurrentGameMode);
             RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Map_2");

@@ -1,4 +1,5 @@
-// Stand-in for uGUI's layout and scrolling: LayoutElement keeps its sizes (layout is not computed); ScrollRect moves its content by normalized position.
+// Stand-in for uGUI's layout and scrolling: LayoutElement keeps its sizes; HorizontalLayoutGroup lays its children in a row;
+// ScrollRect moves its content by normalized position.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -13,6 +14,30 @@ namespace UnityEngine.UI
         public float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
         public float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
         public float flexibleWidth { get => m_FlexibleWidth; set => m_FlexibleWidth = value; }
+    }
+
+    /// <summary>
+    /// Lays its active children in a row from its left edge, each at its own width, <see cref="spacing"/> apart, once a frame
+    /// (in LateUpdate, as Unity rebuilds layout before drawing). Padding, alignment and child sizes are not computed.
+    /// </summary>
+    public class HorizontalLayoutGroup : UIBehaviour
+    {
+        [SerializeField] private float m_Spacing;
+
+        public float spacing { get => m_Spacing; set => m_Spacing = value; }
+
+        private void LateUpdate()
+        {
+            var area = ((RectTransform)transform).rect;
+            float x = area.xMin;
+            foreach (Transform child in transform)
+            {
+                if (!(child is RectTransform c) || !c.gameObject.activeSelf) continue;
+                float width = c.rect.width;
+                c.anchoredPosition = new Vector2(x + width * c.pivot.x - (area.xMin + c.anchorMin.x * area.width), c.anchoredPosition.y);
+                x += width + m_Spacing;
+            }
+        }
     }
 
     /// <summary>

@@ -368,10 +368,7 @@ namespace Mirror
                 Debug.LogWarning($"Spawned object not found when handling ClientRpc message {message.functionName} netId={message.netId}");
                 return;
             }
-            var behaviours = identity.NetworkBehaviours;
-            if (message.componentIndex >= behaviours.Length) return;
-            var nb = behaviours[message.componentIndex];
-            var method = NetworkBehaviour.Remote(nb.GetType(), message.functionName);
+            var method = NetworkBehaviour.Remote(identity, message.componentIndex, message.functionName, out var nb);
             if (method != null) NetworkBehaviour.InvokeRemote(nb, method, message.payload, connection);
         }
 

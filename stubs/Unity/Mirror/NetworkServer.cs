@@ -209,10 +209,7 @@ namespace Mirror
                 Debug.LogWarning($"Spawned object not found when handling Command message {msg.functionName} netId={msg.netId}");
                 return;
             }
-            var behaviours = identity.NetworkBehaviours;
-            if (msg.componentIndex >= behaviours.Length) return;
-            var nb = behaviours[msg.componentIndex];
-            var method = NetworkBehaviour.Remote(nb.GetType(), msg.functionName);
+            var method = NetworkBehaviour.Remote(identity, msg.componentIndex, msg.functionName, out var nb);
             if (method?.GetCustomAttribute<CommandAttribute>() is not CommandAttribute command) return;
             if (command.requiresAuthority && identity.connectionToClient != conn)
             {

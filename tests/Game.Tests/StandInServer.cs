@@ -1,5 +1,5 @@
 // Test helper: starts a server stand-in (stubs/AccountServer, stubs/NakamaServer) or the dedicated game server (the player with
-// -batchmode) as a child process on a free loopback port.
+// -batchmode) as a child process on a free loopback port, or a player copy on the scene "Lan" driven by typed commands.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -20,10 +20,10 @@ namespace Game.Tests
         public string[] Output => _output.ToArray();
         public string Url => "http://127.0.0.1:" + Port;
 
-        private StandInServer(string dll, Func<int, string[]> args, string dataHome = null)
+        private StandInServer(string dll, Func<int, string[]> args, string dataHome = null, string[] commands = null)
         {
             Port = FreePort();
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = commands != null, UseShellExecute = false };
             info.ArgumentList.Add(dll);
             foreach (var a in args(Port)) info.ArgumentList.Add(a);
             if (dataHome != null) info.Environment["XDG_DATA_HOME"] = dataHome;
@@ -32,7 +32,8 @@ namespace Game.Tests
             _process.ErrorDataReceived += (_, e) => { if (e.Data != null) _output.Enqueue(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
-            WaitListening();
+            if (commands != null) _process.StandardInput.Write(string.Join("\n", commands) + "\n");
+            else WaitListening();
         }
 
         private static string Configuration => AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
@@ -49,6 +50,10 @@ namespace Game.Tests
             new StandInServer(Path.Combine(RepoRoot(), "player", "bin", Configuration, "net10.0", "Player.dll"),
                 port => new[] { "-batchmode", "-public-host", "127.0.0.1", "-port", port.ToString(), "-nakama-url", nakama.Url,
                                 "-http-key", "defaulthttpkey", "-gs-secret", "jd_dev_gs_secret_change_me" }, dataHome);
+
+        /// <summary>The player on the scene "Lan", given typed <paramref name="commands"/> (its output tells what it does).</summary>
+        public static StandInServer LanCopy(string dataHome, params string[] commands) =>
+            new StandInServer(Path.Combine(RepoRoot(), "player", "bin", Configuration, "net10.0", "Player.dll"), _ => new[] { "--scene", "Lan" }, dataHome, commands);
 
         private void WaitListening()
         {

@@ -1,11 +1,12 @@
 // The uGUI pieces: the kit's preview scene (UIKit) and the older uGUI menu (HomeUGUI: the login and email panels, the mode
-// panels, the profile's account pieces, the store and the leaderboard). The match's uGUI HUD is Map_2's (MatchCanvasTests).
+// panels, the profile's account pieces, the store and the leaderboard), and LAN play (Lan). The match's uGUI HUD is Map_2's (MatchCanvasTests).
 using System;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Mirror;
 using Player;
 using TMPro;
 using UnityEngine;
@@ -317,6 +318,23 @@ namespace Game.Tests
             RunUntil(() => overlay.Current == LoadingOverlay.Phase.Hidden);
             Assert.True(input.enabled);
             Assert.Same(input, EventSystem.current);
+        }
+
+        [Fact]
+        public void LanCopiesFindEachOtherAndTheQuickMatchHostTakesBothToMap2()
+        {
+            // The other copy's quick match finds nobody, so it hosts and advertises; this copy finds it with the buttons and joins.
+            var home = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(DataFolder, "host")).FullName;
+            using var host = StandInServer.LanCopy(home, "click QuickMatch", "wait 7", "show");
+            RunUntil(() => host.Output.Contains("  Hosting - waiting for an opponent..."), 30f);
+            Engine.LoadFirstScene("Lan");
+            Click("FindServers");
+            RunUntil(() => UGuiHost.Find("ServerButton(Clone)") != null);
+            Click("ServerButton(Clone)");
+
+            RunUntil(() => NetworkClient.spawned.Values.Count(i => i.GetComponent<PlayerController>() != null) == 2, 20f);
+            Assert.Equal("Map_2", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.True(NetworkClient.localPlayer.isOwned);
         }
         /// <summary>Ranked players on the account stand-in: each the guest of its own device, with a country and one online match recorded.</summary>
         private static void SeedRankedPlayers(StandInServer server, string country, params string[] devices)

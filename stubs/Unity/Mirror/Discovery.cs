@@ -1,11 +1,15 @@
-// Stand-in for Mirror.Discovery (NetworkDiscovery, ServerRequest/ServerResponse, NetworkDiscoveryHUD): discovery inside this
-// process. A NetworkDiscovery that advertises answers the requests of the ones that search on the same port; a request goes
-// out every ActiveDiscoveryInterval seconds (the first on the next frame), its answer comes one frame later.
+// Stand-in for Mirror.Discovery (NetworkDiscovery, ServerRequest/ServerResponse, NetworkDiscoveryHUD): discovery over UDP,
+// between processes. A NetworkDiscovery that advertises answers requests on serverBroadcastListenPort; one that searches
+// broadcasts a request to that port every ActiveDiscoveryInterval seconds (the first on the next frame) and takes the
+// answers. What arrives is handled on the loop at the start of a frame.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -46,18 +50,22 @@ namespace Mirror.Discovery
 
         [field: NonSerialized] public long ServerId { get; private set; }
 
-        [NonSerialized] private bool _searching;
-        [NonSerialized] private float _nextRequestAt;
+        /// <summary>Marks this stand-in's discovery packets; anything else on the port is ignored.</summary>
+        private const long Handshake = 0x4A44_4C41_4E44_4953;
 
-        private static readonly Dictionary<int, NetworkDiscovery> Advertisers = new Dictionary<int, NetworkDiscovery>();
-        private static readonly List<NetworkDiscovery> Searching = new List<NetworkDiscovery>();
-        private static readonly List<Action> InFlight = new List<Action>();
+        /// <summary>The open sockets, closed when a new play session starts.</summary>
+        private static readonly List<NetworkDiscovery> Open = new List<NetworkDiscovery>();
+
+        [NonSerialized] private UdpClient _udp;
+        [NonSerialized] private bool _advertising;
+        [NonSerialized] private float _nextRequestAt;
+        /// <summary>What the socket's thread received, handled on the loop.</summary>
+        [NonSerialized] private ConcurrentQueue<(byte[] data, IPEndPoint from)> _inbox;
 
         internal static void ResetState()
         {
-            Advertisers.Clear();
-            Searching.Clear();
-            InFlight.Clear();
+            foreach (var d in Open.ToList()) d.Shutdown();
+            Open.Clear();
             NetworkDiscoveryHUD.OnDiscoverServerAction = null;
         }
 
@@ -73,29 +81,45 @@ namespace Mirror.Discovery
         public void StartDiscovery()
         {
             StopDiscovery();
-            _searching = true;
+            Listen(new UdpClient(0) { EnableBroadcast = true }, false);
             _nextRequestAt = Time.realtimeSinceStartup;
-            Searching.Add(this);
         }
 
         /// <summary>Stops searching and advertising.</summary>
         public void StopDiscovery() => Shutdown();
 
-        /// <summary>Answers the requests of searching NetworkDiscoverys on serverBroadcastListenPort.</summary>
+        /// <summary>Answers the requests of searching NetworkDiscoverys on UDP serverBroadcastListenPort (throws when it is in use).</summary>
         public void AdvertiseServer()
         {
             StopDiscovery();
-            if (Advertisers.TryGetValue(serverBroadcastListenPort, out var other) && other != null && other != this)
-                throw new SocketException((int)SocketError.AddressAlreadyInUse);
-            Advertisers[serverBroadcastListenPort] = this;
+            Listen(new UdpClient(serverBroadcastListenPort) { EnableBroadcast = true }, true);
+        }
+
+        /// <summary>Reads datagrams on a thread of their own until the socket closes; the loop handles them (Step).</summary>
+        private void Listen(UdpClient udp, bool advertising)
+        {
+            _udp = udp;
+            _advertising = advertising;
+            var inbox = _inbox = new ConcurrentQueue<(byte[], IPEndPoint)>();
+            Open.Add(this);
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    try { var r = await udp.ReceiveAsync(); inbox.Enqueue((r.Buffer, r.RemoteEndPoint)); }
+                    catch (ObjectDisposedException) { return; }
+                    catch (SocketException) { if (udp.Client == null) return; }
+                }
+            });
         }
 
         private void Shutdown()
         {
-            _searching = false;
-            Searching.Remove(this);
-            if (Advertisers.TryGetValue(serverBroadcastListenPort, out var a) && ReferenceEquals(a, this))
-                Advertisers.Remove(serverBroadcastListenPort);
+            Open.Remove(this);
+            _udp?.Dispose();
+            _udp = null;
+            _advertising = false;
+            _inbox = null;
         }
 
         private void OnDisable() => Shutdown();
@@ -120,41 +144,55 @@ namespace Mirror.Discovery
             NetworkDiscoveryHUD.OnDiscoverServerAction?.Invoke(response);
         }
 
+        /// <summary>Each frame: what arrived (requests answered, answers handed on), and a searcher's request when it is due.</summary>
         internal static void Step()
         {
-            int n = InFlight.Count;
-            while (n-- > 0 && InFlight.Count > 0)
+            foreach (var d in Open.ToList())
             {
-                var a = InFlight[0];
-                InFlight.RemoveAt(0);
-                Engine.Guard(a);
-            }
-            foreach (var d in Searching.ToList())
-            {
-                if (d == null) { Searching.Remove(d); continue; }
-                if (!d._searching || !d.enableActiveDiscovery || Time.realtimeSinceStartup < d._nextRequestAt) continue;
+                if (d == null) { Open.Remove(d); continue; }
+                while (d._inbox != null && d._inbox.TryDequeue(out var packet))
+                {
+                    var from = packet.from;
+                    Engine.Guard(() => { if (d._advertising) d.Answer(packet.data, from); else d.Receive(packet.data, from); });
+                }
+                if (d._udp == null || d._advertising || !d.enableActiveDiscovery || Time.realtimeSinceStartup < d._nextRequestAt) continue;
                 d._nextRequestAt = Time.realtimeSinceStartup + Mathf.Max(0.01f, d.ActiveDiscoveryInterval);
                 d.BroadcastDiscoveryRequest();
             }
         }
 
-        /// <summary>Sends a request to the server advertising on this port in this process (answered on the next frame).</summary>
+        /// <summary>Sends a request by broadcast to serverBroadcastListenPort (searching only).</summary>
         public void BroadcastDiscoveryRequest()
         {
-            var client = this;
-            int port = serverBroadcastListenPort;
-            InFlight.Add(() =>
-            {
-                if (!Advertisers.TryGetValue(port, out var server) || server == null || !server.isActiveAndEnabled) return;
-                var response = server.ProcessRequest(new ServerRequest(), new IPEndPoint(IPAddress.Loopback, 0));
-                var from = new IPEndPoint(IPAddress.Loopback, port);
-                InFlight.Add(() =>
-                {
-                    if (client == null || !client._searching) return;
-                    client.ProcessResponse(response, from);
-                });
-            });
+            if (_udp == null || _advertising) return;
+            try { _udp.Send(Packet(_ => { }), new IPEndPoint(IPAddress.Broadcast, serverBroadcastListenPort)); }
+            catch (SocketException e) { Debug.LogWarning($"Discovery request could not be sent: {e.Message}"); }
         }
+
+        private void Answer(byte[] data, IPEndPoint from)
+        {
+            if (Read(data) == null) return;
+            var response = ProcessRequest(new ServerRequest(), from);
+            _udp.Send(Packet(w => { w.Write(response.serverId); w.Write(response.uri.ToString()); }), from);
+        }
+
+        private void Receive(byte[] data, IPEndPoint from)
+        {
+            var r = Read(data);
+            if (r == null) return;
+            ProcessResponse(new ServerResponse { serverId = r.ReadInt64(), uri = new Uri(r.ReadString()) }, from);
+        }
+
+        private static byte[] Packet(Action<BinaryWriter> body)
+        {
+            var stream = new MemoryStream();
+            using (var w = new BinaryWriter(stream)) { w.Write(Handshake); body(w); }
+            return stream.ToArray();
+        }
+
+        /// <summary>A reader past the handshake, or null when the packet is not discovery's.</summary>
+        private static BinaryReader Read(byte[] data) =>
+            data.Length >= 8 && BitConverter.ToInt64(data, 0) == Handshake ? new BinaryReader(new MemoryStream(data, 8, data.Length - 8)) : null;
     }
 
     /// <summary>Mirror's discovery HUD; it draws nothing here. Discovery raises OnDiscoverServerAction for each server found.</summary>

@@ -143,8 +143,10 @@ namespace Mirror
         /// <summary>Stops the client side of every object it was shown and clears the client's state and handlers.</summary>
         public static void Shutdown()
         {
+            // the client's own copies go with it; objects shared with this process's server stay
             foreach (var identity in spawned.Values.ToList())
-                if (identity != null) StopIdentity(identity);
+                if (identity != null && identity.isServer) StopIdentity(identity);
+                else if (identity != null) Unspawn(identity);
             spawned.Clear();
             handlers.Clear();
             if (connection != null && !connection.closed)
@@ -325,6 +327,12 @@ namespace Mirror
         {
             var identity = FindSpawned(message.netId);
             if (identity == null || identity.isServer) return;
+            Unspawn(identity);
+        }
+
+        /// <summary>A client's own copy goes: a scene object is reset and disabled, a prefab's instance destroyed.</summary>
+        private static void Unspawn(NetworkIdentity identity)
+        {
             StopIdentity(identity);
             if (identity.sceneId != 0)
             {

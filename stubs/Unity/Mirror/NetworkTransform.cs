@@ -30,8 +30,8 @@ namespace Mirror
         internal static void OnServerMessage(NetworkConnectionToClient conn, NetworkTransformMessage msg)
         {
             if (!NetworkServer.spawned.TryGetValue(msg.netId, out var identity) || identity == null || identity.connectionToClient != conn) return;
-            // a client of this process shares the object and has moved it already
-            if (!identity.isClient) identity.transform.SetPositionAndRotation(msg.position, msg.rotation);
+            // the owner's client runs in this process, shares the object and has moved it already
+            if (!identity.isOwned) identity.transform.SetPositionAndRotation(msg.position, msg.rotation);
             NetworkServer.SendToReadyObservers(identity, msg, includeOwner: false);
         }
 

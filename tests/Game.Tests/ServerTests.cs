@@ -311,6 +311,7 @@ namespace Game.Tests
             {
                 Assert.True(MatchChat.Send("  hello\nthere  ", false));
                 Assert.True(MatchChat.Send("too soon", false));
+                RunUntil(() => received.Count == 1);   // the rate limit counts from the server's receipt, so the wait starts there
                 Run(1.1f);
                 Assert.True(MatchChat.Send(new string('x', 300), true));
                 RunUntil(() => received.Count == 2);

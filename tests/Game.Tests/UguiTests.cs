@@ -229,6 +229,7 @@ namespace Game.Tests
             using var account = AccountServer();
             SignInGuest();
             LoadHomeUGui();
+            RunUntil(() => ProfileService.Last != null);   // the session check's profile comes first, so it is not taken for the answer to the save
             Click("ProfileTab");
 
             Type("Country", "Japan");

@@ -1,7 +1,6 @@
 // The host's part: the scene "Lan", LAN play between two copies. A NetworkManager object with the online match's transport
 // and network player but no ticket authenticator, LAN discovery and FakeMatchmaker (its quick match: home "Lan", game
 // "Map_2"); a uGUI canvas with NetworkDiscoveryButtons' entry points and its server list, and the quick match's buttons and status.
-using kcp2k;
 using Mirror;
 using Mirror.Discovery;
 using UnityEngine;
@@ -14,11 +13,7 @@ namespace Player
         private static void BuildLan()
         {
             var go = Make("NetworkManager");
-            var transport = go.AddComponent<KcpTransport>();
-            var manager = go.AddComponent<JDNetworkManager>();
-            manager.transport = transport;
-            manager.playerPrefab = Resources.Load<GameObject>(NetworkPlayerPrefab) ?? Engine.RegisterPrefab(NetworkPlayerPrefab, BuildNetworkPlayer);
-            go.AddComponent<NetworkDiscovery>().transport = transport;
+            go.AddComponent<NetworkDiscovery>().transport = AddNetworkManager(go).transport;
             var matchmaker = go.AddComponent<FakeMatchmaker>();
             matchmaker.homeSceneName = "Lan";
             matchmaker.gameSceneName = "Map_2";

@@ -13,21 +13,27 @@ namespace Player
         public static GameObject BuildNetworkManager()
         {
             var go = Make("NetworkManager");
-            var transport = go.AddComponent<KcpTransport>();
-            var authenticator = go.AddComponent<MirrorTicketAuthenticator>();
-            var manager = go.AddComponent<JDNetworkManager>();
-            manager.transport = transport;
-            manager.authenticator = authenticator;
+            var manager = AddNetworkManager(go);
+            manager.authenticator = go.AddComponent<MirrorTicketAuthenticator>();
             manager.offlineScene = "Home";
             manager.onlineScene = "Map_2";
             // JDNetworkManager asks for the player itself once the match scene is loaded.
             manager.autoCreatePlayer = false;
-            manager.playerPrefab = Resources.Load<GameObject>(NetworkPlayerPrefab) ?? Engine.RegisterPrefab(NetworkPlayerPrefab, BuildNetworkPlayer);
             go.AddComponent<MatchmakingService>().Set("config", Config);
             go.AddComponent<GameServerLauncher>();
             // The server's half of a match outlives the map reloads, so it rides the manager's DontDestroyOnLoad object.
             go.AddComponent<MatchLifecycle>();
             return go;
+        }
+
+        /// <summary>JDNetworkManager on <paramref name="go"/> with the online match's transport and network player.</summary>
+        private static JDNetworkManager AddNetworkManager(GameObject go)
+        {
+            var transport = go.AddComponent<KcpTransport>();
+            var manager = go.AddComponent<JDNetworkManager>();
+            manager.transport = transport;
+            manager.playerPrefab = Resources.Load<GameObject>(NetworkPlayerPrefab) ?? Engine.RegisterPrefab(NetworkPlayerPrefab, BuildNetworkPlayer);
+            return manager;
         }
 
         public const string NetworkPlayerPrefab = "Player";

@@ -162,7 +162,7 @@ namespace Mirror.Discovery
         }
 
         /// <summary>Sends a request by broadcast to serverBroadcastListenPort (searching only).</summary>
-        public void BroadcastDiscoveryRequest()
+        private void BroadcastDiscoveryRequest()
         {
             if (_udp == null || _advertising) return;
             try { _udp.Send(Packet(_ => { }), new IPEndPoint(IPAddress.Broadcast, serverBroadcastListenPort)); }

@@ -140,10 +140,12 @@ public class AccountUpgradePrompt : MonoBehaviour
 
         // The player may close or destroy the prompt during the await. Unity's null check catches
         // destruction, and then no UI is touched.
-        if (this == null || !isActiveAndEnabled) return;
+        if (this == null) return;
 
         _busy = false;
         SetInteractable(true);
+
+        if (!isActiveAndEnabled) return;
 
         if (!result.Ok)
         {

@@ -26,6 +26,7 @@ public class BoostActivationCinematic : MonoBehaviour
     private CinemachineBrain _brain;
     private CinemachineCamera _cam;
     private Coroutine _run;
+    private CinemachineBlendDefinition _savedBlend;
 
     private void Awake()
     {
@@ -46,9 +47,13 @@ public class BoostActivationCinematic : MonoBehaviour
     private void OnActivation(float length)
     {
         if (_pc == null || !_pc.IsLocalOwner) return;
-        // A new activation restarts the shot; the old coroutine's camera is left in place and _cam
-        // is taken over by the new run.
-        if (_run != null) StopCoroutine(_run);
+        // A new activation restarts the shot; the old coroutine's camera is removed and the
+        // original blend put back before the new run takes over.
+        if (_run != null)
+        {
+            StopCoroutine(_run);
+            if (_cam != null) { _brain.DefaultBlend = _savedBlend; Cleanup(); }
+        }
         _run = StartCoroutine(Run(length));
     }
 
@@ -60,7 +65,7 @@ public class BoostActivationCinematic : MonoBehaviour
         _brain = unityCam.GetComponent<CinemachineBrain>();
         if (_brain == null) yield break;
 
-        CinemachineBlendDefinition savedBlend = _brain.DefaultBlend;
+        _savedBlend = _brain.DefaultBlend;
 
         var go = new GameObject("~BoostCam");
         _cam = go.AddComponent<CinemachineCamera>();
@@ -100,7 +105,7 @@ public class BoostActivationCinematic : MonoBehaviour
         // blend setting is restored.
         yield return new WaitForSeconds(returnBlend + 0.05f);
 
-        _brain.DefaultBlend = savedBlend;
+        _brain.DefaultBlend = _savedBlend;
         Cleanup();
         _run = null;
     }

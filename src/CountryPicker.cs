@@ -103,7 +103,7 @@ public class CountryPicker : MonoBehaviour
     public void Save()
     {
         // The busy flag blocks a second request while one is in flight. It is cleared only in
-        // SaveAsync, after the awaited call returns to a live, enabled component.
+        // SaveAsync, after the awaited call returns to a live component.
         if (_busy) return;
         var code = SelectedCode;
         if (string.IsNullOrEmpty(code)) { SetStatus("No country selected."); return; }
@@ -119,12 +119,13 @@ public class CountryPicker : MonoBehaviour
     async Task SaveAsync(string code)
     {
         var result = await ProfileService.SetCountryAsync(code);
-        // If the component was destroyed or disabled during the await, the method leaves _busy set
-        // and the controls non-interactable until the object is re-enabled and repopulated.
-        if (this == null || !isActiveAndEnabled) return;
+        // If the component was destroyed during the await, there is nothing left to update. If it
+        // was only disabled, the busy flag and controls are restored but no result is shown.
+        if (this == null) return;
 
         _busy = false;
         SetInteractable(true);
+        if (!isActiveAndEnabled) return;
 
         if (!result.Ok) { SetStatus(result.Message ?? "Couldn't save your country."); return; }
         SetStatus("Saved.");

@@ -246,6 +246,16 @@ namespace Game.Tests
             Click("ProfileTab");
             RunUntil(() => Label("Caption").text == "Japan");
             Assert.Equal("Asia-Pacific", Label("Region").text);
+
+            // A save the player leaves the tab during does not lock the picker for the next one.
+            Type("Country", "Thailand");
+            Click("SaveCountry");
+            Click("StoreTab");
+            RunUntil(() => ProfileService.Last.Country == "TH");
+            Click("ProfileTab");
+            Type("Country", "Japan");
+            Click("SaveCountry");
+            RunUntil(() => Label("CountryStatus").text == "Saved.");
         }
 
         [Fact]

@@ -68,6 +68,9 @@ public class EmailLoginForm : MonoBehaviour
             loginScreen.StatusChanged += HandleStatusChanged;
             loginScreen.BusyChanged += HandleBusyChanged;
         }
+        // Busy changes are not heard while disabled, so start unlocked; the screen's own guard
+        // still refuses a flow while another is running.
+        HandleBusyChanged(false);
         Bind(signInButton, SignIn);
         Bind(registerButton, Register);
         Bind(forgotButton, Forgot);

@@ -146,6 +146,8 @@ public class FootIK : MonoBehaviour
         // The mask is rebuilt every frame so layer changes on the traversal controller take effect
         // without a reload.
         if (ptc != null) mask = (LayerMask)((int)groundLayer | (int)ptc.climbableLayer | (int)ptc.vaultableLayer);
+        float leftAnimY = anim.GetIKPosition(AvatarIKGoal.LeftFoot).y;
+        float rightAnimY = anim.GetIKPosition(AvatarIKGoal.RightFoot).y;
         SolveFoot(AvatarIKGoal.LeftFoot, ref leftFootPos, ref leftFootRot, ref leftWeight, mask);
         SolveFoot(AvatarIKGoal.RightFoot, ref rightFootPos, ref rightFootRot, ref rightWeight, mask);
 
@@ -155,8 +157,8 @@ public class FootIK : MonoBehaviour
         {
             // A negative difference means the ground sits below where the animation puts the foot,
             // so the hips must drop.
-            float leftDiff = leftFootPos.y - (anim.GetIKPosition(AvatarIKGoal.LeftFoot).y + footOffset);
-            float rightDiff = rightFootPos.y - (anim.GetIKPosition(AvatarIKGoal.RightFoot).y + footOffset);
+            float leftDiff = leftFootPos.y - (leftAnimY + footOffset);
+            float rightDiff = rightFootPos.y - (rightAnimY + footOffset);
             float lowestFoot = Mathf.Min(leftDiff, rightDiff);
             // The hips can drop up to maxPelvisOffset but rise by no more than 0.05, so a raised
             // foot does not lift the body much.

@@ -52,6 +52,7 @@ public class LeaderboardPanel : MonoBehaviour
     private string _scope = "global";
     private int _page = 1;
     private bool _busy;
+    private int _requestId;
 
     public string Scope => _scope;
 
@@ -135,10 +136,11 @@ public class LeaderboardPanel : MonoBehaviour
 
     private async Task FetchInternalAsync(bool append)
     {
-        // A second request while one is in flight is dropped, not queued, so a quick tab switch
-        // during a load is lost.
-        if (_busy) return;
+        // A Load more while a request is in flight is dropped; a refresh supersedes the in-flight
+        // request, whose result is then discarded.
+        if (_busy && append) return;
         _busy = true;
+        var requestId = ++_requestId;
 
         SetActiveSafe(loadingIndicator, true);
         SetActiveSafe(emptyState, false);
@@ -149,6 +151,7 @@ public class LeaderboardPanel : MonoBehaviour
 
         var result = await LeaderboardService.FetchAsync(_scope, window, _page);
 
+        if (requestId != _requestId) return;
         _busy = false;
         // The panel may have been destroyed or disabled while awaiting; touching its UI then would
         // throw or show stale results.

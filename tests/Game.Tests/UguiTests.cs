@@ -305,6 +305,12 @@ namespace Game.Tests
             Assert.Equal(20, content.childCount);
             Assert.Equal("1", content.GetChild(0).Find("Rank").GetComponent<TMP_Text>().text);
             Assert.True(Panel("LoadMore").activeSelf);
+
+            // A tab picked while the last one still loads is the board that shows.
+            Click("FriendsTab");
+            Click("GlobalTab");
+            RunUntil(() => Label("MyRankNumber").text == "23");
+            Assert.Equal(20, content.childCount);
         }
 
         [Fact]

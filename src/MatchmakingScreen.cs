@@ -119,12 +119,12 @@ public class MatchmakingScreen : MonoBehaviour
     /// </summary>
     public void QuitButton()
     {
-        // Cancel is expected to close the lobby, which reaches HandleClosed and hides the panel,
-        // unless an error is showing.
+        // Cancel is expected to close the lobby, which reaches HandleClosed and hides the panel;
+        // with an error showing, HandleClosed keeps it, so it is hidden here.
         var matchmaker = Matchmaker;
         if (matchmaker != null)
             matchmaker.Cancel();
-        else
+        if (matchmaker == null || _failed)
             gameObject.SetActive(false);
     }
 

@@ -204,6 +204,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void MatchmakingPanelShowsTheFeeItRefusesAndCancelStillClosesIt()
+        {
+            using var account = AccountServer();
+            SignInGuest();
+            LoadHomeUGui();
+            RunUntil(() => ProfileService.Last != null);   // the session check's profile brings the wallet first
+            Wallet.Set(CurrencyType.Coins, 40);
+
+            Click("Play");
+            Click("StartMatchmaking");
+            var panel = Panel("Matchmaking1v1");
+            RunUntil(() => panel.transform.Find("Status").GetComponent<TMP_Text>().text == "You need 100 coins to play 1v1. You have 40.");
+            Click("Cancel");
+            RunUntil(() => !panel.activeSelf);
+        }
+
+        [Fact]
         public void UpgradePromptLinksAnEmailAndSaysToCheckIt()
         {
             using var account = AccountServer();

@@ -88,6 +88,7 @@ public class MatchmakingService : MonoBehaviour
     private Dictionary<string, string> _stringProps;
     private Dictionary<string, double> _numericProps;
     private Coroutine _widening;
+    private int _cancelGeneration;
 
     private ISocket Socket => NakamaConnection.Instance.Socket;
 
@@ -179,19 +180,39 @@ public class MatchmakingService : MonoBehaviour
 
     private async Task ReissueTicketAsync(string modeKey, int count, int spread)
     {
+        int generation = _cancelGeneration;
         try
         {
             // The old ticket goes first so the player never sits in the queue twice. If removal
             // throws, no new ticket is added and the flow fails.
             if (_ticket != null) await Socket.RemoveMatchmakerAsync(_ticket);
+            if (generation != _cancelGeneration) return;
             var ticket = await Socket.AddMatchmakerAsync(BuildQuery(modeKey, QueueRandom, _tierRank, spread), count, count, _stringProps, _numericProps);
+            if (generation != _cancelGeneration)
+            {
+                await RemoveStrayTicketAsync(ticket);
+                return;
+            }
             _ticket = ticket;
             // The final step gets its own status because it searches every tier.
             SetState(State.Searching, spread >= TierSpreads.Length - 1 ? "Searching all skill levels..." : "Widening the search...");
         }
         catch (Exception e)
         {
+            if (generation != _cancelGeneration) return;
             Fail($"Lost the queue while widening the search: {e.Message}");
+        }
+    }
+
+    private async Task RemoveStrayTicketAsync(IMatchmakerTicket ticket)
+    {
+        try
+        {
+            await Socket.RemoveMatchmakerAsync(ticket);
+        }
+        catch (Exception e)
+        {
+            Debug.LogWarning($"Matchmaking: could not remove ticket ({e.Message}).");
         }
     }
 
@@ -220,6 +241,7 @@ public class MatchmakingService : MonoBehaviour
         // Clears any count left over from a previous attempt.
         OnPlayerCount?.Invoke(0);
 
+        int generation = _cancelGeneration;
         var connection = NakamaConnection.Instance;
         if (!await connection.ConnectAsync(config))
         {
@@ -227,6 +249,7 @@ public class MatchmakingService : MonoBehaviour
             return;
         }
         await connection.EnsureFreshSessionAsync();
+        if (generation != _cancelGeneration) return;
 
         // Bound only after ConnectAsync. With no socket yet, BindSocketHandlers returns without
         // setting its flag.
@@ -263,6 +286,11 @@ public class MatchmakingService : MonoBehaviour
                 stringProperties: _stringProps,
                 numericProperties: _numericProps);
 
+            if (generation != _cancelGeneration)
+            {
+                await RemoveStrayTicketAsync(ticket);
+                return;
+            }
             _ticket = ticket;
             SetState(State.Searching, $"Searching for a {mode.DisplayName()} match...");
             OnPlayerCount?.Invoke(1);
@@ -337,6 +365,7 @@ public class MatchmakingService : MonoBehaviour
     {
         // Coroutines stop first so none of them can fire Fail or a reissue while the awaits below
         // run.
+        _cancelGeneration++;
         StopWidening();
         StopTimeout();
         StopIntro();

@@ -201,6 +201,15 @@ namespace Game.Tests
 
             Click("Cancel");
             RunUntil(() => !Panel("Matchmaking2v2").activeSelf, 20f);
+
+            // A cancel while the search is still connecting stays a cancel: no ticket goes in after it.
+            Click("Play");
+            Click("StartMatchmaking");
+            Assert.Equal(MatchmakingService.State.Connecting, matchmaker.Current);
+            Click("Cancel");
+            RunUntil(() => !Panel("Matchmaking2v2").activeSelf, 20f);
+            Run(1f);
+            Assert.Equal(MatchmakingService.State.Idle, matchmaker.Current);
         }
 
         [Fact]

@@ -131,6 +131,15 @@ public class MushroomJumperBounce : MonoBehaviour
         TryBounce(other);
     }
 
+    // Disabling the object stops the coroutine, so put the mushroom back at rest and clear the flag.
+    private void OnDisable()
+    {
+        if (!_animating) return;
+        squashTarget.localScale = _restScale;
+        if (anchorToBase) squashTarget.position = _restWorldPos;
+        _animating = false;
+    }
+
     private void TryBounce(Collider other)
     {
         // Blocking while animating keeps a second coroutine from caching a squashed pose as rest.

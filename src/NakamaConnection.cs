@@ -122,6 +122,7 @@ public class NakamaConnection : MonoBehaviour
     // -----------------------------------------------------------------------
 
     private Task<bool> _connectTask;   // shared by concurrent callers
+    private string _socketUserId;      // the user the socket last connected as
 
     /// <summary>
     /// Establish (or restore) a session and the realtime socket. Idempotent and safe to call
@@ -183,6 +184,11 @@ public class NakamaConnection : MonoBehaviour
                 Socket.ReceivedError += HandleSocketError;
             }
 
+            // A socket still connected as another user (a sign-in after another account's) is
+            // closed and reconnected with the new session.
+            if (Socket.IsConnected && _socketUserId != Session.UserId)
+                await Socket.CloseAsync();
+
             if (!Socket.IsConnected)
             {
                 _appearingOnline = GameSettings.ShowStatus;
@@ -190,6 +196,7 @@ public class NakamaConnection : MonoBehaviour
                 // The presence flag goes up with the connection itself, not only through a
                 // later status update.
                 await Socket.ConnectAsync(Session, _appearingOnline);
+                _socketUserId = Session.UserId;
             }
 
             Debug.Log($"Nakama: connected as {Session.Username} ({Session.UserId}) to {config.HttpBaseUrl}");

@@ -143,6 +143,10 @@ namespace Game.Tests
             Assert.Equal(apple, LaravelSession.UserId);
             Await(AuthFlow.RunAsync(() => AuthFlow.SocialAsync("google_play")));
             Assert.NotEqual(apple, LaravelSession.UserId);
+            // The realtime socket moved to the new account too: a party is made by the Google runner.
+            PartyService.EnsureExists();
+            Assert.True(Await(PartyService.Instance.CreateAsync(GameMode.TwoVsTwo)));
+            Assert.Equal(NakamaConnection.Instance.UserId, PartyService.Instance.Current.Self.UserId);
         }
 
         [Fact]

@@ -69,6 +69,14 @@ public class NavArrow : MonoBehaviour
 
     private void Awake() => Cache();
 
+    // Puts the chevron scale back before the cached state is lost (script reload or disable).
+    // The director's next SetVisual call brings the ring back if it is still wanted.
+    private void OnDisable()
+    {
+        if (_visual != null && _isRing) _visual.localScale = _chevronScale;
+        _isRing = false;
+    }
+
     private void Cache()
     {
         // Inactive children are included so hidden parts still get styled. The first renderer

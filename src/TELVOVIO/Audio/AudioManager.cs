@@ -249,9 +249,8 @@ namespace TELVOVIO.Audio
             // The name is cleared so that asking for the same track again restarts it rather than
             // being ignored.
             _currentMusic = null;
-            AudioSource from = _musicOnA ? _musicA : _musicB;
             if (_musicFade != null) StopCoroutine(_musicFade);
-            _musicFade = StartCoroutine(Crossfade(new[] { from }, Array.Empty<AudioSource>(),
+            _musicFade = StartCoroutine(Crossfade(new[] { _musicA, _musicB }, Array.Empty<AudioSource>(),
                                                   Array.Empty<float>(),
                                                   fade < 0f ? defaultMusicFade : fade, AudioChannel.Music));
         }
@@ -308,7 +307,8 @@ namespace TELVOVIO.Audio
         public void StopAmbience(float fade = -1f)
         {
             _currentAmbience = null;
-            var from = _ambOnA ? _ambA : _ambB;
+            var from = new List<AudioSource>(_ambA);
+            from.AddRange(_ambB);
             if (_ambFade != null) StopCoroutine(_ambFade);
             _ambFade = StartCoroutine(Crossfade(from.ToArray(), Array.Empty<AudioSource>(),
                                                 Array.Empty<float>(),

@@ -88,8 +88,9 @@ namespace TELVOVIO.Audio
         public static SurfaceType FromName(string name)
         {
             if (string.IsNullOrEmpty(name)) return SurfaceType.Default;
-            // Lowercased so the all-lowercase keywords below match any casing.
-            var n = name.ToLowerInvariant();
+            // Lowercased so the all-lowercase keywords below match any casing; common words
+            // that merely contain a keyword ("environment", "street") are shortened first.
+            var n = name.ToLowerInvariant().Replace("environment", "env").Replace("street", "st");
 
             // ORDER MATTERS. "leaf" must beat every metal/car/steel token, and
             // wood tokens are checked before candy and sand.

@@ -94,9 +94,10 @@ public class UIScreenRouter : MonoBehaviour
     {
         if (screen == null) return;
         // Kills any switch in flight; its remaining callbacks never run, so Finish for that switch
-        // is skipped and the blocker is cleared by hand.
+        // is skipped and the blocker and the loading interstitial are cleared by hand.
         _seq.Stop();
         if (blocker != null) blocker.SetActive(false);
+        if (loadingScreen != null && loadingScreen != screen) loadingScreen.gameObject.SetActive(false);
         foreach (var s in screens)
             if (s != null) s.gameObject.SetActive(s == screen);
         // Resets alpha and interactivity in case the screen was left half-faded by a stopped

@@ -44,6 +44,8 @@ public static class UITKDragScroll
         {
             // Touch and pen keep the native swipe.
             if (evt.pointerType != PointerType.mouse) return;
+            // A new press halts any glide still running from the previous throw.
+            Tween.StopAll(onTarget: view);
             dragging = true;
             swiping = false;
             pointerId = evt.pointerId;

@@ -151,6 +151,15 @@ namespace PrimeTween
         internal static void Add(Animation a) => Running.Add(a);
         internal static void Remove(Animation a) => Running.Remove(a);
 
+        /// <summary>Stops the running tweens on <paramref name="onTarget"/> (every one when null); returns how many.</summary>
+        internal static int StopAll(object onTarget)
+        {
+            int stopped = 0;
+            foreach (var a in Running)
+                if (a.alive && a is TweenCore t && (onTarget == null || t.target == onTarget)) { a.Stop(); stopped++; }
+            return stopped;
+        }
+
         /// <summary>
         /// Advances every top-level tween and sequence by the frame's scaled or unscaled delta. A new one gets 0 on
         /// its first update, so its start value shows in the frame it was made. A tween whose

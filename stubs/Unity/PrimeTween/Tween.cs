@@ -1,4 +1,4 @@
-// Stand-in for PrimeTween's Tween: a handle on a running tween, and the factories the game calls (Custom, Delay, Transform and RectTransform tweens).
+// Stand-in for PrimeTween's Tween: a handle on a running tween, and the factories the game calls (Custom, StopAll, Delay, Transform and RectTransform tweens).
 using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -88,6 +88,8 @@ namespace PrimeTween
 
         public static Tween Custom<T>(T target, float startValue, float endValue, float duration, Action<T, float> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false) where T : class
             => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, onValueChange);
+
+        public static int StopAll(object onTarget = null) => TweenManager.StopAll(onTarget);
 
         // ── Delay ──
 

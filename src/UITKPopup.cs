@@ -145,6 +145,7 @@ public abstract class UITKPopup : MonoBehaviour
         _data = data ?? new UITKPopupData();
         // Stopping a running hide here drops its Finish, so the popup is not closed right after
         // being reopened.
+        var wasAnimating = _seq.isAlive;
         _seq.Stop();
 
         IsShown = true;
@@ -152,11 +153,11 @@ public abstract class UITKPopup : MonoBehaviour
         // Brings the popup above its siblings, so the last popup opened draws on top.
         Root.BringToFront();
 
-        // The scrim's styled opacity is read before it is zeroed below. A zero reading, as when a
-        // show interrupts a hide partway, keeps the last nonzero alpha, so the scrim never fades
-        // in to nothing.
+        // The scrim's styled opacity is read before it is zeroed below. A zero reading, or one taken
+        // while a show or hide was still running, keeps the last stored alpha, so the scrim never
+        // fades in to nothing or to a partial value.
         var scrimAlpha = _scrim != null ? _scrim.resolvedStyle.opacity : 0f;
-        if (scrimAlpha > 0f) _scrimAlpha = scrimAlpha;
+        if (scrimAlpha > 0f && !wasAnimating) _scrimAlpha = scrimAlpha;
 
         // Unscaled time keeps the animation running while the game's time scale is zero.
         _seq = Sequence.Create(useUnscaledTime: true);

@@ -17,6 +17,7 @@ public class VPlatformGoal : MonoBehaviour
     [SerializeField] private bool requireGrounded = false;
 
     private bool _fired;
+    private bool _awaitingLanding;
 
     private void Reset()
     {
@@ -37,11 +38,24 @@ public class VPlatformGoal : MonoBehaviour
         // report, so each client reports its own arrival once.
         if (local == null || pc != local) return;     // only the local player is authoritative here
 
-        // A player who enters while airborne is not counted on a later landing inside the volume,
-        // since only entry is checked.
-        if (requireGrounded && !pc.IsGrounded) return;
+        // A player who enters while airborne is counted on a later landing inside the volume,
+        // which OnTriggerStay watches for.
+        if (requireGrounded && !pc.IsGrounded) { _awaitingLanding = true; return; }
 
+        _awaitingLanding = false;
         _fired = true;
         GameManager.ReportLocalPlayerReachedGoal();
+    }
+
+    private void OnTriggerStay(Collider other)
+    {
+        if (_awaitingLanding) OnTriggerEnter(other);
+    }
+
+    private void OnTriggerExit(Collider other)
+    {
+        PlayerController pc = other.GetComponentInParent<PlayerController>();
+        PlayerController local = GameManager.Instance != null ? GameManager.Instance.MyPlayer : null;
+        if (pc != null && pc == local) _awaitingLanding = false;
     }
 }

@@ -375,11 +375,12 @@ namespace VelvoDor.Customization
             }
 
             List<int> genderVariants = GenderVariants();
-            // The tile count is capped by both the gender pool and the category's variant count. A
-            // pool of 2 with a category count of 1 shows one tile.
-            int available = Mathf.Min(genderVariants.Count, CategoryVariantCount(_activeCategory));
-            for (int i = 0; i < available; i++)
+            // Tiles follow the gender pool in order and stop at the first variant the category's
+            // slots do not have. A pool of 0, 1 with a category count of 1 shows one tile.
+            int available = CategoryVariantCount(_activeCategory);
+            for (int i = 0; i < genderVariants.Count; i++)
             {
+                if (genderVariants[i] < 0 || genderVariants[i] >= available) break;
                 int captured = i;
                 // Set icons are indexed by variant index, not tile index, so a female tile 0
                 // holding variant 2 shows setIcons[2].

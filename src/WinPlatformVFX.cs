@@ -199,12 +199,13 @@ public class WinPlatformVFX : MonoBehaviour
             c: Color.Lerp(hot, Color.white, 0.4f), spdMin: 18f, spdMax: 26f);
         var col = _column;
         var shape = col.shape;
-        shape.shapeType = ParticleSystemShapeType.Circle;
+        shape.shapeType = ParticleSystemShapeType.Cone;
+        shape.angle = 0f;
         // 35% of the smaller horizontal extent, never below 2; extents 4 and 6 give 1.4, clamped
         // to 2.
         shape.radius = Mathf.Max(2f, Mathf.Min(_goalBounds.extents.x, _goalBounds.extents.z) * 0.35f);
         shape.radiusThickness = 1f;
-        // Rotates the local XY plane, which the circle lies in, into the horizontal plane.
+        // Rotates the local XY plane, which the cone base lies in, into the horizontal plane.
         col.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
         var colEm = col.emission;
         colEm.rateOverTime = 120f;

@@ -283,8 +283,8 @@ public class AmbientLifeVFX : MonoBehaviour
 
         ParticleSystem.ColorOverLifetimeModule colOL = ps.colorOverLifetime;
         colOL.enabled = true;
-        Gradient gail = new Gradient();
-        gail.SetKeys(
+        Gradient grad = new Gradient();
+        grad.SetKeys(
             new[]
             {
                 new GradientColorKey(Color.white, 0f),           // random startColor wing tint
@@ -298,7 +298,7 @@ public class AmbientLifeVFX : MonoBehaviour
                 new GradientAlphaKey(1f, 0.92f),
                 new GradientAlphaKey(0f, 1f),                    // soft death fade
             });
-        colOL.color = gail;
+        colOL.color = grad;
 
         // Stopped until RangeLoop finds the camera near; playOnAwake is off for the same reason.
         ps.Stop();

@@ -153,8 +153,8 @@ public class CharacterVFX : MonoBehaviour
                 if (ps.name.StartsWith("Zap") && !ps.name.Contains("LUT") && !ps.name.Contains("Floor"))
                 {
                     ps.gameObject.SetActive(true);
-                    var zmZ = ps.main;
-                    zmZ.playOnAwake = true;
+                    var zapMain = ps.main;
+                    zapMain.playOnAwake = true;
                 }
                 // Applied to every Zap child, whether it was just switched on or was already
                 // active.

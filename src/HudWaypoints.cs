@@ -171,9 +171,9 @@ public class HudWaypoints
         if (Mathf.Abs(gap.x) >= SeparationAcross || Mathf.Abs(gap.y) >= SeparationDown) return;
 
         // Clamped to a side edge they share x, so they are spread along y instead.
-        bool stackHorizontally = !first.OnScreen && (Mathf.Abs(first.Position.x - inside.xMin) < 0.5f
+        bool onSideEdge = !first.OnScreen && (Mathf.Abs(first.Position.x - inside.xMin) < 0.5f
                                                      || Mathf.Abs(first.Position.x - inside.xMax) < 0.5f);
-        if (stackHorizontally) Spread(ref first.Position.y, ref second.Position.y, SeparationDown, inside.yMin, inside.yMax);
+        if (onSideEdge) Spread(ref first.Position.y, ref second.Position.y, SeparationDown, inside.yMin, inside.yMax);
         else Spread(ref first.Position.x, ref second.Position.x, SeparationAcross, inside.xMin, inside.xMax);
     }
 

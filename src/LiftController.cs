@@ -126,10 +126,10 @@ public class LiftController : MonoBehaviour, IMoverController, IRideablePlatform
             // OverlapBox takes half-extents. For example, extents.x 2 with inset 0.15 gives a
             // half-width of 1.7; the 0.05 floor keeps the box from collapsing when the inset is
             // large.
-            Vector3 zoneSize   = new Vector3(Mathf.Max(0.05f, liftBounds.extents.x * (1f - detectInset)),
-                                             (liftBounds.size.y + detectHeight) * 0.5f,
-                                             Mathf.Max(0.05f, liftBounds.extents.z * (1f - detectInset)));
-            foreach (var col in Physics.OverlapBox(zoneCenter, zoneSize, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore))
+            Vector3 zoneHalfExtents = new Vector3(Mathf.Max(0.05f, liftBounds.extents.x * (1f - detectInset)),
+                                                  (liftBounds.size.y + detectHeight) * 0.5f,
+                                                  Mathf.Max(0.05f, liftBounds.extents.z * (1f - detectInset)));
+            foreach (var col in Physics.OverlapBox(zoneCenter, zoneHalfExtents, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore))
             {
                 // Skips the lift's own colliders so they never count as a player.
                 if (col == null || col.transform.IsChildOf(transform)) continue;

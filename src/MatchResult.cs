@@ -197,10 +197,10 @@ public static class MatchResult
         {
             // With two avatars on a team there is no way to tell which is whose, so neither roster
             // row gets a height.
-            if (team.Value.Count != 1 || !spawned.TryGetValue(team.Key, out List<PlayerAvatarSync> meta) ||
-                meta.Count != 1) continue;
+            if (team.Value.Count != 1 || !spawned.TryGetValue(team.Key, out List<PlayerAvatarSync> avatars) ||
+                avatars.Count != 1) continue;
 
-            team.Value[0].AltitudeMetres = Mathf.Max(0f, meta[0].transform.position.y);
+            team.Value[0].AltitudeMetres = Mathf.Max(0f, avatars[0].transform.position.y);
         }
     }
 

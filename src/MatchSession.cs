@@ -90,11 +90,11 @@ public static class MatchSession
         get
         {
             PlayerController player = Player;
-            if (player == null || !TryGetLeg(out Vector3 legs, out Vector3 legg)) return 0f;
-            // The 40-unit floor keeps short legs from reading as high risk: 10 up a 20-high leg
+            if (player == null || !TryGetLeg(out Vector3 legFrom, out Vector3 legTo)) return 0f;
+            // The 40-unit floor keeps short legFrom from reading as high risk: 10 up a 20-high leg
             // reads 25%, not 50%.
-            float span = Mathf.Max(legg.y - legs.y, 40f);   // a minimum span
-            return Mathf.Clamp01((player.transform.position.y - legs.y) / span);
+            float span = Mathf.Max(legTo.y - legFrom.y, 40f);   // a minimum span
+            return Mathf.Clamp01((player.transform.position.y - legFrom.y) / span);
         }
     }
 

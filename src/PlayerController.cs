@@ -2126,10 +2126,10 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
         if (side != 0f)
         {
             // apply root motion
-            var rootMotionPosition = _rootMotionPositionDelta / deltaTime;
+            var rootMotionVelocity = _rootMotionPositionDelta / deltaTime;
             // Only the root-motion component along the ledge is used; the springs below handle
             // height and wall distance.
-            currentVelocity = tangentDir * Vector3.Dot(rootMotionPosition, tangentDir);
+            currentVelocity = tangentDir * Vector3.Dot(rootMotionVelocity, tangentDir);
         }
 
         // vertical spring glues the capsule to the ledge top
@@ -2230,12 +2230,12 @@ public class PlayerController : MonoBehaviour, ICharacterController, IStamina
         if (_climbWallNormal.sqrMagnitude < 0.001f) return false;
 
 
-        var kcTransform = _motor.TransientPosition;
+        var motorPosition = _motor.TransientPosition;
         Vector3 attachPos = hit.point + _climbWallNormal * climbWallOffset;
 
         _motor.ForceUnground(0.1f);
         // Height is kept; only the horizontal position snaps to climbWallOffset from the wall.
-        _motor.SetTransientPosition(new Vector3(attachPos.x, kcTransform.y, attachPos.z));
+        _motor.SetTransientPosition(new Vector3(attachPos.x, motorPosition.y, attachPos.z));
 
         TransitionToState(CharacterState.WallClimbing);
         return true;

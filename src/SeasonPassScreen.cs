@@ -84,8 +84,8 @@ public class SeasonPassScreen : UITKScreen
             // points reaches the 250 and 500 tiers.
             row.EnableInClassList("tier--reached", points >= tier.points);
 
-            var the_points = row.Q<Label>("Points");
-            if (the_points != null) the_points.text = tier.points.ToString("N0");
+            var pointsLabel = row.Q<Label>("Points");
+            if (pointsLabel != null) pointsLabel.text = tier.points.ToString("N0");
 
             var free = row.Q<Label>("Free");
             if (free != null) free.text = tier.free;

@@ -123,13 +123,13 @@ public class SlidingDoorLift : MonoBehaviour, IMoverController, IRideablePlatfor
 
             // Half the inset comes off each side: with a 4-unit cabin and inset 0.2, that is 0.4
             // from each edge.
-            float insetXZ = cabinB.size.x * insideInset * 0.5f;
+            float insetX = cabinB.size.x * insideInset * 0.5f;
             float insetZ = cabinB.size.z * insideInset * 0.5f;
             // The feet, not the centre, are tested against height, with margin below the floor to
             // allow for the cabin and player moving out of step by a frame.
             float floorY = _playerCol.bounds.min.y;
             insideCabin =
-                pc.x >= cabinB.min.x + insetXZ && pc.x <= cabinB.max.x - insetXZ &&
+                pc.x >= cabinB.min.x + insetX && pc.x <= cabinB.max.x - insetX &&
                 pc.z >= cabinB.min.z + insetZ && pc.z <= cabinB.max.z - insetZ &&
                 floorY >= cabinB.min.y - insideHeightMargin &&
                 floorY <= cabinB.max.y;

@@ -247,17 +247,17 @@ public class ThirdPersonCameraController : MonoBehaviour
         // "zoom in and out forever". Only pull in when something on the ground layers actually sits
         // beneath the camera's un-clamped up-look position. This also no-ops underground (nothing
         // above the player but the cave roof), so true up-look regression is impossible.
-        var camTransform = _camera != null ? _camera.Follow : null;
-        if (camTransform != null)
+        var followTarget = _camera != null ? _camera.Follow : null;
+        if (followTarget != null)
         {
             // Direction from the follow target to the live camera, used to place the camera at
             // full radius for the probe.
-            Vector3 toCam = transform.position - camTransform.position;
+            Vector3 toCam = transform.position - followTarget.position;
             // If the camera sits on the target there is no direction to probe along, so the
             // pull-in goes ahead without the probe.
             if (toCam.sqrMagnitude > 1e-4f)
             {
-                Vector3 unclampedCam = camTransform.position + toCam.normalized * radius;
+                Vector3 unclampedCam = followTarget.position + toCam.normalized * radius;
                 // The ray starts above the drop this radius would give plus the clearance, so
                 // ground just under the camera is still hit.
                 float   probeUp      = radius * sinPitch + lookUpGroundClearance;

@@ -111,8 +111,8 @@ public class WinPlatformVFX : MonoBehaviour
         _column.transform.position = top;
         // Module structs write through to the system, so disabling this handle at the end stops
         // the column.
-        var colMain = _column.emission;
-        colMain.enabled = true;
+        var colEmission = _column.emission;
+        colEmission.enabled = true;
         // Build left emission disabled, so it has to be enabled before Play.
         _column.Play();
         _sparks.transform.position = top + Vector3.up * 1.0f;
@@ -169,7 +169,7 @@ public class WinPlatformVFX : MonoBehaviour
         // Everything winds down on its own as the particles die.
         confettiEmission.enabled = false;
         sparkEmission.enabled = false;
-        colMain.enabled = false;
+        colEmission.enabled = false;
     }
 
     /// <summary>Three expanding shock rings, a beat apart.</summary>

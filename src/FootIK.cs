@@ -58,7 +58,7 @@ public class FootIK : MonoBehaviour
         {
             // The climbable and vaultable layers are merged in so feet can rest on ledges and
             // obstacles as well as ground.
-            groundLayer = (LayerMask)((int)groundLayer | (int)ptc.climbableLayer | (int)ptc.vaultableLayer);
+            groundLayer = groundLayer | ptc.climbableLayer | ptc.vaultableLayer;
         }
     }
 
@@ -145,7 +145,7 @@ public class FootIK : MonoBehaviour
         LayerMask mask = groundLayer;
         // The mask is rebuilt every frame so layer changes on the traversal controller take effect
         // without a reload.
-        if (ptc != null) mask = (LayerMask)((int)groundLayer | (int)ptc.climbableLayer | (int)ptc.vaultableLayer);
+        if (ptc != null) mask = groundLayer | ptc.climbableLayer | ptc.vaultableLayer;
         float leftAnimY = anim.GetIKPosition(AvatarIKGoal.LeftFoot).y;
         float rightAnimY = anim.GetIKPosition(AvatarIKGoal.RightFoot).y;
         SolveFoot(AvatarIKGoal.LeftFoot, ref leftFootPos, ref leftFootRot, ref leftWeight, mask);

@@ -163,12 +163,11 @@ public class MatchChat : NetworkBehaviour
                              "authenticated ticket; attributing it to team 0.");
         }
         senderName = Sanitize(senderName);
-        int team = senderTeam;
 
         if (teamOnly)
-            SendToTeam(senderId, senderName, team, avatar, message);
+            SendToTeam(senderId, senderName, senderTeam, avatar, message);
         else
-            RpcReceive(senderId, senderName, team, avatar, message, false);
+            RpcReceive(senderId, senderName, senderTeam, avatar, message, false);
     }
 
     /// <summary>

@@ -272,8 +272,7 @@ public class NakamaConnection : MonoBehaviour
         if (!string.IsNullOrEmpty(suffix))
             Debug.Log($"Nakama: using dev identity '{suffix}' (separate account for this client)");
 
-        var session = await Client.AuthenticateDeviceAsync(GetOrCreateDeviceId());
-        return session;
+        return await Client.AuthenticateDeviceAsync(GetOrCreateDeviceId());
     }
 
     /// <summary>

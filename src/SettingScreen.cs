@@ -198,7 +198,7 @@ public class SettingScreen : UITKScreen
     /// </summary>
     private static void AddFill(Slider slider)
     {
-        var tracker = ((VisualElement)slider).Q(className: "unity-base-slider__tracker");
+        var tracker = slider.Q(className: "unity-base-slider__tracker");
         // A slider bound again keeps its one fill rather than gaining a second.
         if (tracker == null || tracker.Q(className: "set-slider__fill") != null) return;
 
@@ -213,9 +213,9 @@ public class SettingScreen : UITKScreen
 
     private static void UpdateFill(Slider slider)
     {
-        var tracker = ((VisualElement)slider).Q(className: "unity-base-slider__tracker");
+        var tracker = slider.Q(className: "unity-base-slider__tracker");
         var fill = tracker?.Q(className: "set-slider__fill");
-        var dragger = ((VisualElement)slider).Q(className: "unity-base-slider__dragger");
+        var dragger = slider.Q(className: "unity-base-slider__dragger");
         if (fill == null || dragger == null) return;
 
         var range = slider.highValue - slider.lowValue;
@@ -235,7 +235,7 @@ public class SettingScreen : UITKScreen
         var toggle = root.Q<Button>(name);
         if (toggle == null) return;
 
-        var pill = ((VisualElement)toggle).Q(className: "set-switch");
+        var pill = toggle.Q(className: "set-switch");
         toggle.clicked += () =>
         {
             set(!get());

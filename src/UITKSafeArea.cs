@@ -69,7 +69,7 @@ public static class UITKSafeArea
         var safe = Resolve(root);
         // With no named safe-area element, the root is watched for layout changes, but only the
         // safe-* classes are applied.
-        var tracked = safe ?? (VisualElement)root;
+        var tracked = safe ?? root;
 
         // The weak table keys on the element, so binding the same document again registers no
         // second callback.

@@ -479,7 +479,7 @@ namespace VelvoDor.Customization
 
         Button CreateIconButton(RectTransform parent, string name, string label, Sprite icon, int fontSize)
         {
-            Button button = CreateButton(parent, name, icon != null ? label : label, fontSize);
+            Button button = CreateButton(parent, name, label, fontSize);
             if (icon == null) return button;
 
             RectTransform content = (RectTransform)button.transform;

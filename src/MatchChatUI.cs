@@ -147,7 +147,7 @@ public class MatchChatUI : MonoBehaviour
         if (input != null)
         {
             // MatchChat trims to this limit, so the box should stop at it too.
-            input.characterLimit = 200;
+            input.characterLimit = MatchChat.MaxLength;
         }
     }
 
@@ -536,7 +536,7 @@ public class MatchChatUI : MonoBehaviour
         }
 
         int variant = 0;
-        if (packedAvatar != -1)
+        if (packedAvatar != MatchChat.UnknownAvatar)
         {
             AvatarLoadout loadout = AvatarLoadout.Unpack(packedAvatar);
             if (loadout.variants != null && loadout.variants.Length > 0)

@@ -103,7 +103,7 @@ public class MatchHistoryScreen : UITKScreen
                 AuthFlow.ConfigureApi();
         }
 
-        ApiResult<RecentMatchesResponse> result = await RecentMatchesService.FetchAsync(page, 20);
+        ApiResult<RecentMatchesResponse> result = await RecentMatchesService.FetchAsync(page, RecentMatchesService.HistoryPageSize);
 
         // The screen can close while this waits, and the next visit has reset the list
         // by then, so writing into it would put this visit's rows on top of theirs.

@@ -90,7 +90,7 @@ public class ProfileScreen : UITKScreen
 
         // Both in flight before either is awaited.
         Task<ApiResult<RecentMatchesResponse>> matches =
-            RecentMatchesService.FetchAsync(1, 3);
+            RecentMatchesService.FetchAsync(1, RecentMatchesService.ProfileCount);
 
         await ProfileService.RefreshAsync();
         // Checked after each await, because the screen may have been hidden or reloaded while

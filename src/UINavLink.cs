@@ -72,8 +72,8 @@ public class UINavLink : MonoBehaviour
             default:
                 var screen = _router != null ? _router.ScreenByName(target) : null;
                 if (screen == null) { Missing("screen"); break; }
-                // The second argument is remember: only ScreenViaLoading pushes the old screen
-                // onto Back history; plain Screen doesn't.
+                // The second argument is viaLoading: only ScreenViaLoading goes through the loading
+                // interstitial; plain Screen fades straight across.
                 if (_router.CanClick) _router.ChangeScreen(screen, kind == Kind.ScreenViaLoading);
                 break;
         }

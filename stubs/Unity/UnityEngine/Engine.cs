@@ -572,8 +572,7 @@ namespace UnityEngine
                     PendingStart.Remove(mb);
                     if (mb.started || !mb.isActiveAndEnabled) continue;
                     mb.started = true;
-                    var result = Call(mb, "Start", null, out _);
-                    if (result is IEnumerator e) StartCoroutine(mb, e, null);
+                    if (Call(mb, "Start", null, out _) is IEnumerator e) StartCoroutine(mb, e, null);
                 }
             }
         }

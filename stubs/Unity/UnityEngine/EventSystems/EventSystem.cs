@@ -106,7 +106,7 @@ namespace UnityEngine.EventSystems
                 if (r != null && r.IsActive()) r.Raycast(eventData, raycastResults);
             var sorted = raycastResults.OrderByDescending(h => h.sortingOrder).ThenByDescending(h => h.depth).ToList();
             raycastResults.Clear();
-            for (int i = 0; i < sorted.Count; i++) { var h = sorted[i]; raycastResults.Add(h); }
+            raycastResults.AddRange(sorted);
         }
     }
 }

@@ -63,11 +63,7 @@ namespace UnityEngine
             return new Vector3(0.5f + local.x / hw * 0.5f, 0.5f + local.y / hh * 0.5f, z);
         }
 
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return ViewportToScreenPoint(v);
-        }
+        public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
 
         private Vector3 ViewportToScreenPoint(Vector3 position)
         {

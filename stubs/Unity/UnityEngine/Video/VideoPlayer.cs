@@ -130,8 +130,7 @@ namespace UnityEngine.Video
                 if (path == null || !File.Exists(path))
                 {
                     _playing = _playWhenPrepared = false;
-                    string message = $"VideoPlayer cannot play url : {m_Url}";
-                    Debug.LogWarning(message);
+                    Debug.LogWarning($"VideoPlayer cannot play url : {m_Url}");
                     return;
                 }
                 _prepared = true;

@@ -23,7 +23,7 @@ namespace Game.Tests
         public override void Dispose()
         {
             Environment.SetEnvironmentVariable("JD_DEVICE_SUFFIX", null);
-            DropScene();
+            CloseNakamaSocket();
             base.Dispose();
             _nakama.Dispose();
         }
@@ -72,7 +72,7 @@ namespace Game.Tests
             Assert.Equal(LaravelSession.NakamaCustomId, nakamaAccount.CustomId);
 
             // A restart: a fresh engine over the same PlayerPrefs, then the connect that Play makes first.
-            DropScene();
+            CloseNakamaSocket();
             Engine.Reset();
             Player.Program.Setup(false, DataFolder);
             Engine.Boot();
@@ -319,13 +319,8 @@ namespace Game.Tests
             RunUntil(() => _nakama.Output.Any(l => l.Contains("for a party of 2")));
         }
 
-        /// <summary>
-        /// xunit waits, before it disposes a test, for the async void methods that started under its own context; the game's
-        /// (MatchmakingService.Queue, its socket handlers) finish on the loop, which runs only while the test steps it, so
-        /// they start under the loop's context here, as on Unity's main thread.
-        /// </summary>
         /// <summary>The Nakama socket is closed before the stand-in goes, so its close lands in this test.</summary>
-        internal static void DropScene()
+        internal static void CloseNakamaSocket()
         {
             var socket = Object.FindAnyObjectByType<NakamaConnection>()?.Socket;
             if (socket != null) Task.Run(() => socket.CloseAsync()).Wait(2000);

@@ -37,7 +37,7 @@ namespace Game.Tests
         public override void Dispose()
         {
             foreach (var name in Settings) Environment.SetEnvironmentVariable(name, null);
-            OnlineTests.DropScene();
+            OnlineTests.CloseNakamaSocket();
             base.Dispose();
             foreach (var player in _players) player.Dispose();
             _nakama?.Dispose();

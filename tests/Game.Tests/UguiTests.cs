@@ -23,8 +23,7 @@ namespace Game.Tests
         private static Transform Canvas()
         {
             new GameObject("EventSystem").AddComponent<EventSystem>();
-            var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
-            return canvas.transform;
+            return new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster)).transform;
         }
 
         private static void Text(Component under, string child, string expected) =>

@@ -151,13 +151,11 @@ namespace PrimeTween
         internal static void Add(Animation a) => Running.Add(a);
         internal static void Remove(Animation a) => Running.Remove(a);
 
-        /// <summary>Stops the running tweens on <paramref name="onTarget"/> (every one when null); returns how many.</summary>
-        internal static int StopAll(object onTarget)
+        /// <summary>Stops the running tweens on <paramref name="onTarget"/>.</summary>
+        internal static void StopAll(object onTarget)
         {
-            int stopped = 0;
             foreach (var a in Running)
-                if (a.alive && a is TweenCore t && (onTarget == null || t.target == onTarget)) { a.Stop(); stopped++; }
-            return stopped;
+                if (a is TweenCore t && t.target == onTarget) a.Stop();
         }
 
         /// <summary>

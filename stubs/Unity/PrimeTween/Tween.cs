@@ -89,7 +89,7 @@ namespace PrimeTween
         public static Tween Custom<T>(T target, float startValue, float endValue, float duration, Action<T, float> onValueChange, Ease ease = Ease.Default, int cycles = 1, CycleMode cycleMode = CycleMode.Restart, float startDelay = 0f, float endDelay = 0f, bool useUnscaledTime = false) where T : class
             => Animate(target, startValue, endValue, S(duration, ease, cycles, cycleMode, startDelay, endDelay, useUnscaledTime), null, onValueChange);
 
-        public static int StopAll(object onTarget = null) => TweenManager.StopAll(onTarget);
+        public static void StopAll(object onTarget) => TweenManager.StopAll(onTarget);
 
         // ── Delay ──
 

@@ -610,8 +610,9 @@ public class LoadingOverlay : MonoBehaviour
         // The destination has finished loading (it parks at 0.9 until allowed
         // to activate). Let the bar actually travel to 100%, then open the gate.
         _target = 1f;
-        // Same 0.995 threshold as Update, so activation waits until the bar visibly reads 100%.
-        while (_shown < 0.995f)
+        // Same 0.995 threshold as Update, so activation waits until the bar visibly reads 100%, or
+        // until the plate is gone and the bar no longer moves.
+        while (_shown < 0.995f && IsUp)
         {
             yield return null;
         }
@@ -715,9 +716,10 @@ public class LoadingOverlay : MonoBehaviour
 
         _tracked = null;
         _pollMirror = false;
-        // A dismissal or the watchdog abandons any in-flight scene load coroutine, so it cannot
-        // call Complete on a later showing.
-        if (_sceneLoad != null)
+        // A dismissal or the watchdog abandons a scene load coroutine that is still waiting for the
+        // fade-in, so it cannot call Complete on a later showing. One that has left the old scene
+        // goes on to its destination, so the player is not left in the interstitial scene.
+        if (_sceneLoad != null && Current == Phase.FadingIn)
         {
             StopCoroutine(_sceneLoad);
             _sceneLoad = null;

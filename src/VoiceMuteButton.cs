@@ -16,7 +16,8 @@ using UnityEngine.UI;
 public class VoiceMuteButton : MonoBehaviour
 {
     /// <summary>
-    /// Optional; when unset or left as this object, only the button's object is hidden instead.
+    /// Optional; when unset or left as this object, only the button's object is hidden instead,
+    /// unless the button is on this object too, which then stays shown.
     /// </summary>
     [Tooltip("Optional: hidden while voice is unavailable. Defaults to this object.")]
     [SerializeField] private GameObject root = null!;
@@ -79,12 +80,12 @@ public class VoiceMuteButton : MonoBehaviour
         var host = root != null ? root : gameObject;
         // Deactivating this component's own object would fire OnDisable and drop the StateChanged
         // subscription, so it could never reappear. In that case only the button's object is
-        // hidden.
+        // hidden, and nothing when the button is on this object too.
         if (host != gameObject)
         {
             host.SetActive(show);
         }
-        else if (button != null)
+        else if (button != null && button.gameObject != gameObject)
         {
             button.gameObject.SetActive(show);
         }

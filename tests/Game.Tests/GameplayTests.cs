@@ -254,6 +254,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALoadThatLeftTheOldSceneArrivesWhenThePlateGoesDownEarly()
+        {
+            Engine.LoadFirstScene("UIKit");
+            GlobalScript.CurrentGameMode = GameMode.Solo;
+            var overlay = LoadingOverlay.Instance;
+            // A matchmaking error or the lobby closing once the interstitial scene is up, before the load is tracked.
+            overlay.LoadScene("Map_2", LoadingOverlay.Reason.Solo);
+            RunUntil(() => SceneManager.GetActiveScene().name == "Loading");
+            Assert.Equal(LoadingOverlay.Phase.Waiting, overlay.Current);
+            overlay.Dismiss("matchmaking error");
+            RunUntil(() => SceneManager.GetActiveScene().name == "Map_2" && !overlay.IsUp);
+
+            // The watchdog while the scene's activation is held for the bar.
+            global::Player.Scenes.Set(overlay, "watchdogSeconds", 0.5f);
+            overlay.LoadScene("UIKit");
+            RunUntil(() => SceneManager.GetActiveScene().name == "UIKit" && !overlay.IsUp);
+        }
+
+        [Fact]
         public void ReachingTheGoalWinsOnceBanksTheCoinsAndLobbyGoesHome()
         {
             using var account = StandInServer.Account();

@@ -9,9 +9,11 @@ using System.Linq;
 using System.Threading;
 using kcp2k;
 using Mirror;
+using Player;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -362,9 +364,15 @@ namespace Game.Tests
             Engine.LoadFirstScene("Map_2");
             VoiceChatService.EnsureExists();
             var voice = VoiceChatService.Instance;
+            // A mic button on the Button's own object, its root left as that object: hidden it could never show again.
+            var mic = new GameObject("Mic", typeof(Image), typeof(Button));
+            mic.AddComponent<VoiceMuteButton>().Set("button", mic.GetComponent<Button>())
+                .Set("icon", mic.GetComponent<Image>()).Set("mutedSprite", new Sprite { name = "mic_off" });
             voice.JoinForMatchAsync("m1", 1);
             Run(0.1f);
             Assert.True(voice.IsAvailable && voice.IsConnected && voice.IsMuted);
+            Assert.True(mic.activeSelf);
+            Assert.Equal("mic_off", mic.GetComponent<Image>().sprite.name);
             Assert.Equal("jd-m1", voice.ChannelName);
 
             voice.SetScopeAsync(true);

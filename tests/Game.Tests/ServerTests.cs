@@ -364,7 +364,7 @@ namespace Game.Tests
             Engine.LoadFirstScene("Map_2");
             VoiceChatService.EnsureExists();
             var voice = VoiceChatService.Instance;
-            // A mic button on the Button's own object, its root left as that object: hidden it could never show again.
+            // A mic button on its Button's own object, root left as that object: it stays up and follows the join.
             var mic = new GameObject("Mic", typeof(Image), typeof(Button));
             mic.AddComponent<VoiceMuteButton>().Set("button", mic.GetComponent<Button>())
                 .Set("icon", mic.GetComponent<Image>()).Set("mutedSprite", new Sprite { name = "mic_off" });
